@@ -1,0 +1,433 @@
+using System;
+using System.Linq;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Media.Animation;
+using Osmium.App.Controls;
+using Osmium.App.Services;
+using Osmium.Core.Models;
+
+namespace Osmium.App.Views;
+/// <summary>
+/// 账户页。
+/// </summary>
+public sealed partial class AccountPage : Page
+{
+    /// <summary>
+    /// 登出（走页面私有 _isBusy 单飞 + 忙碌态）。
+    /// </summary>
+    private async void OnLogoutClick(object sender, RoutedEventArgs e)
+    {
+        // All four handlers share this guard: nothing starts while another page action is busy,
+        // while the host is streaming, or before the page has a XamlRoot to host a ContentDialog.
+        if (_isBusy || App.Engine.Coordinator.IsHostStreaming || XamlRoot == null) return;
+        var check = new CheckBox
+        {
+            Content = LocalizationService.GetString("Acc_LogoutRevokeAllCheck"),
+            IsChecked = false,
+        };
+        var confirm = new ContentDialog
+        {
+            XamlRoot = XamlRoot,
+            RequestedTheme = ActualTheme,
+            Title = LocalizationService.GetString("Acc_LogoutBtn"),
+            Content = check,
+            PrimaryButtonText = LocalizationService.GetString("Acc_LogoutBtn"),
+            CloseButtonText = LocalizationService.GetString("Dialog_Cancel"),
+            DefaultButton = ContentDialogButton.Primary,
+        };
+        // Reading the checkbox after the dialog closes is enough, because ShowAsync only returns
+        // once the user has chosen.
+        var confirmResult = await confirm.ShowAsync();
+        if (confirmResult != ContentDialogResult.Primary) return;
+
+        // SetBusy runs in a finally block, so the page leaves the busy state even if LogoutAsync
+        // throws.
+        SetBusy(true);
+        try
+        {
+            // Only an explicit tick ends the other sessions; a null or unchecked state signs out
+            // this session alone.
+            await App.Engine.AccountService.LogoutAsync(check.IsChecked == true);
+            // Setting the step to -1 takes the wizard out of any step, so RefreshViewState draws
+            // the signed-out layout.
+            _wizardStep = -1;
+            RefreshViewState();
+        }
+        finally { SetBusy(false); }
+    }
+
+    /// <summary>
+    /// Opens a two-step e-mail dialog. Step 0 collects the address and sends a code, and step 1
+    /// checks the code and binds the address. All its state lives in locals captured by the
+    /// handlers below, so each click starts fresh.
+    /// </summary>
+    private async void OnWizardChangeEmailClick(object sender, RoutedEventArgs e)
+    {
+        if (_isBusy || App.Engine.Coordinator.IsHostStreaming || XamlRoot == null) return;
+        var acc = App.Engine.AccountService;
+        // Add mode applies only when the account has neither an e-mail nor a password. In that
+        // mode the password and current-e-mail fields are hidden and never checked.
+        bool isAddEmail = !acc.HasEmail && !acc.HasPassword;
+        // An account with an e-mail but no password gets no dialog at all.
+        if (acc.HasEmail && !acc.HasPassword)
+        {
+            return;
+        }
+        // This is 0 for the address step and 1 for the code step. The primary button handler
+        // branches on it.
+        int dlgStep = 0;
+        // This generation counter is passed by ref to AnimateStepAsync, so a newer slide can
+        // replace one still running.
+        int dlgAnimGen = 0;
+        bool dlgSending = false;
+        // MinValue means no cooldown, so the first resend is allowed straight away.
+        DateTimeOffset dlgCooldownUntil = DateTimeOffset.MinValue;
+        var dlgCooldownTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        var stepIndicator = new TextBlock
+        {
+            Text = LocalizationService.Format("Acc_StepProgressFmt", 1, 2),
+            FontSize = 12,
+            Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"],
+        };
+        var step0Transform = new TranslateTransform();
+        var pwdBox = new TogglePasswordBox
+        {
+            Header = LocalizationService.GetString("Acc_RowPassword"),
+            PlaceholderText = LocalizationService.GetString("Acc_PasswordPlaceholder"),
+            Visibility = isAddEmail ? Visibility.Collapsed : Visibility.Visible,
+        };
+        var pwdHintText = new TextBlock
+        {
+            Text = LocalizationService.Format("Acc_ConfirmPrimaryEmailHintFmt", acc.CurrentEmail),
+            FontSize = 12.5,
+            TextWrapping = TextWrapping.Wrap,
+            Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"],
+            Visibility = isAddEmail ? Visibility.Collapsed : Visibility.Visible,
+        };
+        var currentEmailBox = new TextBox
+        {
+            Header = LocalizationService.GetString("Acc_ConfirmCurrentEmailHeader"),
+            PlaceholderText = LocalizationService.GetString("Acc_ConfirmEmailPlaceholder"),
+            Visibility = isAddEmail ? Visibility.Collapsed : Visibility.Visible,
+        };
+        var newEmailBox = new TextBox
+        {
+            Header = LocalizationService.GetString(isAddEmail ? "Acc_BindEmailHeader" : "Acc_NewEmailHeader"),
+            PlaceholderText = LocalizationService.GetString("Acc_EmailPlaceholder"),
+        };
+        var btnHaveOtp = new Button
+        {
+            Content = LocalizationService.GetString("Acc_WizardHaveOtpBtn"),
+            Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent),
+            BorderThickness = new Thickness(0),
+            Height = 28,
+            Padding = new Thickness(4,2,4,2),
+            FontSize = 12,
+            Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"],
+            HorizontalAlignment = HorizontalAlignment.Right,
+        };
+        var step0Panel = new StackPanel
+        {
+            Spacing = 10,
+            RenderTransform = step0Transform,
+        };
+        // Only change mode shows the password and current-e-mail fields, so step 0 in add mode
+        // holds just the new address and the have-a-code link.
+        if (!isAddEmail)
+        {
+            step0Panel.Children.Add(pwdBox);
+            step0Panel.Children.Add(pwdHintText);
+            step0Panel.Children.Add(currentEmailBox);
+        }
+        step0Panel.Children.Add(newEmailBox);
+        step0Panel.Children.Add(btnHaveOtp);
+        var step1Transform = new TranslateTransform();
+        var targetEmailSummary = new TextBlock
+        {
+            FontSize = 13,
+            Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"],
+            TextWrapping = TextWrapping.Wrap,
+        };
+        var otpBox = new TextBox
+        {
+            Header = LocalizationService.GetString("Acc_RowOtp"),
+            PlaceholderText = LocalizationService.GetString("Acc_OtpPlaceholder"),
+            MaxLength = 12,
+        };
+        var resendBtn = new Button
+        {
+            Content = LocalizationService.GetString("Acc_WizardResendBtn"),
+            CornerRadius = new CornerRadius(6),
+            HorizontalAlignment = HorizontalAlignment.Left,
+        };
+        var step1Panel = new StackPanel
+        {
+            Spacing = 10,
+            Visibility = Visibility.Collapsed,
+            RenderTransform = step1Transform,
+        };
+        step1Panel.Children.Add(targetEmailSummary);
+        step1Panel.Children.Add(otpBox);
+        step1Panel.Children.Add(resendBtn);
+        // Both step panels share one grid cell so they can slide over each other; the transforms
+        // above move them.
+        var slideHost = new Grid
+        {
+            MinWidth = 340,
+            MaxWidth = 400,
+        };
+        slideHost.SizeChanged += SlideHost_SizeChanged;
+        slideHost.Children.Add(step0Panel);
+        slideHost.Children.Add(step1Panel);
+
+        var feedbackText = new TextBlock
+        {
+            FontSize = 12,
+            TextWrapping = TextWrapping.Wrap,
+            MaxWidth = 380,
+            Foreground = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"],
+        };
+        var contentPanel = new StackPanel
+        {
+            Spacing = 10,
+            MinWidth = 340,
+            MaxWidth = 400,
+        };
+        contentPanel.Children.Add(stepIndicator);
+        contentPanel.Children.Add(slideHost);
+        contentPanel.Children.Add(feedbackText);
+
+        var dlg = new ContentDialog
+        {
+            XamlRoot = XamlRoot,
+            RequestedTheme = ActualTheme,
+            Title = LocalizationService.GetString(isAddEmail ? "Acc_AddEmailBtn" : "Acc_ChangeEmailBtn"),
+            Content = contentPanel,
+            PrimaryButtonText = LocalizationService.GetString("Acc_WizardSendAndNextBtn"),
+            CloseButtonText = LocalizationService.GetString("Dialog_Cancel"),
+            DefaultButton = ContentDialogButton.Primary,
+        };
+        dlgCooldownTimer.Tick += (_, _) =>
+        {
+            // Rounding up keeps the label from showing 0 while time still remains. For example,
+            // 4.2 s left shows as 5.
+            int remainSec = (int)Math.Ceiling((dlgCooldownUntil - DateTimeOffset.UtcNow).TotalSeconds);
+            if (remainSec <= 0)
+            {
+                dlgCooldownTimer.Stop();
+                resendBtn.IsEnabled = true;
+                resendBtn.Content = LocalizationService.GetString("Acc_WizardResendBtn");
+            }
+            else
+            {
+                resendBtn.Content = LocalizationService.Format("Acc_ResendCooldownFmt", remainSec);
+            }
+        };
+        // This closes the wizard and passes control to a separate code-entry flow. It is not
+        // awaited because the dialog is already closing.
+        btnHaveOtp.Click += (_, _) =>
+        {
+            dlg.Hide();
+            _ = HandleWizardInputOtpAsync();
+        };
+        resendBtn.Click += async (_, _) =>
+        {
+            // This ignores clicks while a send is in flight or before the cooldown ends, even if
+            // the button is still enabled.
+            if (dlgSending || DateTimeOffset.UtcNow < dlgCooldownUntil) return;
+            dlgSending = true;
+            dlg.IsPrimaryButtonEnabled = false;
+            // It resends to the address stored on the account service, not whatever is typed in
+            // the box now.
+            var result = await SendOtpWithCooldownAsync(() => acc.SendOtpAsync(acc.TargetEmail, "bindemail"));
+            dlgSending = false;
+            if (result?.Success == true) dlgStep = 1;
+            EmailOtpView.ApplyEvent(new EmailOtpEvent.SendResult()
+            {
+                Success = result?.Success == true,
+                ErrorText = result?.Error,
+            }, errText => feedbackText.Text = errText);
+            dlg.IsPrimaryButtonEnabled = true;
+            _ = AnimateStepAsync(dlgStep, ref dlgAnimGen);
+        };
+        dlg.SecondaryButtonClick += (_, _) => { dlgCooldownTimer.Stop(); dlg.Hide(); };
+        // Every path sets Cancel so the dialog stays open, except when the code step succeeds and
+        // calls Hide itself.
+        dlg.PrimaryButtonClick += async (_, ce) =>
+        {
+            if (dlgStep == 0)
+            {
+                string pwdTrim = pwdBox.Password.Trim();
+                string otpTrimOri = currentEmailBox.Text.Trim();
+                string nv = newEmailBox.Text.Trim();
+                // Change mode requires a non-blank password before a code is sent.
+                if (!isAddEmail && string.IsNullOrEmpty(pwdTrim))
+                {
+                    feedbackText.Text = LocalizationService.GetString("Acc_GotchaPasswordRequired");
+                    ce.Cancel = true;
+                    return;
+                }
+                // In change mode the typed current address must match the stored one, after
+                // trimming both. The second branch only counts when the account has no password
+                // and the password box is empty.
+                bool origMatch = !isAddEmail &&
+                    (otpTrimOri == (acc.CurrentEmail ?? string.Empty).Trim() ||
+                     (acc.HasPassword != true && pwdBox.Password.Length == 0));
+                if (!isAddEmail && !origMatch)
+                {
+                    feedbackText.Text = LocalizationService.GetString("Acc_GotchaOriginalEmailMismatch");
+                    ce.Cancel = true;
+                    return;
+                }
+                // This is only a rough check: the address must be non-empty and contain an @.
+                if (string.IsNullOrEmpty(nv) || !nv.Contains("@"))
+                {
+                    feedbackText.Text = LocalizationService.GetString("Acc_GotchaEmailInvalid");
+                    ce.Cancel = true;
+                    return;
+                }
+                // Cancel is set before the await because the dialog reads it when the handler
+                // yields, not when the handler ends.
+                ce.Cancel = true;
+                dlgSending = true;
+                dlg.IsPrimaryButtonEnabled = false;
+                // The primary button is disabled for the whole send, so double-clicks cannot send
+                // twice.
+                var sendResult = await SendOtpWithCooldownAsync(() => acc.SendOtpAsync(nv, "bindemail"));
+                dlgSending = false;
+                dlg.IsPrimaryButtonEnabled = true;
+                EmailOtpView.ApplyEvent(new EmailOtpEvent.SendResult()
+                {
+                    Success = sendResult?.Success == true,
+                    ErrorText = sendResult?.Error,
+                }, errText => feedbackText.Text = errText);
+                if (sendResult?.Success == true)
+                {
+                    dlgStep = 1;
+                    targetEmailSummary.Text = isAddEmail
+                        ? LocalizationService.Format("Acc_TargetBindSummaryFmt", sendResult.TargetEmail)
+                        : LocalizationService.Format("Acc_TargetReplaceSummaryFmt", sendResult.OldEmail, sendResult.TargetEmail);
+                    // Bumping the generation marks any slide still running as stale before the new
+                    // one starts.
+                    dlgAnimGen++;
+                    _ = AnimateStepAsync(dlgStep, ref dlgAnimGen);
+                    EmailOtpView.ApplyEvent(new EmailOtpEvent.StepEntered(1));
+                }
+            }
+            else
+            {
+                ce.Cancel = true;
+                string code = otpBox.Text.Trim();
+                // The code must be exactly 6 digits, even though the box accepts up to 12
+                // characters.
+                if (string.IsNullOrEmpty(code) || code.Length != 6 || !code.All(char.IsDigit))
+                {
+                    feedbackText.Text = LocalizationService.GetString("Acc_GotchaOtpInvalid");
+                    return;
+                }
+                dlg.IsPrimaryButtonEnabled = false;
+                // The recovery context is taken before the call so that error handling can refer
+                // to the address that failed.
+                var ctxBind = EmailOtpView.CaptureErrorRecoveryContext(new OtpRecoveryReader(("failedEmail", acc.TargetEmail)));
+                var replaceResult = await acc.ReplaceEmailAsync(acc.CurrentEmail, acc.TargetEmail, code);
+                if (replaceResult.Success)
+                {
+                    // The target is copied before refreshing, so the success message shows the
+                    // newly bound address.
+                    string newBindEmail = acc.TargetEmail;
+                    dlg.Hide();
+                    RefreshViewState();
+                    await ShowFeedbackAsync(LocalizationService.Format("Acc_BindSuccessHintFmt", newBindEmail), true);
+                }
+                else
+                {
+                    await EmailOtpView.HandleErrorRecoveryIfAnyAsync(replaceResult.ErrorCode, replaceResult.Error, ctxBind, feedbackText);
+                    // On failure the button is enabled again so the user can fix the code and
+                    // retry in the same dialog.
+                    dlg.IsPrimaryButtonEnabled = true;
+                }
+            }
+        };
+        try
+        {
+            await dlg.ShowAsync();
+        }
+        finally
+        {
+            dlgCooldownTimer.Stop();
+        }
+    }
+
+    /// <summary>
+    /// This dialog asks for the password and then disables the account. The close button is the
+    /// default, so pressing Enter does not disable the account by accident.
+    /// </summary>
+    private async void OnDisableAccountClick(object sender, RoutedEventArgs e)
+    {
+        if (_isBusy || App.Engine.Coordinator.IsHostStreaming || XamlRoot == null) return;
+        var acc = App.Engine.AccountService;
+        var pwdBox = new TogglePasswordBox
+        {
+            Header = LocalizationService.GetString("Acc_RowPassword"),
+            PlaceholderText = LocalizationService.GetString("Acc_PasswordPlaceholder"),
+        };
+        var errText = new TextBlock
+        {
+            FontSize = 12,
+            TextWrapping = TextWrapping.Wrap,
+            MaxWidth = 380,
+            Foreground = (Brush)Application.Current.Resources["SystemFillColorCriticalBrush"],
+        };
+        var panel = new StackPanel { Spacing = 10, MinWidth = 340, MaxWidth = 400 };
+        panel.Children.Add(pwdBox);
+        panel.Children.Add(errText);
+        var dlg = new ContentDialog
+        {
+            XamlRoot = XamlRoot,
+            RequestedTheme = ActualTheme,
+            Title = LocalizationService.GetString("Acc_DeleteAccountBtn"),
+            Content = panel,
+            PrimaryButtonText = LocalizationService.GetString("Dialog_Ok"),
+            CloseButtonText = LocalizationService.GetString("Dialog_Cancel"),
+            DefaultButton = ContentDialogButton.Close,
+        };
+        dlg.PrimaryButtonClick += async (_, ce) =>
+        {
+            string code = pwdBox.Password.Trim();
+            if (string.IsNullOrEmpty(code))
+            {
+                errText.Text = LocalizationService.GetString("Acc_GotchaPasswordRequired");
+                ce.Cancel = true;
+                return;
+            }
+            // The dialog stays open through the call and afterwards, so errors show inline. A
+            // successful call does not close it from here.
+            ce.Cancel = true;
+            var result = await acc.DisableAccountAsync(code);
+            if (!result.Success) errText.Text = result.Error;
+        };
+        await dlg.ShowAsync();
+    }
+
+    private async void OnManageBlacklistClick(object sender, RoutedEventArgs e)
+    {
+        if (_isBusy || App.Engine.Coordinator.IsHostStreaming || XamlRoot == null) return;
+        var acc = App.Engine.AccountService;
+        var listPanel = new StackPanel { Spacing = 8, MinWidth = 340, MaxWidth = 420 };
+        // The list loads before the dialog opens, so the dialog never shows empty while the list
+        // loads.
+        await LoadBlacklistAsync(acc, listPanel);
+        var dlg = new ContentDialog
+        {
+            XamlRoot = XamlRoot,
+            RequestedTheme = ActualTheme,
+            Title = LocalizationService.GetString("Acc_ManageBlacklistBtn"),
+            Content = new ScrollViewer { Content = listPanel, MaxHeight = 320, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
+            CloseButtonText = LocalizationService.GetString("Assist_OkBtn"),
+            DefaultButton = ContentDialogButton.Close,
+        };
+        await dlg.ShowAsync();
+    }
+}

@@ -1,0 +1,20 @@
+using System.Net.Http;
+using Microsoft.UI;
+using Microsoft.UI.Text;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation.Peers;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
+using Osmium.Core.Interop;
+using Osmium.Core.Models;
+using Osmium.Core.Services;
+using Osmium.App.Services;
+using Windows.System;
+
+namespace Osmium.App.Views;
+
+public sealed partial class SettingsPage
+{
+}

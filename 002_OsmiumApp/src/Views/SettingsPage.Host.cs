@@ -1,0 +1,213 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Osmium.App.Helpers;
+using Osmium.App.Services;
+
+namespace Osmium.App.Views;
+
+/// <summary>被控端 Tab 交互。</summary>
+public sealed partial class SettingsPage : Page
+{
+    /// <summary>
+    /// Confirms, then runs the elevated wake-on-LAN restore; on success it also turns remote power
+    /// off in saved settings and reports the outcome.
+    /// </summary>
+    private async void RestoreWolBtn_Click(object sender, RoutedEventArgs e)
+    {
+        // Host maintenance is blocked for the whole time a host stream is active.
+        if (App.Engine.Coordinator.IsHostStreaming) return;
+        // With no XamlRoot the confirm step is skipped and the restore runs without asking.
+        if (XamlRoot is not null)
+        {
+            var confirm = new ContentDialog
+            {
+                XamlRoot = XamlRoot,
+                RequestedTheme = ActualTheme,
+                Title = LocalizationService.GetString("Host_RestoreWolTitle"),
+                Content = new TextBlock
+                {
+                    Text = LocalizationService.GetString("Host_RestoreWolConfirm"),
+                    FontSize = 13,
+                    TextWrapping = TextWrapping.Wrap,
+                    MaxWidth = 420
+                },
+                PrimaryButtonText = LocalizationService.GetString("Host_RestoreWolBtn"),
+                CloseButtonText = LocalizationService.GetString("Dialog_Cancel"),
+                DefaultButton = ContentDialogButton.Close
+            };
+            if (await confirm.ShowAsync() != ContentDialogResult.Primary)
+                return;
+        }
+        // Related controls are locked so the switch or configure button cannot race the elevated
+        // operation.
+        ConfigureWolBtn.IsEnabled = false;
+        RestoreWolBtn.IsEnabled = false;
+        HostAllowRemotePowerSwitch.IsEnabled = false;
+        var changed = false;
+        try
+        {
+            changed = await ExecuteRestoreWolElevatedAsync(true);
+            if (changed)
+            {
+                App.Engine.SettingsService.Settings.HostAllowRemotePower = false;
+                // Setting IsOn raises Toggled; raising _loading keeps that handler from treating
+                // it as a user change, and the previous value is put back in case of nesting.
+                var old = _loading;
+                _loading = true;
+                HostAllowRemotePowerSwitch.IsOn = false;
+                _loading = old;
+                // Saved only when something changed, so a failed restore leaves stored settings as
+                // they were.
+                App.Engine.SettingsService.SaveSettings();
+            }
+        }
+        finally
+        {
+            // Enabled state is recomputed from current streaming and profile state rather than
+            // restored, since either may have changed during the await.
+            var canApply = !App.Engine.Coordinator.IsHostStreaming;
+            var pendingCompletion = App.Engine.AccountService.IsLoggedIn && !App.Engine.AccountService.IsProfileComplete;
+            HostAllowRemotePowerSwitch.IsEnabled = canApply && !pendingCompletion;
+            ConfigureWolBtn.IsEnabled = canApply && !pendingCompletion;
+            RefreshHostRemotePowerRowStatus();
+            await App.Engine.SyncSignalingStatusAsync();
+        }
+        // The page may have been unloaded while waiting, leaving no root to show the result on.
+        if (XamlRoot is null) return;
+        var ok = new ContentDialog
+        {
+            XamlRoot = XamlRoot,
+            RequestedTheme = ActualTheme,
+            Title = LocalizationService.GetString("Host_RestoreWolTitle"),
+            Content = new TextBlock
+            {
+                Text = LocalizationService.GetString(changed ? "Host_RestoreWolSuccess" : "Host_RestoreWolFailed"),
+                FontSize = 13,
+                TextWrapping = TextWrapping.Wrap,
+                MaxWidth = 420
+            },
+            CloseButtonText = LocalizationService.GetString("Assist_OkBtn"),
+            DefaultButton = ContentDialogButton.Close
+        };
+        await ok.ShowAsync();
+    }
+    private async void ServiceAutoStartSwitch_Toggled(object sender, RoutedEventArgs e)
+    {
+        // _loading filters out programmatic toggles made while the page fills or resets controls.
+        if (_loading || App.Engine.Coordinator.IsHostStreaming)
+            return;
+        var shouldEnable = ServiceAutoStartSwitch.IsOn;
+        // Only enabling asks for confirmation; disabling goes straight to the helper.
+        if (shouldEnable && XamlRoot is not null)
+        {
+            var confirm = new ContentDialog
+            {
+                XamlRoot = XamlRoot,
+                RequestedTheme = ActualTheme,
+                Title = LocalizationService.GetString("Set_ServiceAutoStartConfirmTitle"),
+                Content = new TextBlock
+                {
+                    Text = LocalizationService.GetString("Set_ServiceAutoStartConfirmBody"),
+                    FontSize = 13,
+                    TextWrapping = TextWrapping.Wrap,
+                    MaxWidth = 420
+                },
+                PrimaryButtonText = LocalizationService.GetString("Set_ServiceAutoStartEnableBtn"),
+                CloseButtonText = LocalizationService.GetString("Dialog_Cancel"),
+                DefaultButton = ContentDialogButton.Primary
+            };
+            if (await confirm.ShowAsync() != ContentDialogResult.Primary)
+            {
+                // Cancel reverts the switch without re-entering this handler.
+                var old = _loading;
+                _loading = true;
+                ServiceAutoStartSwitch.IsOn = false;
+                UpdateServiceAutoStartRowVisibility();
+                _loading = old;
+                return;
+            }
+        }
+        ServiceAutoStartSwitch.IsEnabled = false;
+        bool ok;
+        try
+        {
+            ok = shouldEnable
+                ? await StartupHelper.EnableServiceAutoStartAsync(App.Engine.AccountService, App.Engine.SettingsService)
+                : await StartupHelper.DisableServiceAutoStartAsync();
+        }
+        finally
+        {
+            var old = _loading;
+            _loading = true;
+            // The switch shows the state read back from the system, not the requested one, so a
+            // partial failure stays visible.
+            ServiceAutoStartSwitch.IsOn = StartupHelper.IsServiceAutoStartEnabled();
+            UpdateServiceAutoStartRowVisibility();
+            _loading = old;
+            // If the helper throws, this finally still restores the switch before the exception
+            // leaves the async void handler.
+            ServiceAutoStartSwitch.IsEnabled = !App.Engine.Coordinator.IsHostStreaming;
+        }
+        if (!ok && XamlRoot is not null)
+        {
+            var fail = new ContentDialog
+            {
+                XamlRoot = XamlRoot,
+                RequestedTheme = ActualTheme,
+                Title = LocalizationService.GetString("Set_ServiceAutoStartFailedTitle"),
+                Content = new TextBlock
+                {
+                    Text = LocalizationService.GetString("Set_ServiceAutoStartFailedBody"),
+                    FontSize = 13,
+                    TextWrapping = TextWrapping.Wrap,
+                    MaxWidth = 420
+                },
+                CloseButtonText = LocalizationService.GetString("Assist_OkBtn"),
+                DefaultButton = ContentDialogButton.Close
+            };
+            await fail.ShowAsync();
+        }
+    }
+    private async void DriversUninstallBtn_Click(object sender, RoutedEventArgs e)
+    {
+        if (App.Engine.Coordinator.IsHostStreaming) return;
+        if (XamlRoot is not null)
+        {
+            var confirm = new ContentDialog
+            {
+                XamlRoot = XamlRoot,
+                RequestedTheme = ActualTheme,
+                Title = LocalizationService.GetString("Host_DriversUninstallTitle"),
+                Content = LocalizationService.GetString("Host_DriversUninstallConfirm"),
+                PrimaryButtonText = LocalizationService.GetString("Dialog_Ok"),
+                CloseButtonText = LocalizationService.GetString("Dialog_Cancel"),
+                DefaultButton = ContentDialogButton.Close
+            };
+            if (await confirm.ShowAsync() != ContentDialogResult.Primary)
+                return;
+        }
+        // False selects the uninstall path of the shared driver operation.
+        await ExecuteHostDriverOpAsync(false);
+    }
+    private async void HostSystemServiceUninstallBtn_Click(object sender, RoutedEventArgs e)
+    {
+        if (App.Engine.Coordinator.IsHostStreaming) return;
+        if (XamlRoot is not null)
+        {
+            var confirm = new ContentDialog
+            {
+                XamlRoot = XamlRoot,
+                RequestedTheme = ActualTheme,
+                Title = LocalizationService.GetString("Host_SystemServiceUninstallTitle"),
+                Content = LocalizationService.GetString("Host_SystemServiceUninstallConfirm"),
+                PrimaryButtonText = LocalizationService.GetString("Dialog_Ok"),
+                CloseButtonText = LocalizationService.GetString("Dialog_Cancel"),
+                DefaultButton = ContentDialogButton.Close
+            };
+            if (await confirm.ShowAsync() != ContentDialogResult.Primary)
+                return;
+        }
+        // False selects the uninstall path of the shared system-service operation.
+        await ExecuteHostSystemServiceOpAsync(false);
+    }
+}
