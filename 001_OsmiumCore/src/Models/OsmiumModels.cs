@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Osmium.Core.Recording;
 
 namespace Osmium.Core.Models;
 

@@ -82,6 +82,18 @@ public sealed class CloudRelayTransport : IDisposable
     /// <summary>Connection metadata reported by the node, or null when unavailable.</summary>
     public RelayConnectionInfo? ConnectionInfo => Volatile.Read(ref _disposed) == 0 ? Volatile.Read(ref _connectionInfo) : null;
 
+    public bool IsConnected => Volatile.Read(ref _disposed) == 0 && _ws.State == WebSocketState.Open;
+
+    /// <summary>
+    /// Received relay batches go straight to the native transport (Osmium_PushTransportRelayBatch),
+    /// so no audio packet is ever held here to be read.
+    /// </summary>
+    public bool TryReadAudio(out byte[] packet)
+    {
+        packet = Array.Empty<byte>();
+        return false;
+    }
+
     /// <summary>Label used in logs: node metadata when available, otherwise the configured path.</summary>
     public string EndpointLabel
     {

@@ -158,6 +158,8 @@ public sealed class BridgeReadyEventArgs : EventArgs
     /// Stays 0 when omitted.
     /// </summary>
     public int PunchDelayMs { get; init; }
+    /// <summary>The controller's round-trip time as the server measured it; 0 when not reported.</summary>
+    public int ViewerRttMs { get; init; }
 }
 
 public sealed class ChatSignalEventArgs : EventArgs

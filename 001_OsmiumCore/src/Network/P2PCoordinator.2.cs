@@ -219,14 +219,14 @@ public sealed partial class P2PCoordinator : IDisposable
             void OnBridgeReady(BridgeReadyEventArgs evt)
             {
                 if (string.Equals(evt.SessionId, args.SessionId, StringComparison.Ordinal) &&
-                    string.Equals(evt.ClientDeviceId, args.ClientDeviceId, StringComparison.OrdinalIgnoreCase))
+                    string.Equals(evt.PeerDeviceId, args.ClientDeviceId, StringComparison.OrdinalIgnoreCase))
                     bridgeReadyTcs.TrySetResult(evt);
             }
 
             void OnRelayFallback(RelayFallbackEventArgs evt)
             {
                 if (string.Equals(evt.SessionId, args.SessionId, StringComparison.Ordinal) &&
-                    string.Equals(evt.ClientDeviceId, args.ClientDeviceId, StringComparison.OrdinalIgnoreCase))
+                    string.Equals(evt.FromDeviceId, args.ClientDeviceId, StringComparison.OrdinalIgnoreCase))
                     relayFallbackTcs.TrySetResult(evt);
             }
 
@@ -585,11 +585,11 @@ public sealed partial class P2PCoordinator : IDisposable
                 // The delegates are stored on the runtime so they stay reachable while native code
                 // holds the function pointers made from them. A delegate held only in a local
                 // could be collected while those pointers are still in use.
-                rt.StatsCb = (textPtr, level, bitrateKbps, fps, cpuPercent, frameAge, htpMs, netSkipped, encSkipped) =>
+                rt.StatsCb = (in OsmiumHostStats _) =>
                 {
                 };
-                rt.LogCb = (lvl, msg) => _log.Info($"[ExtHost:{lvl}] {Decode(msg)}");
-                rt.EndedCb = _ => DisconnectExtendedDisplay(args.SessionId, false, "Host session ended");
+                rt.LogCb = msg => _log.Info($"[ExtHost] {msg}");
+                rt.EndedCb = (_, _) => DisconnectExtendedDisplay(args.SessionId, false, "Host session ended");
 
                 var callbacks = new OsmiumHostCallbacks
                 {

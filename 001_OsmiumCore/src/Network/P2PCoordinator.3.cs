@@ -234,7 +234,7 @@ public sealed partial class P2PCoordinator : IDisposable
         // is reported as rejected.
         if (notifyPeer && !string.IsNullOrEmpty(stopSid) && !string.IsNullOrEmpty(stopPid))
         {
-            _ = _signaling.SendSessionEndAsync(stopSid, stopPid, notifyEndedReason, role: "host", rejected: !wasEstablished);
+            _ = _signaling.SendSessionEndAsync(stopSid, stopPid, notifyEndedReason, role: "host", failed: !wasEstablished);
         }
         // End events fire only for sessions that reached the established state.
         if (wasEstablished)
@@ -259,7 +259,7 @@ public sealed partial class P2PCoordinator : IDisposable
         _signaling.SessionEstablishedReceived -= OnSignalingSessionEstablished;
         _signaling.ConnectCooldownUpdated -= OnSignalingConnectCooldownUpdated;
         ClearActiveChatContext(null);
-        DisconnectAllExtendedDisplays(sendNotice: true);
+        DisconnectAllExtendedDisplays(notifyPeers: true);
         StopHostSession();
     }
 
@@ -268,7 +268,7 @@ public sealed partial class P2PCoordinator : IDisposable
         public required ExtendedDisplaySessionInfo Info;
         public nint HostHandle;
         public nint Transport;
-        public CloudRelayTransport? Relay;
+        public IDisposable? Relay;
         public OsmiumHostStatsDelegate? StatsCb;
         public OsmiumHostEndedDelegate? EndedCb;
         public OsmiumLogDelegate? LogCb;

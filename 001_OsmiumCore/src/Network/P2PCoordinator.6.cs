@@ -92,7 +92,7 @@ public sealed partial class P2PCoordinator
         var relayOnly = _settings.Settings.RelayOnly;
         IntPtr transport = IntPtr.Zero, audioTransport = IntPtr.Zero;
         Task<(IntPtr Transport, string Candidates)>? transportProbe = null, audioTransportProbe = null;
-        RelayTransport? clientRelay = null, clientAudioRelay = null;
+        CloudRelayTransport? clientRelay = null, clientAudioRelay = null;
         using var probeCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         Task? audioPunchTask = null;
         bool bridgeReadySeen = false, sessionEstablishedMarked = false;
@@ -171,7 +171,7 @@ public sealed partial class P2PCoordinator
                     {
                         var rejectResult = await rejectTcs.Task;
                         bool codeParsed = int.TryParse(rejectResult.Code, out int rejectCode);
-                        if (!authRetried && codeParsed && rejectCode == ErrorCodes.AccountAuthRequired && _account.IsLoggedIn)
+                        if (!authRetried && codeParsed && rejectCode == OsmiumErrorCode.AccountAuthRequired && _account.IsLoggedIn)
                         {
                             _log.Warn("Connect rejected with AccountAuthRequired (2010); refreshing ltoken and retrying once");
                             if (await RefreshSignalingAuthAsync(ct))
@@ -342,6 +342,13 @@ public sealed partial class P2PCoordinator
                     var bothHardSym = localCandidatesJson.Contains("\"nat-sh\"", StringComparison.Ordinal)
                         && !string.IsNullOrWhiteSpace(bridge.CandidatesJson)
                         && bridge.CandidatesJson.Contains("\"nat-sh\"", StringComparison.Ordinal);
+
+                    var relayCtx = new ClientRelayContext
+                    {
+                        state = new ClientRelayState { sessionId = sessionId, sessionToken = sessionToken, audioSessionToken = audioSessionToken, transport = transport, audioTransport = audioTransport, relayOnly = relayOnly, audioAttachLock = audioAttachLock },
+                        ct = ct, bridge = bridge, localCandidatesJson = localCandidatesJson, localAudioCandidatesJson = localAudioCandidatesJson,
+                        hasSymmetricNat = hasSymmetricNat, bothHardSym = bothHardSym, videoPunchDoneTcs = videoPunchDoneTcs, relayFallbackTcs = relayFallbackTcs,
+                    };
 
                     // Fire audio punch on a second transport in parallel. Audio does NOT gate connection
                     // establishment.
@@ -647,7 +654,7 @@ public sealed partial class P2PCoordinator
                             }
                             else
                             {
-                                await _signaling.SendSessionEndAsync(sessionId, normalizedId, "Client closed before mutual confirmation", "client", firstPartyEnded: true);
+                                await _signaling.SendSessionEndAsync(sessionId, normalizedId, "Client closed before mutual confirmation", "client", failed: true);
                             }
                         }
                         // The failure is rethrown with its original stack only after the session
@@ -714,12 +721,47 @@ public sealed partial class P2PCoordinator
                     }
                     else
                     {
-                        await _signaling.SendSessionEndAsync(sessionId, normalizedId, "Client closed before mutual confirmation", "client", firstPartyEnded: true);
+                        await _signaling.SendSessionEndAsync(sessionId, normalizedId, "Client closed before mutual confirmation", "client", failed: true);
                     }
                     if (compatClientFailure is not null)
                         ExceptionDispatchInfo.Capture(compatClientFailure).Throw();
 
                     return (true, Tr("Conn_SessionEnded", "Session ended"));
+
+                    async Task RunAudioPunchAsync(CancellationToken audioCt)
+                    {
+                        await RunClientIndependentAudioAttemptAsync(relayCtx, audioCt);
+                        clientAudioRelay = relayCtx.state.clientAudioRelay;
+                    }
+
+                    async Task<bool> WaitForPunchOrRelayFallback()
+                    {
+                        relayCtx.skipDirectVideo = skipDirectVideo;
+                        relayCtx.maxDirectAttempts = maxDirectAttempts;
+                        relayCtx.p2pPunchTimeoutMs = p2pPunchTimeoutMs;
+                        relayCtx.epSb = epSb;
+                        bool punched = await RunClientVideoP2pAttemptsAsync(relayCtx);
+                        transportRoute = relayCtx.transportRoute;
+                        return punched;
+                    }
+
+                    async Task<bool> StartRelayTransportAsync()
+                    {
+                        var relay = await ConnectVideoRelayAsync(transport, sessionToken, 1, sessionId, bridge, relayFallbackTcs, relayOnly, ct);
+                        if (relay == null)
+                            return false;
+                        clientRelay?.Dispose();
+                        clientRelay = relay;
+                        transportRoute = 4;
+                        epSb.Clear();
+                        epSb.Append(relay.EndpointLabel);
+                        return true;
+                    }
+
+                    RelayConnectionInfo CreateRelayInfoForLaunch(bool forAudio)
+                        => (forAudio ? relayCtx.state.clientAudioRelay : clientRelay)?.ConnectionInfo!;
+
+                    void OnClientHandleReady(IntPtr client) => AttachClientAudioWhenReady(relayCtx.state, client);
                 }
                 finally
                 {
@@ -749,7 +791,7 @@ public sealed partial class P2PCoordinator
             // the server the session is over. This call is fire-and-forget so cleanup does not
             // wait on the network.
             if (bridgeReadySeen && !sessionEstablishedMarked)
-                _ = _signaling.SendSessionEndAsync(sessionId, normalizedId, "Client connection failed before session established", "client", firstPartyEnded: true);
+                _ = _signaling.SendSessionEndAsync(sessionId, normalizedId, "Client connection failed before session established", "client", failed: true);
             try { probeCts.Cancel(); } catch { }
             if (audioPunchTask != null)
             {

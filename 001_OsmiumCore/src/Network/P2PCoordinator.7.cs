@@ -12,18 +12,16 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using Osmium.Core.Diagnostics;
 using Osmium.Core.Interop;
 using Osmium.Core.Models;
 using Osmium.Core.Services;
-using SIPSorcery.Net;
 using static Osmium.Core.Interop.NativeMethods;
 
 namespace Osmium.Core.Network
 {
     public sealed partial class P2PCoordinator : IDisposable
     {
-        private async Task HandleIncomingConnectAsync(ConnectRequestEventArgs args)
+        private async Task HandleIncomingConnectAsync(IncomingConnectEventArgs args)
         {
             // Extended-display requests take a separate path and skip every check below.
             if (args.ExtendedDisplay)
@@ -238,8 +236,8 @@ namespace Osmium.Core.Network
                         Convert.ToBase64String(hostPubKeyDer),
                         Convert.ToBase64String(authNonce),
                         transportEncryption,
-                        preferCloudRelay: true,
-                        cloudRelayOnly: relayOnly);
+                        webrtcSupported: true,
+                        relayOnly: relayOnly);
 
                     string? stunHost;
                     ushort stunPort;
@@ -380,8 +378,8 @@ namespace Osmium.Core.Network
                             args.SessionId,
                             args.ClientDeviceId,
                             AppVersionInfo.Current,
-                            localCandidatesJson: args.WebRtcRequested ? null : (relayOnly ? "[]" : localCandidatesJson),
-                            localAudioCandidatesJson: args.WebRtcRequested ? null : (relayOnly ? "[]" : localAudioCandidatesJson)))
+                            candidatesJson: args.WebRtcRequested ? null : (relayOnly ? "[]" : localCandidatesJson),
+                            audioCandidatesJson: args.WebRtcRequested ? null : (relayOnly ? "[]" : localAudioCandidatesJson)))
                         return;
 
                     var reliableTunnel = false;
@@ -748,6 +746,53 @@ namespace Osmium.Core.Network
                         }
 
                         reliableTunnel = transportRoute == 4 || useKcp;
+
+                        // Punches the direct path as host, resending the candidates before each
+                        // retry; stops on success, on a failure within 200 ms or once a relay
+                        // fallback has arrived. The route and endpoint come back from native code.
+                        async Task<bool> TryHostPunchAndSendCandidatesAsync(
+                            TaskCompletionSource<BridgeReadyEventArgs> bridgeTcs, SignalingClient signaling, string sid,
+                            string candidatesJson, int maxAttempts, int punchTimeoutMs)
+                        {
+                            var peerCandidatesJson = (await bridgeTcs.Task).CandidatesJson;
+                            int connected = 0;
+                            for (int attempt = 1; attempt <= maxAttempts; attempt++)
+                            {
+                                if (attempt > 1)
+                                {
+                                    try { await signaling.SendBridgeCandidatesAsync(sid, candidatesJson, localAudioCandidatesJson); } catch { }
+                                }
+                                long attemptStartMs = Environment.TickCount64;
+                                epSb.Clear();
+                                connected = await Task.Run(() => Osmium_ConnectPeerP2P(
+                                    transport, sessionToken, 2, peerCandidatesJson, punchTimeoutMs, out transportRoute, epSb, epSb.Capacity));
+                                if (connected != 0)
+                                {
+                                    _log.Info($"Host video direct P2P succeeded (attempt={attempt}, route={transportRoute}, ep={epSb})");
+                                    break;
+                                }
+                                if (Environment.TickCount64 - attemptStartMs < 200 || relayFallbackTcs.Task.IsCompleted)
+                                    break;
+                            }
+                            return connected != 0;
+                        }
+
+                        // Binds the video transport to the cloud relay in place of the given one;
+                        // false when no relay allocation arrives or the relay does not connect.
+                        async Task<bool> WaitForRelayFallbackOrTimeoutAsync(
+                            CloudRelayTransport? current, TaskCompletionSource<RelayFallbackEventArgs> fallbackTcs,
+                            string sid, CancellationToken ct)
+                        {
+                            var relay = await ConnectVideoRelayAsync(transport, sessionToken, 2, sid, bridge, fallbackTcs, relayOnly, ct);
+                            if (relay == null)
+                                return false;
+                            current?.Dispose();
+                            hostRelay = relay;
+                            transportRoute = 4;
+                            epSb.Clear();
+                            epSb.Append(relay.EndpointLabel);
+                            return true;
+                        }
                     }
 
                     var s = _settings.Settings;
@@ -788,6 +833,7 @@ namespace Osmium.Core.Network
                             : s.PreferredEncoderGpuId.Trim()
                     };
 
+#if OSMIUM_STALE_HOST_AUX
                     var aux = new AuxTransferChannel(
                         isRelayTransport: false,
                         sendViaTunnel: args.Write,
@@ -904,6 +950,17 @@ namespace Osmium.Core.Network
                         () => Volatile.Read(ref _lastHostWrittenClipboardSeq),
                         seq => Volatile.Write(ref _lastHostWrittenClipboardSeq, seq),
                         null);
+#else
+                    // The block above was written against another AuxTransferChannel API; this is
+                    // the same wiring with the members that exist (from P2PCoordinator.5.cs).
+                    var aux = new AuxTransferChannel(false, SendHostAuxData, _log, reliableTunnel);
+                    aux.GetHostAllowsFileTransfer = IsHostFileTransferAllowed;
+                    aux.ValidateIncomingTransfer = GetHostAuxRejectReason;
+                    aux.RemoteFeatureConfigReceived += cfg => ApplyAuxFeatureConfig(aux, cfg);
+                    aux.ClipboardTextReceived += ApplyRemoteClipboardText;
+                    aux.ClipboardImageReceived += ApplyRemoteClipboardDib;
+                    aux.AttachWindowsFileClipboard(GetHostMaxOutgoingFileBytes, OnHostClipboardWritten);
+#endif
                     // The delegates are kept in fields so the garbage collector cannot collect
                     // them while native code holds their function pointers.
                     _hostStatsDelegate = OnHostSessionStatsUpdated;
@@ -1127,7 +1184,7 @@ namespace Osmium.Core.Network
                                 args.ClientDeviceId,
                                 "Host failed to establish session",
                                 "host",
-                                notifyPeer: true);
+                                failed: true);
                         }
 
                         // These release only probes that were never awaited, because awaited ones

@@ -184,6 +184,8 @@ public sealed class SignalingClient : IDisposable
     /// </summary>
     private readonly Dictionary<string, int> _relaySessions =
         new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Session id to peer device id, for each session whose bridge_ready has arrived.</summary>
+    private readonly ConcurrentDictionary<string, string> _bridgeReadySessions = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, (string RouteId, int Kbps)> _relayBitrates =
         new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
@@ -976,6 +978,33 @@ public sealed class SignalingClient : IDisposable
             code,
             reason,
         });
+    }
+
+    /// <summary>
+    /// The server sends bridge_ready to each side once it holds both candidate sets, so a session
+    /// is ready on both ends once its bridge_ready from that peer has arrived. False on timeout.
+    /// </summary>
+    public async Task<bool> WaitForMutualSessionReadyAsync(string sessionId, string peerDeviceId, CancellationToken ct)
+    {
+        while (!(_bridgeReadySessions.TryGetValue(sessionId, out var peer)
+                 && (string.IsNullOrEmpty(peer) || string.Equals(peer, peerDeviceId, StringComparison.OrdinalIgnoreCase))))
+        {
+            try { await Task.Delay(50, ct); }
+            catch (OperationCanceledException) { return false; }
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// The text a controller shows for a connect_reject: the host's or server's reason, or the code
+    /// when no reason came, with the cooldown appended when one is in force.
+    /// </summary>
+    public (string Code, string Message) NormalizeRemoteLimitRejectForController(ConnectRejectEventArgs reject)
+    {
+        var message = string.IsNullOrWhiteSpace(reject.Reason) ? reject.Code : reject.Reason;
+        if (reject.CooldownMs > 0)
+            message += $" ({Math.Max(1, (int)Math.Ceiling(reject.CooldownMs / 1000.0))}s)";
+        return (reject.Code, message);
     }
 
     public async Task SendSessionEndAsync(
@@ -1907,7 +1936,11 @@ public sealed class SignalingClient : IDisposable
                             && punchDelayEl.ValueKind == JsonValueKind.Number
                                 ? Math.Clamp(punchDelayEl.GetInt32(), 0, 300)
                                 : 0,
+                        ViewerRttMs = root.TryGetProperty("viewerRttMs", out var viewerRttEl) && viewerRttEl.ValueKind == JsonValueKind.Number
+                            ? viewerRttEl.GetInt32()
+                            : 0,
                     };
+                    _bridgeReadySessions[e.SessionId] = e.PeerDeviceId;
                     BridgeReady?.Invoke(e);
                     break;
                 }

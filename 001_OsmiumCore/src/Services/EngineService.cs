@@ -71,7 +71,7 @@ public sealed class EngineService : IDisposable
         // update is fire-and-forget.
         SettingsService.DeviceIdChanged += newDeviceId =>
         {
-            _ = Signaling.UpdateDeviceIdentity(
+            Signaling.UpdateDeviceIdentity(
                 newDeviceId,
                 SettingsService.Identity.DeviceSecret,
                 AccountService.CurrentLtoken);
@@ -473,7 +473,7 @@ public sealed class EngineService : IDisposable
         Volatile.Write(ref _lastWsAuthRotateTickMs, Environment.TickCount64);
         try
         {
-            AccountApiResult<bool> rot = await AccountService.RotateLtokenAsync();
+            var rot = await AccountService.RotateLtokenAsync();
             // 仅在续租成功且仍持有 ltoken 时更新信令 token。
             if (rot.Ok && AccountService.HasLtoken)
             {

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
+using Buffer = System.Buffer;
 
 namespace Osmium.Core.Services
 {

@@ -1,0 +1,42 @@
+using Osmium.Core.Models;
+
+namespace Osmium.Tests;
+
+public class EngineTests
+{
+    [Fact]
+    public void Initialize_StartsTheEngineAndReadsBackWhatItReports()
+    {
+        using var engine = TestHost.CreateEngine(TestHost.NewDataDirectory(), server: null);
+
+        Assert.True(engine.Initialize());
+        Assert.Empty(engine.Displays);
+        Assert.Empty(engine.Gpus);
+        engine.RefreshHardwareInfo();
+        Assert.Equal(0, engine.Capabilities.HasHardwareDecoder);
+        Assert.Equal(0, engine.Capabilities.HasHardwareEncoder);
+    }
+
+    [Fact]
+    public void SettingsAndRecentConnections_PersistAcrossANewEngine()
+    {
+        string dir = TestHost.NewDataDirectory();
+        string deviceId;
+        using (var engine = TestHost.CreateEngine(dir, server: null))
+        {
+            engine.SettingsService.Settings.Fps = 144;
+            engine.SettingsService.Settings.WindowMode = StreamWindowMode.Windowed;
+            engine.SettingsService.SaveSettings();
+            engine.SettingsService.RecordRecentSession("123456789", "Office PC");
+            engine.SettingsService.SetRecentSessionRemark("123456789", "desk");
+            deviceId = engine.SettingsService.Identity.DeviceId;
+        }
+
+        using var again = TestHost.CreateEngine(dir, server: null);
+        Assert.Equal(144, again.SettingsService.Settings.Fps);
+        Assert.Equal(StreamWindowMode.Windowed, again.SettingsService.Settings.WindowMode);
+        Assert.Equal(deviceId, again.SettingsService.Identity.DeviceId);
+        var recent = Assert.Single(again.SettingsService.Settings.RecentSessions);
+        Assert.Equal("desk", recent.DisplayName);
+    }
+}
