@@ -1,11 +1,15 @@
 /*
- * Stand-in for the Windows data-protection API (crypt32.dll CryptProtectData /
- * CryptUnprotectData, and kernel32.dll LocalFree that releases their output), which
- * AccountService uses to keep the account session file. Windows binds the blob to the user or
- * machine; that can't be had on Linux, so this stand-in keeps the data as it is (no secrecy)
- * behind a header holding the scope flags and the entropy, and unprotecting with other entropy
- * fails as it does on Windows. Built on non-Windows hosts only, as crypt32.dll.so and
- * kernel32.dll.so (see stubs/engine/OsmiumEngine.targets).
+ * Stand-in for the few Windows API functions the core needs before any Windows-only work:
+ * - the data-protection API (crypt32.dll CryptProtectData / CryptUnprotectData, and kernel32.dll
+ *   LocalFree that releases their output), which AccountService uses to keep the account session
+ *   file. Windows binds the blob to the user or machine; that can't be had on Linux, so this
+ *   stand-in keeps the data as it is (no secrecy) behind a header holding the scope flags and the
+ *   entropy, and unprotecting with other entropy fails as it does on Windows;
+ * - user32.dll RegisterClipboardFormatW, which WindowsClipboardHelper calls when the type is
+ *   first used (the file-transfer staging folder lives there): one id per format name, from
+ *   0xC000 up as on Windows.
+ * Built on non-Windows hosts only, as crypt32.dll.so, kernel32.dll.so and user32.dll.so (see
+ * stubs/engine/OsmiumEngine.targets).
  */
 #include <stdint.h>
 #include <stdlib.h>
@@ -61,4 +65,27 @@ void *LocalFree(void *mem)
 {
     free(mem);
     return NULL;
+}
+
+static uint16_t *format_names[256];
+static unsigned format_count;
+
+uint32_t RegisterClipboardFormatW(const uint16_t *name)
+{
+    size_t len = 0;
+    while (name[len])
+        len++;
+    for (unsigned i = 0; i < format_count; i++)
+    {
+        if (memcmp(format_names[i], name, (len + 1) * sizeof(uint16_t)) == 0)
+            return 0xC000 + i;
+    }
+    if (format_count == 256)
+        return 0;
+    uint16_t *copy = malloc((len + 1) * sizeof(uint16_t));
+    if (!copy)
+        return 0;
+    memcpy(copy, name, (len + 1) * sizeof(uint16_t));
+    format_names[format_count] = copy;
+    return 0xC000 + format_count++;
 }
