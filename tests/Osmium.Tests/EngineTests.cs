@@ -39,4 +39,18 @@ public class EngineTests
         var recent = Assert.Single(again.SettingsService.Settings.RecentSessions);
         Assert.Equal("desk", recent.DisplayName);
     }
+
+    [Fact]
+    public void Logs_ReportTheirSize_AndClear()
+    {
+        using var engine = TestHost.CreateEngine(TestHost.NewDataDirectory(), server: null);
+        engine.Logging.Info(new string('x', 2000));
+
+        var (count, bytes) = engine.Logging.GetLogStorageStats();
+        Assert.True(count >= 1 && bytes >= 2000);
+        var (cleared, freed) = engine.Logging.ClearLogs();
+        Assert.Equal((count, bytes), (cleared, freed));
+        Assert.True(engine.Logging.GetLogStorageStats().bytes < 2000);
+        Assert.Empty(engine.Logging.GetRecentLines());
+    }
 }
