@@ -793,7 +793,7 @@ namespace Osmium.App
             // The exception is marked handled so the report, with its dialog, can run before the
             // process ends with exit code -1.
             e.Handled = true;
-            Program.ReportFatalError("WinUI.UnhandledException", e.Exception, showDialog: true, hostWindowNotAvailable: MainWindowInstance == null);
+            Program.ReportFatalError("WinUI.UnhandledException", e.Exception, showDialog: true, startup: MainWindowInstance == null);
             Environment.Exit(-1);
         }
     }

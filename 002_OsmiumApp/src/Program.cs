@@ -347,7 +347,7 @@ namespace Osmium.App
             // Clears any streaming state left on the shared event so the UI does not wait on a
             // host that is not streaming.
             ServiceAutoStartHelper.SetNativeEventState(streamingEvt, false);
-            using var engine = new EngineService(dataDir, isServiceMode: true);
+            using var engine = new EngineService(dataDir, isServiceHostMode: true);
             // Publish whether a host session is streaming through the shared event.
             engine.Coordinator.HostSessionStarted += info =>
                ServiceAutoStartHelper.SetNativeEventState(streamingEvt, true);

@@ -16,6 +16,11 @@ public sealed partial class AccountPage : Page
 {
     private sealed partial class DeleteAccountDialogState
     {
+        public AccountService acc;
+        public TogglePasswordBox pwdBox;
+        public TextBlock errText;
+        public AccountPage adf;
+
         /// <summary>
         /// Handles the user's confirmation of the destructive account-deletion
         /// dialog: forward the inline current-password to the cloud delete
@@ -577,6 +582,146 @@ public sealed partial class AccountPage : Page
                 // Recomputes button state in finally, so the buttons come back even if the send
                 // throws.
                 UpdateCooldownUi();
+            }
+        }
+
+        /// <summary>
+        /// Primary button of the recovery wizard: step 0 looks up the account, step 1 sends the
+        /// code, step 2 resets the password or signs in with the code. Only step 2 can close the
+        /// dialog; the caller reads loginSucceeded, resetSucceeded and pendingTwoFaToken.
+        /// </summary>
+        internal async void Dialog_PrimaryButtonClick(ContentDialog dialog, ContentDialogButtonClickEventArgs args)
+        {
+            var deferral = args.GetDeferral();
+            try
+            {
+                feedbackText.Text = string.Empty;
+                if (dlgStep == 0)
+                {
+                    args.Cancel = true;
+                    string lookupEmail = lookupEmailBox.Text.Trim();
+                    if (string.IsNullOrWhiteSpace(lookupEmail) || !lookupEmail.Contains('@'))
+                    {
+                        feedbackText.Text = LocalizationService.GetString("Acc_ErrInvalidEmail");
+                        return;
+                    }
+
+                    AccountApiResult<RecoveryLookupData> lookup = await acc.LookupAccountRecoveryAsync(lookupEmail);
+                    // A lookup without channels leaves nothing to choose, so it counts as a failure.
+                    if (!lookup.Ok || lookup.Data == null || lookup.Data.Channels.Count == 0)
+                    {
+                        feedbackText.Text = acc.FormatFriendlyError(lookup.Code, lookup.HttpStatusCode, lookup.RetryAfter);
+                        return;
+                    }
+
+                    recoveryToken = lookup.Data.RecoveryToken;
+                    channels = lookup.Data.Channels;
+                    channelCombo.Items.Clear();
+                    foreach (RecoveryChannelDto ch in channels)
+                    {
+                        channelCombo.Items.Add(LocalizationService.Format(
+                            string.Equals(ch.Channel, "recovery", StringComparison.OrdinalIgnoreCase)
+                                ? "Acc_RecoveryChannelRecoveryFmt"
+                                : "Acc_RecoveryChannelPrimaryFmt",
+                            ch.Masked));
+                    }
+
+                    // Selecting the first channel raises SelectionChanged, which fills the hint.
+                    channelCombo.SelectedIndex = 0;
+                    ShowStep(1);
+                    return;
+                }
+
+                if (dlgStep == 1)
+                {
+                    args.Cancel = true;
+                    if (await SendCodeAsync())
+                    {
+                        ShowStep(2);
+                    }
+
+                    return;
+                }
+
+                string otp = otpBox.Text.Trim();
+                if (otp.Length != 6 || !otp.All(char.IsDigit))
+                {
+                    args.Cancel = true;
+                    feedbackText.Text = LocalizationService.GetString("Acc_ErrEnterOtpFirst");
+                    return;
+                }
+
+                RecoveryChannelDto channel = GetSelectedChannel();
+                if (channel == null || string.IsNullOrWhiteSpace(recoveryToken))
+                {
+                    args.Cancel = true;
+                    feedbackText.Text = LocalizationService.GetString("Acc_ErrRecoverySessionExpired");
+                    ShowStep(0);
+                    return;
+                }
+
+                string confirmEmail = confirmEmailBox.Text.Trim();
+                int failCode;
+                if (IsRecoveryLoginSelected())
+                {
+                    AccountApiResult<AccountLoginSessionData> login = await acc.ConfirmRecoveryLoginAsync(recoveryToken, confirmEmail, otp);
+                    // A second factor is asked for after this dialog closes, since two dialogs
+                    // cannot be open at once.
+                    if (login.RequiresTwoFa && login.TwoFaChallenge != null)
+                    {
+                        pendingTwoFaToken = login.TwoFaChallenge.TwoFaToken;
+                        return;
+                    }
+
+                    if (login.Ok && acc.IsLoggedIn)
+                    {
+                        loginSucceeded = true;
+                        return;
+                    }
+
+                    failCode = login.Code;
+                    feedbackText.Text = acc.FormatFriendlyError(login.Code, login.HttpStatusCode, login.RetryAfter);
+                }
+                else
+                {
+                    string newPwd = newPwdBox.Password;
+                    if (string.IsNullOrEmpty(newPwd) || newPwd.Length < 8 || newPwd.Length > 128)
+                    {
+                        args.Cancel = true;
+                        feedbackText.Text = LocalizationService.GetString("Acc_ErrPasswordLength");
+                        return;
+                    }
+
+                    if (newPwd != confirmPwdBox.Password)
+                    {
+                        args.Cancel = true;
+                        feedbackText.Text = LocalizationService.GetString("Acc_ErrPasswordMismatch");
+                        return;
+                    }
+
+                    AccountApiResult<object> reset = await acc.ConfirmResetPasswordAsync(recoveryToken, channel.Channel, confirmEmail, otp, newPwd);
+                    if (reset.Ok)
+                    {
+                        resetSucceeded = true;
+                        return;
+                    }
+
+                    failCode = reset.Code;
+                    feedbackText.Text = acc.FormatFriendlyError(reset.Code, reset.HttpStatusCode, reset.RetryAfter);
+                }
+
+                args.Cancel = true;
+                // Code 3021 means the recovery token is gone, so the wizard starts over at lookup;
+                // other errors stay on the code step for another try.
+                if (failCode == 3021)
+                {
+                    recoveryToken = string.Empty;
+                    ShowStep(0);
+                }
+            }
+            finally
+            {
+                deferral.Complete();
             }
         }
 

@@ -78,8 +78,7 @@ public sealed partial class AccountPage : Page
         // This is 0 for the address step and 1 for the code step. The primary button handler
         // branches on it.
         int dlgStep = 0;
-        // This generation counter is passed by ref to AnimateStepAsync, so a newer slide can
-        // replace one still running.
+        // This generation counter lets a newer slide replace one still running.
         int dlgAnimGen = 0;
         bool dlgSending = false;
         // MinValue means no cooldown, so the first resend is allowed straight away.
@@ -225,12 +224,63 @@ public sealed partial class AccountPage : Page
                 resendBtn.Content = LocalizationService.Format("Acc_ResendCooldownFmt", remainSec);
             }
         };
-        // This closes the wizard and passes control to a separate code-entry flow. It is not
-        // awaited because the dialog is already closing.
+        // Slides between the address step and the code step; the generation check lets a newer
+        // slide replace one still running.
+        void GoToStep(int step)
+        {
+            bool forward = step > dlgStep;
+            dlgStep = step;
+            int gen = ++dlgAnimGen;
+            stepIndicator.Text = LocalizationService.Format("Acc_StepProgressFmt", step + 1, 2);
+            dlg.SecondaryButtonText = step == 1 ? LocalizationService.GetString("Acc_WizardBackBtn") : string.Empty;
+            dlg.PrimaryButtonText = LocalizationService.GetString(step == 1 ? "Acc_SaveBtn" : "Acc_WizardSendAndNextBtn");
+            if (step == 0)
+            {
+                AnimateHorizontalSwap(step1Panel, step1Transform, step0Panel, step0Transform, forward, () => gen == dlgAnimGen);
+                return;
+            }
+            targetEmailSummary.Text = isAddEmail
+                ? LocalizationService.Format("Acc_TargetBindSummaryFmt", newEmailBox.Text.Trim())
+                : LocalizationService.Format("Acc_TargetReplaceSummaryFmt", acc.CurrentEmail, newEmailBox.Text.Trim());
+            AnimateHorizontalSwap(step0Panel, step0Transform, step1Panel, step1Transform, forward, () => gen == dlgAnimGen);
+            DispatcherQueue.TryEnqueue(() => otpBox.Focus(FocusState.Programmatic));
+        }
+        // Asks for the code to the new address; the send itself happens once the captcha is
+        // solved. A rate limit (3010) still counts as sent so an earlier code can be entered.
+        async System.Threading.Tasks.Task<bool> SendCodeAsync()
+        {
+            string nv = newEmailBox.Text.Trim();
+            var start = await acc.StartChangeEmailSendCodeAsync(
+                isAddEmail ? null : pwdBox.Password, isAddEmail ? null : currentEmailBox.Text.Trim(), nv);
+            var sent = start.RequiresCaptcha && start.Challenge is not null
+                ? await CloudCaptchaWindow.ShowChallengeAsync<AccountOtpSentData>(acc, start.Challenge)
+                : null;
+            if (start.Code != 3010 && sent is null)
+            {
+                feedbackText.Text = start.RequiresCaptcha
+                    ? LocalizationService.GetString("Conn_CaptchaCancelled")
+                    : acc.FormatFriendlyError(start.Code, start.HttpStatusCode, start.RetryAfter);
+                return false;
+            }
+            if (sent is { Ok: false })
+            {
+                feedbackText.Text = acc.FormatFriendlyError(sent.Code, sent.HttpStatusCode, sent.RetryAfter);
+                return false;
+            }
+            dlgCooldownUntil = DateTimeOffset.UtcNow.Add(sent is null && start.RetryAfter is { TotalSeconds: > 0 } ra ? ra : TimeSpan.FromSeconds(60));
+            resendBtn.IsEnabled = false;
+            dlgCooldownTimer.Start();
+            feedbackText.Text = sent is null
+                ? acc.FormatFriendlyError(start.Code, start.HttpStatusCode, null)
+                : LocalizationService.Format("Acc_OtpSentFmt", nv);
+            return true;
+        }
+        // A code already received skips the send; the new address is still needed to confirm.
         btnHaveOtp.Click += (_, _) =>
         {
-            dlg.Hide();
-            _ = HandleWizardInputOtpAsync();
+            string nv = newEmailBox.Text.Trim();
+            feedbackText.Text = string.IsNullOrEmpty(nv) || !nv.Contains("@") ? LocalizationService.GetString("Acc_GotchaEmailInvalid") : string.Empty;
+            if (feedbackText.Text.Length == 0) GoToStep(1);
         };
         resendBtn.Click += async (_, _) =>
         {
@@ -238,24 +288,13 @@ public sealed partial class AccountPage : Page
             // the button is still enabled.
             if (dlgSending || DateTimeOffset.UtcNow < dlgCooldownUntil) return;
             dlgSending = true;
-            dlg.IsPrimaryButtonEnabled = false;
-            // It resends to the address stored on the account service, not whatever is typed in
-            // the box now.
-            var result = await SendOtpWithCooldownAsync(() => acc.SendOtpAsync(acc.TargetEmail, "bindemail"));
+            await SendCodeAsync();
             dlgSending = false;
-            if (result?.Success == true) dlgStep = 1;
-            EmailOtpView.ApplyEvent(new EmailOtpEvent.SendResult()
-            {
-                Success = result?.Success == true,
-                ErrorText = result?.Error,
-            }, errText => feedbackText.Text = errText);
-            dlg.IsPrimaryButtonEnabled = true;
-            _ = AnimateStepAsync(dlgStep, ref dlgAnimGen);
         };
-        dlg.SecondaryButtonClick += (_, _) => { dlgCooldownTimer.Stop(); dlg.Hide(); };
+        dlg.SecondaryButtonClick += (_, ce) => { ce.Cancel = true; GoToStep(0); };
         // Every path sets Cancel so the dialog stays open, except when the code step succeeds and
         // calls Hide itself.
-        dlg.PrimaryButtonClick += async (_, ce) =>
+        dlg.PrimaryButtonClick += async (dialog, ce) =>
         {
             if (dlgStep == 0)
             {
@@ -288,33 +327,13 @@ public sealed partial class AccountPage : Page
                     ce.Cancel = true;
                     return;
                 }
-                // Cancel is set before the await because the dialog reads it when the handler
-                // yields, not when the handler ends.
                 ce.Cancel = true;
                 dlgSending = true;
                 dlg.IsPrimaryButtonEnabled = false;
-                // The primary button is disabled for the whole send, so double-clicks cannot send
-                // twice.
-                var sendResult = await SendOtpWithCooldownAsync(() => acc.SendOtpAsync(nv, "bindemail"));
+                bool sentOk = await SendCodeAsync();
                 dlgSending = false;
                 dlg.IsPrimaryButtonEnabled = true;
-                EmailOtpView.ApplyEvent(new EmailOtpEvent.SendResult()
-                {
-                    Success = sendResult?.Success == true,
-                    ErrorText = sendResult?.Error,
-                }, errText => feedbackText.Text = errText);
-                if (sendResult?.Success == true)
-                {
-                    dlgStep = 1;
-                    targetEmailSummary.Text = isAddEmail
-                        ? LocalizationService.Format("Acc_TargetBindSummaryFmt", sendResult.TargetEmail)
-                        : LocalizationService.Format("Acc_TargetReplaceSummaryFmt", sendResult.OldEmail, sendResult.TargetEmail);
-                    // Bumping the generation marks any slide still running as stale before the new
-                    // one starts.
-                    dlgAnimGen++;
-                    _ = AnimateStepAsync(dlgStep, ref dlgAnimGen);
-                    EmailOtpView.ApplyEvent(new EmailOtpEvent.StepEntered(1));
-                }
+                if (sentOk) GoToStep(1);
             }
             else
             {
@@ -328,25 +347,19 @@ public sealed partial class AccountPage : Page
                     return;
                 }
                 dlg.IsPrimaryButtonEnabled = false;
-                // The recovery context is taken before the call so that error handling can refer
-                // to the address that failed.
-                var ctxBind = EmailOtpView.CaptureErrorRecoveryContext(new OtpRecoveryReader(("failedEmail", acc.TargetEmail)));
-                var replaceResult = await acc.ReplaceEmailAsync(acc.CurrentEmail, acc.TargetEmail, code);
-                if (replaceResult.Success)
+                string newBindEmail = newEmailBox.Text.Trim();
+                var confirmed = await acc.ConfirmChangeEmailAsync(isAddEmail ? null : pwdBox.Password, newBindEmail, code);
+                dlg.IsPrimaryButtonEnabled = true;
+                if (confirmed.Ok)
                 {
-                    // The target is copied before refreshing, so the success message shows the
-                    // newly bound address.
-                    string newBindEmail = acc.TargetEmail;
                     dlg.Hide();
                     RefreshViewState();
-                    await ShowFeedbackAsync(LocalizationService.Format("Acc_BindSuccessHintFmt", newBindEmail), true);
+                    ShowStatus(InfoBarSeverity.Success, LocalizationService.Format("Acc_BindSuccessHintFmt", newBindEmail));
+                    _ = App.Engine.SyncSignalingStatusAsync();
                 }
                 else
                 {
-                    await EmailOtpView.HandleErrorRecoveryIfAnyAsync(replaceResult.ErrorCode, replaceResult.Error, ctxBind, feedbackText);
-                    // On failure the button is enabled again so the user can fix the code and
-                    // retry in the same dialog.
-                    dlg.IsPrimaryButtonEnabled = true;
+                    feedbackText.Text = acc.FormatFriendlyError(confirmed.Code, confirmed.HttpStatusCode, confirmed.RetryAfter);
                 }
             }
         };
@@ -393,21 +406,8 @@ public sealed partial class AccountPage : Page
             CloseButtonText = LocalizationService.GetString("Dialog_Cancel"),
             DefaultButton = ContentDialogButton.Close,
         };
-        dlg.PrimaryButtonClick += async (_, ce) =>
-        {
-            string code = pwdBox.Password.Trim();
-            if (string.IsNullOrEmpty(code))
-            {
-                errText.Text = LocalizationService.GetString("Acc_GotchaPasswordRequired");
-                ce.Cancel = true;
-                return;
-            }
-            // The dialog stays open through the call and afterwards, so errors show inline. A
-            // successful call does not close it from here.
-            ce.Cancel = true;
-            var result = await acc.DisableAccountAsync(code);
-            if (!result.Success) errText.Text = result.Error;
-        };
+        var state = new DeleteAccountDialogState { acc = acc, pwdBox = pwdBox, errText = errText, adf = this };
+        dlg.PrimaryButtonClick += state.DeleteAccountDialog_PrimaryButtonClick;
         await dlg.ShowAsync();
     }
 
@@ -418,7 +418,7 @@ public sealed partial class AccountPage : Page
         var listPanel = new StackPanel { Spacing = 8, MinWidth = 340, MaxWidth = 420 };
         // The list loads before the dialog opens, so the dialog never shows empty while the list
         // loads.
-        await LoadBlacklistAsync(acc, listPanel);
+        await RenderBlacklistAsync(listPanel);
         var dlg = new ContentDialog
         {
             XamlRoot = XamlRoot,

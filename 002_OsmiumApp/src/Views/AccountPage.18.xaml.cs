@@ -10,9 +10,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 
-using Osmium.App.Models;
 using Osmium.App.Services;
-using Osmium.Core.CoreService.Interfaces;
 using Osmium.Core.Models;
 using Osmium.Core.Services;
 
@@ -22,7 +20,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Threading;
-using Osmium.App.Views.Dialogs;
 using System.Threading.Tasks;
 
 #if WINDOWS_DESKTOP
@@ -148,7 +145,7 @@ public sealed partial class AccountPage : Page
         _oauthCts = cts;
         var ct = cts.Token;
 
-        OAuthLoginSessionResult? completedSession = null;
+        AccountLoginSessionData? completedSession = null;
         string? pendingTwoFaToken = null;
         string? terminalError = null;
         var finishedByPoll = false;
@@ -164,10 +161,10 @@ public sealed partial class AccountPage : Page
                 if (ct.IsCancellationRequested)
                     break;
 
-                var poll = await acc.PollOAuthLoginAsync(activeSession.State, activeSession.PollSecret);
+                var poll = await acc.PollOAuthStatusAsync(activeSession.PollUrl, activeSession.PollSecret);
                 if (!poll.Ok || poll.Data == null)
                 {
-                    if (poll.Code == AccountErrorCode.RequestFailed && poll.HttpStatusCode >= 500)
+                    if (poll.HttpStatusCode >= 500)
                         continue;
 
                     terminalError = acc.FormatFriendlyError(poll.Code, poll.HttpStatusCode, poll.RetryAfter);
@@ -175,34 +172,22 @@ public sealed partial class AccountPage : Page
                     break;
                 }
 
-                var status = (poll.Data.Status ?? string.Empty).ToLowerInvariant();
+                var status = (poll.Data.State ?? string.Empty).ToLowerInvariant();
                 switch (status)
                 {
                     case "pending":
                         continue;
                     case "completed":
-                        switch (poll.Data.OAuth?.Action)
-                        {
-                            case OAuthLoginResultActions.Login:
-                                completedSession = poll.Data.Login ?? throw new InvalidOperationException("Response action is login but login data is missing");
-                                break;
-                            case OAuthLoginResultActions.Totp:
-                                pendingTwoFaToken = poll.Data.OAuth?.TwofaToken ?? throw new InvalidOperationException("Response action is totp but twofa token is missing");
-                                break;
-                            default:
-                                terminalError = acc.FormatFriendlyError(AccountErrorCode.RequestFailed);
-                                break;
-                        }
+                        // A completed sign-in carries the session; anything else is an unusable reply.
+                        completedSession = poll.Data.Session;
+                        if (completedSession is null)
+                            terminalError = acc.FormatFriendlyError(-3);
                         finishedByPoll = true;
                         break;
-                    case "failed":
-                        terminalError = string.IsNullOrWhiteSpace(poll.Data.Error)
-                            ? acc.FormatFriendlyError(AccountErrorCode.RequestFailed)
-                            : poll.Data.Error!.Trim();
-                        finishedByPoll = true;
-                        break;
-                    case "expired":
-                        terminalError = acc.FormatFriendlyError(AccountErrorCode.RequestFailed);
+                    case "two_fa_required":
+                        pendingTwoFaToken = poll.Data.TwoFaToken;
+                        if (string.IsNullOrEmpty(pendingTwoFaToken))
+                            terminalError = acc.FormatFriendlyError(-3);
                         finishedByPoll = true;
                         break;
                 }
@@ -358,10 +343,10 @@ public sealed partial class AccountPage : Page
                 if (ct.IsCancellationRequested)
                     break;
 
-                var poll = await acc.PollOAuthLoginAsync(activeSession.State, activeSession.PollSecret);
+                var poll = await acc.PollOAuthStatusAsync(activeSession.PollUrl, activeSession.PollSecret);
                 if (!poll.Ok || poll.Data == null)
                 {
-                    if (poll.Code == AccountErrorCode.RequestFailed && poll.HttpStatusCode >= 500)
+                    if (poll.HttpStatusCode >= 500)
                         continue;
 
                     terminalError = acc.FormatFriendlyError(poll.Code, poll.HttpStatusCode, poll.RetryAfter);
@@ -369,27 +354,17 @@ public sealed partial class AccountPage : Page
                     break;
                 }
 
-                var status = (poll.Data.Status ?? string.Empty).ToLowerInvariant();
+                var status = (poll.Data.State ?? string.Empty).ToLowerInvariant();
                 switch (status)
                 {
                     case "pending":
                         continue;
                     case "completed":
-                        if (poll.Data.OAuth?.Action != OAuthLoginResultActions.Bind)
-                            terminalError = acc.FormatFriendlyError(AccountErrorCode.RequestFailed);
+                        if (!poll.Data.Bound)
+                            terminalError = acc.FormatFriendlyError(-3);
                         else
                             bindSucceeded = true;
 
-                        finishedByPoll = true;
-                        break;
-                    case "failed":
-                        terminalError = string.IsNullOrWhiteSpace(poll.Data.Error)
-                            ? acc.FormatFriendlyError(AccountErrorCode.RequestFailed)
-                            : poll.Data.Error!.Trim();
-                        finishedByPoll = true;
-                        break;
-                    case "expired":
-                        terminalError = acc.FormatFriendlyError(AccountErrorCode.RequestFailed);
                         finishedByPoll = true;
                         break;
                 }

@@ -133,7 +133,7 @@ public sealed partial class AccountPage : Page
             }
 
             // Re-Captcha 流程
-            var captcha = await CloudCaptchaWindow.ShowChallengeAsync(acc, r.Challenge);
+            var captcha = await CloudCaptchaWindow.ShowChallengeAsync<AccountOtpSentData>(acc, r.Challenge);
             // A null result means the user closed the captcha window.
             if (captcha is null)
             {
@@ -391,7 +391,7 @@ public sealed partial class AccountPage : Page
                     // When a captcha is required, its result replaces the first response, and null
                     // means the user cancelled.
                     var finalR = r.RequiresCaptcha && r.Challenge is not null
-                        ? await CloudCaptchaWindow.ShowChallengeAsync(acc, r.Challenge)
+                        ? await CloudCaptchaWindow.ShowChallengeAsync<AccountLoginSessionData>(acc, r.Challenge)
                         : r;
 
                     if (finalR is null)
@@ -439,7 +439,7 @@ public sealed partial class AccountPage : Page
 
                     if (r.RequiresCaptcha && r.Challenge is not null)
                     {
-                        var captcha = await CloudCaptchaWindow.ShowChallengeAsync(acc, r.Challenge);
+                        var captcha = await CloudCaptchaWindow.ShowChallengeAsync<AccountLoginSessionData>(acc, r.Challenge);
                         // A cancelled captcha ends the attempt silently and keeps the entered
                         // fields.
                         if (captcha is null) return;
@@ -481,6 +481,10 @@ public sealed partial class AccountPage : Page
         }
     }
 
+#if OSMIUM_OTHER_VERSION
+    // Kept out of the build: a recovery by security code or POS ID through GetProfileAsync,
+    // ClipboardScanner, Presets and RetrieveAccountStep2Async, which exist nowhere; the version
+    // below drives RecoveryWizardState (AccountPage.10) on the recovery endpoints.
     private async Task ShowAccountRecoveryDialogAsync()
     {
         var panel = new StackPanel { Spacing = 8 };
@@ -650,6 +654,82 @@ public sealed partial class AccountPage : Page
             SetBusy(false);
         }
     }
+#endif
+
+    /// <summary>
+    /// Three-step recovery wizard: look up the account email, send a code to a chosen channel,
+    /// then reset the password or sign in with the code. The steps are run by RecoveryWizardState.
+    /// </summary>
+    private async Task ShowAccountRecoveryDialogAsync()
+    {
+        var acc = App.Engine.AccountService;
+        var w = new RecoveryWizardState
+        {
+            acc = acc,
+            page = this,
+            channels = new(),
+            dlgCooldownTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) },
+            stepIndicator = new TextBlock { FontSize = 12 },
+            lookupEmailBox = new TextBox { Header = LocalizationService.GetString("Acc_RecoverEmailHeader"), PlaceholderText = LocalizationService.GetString("Acc_RecoverEmailPlaceholder") },
+            channelCombo = new ComboBox { Header = LocalizationService.GetString("Acc_RecoveryChannelHeader"), HorizontalAlignment = HorizontalAlignment.Stretch },
+            actionCombo = new ComboBox
+            {
+                Header = LocalizationService.GetString("Acc_RecoveryActionHeader"),
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                Items = { LocalizationService.GetString("Acc_RecoveryActionReset"), LocalizationService.GetString("Acc_RecoveryActionLogin") },
+                SelectedIndex = 0,
+            },
+            maskedHintText = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap },
+            confirmEmailBox = new TextBox { PlaceholderText = LocalizationService.GetString("Acc_ConfirmEmailPlaceholder") },
+            otpSummaryText = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap },
+            otpBox = new TextBox { Header = LocalizationService.GetString("Acc_RecoverOtpHeader"), PlaceholderText = LocalizationService.GetString("Acc_RecoverOtpPlaceholder"), MaxLength = 6 },
+            newPwdBox = new TogglePasswordBox { Header = LocalizationService.GetString("Acc_LblNewPassword"), PlaceholderText = LocalizationService.GetString("Acc_PhNewPwd") },
+            confirmPwdBox = new TogglePasswordBox { Header = LocalizationService.GetString("Acc_LblNewPassword2"), PlaceholderText = LocalizationService.GetString("Acc_PhConfirmPwd") },
+            resendBtn = new Button { Content = LocalizationService.GetString("Acc_WizardResendBtn") },
+            feedbackText = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap },
+        };
+        w.step0Panel = new StackPanel { Spacing = 10, Children = { new TextBlock { Text = LocalizationService.GetString("Acc_RecoverDlgHint"), TextWrapping = TextWrapping.Wrap }, w.lookupEmailBox } };
+        w.step1Panel = new StackPanel { Spacing = 10, Children = { w.channelCombo, w.actionCombo, w.maskedHintText, w.confirmEmailBox } };
+        w.step2Panel = new StackPanel { Spacing = 10, Children = { w.otpSummaryText, w.otpBox, w.newPwdBox, w.confirmPwdBox, w.resendBtn } };
+        w.dlg = new ContentDialog
+        {
+            XamlRoot = XamlRoot,
+            Title = LocalizationService.GetString("Acc_RecoverDlgTitle"),
+            Content = new StackPanel { Spacing = 10, MinWidth = 340, MaxWidth = 400, Children = { w.stepIndicator, w.step0Panel, w.step1Panel, w.step2Panel, w.feedbackText } },
+            CloseButtonText = LocalizationService.GetString("Dialog_Cancel"),
+            DefaultButton = ContentDialogButton.Primary,
+        };
+        w.channelCombo.SelectionChanged += w.ChannelCombo_SelectionChanged;
+        w.dlgCooldownTimer.Tick += w.CooldownTimer_Tick;
+        w.resendBtn.Click += w.ResendButton_Click;
+        w.dlg.PrimaryButtonClick += w.Dialog_PrimaryButtonClick;
+        w.dlg.SecondaryButtonClick += w.Dialog_SecondaryButtonClick;
+        w.ShowStep(0);
+        try
+        {
+            await w.dlg.ShowAsync();
+        }
+        finally
+        {
+            w.dlgCooldownTimer.Stop();
+        }
+
+        if (w.loginSucceeded)
+        {
+            _wizardStep = -1;
+            ShowStatus(InfoBarSeverity.Success, LocalizationService.GetString("Acc_MsgLoginSuccess"));
+            RefreshViewState();
+            _ = RefreshAllAccountDataAsync();
+        }
+        else if (w.resetSucceeded)
+        {
+            ShowStatus(InfoBarSeverity.Success, LocalizationService.GetString("Acc_MsgResetSuccess"));
+        }
+        else if (!string.IsNullOrWhiteSpace(w.pendingTwoFaToken))
+        {
+            await ShowTwoFaVerifyDialogAsync(w.lookupEmailBox.Text.Trim(), w.pendingTwoFaToken);
+        }
+    }
 
     #region Settings & Account Management
 
@@ -742,7 +822,7 @@ public sealed partial class AccountPage : Page
             }
             AnimateHorizontalSwap(outgoing, GetTabTransform(oldIndex),
                 incoming, GetTabTransform(index), index > oldIndex,
-                () => gen == _tabAnimGen, peekDistance: tabSlidePx);
+                () => gen == _tabAnimGen, slideDistance: tabSlidePx);
         }
         else
         {
@@ -1023,7 +1103,7 @@ public sealed partial class AccountPage : Page
             if (_inQrLoginFlow)
             {
                 _inQrLoginFlow = false;
-                StopQrLoginSession(poll: false);
+                StopQrLoginSession(cancelRemote: false);
                 QrLoginFlowPanel.Visibility = Visibility.Collapsed;
             }
             if (_wizardStep >= 0)

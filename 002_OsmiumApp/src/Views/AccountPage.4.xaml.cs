@@ -180,11 +180,17 @@ namespace Osmium.App.Views
         /// </summary>
         private async Task ShowTwoFaVerifyDialogAsync(string email, string twoFaToken)
         {
-            var passwordBox = new PasswordBox
+            var acc = App.Engine.AccountService;
+            var codeBox = new TextBox
             {
                 PlaceholderText = LocalizationService.GetString("Acc_OtpPlaceholder"),
                 MaxLength = 12,
                 Width = 220
+            };
+            var feedbackText = new TextBlock
+            {
+                TextWrapping = TextWrapping.Wrap,
+                Foreground = (Brush)Application.Current.Resources["SystemFillColorCriticalBrush"]
             };
 
             var content = new StackPanel { Spacing = 12 };
@@ -199,7 +205,8 @@ namespace Osmium.App.Views
                 Text = email,
                 FontWeight = Microsoft.UI.Text.FontWeights.SemiBold
             });
-            content.Children.Add(passwordBox);
+            content.Children.Add(codeBox);
+            content.Children.Add(feedbackText);
 
             var dialog = new ContentDialog
             {
@@ -211,107 +218,36 @@ namespace Osmium.App.Views
                 XamlRoot = this.XamlRoot
             };
 
-            // The code box is cleared on each pass so a rejected code is never shown again.
-            while (true)
+            // The dialog stays open on a wrong code; the state reports the outcome once it closes.
+            var state = new TwoFaLoginDialogState { codeBox = codeBox, feedbackText = feedbackText, acc = acc, twoFaToken = twoFaToken, email = email };
+            dialog.PrimaryButtonClick += state.TwoFaLoginDialog_PrimaryButtonClick;
+            await dialog.ShowAsync();
+
+            if (state.loggedIn)
             {
-                passwordBox.Password = string.Empty;
-                var forgotTextBlock = new TextBlock
-                {
-                    Text = LocalizationService.GetString("Acc_ForgotTwoFa"),
-                    Foreground = new SolidColorBrush(Microsoft.UI.Colors.DodgerBlue),
-                    TextDecorations = Windows.UI.Text.TextDecorations.Underline
-                };
-                // The secondary button text is empty, so the Secondary branch below is reached
-                // only if another path sets it.
-                dialog.SecondaryButtonText = string.Empty;
-                var forgotButton = new HyperlinkButton { Content = forgotTextBlock, Padding = new Thickness(0) };
-
-                var customActionPanel = new StackPanel
-                {
-                    Orientation = Orientation.Horizontal,
-                    Spacing = 12,
-                    Children = { forgotButton }
-                };
-                // Dialog content starts with 3 children: the description, the email and the code
-                // box. A trailing action panel left over from an earlier pass is removed before
-                // the new one is added, so only one panel is present at a time.
-                if (dialog.Content is StackPanel mainPanel && mainPanel.Children.Count > 2)
-                {
-                    if (mainPanel.Children[mainPanel.Children.Count - 1] is StackPanel oldPanel)
-                        mainPanel.Children.Remove(oldPanel);
-
-                    mainPanel.Children.Add(customActionPanel);
-                }
-
-                var result = await dialog.ShowAsync();
-
-                // The action panel is taken off again once the dialog closes, which keeps the
-                // content at its base 3 children for the next pass.
-                if (dialog.Content is StackPanel finalPanel && finalPanel.Children.Count > 0 && finalPanel.Children[finalPanel.Children.Count - 1] is StackPanel panelToRemove)
-                {
-                    finalPanel.Children.Remove(panelToRemove);
-                }
-
-                if (result == ContentDialogResult.Primary)
-                {
-                    var code = passwordBox.Password.Trim();
-                    // Only a code of exactly 6 characters after trimming is sent. The box allows
-                    // up to 12 characters, so a longer entry is rejected here.
-                    if (code.Length != 6)
-                    {
-                        ShowStatus(InfoBarSeverity.Warning, LocalizationService.GetString("Acc_TwoFaInvalid"));
-                        continue;
-                    }
-
-                    SetBusy(true);
-                    try
-                    {
-                        var reply = await App.Engine.AccountService.AuthLoginWithTwoFaAsync(email, code, twoFaToken);
-                        if (reply.IsSuccess)
-                        {
-                            ShowStatus(InfoBarSeverity.Success, reply.Message);
-                            // Account data is refreshed only when the service reports a session. A
-                            // success reply without a login just closes the dialog.
-                            if (App.Engine.AccountService.IsLoggedIn)
-                                await RefreshAllAccountDataAsync(refreshStatus: true);
-                            return;
-                        }
-
-                        // Any server message that mentions 2FA is replaced with the localized
-                        // invalid-code text. Other messages are shown as they came back.
-                        var msg = reply.Message.Contains("2FA", StringComparison.OrdinalIgnoreCase)
-                            ? LocalizationService.GetString("Acc_TwoFaInvalid")
-                            : reply.Message;
-                        ShowStatus(InfoBarSeverity.Warning, msg);
-                        continue;
-                    }
-                    finally { SetBusy(false); }
-                }
-
-                if (result == ContentDialogResult.Secondary)
-                {
-                    SetBusy(true);
-                    try
-                    {
-                        // Purpose 2 is the code type sent to recover from a lost second factor for
-                        // this email.
-                        var reply = await App.Engine.AccountService.SendAccountOtpAsync(email, 2);
-                        ShowStatus(reply.IsSuccess ? InfoBarSeverity.Success : InfoBarSeverity.Warning, reply.Message);
-                    }
-                    finally { SetBusy(false); }
-                    continue;
-                }
-
-                return;
+                AuthPasswordBox.Password = string.Empty;
+                _wizardStep = -1;
+                ShowStatus(InfoBarSeverity.Success, LocalizationService.GetString("Acc_MsgLoginSuccess"));
+                RefreshViewState();
+                _ = RefreshAllAccountDataAsync();
+            }
+            else if (state.expired)
+            {
+                ShowStatus(InfoBarSeverity.Error, LocalizationService.GetString("Acc_ErrTwoFaExpired"));
             }
         }
 
         private async Task ShowLoginKeyLoginDialogAsync()
         {
-            var keyBox = new PasswordBox
+            var keyBox = new TogglePasswordBox
             {
                 PlaceholderText = LocalizationService.GetString("Acc_LoginKeyLoginPlaceholder"),
                 Width = 300
+            };
+            var feedbackText = new TextBlock
+            {
+                TextWrapping = TextWrapping.Wrap,
+                Foreground = (Brush)Application.Current.Resources["SystemFillColorCriticalBrush"]
             };
             var content = new StackPanel
             {
@@ -324,7 +260,8 @@ namespace Osmium.App.Views
                         TextWrapping = TextWrapping.Wrap,
                         Width = 340
                     },
-                    keyBox
+                    keyBox,
+                    feedbackText
                 }
             };
             var dialog = new ContentDialog
@@ -337,33 +274,16 @@ namespace Osmium.App.Views
                 XamlRoot = this.XamlRoot
             };
 
-            var result = await dialog.ShowAsync();
-            if (result != ContentDialogResult.Primary)
+            // The key is checked and sent by the dialog state while the dialog stays open.
+            var state = new LoginKeyDialogState { keyBox = keyBox, feedbackText = feedbackText, acc = App.Engine.AccountService };
+            dialog.PrimaryButtonClick += state.LoginKeyDialog_PrimaryButtonClick;
+            await dialog.ShowAsync();
+            if (state.loggedIn)
             {
-                return;
-            }
-
-            var key = keyBox.Password.Trim();
-            // A key that is blank after trimming is rejected locally and never sent.
-            if (key.Length == 0)
-            {
-                ShowStatus(InfoBarSeverity.Warning, LocalizationService.GetString("Acc_LoginKeyInvalid"));
-                return;
-            }
-
-            SetBusy(true);
-            try
-            {
-                var reply = await App.Engine.AccountService.AuthLoginWithLoginKeyAsync(key);
-                ShowStatus(reply.IsSuccess ? InfoBarSeverity.Success : InfoBarSeverity.Warning, reply.Message);
-                if (reply.IsSuccess && App.Engine.AccountService.IsLoggedIn)
-                {
-                    await RefreshAllAccountDataAsync(refreshStatus: true);
-                }
-            }
-            finally
-            {
-                SetBusy(false);
+                _wizardStep = -1;
+                ShowStatus(InfoBarSeverity.Success, LocalizationService.GetString("Acc_MsgLoginSuccess"));
+                RefreshViewState();
+                _ = RefreshAllAccountDataAsync();
             }
         }
 
@@ -385,7 +305,7 @@ namespace Osmium.App.Views
 
             if (account.TwoFaEnabled)
             {
-                await ShowRemoveTwoFaDialogAsync();
+                OnRemoveTwoFaClick(sender, e);
             }
             else
             {
@@ -396,28 +316,37 @@ namespace Osmium.App.Views
         private async Task ShowEnableTwoFaDialogAsync()
         {
             var account = App.Engine.AccountService;
-            var email = account.CurrentUser?.Email?.Trim() ?? string.Empty;
-            var passwordBox = new PasswordBox
+            var email = account.CurrentEmail?.Trim() ?? string.Empty;
+            var pwdBox = new TogglePasswordBox
             {
                 PlaceholderText = LocalizationService.GetString("Auth_PasswordPlaceholder"),
-                MaxLength = 64,
                 Width = 260
             };
-
-            var content = new StackPanel
+            var step1Panel = new StackPanel { Spacing = 12 };
+            step1Panel.Children.Add(new TextBlock
             {
-                Spacing = 12,
-                Children =
-                {
-                    new TextBlock
-                    {
-                        Text = LocalizationService.Format("Acc_TwoFaEnableDialogDesc", email),
-                        TextWrapping = TextWrapping.Wrap,
-                        Width = 340
-                    },
-                    passwordBox
-                }
+                Text = LocalizationService.Format("Acc_TwoFaEnableDialogDesc", email),
+                TextWrapping = TextWrapping.Wrap,
+                Width = 340
+            });
+            step1Panel.Children.Add(pwdBox);
+
+            // Step 2: the authenticator QR code and secret, then the 6-digit code.
+            var qrImage = new Image { Width = 176, Height = 176 };
+            var secretBox = new TextBox { IsReadOnly = true, Width = 260 };
+            var copySecretBtn = new Button { Content = LocalizationService.GetString("Acc_CopyBtn") };
+            var codeBox = new TextBox { PlaceholderText = LocalizationService.GetString("Acc_OtpPlaceholder"), MaxLength = 12, Width = 220 };
+            var step2Panel = new StackPanel { Spacing = 12, Visibility = Visibility.Collapsed };
+            step2Panel.Children.Add(qrImage);
+            step2Panel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { secretBox, copySecretBtn } });
+            step2Panel.Children.Add(codeBox);
+
+            var feedbackText = new TextBlock
+            {
+                TextWrapping = TextWrapping.Wrap,
+                Foreground = (Brush)Application.Current.Resources["SystemFillColorCriticalBrush"]
             };
+            var content = new StackPanel { Spacing = 12, Children = { step1Panel, step2Panel, feedbackText } };
 
             var dialog = new ContentDialog
             {
@@ -429,28 +358,28 @@ namespace Osmium.App.Views
                 XamlRoot = this.XamlRoot
             };
 
-            var result = await dialog.ShowAsync();
-            if (result != ContentDialogResult.Primary)
+            var state = new TwoFaSetupDialogState
             {
-                return;
-            }
+                copySecretBtn = copySecretBtn, feedbackText = feedbackText, pwdBox = pwdBox, acc = account,
+                qrImage = qrImage, secretBox = secretBox, step1Panel = step1Panel, step2Panel = step2Panel,
+                dlg = dialog, page = this, codeBox = codeBox
+            };
+            copySecretBtn.Click += state.CopySecretButton_Click;
+            dialog.PrimaryButtonClick += state.TwoFaSetupDialog_PrimaryButtonClick;
+            await dialog.ShowAsync();
 
-            SetBusy(true);
-            try
+            if (state.enabledOk)
             {
-                var reply = await account.ToggleTwoFaAsync(email, passwordBox.Password, true);
-                ShowStatus(reply.IsSuccess ? InfoBarSeverity.Success : InfoBarSeverity.Warning, reply.Message);
-                if (reply.IsSuccess)
-                {
-                    RefreshStatusCard();
-                }
-            }
-            finally
-            {
-                SetBusy(false);
+                ShowStatus(InfoBarSeverity.Success, LocalizationService.GetString("Acc_TwoFaEnabled"));
+                RefreshViewState();
+                await RefreshAllAccountDataAsync();
             }
         }
 
+#if OSMIUM_OTHER_VERSION
+        // Kept out of the build: another program version's remove-2FA and login-key dialogs
+        // (ToggleTwoFaAsync, GetAccountDevicesAsync, LoginKeyRecordDto, ... exist nowhere). The page
+        // uses OnRemoveTwoFaClick, OnManageLoginKeysClick and OnManageEmailClick (AccountPage.6).
         private async Task ShowRemoveTwoFaDialogAsync()
         {
             var account = App.Engine.AccountService;
@@ -524,15 +453,18 @@ namespace Osmium.App.Views
             }
         }
 
+#endif
+
         private async void BtnManageLoginKeys_Click(object sender, RoutedEventArgs e)
         {
             if (_isBusy || App.Engine.Coordinator.IsHostStreaming || this.XamlRoot == null)
             {
                 return;
             }
-            await ShowLoginKeysDialogAsync();
+            OnManageLoginKeysClick(sender, e);
         }
 
+#if OSMIUM_OTHER_VERSION
         private async Task ShowLoginKeysDialogAsync()
         {
             var keysPanel = new StackPanel { Spacing = 8 };
@@ -915,6 +847,8 @@ namespace Osmium.App.Views
             };
             await dialog.ShowAsync();
         }
+
+#endif
 
         private bool _registrationRequiresCode = true;
         private string _qrVisualState = "idle";

@@ -21,7 +21,7 @@ namespace Osmium.App.Views
         /// </summary>
         private async void OnRemoveTwoFaClick(object sender, RoutedEventArgs e)
         {
-            var acc = AccountService.Instance;
+            var acc = App.Engine.AccountService;
             var pwdBox = new Controls.TogglePasswordBox
             {
                 PlaceholderText = LocalizationService.GetString("Acc_Placeholder_CurPassword"),
@@ -105,24 +105,10 @@ namespace Osmium.App.Views
 
             if (removedOk)
             {
-                // The local flag is cleared and the UI refreshed at once, so the page reflects the
-                // removal even if the profile refresh below fails or returns null.
-                AccountService.Instance.UpdateTwoFaFlag(false);
-                this.RefreshUiElements();
-                // The profile refresh is best effort. Any exception is swallowed because the
-                // removal itself has already succeeded.
-                try
-                {
-                    var summary = await AccountService.Instance.RefreshProfileCacheAsync();
-                    if (summary != null)
-                    {
-                        this.ApplySummary(summary);
-                        return;
-                    }
-                }
-                catch
-                {
-                }
+                // The page is redrawn at once, then the account status is fetched again so the 2FA
+                // flag comes from the server.
+                RefreshViewState();
+                await RefreshAllAccountDataAsync();
             }
         }
 
@@ -130,7 +116,7 @@ namespace Osmium.App.Views
 
         private async void OnManageLoginKeysClick(object sender, RoutedEventArgs e)
         {
-            var acc = AccountService.Instance;
+            var acc = App.Engine.AccountService;
             var content = new StackPanel { Spacing = 8, MinWidth = 360 };
             var listPanel = new StackPanel { Spacing = 8 };
             var feedbackText = new TextBlock
@@ -270,10 +256,10 @@ namespace Osmium.App.Views
 
             // ShowAsync is started before the list loads, so the dialog appears at once with the
             // loading placeholder instead of waiting for the network. The task is awaited
-            // afterwards.
+            // afterwards; its Create button then opens the create-key wizard.
             var showTask = dialog.ShowAsync();
             await RefreshListAsync();
-            _ = await showTask;
+            if (await showTask == ContentDialogResult.Primary) OnManageEmailClick(sender, e);
         }
 
         /// <summary>
@@ -283,7 +269,7 @@ namespace Osmium.App.Views
         /// </summary>
         private async void OnManageEmailClick(object sender, RoutedEventArgs e)
         {
-            var acc = AccountService.Instance;
+            var acc = App.Engine.AccountService;
             // This step number drives the primary button's meaning and decides whether the
             // cooldown also locks the primary button. It only moves from 0 to 1.
             int    dlgStep      = 0; // 0: confirm email, 1: enter otp + optional name
@@ -487,7 +473,7 @@ namespace Osmium.App.Views
                 resendBtn.IsEnabled = false;
                 try
                 {
-                    _ = await SendCodeAndGoAsync();
+                    await SendCodeAndGoAsync();
                 }
                 finally
                 {
@@ -564,17 +550,7 @@ namespace Osmium.App.Views
             // swallowed because the key already exists.
             if (createdKey != null)
             {
-                try
-                {
-                    var me = await AccountService.Instance.GetMeAsync();
-                    if (me.Ok && (object)me.Data != null)
-                    {
-                        ApplySummary(me.Data);
-                    }
-                }
-                catch
-                {
-                }
+                await RefreshAllAccountDataAsync();
             }
         }
 
@@ -584,17 +560,17 @@ namespace Osmium.App.Views
         /// </summary>
         private void StartAvatarLoadedFadeInAnimation(bool animate)
         {
-            this.StopAvatarFadeStoryboard();
+            this._avatarFadeStoryboard?.Stop();
             if (animate)
             {
-                this.AvatarEllipse.Opacity = 0.0;
+                this.AvatrImage.Opacity = 0.0;
                 var fade = new DoubleAnimation
                 {
                     From     = 0.0,
                     To       = 1.0,
                     Duration = new Duration(TimeSpan.FromMilliseconds(600)),
                 };
-                Storyboard.SetTarget(fade, this.AvatarEllipse);
+                Storyboard.SetTarget(fade, this.AvatrImage);
                 Storyboard.SetTargetProperty(fade, "Opacity");
                 Storyboard sb = new Storyboard();
                 sb.Children.Add(fade);
@@ -608,7 +584,7 @@ namespace Osmium.App.Views
                     }
                     // Opacity is pinned to 1 at the end so the avatar stays fully visible once the
                     // animation no longer holds the value.
-                    this.AvatarEllipse.Opacity = 1.0;
+                    this.AvatrImage.Opacity = 1.0;
                     this._avatarFadeStoryboard = null;
                 };
                 this._avatarFadeStoryboard = sb;
@@ -616,7 +592,7 @@ namespace Osmium.App.Views
             }
             else
             {
-                this.AvatarEllipse.Opacity = 1.0;
+                this.AvatrImage.Opacity = 1.0;
             }
         }
     }

@@ -19,9 +19,120 @@ public sealed partial class AccountPage : Page
 {
     private sealed partial class StepAnimationGuard
     {
+        public int gen;
+        public SetPasswordWizard abh;
+
         internal bool IsCurrentGeneration()
         {
             return gen == abh.dlgAnimGen;
+        }
+    }
+
+    /// <summary>
+    /// Set-password dialog: step 0 confirms the primary email and sends a code, step 1 takes the
+    /// code and the new password. The steps are run by SetPasswordWizard.
+    /// </summary>
+    private async void BtnSetPassword_Click(object sender, RoutedEventArgs e)
+    {
+        if (_isBusy || App.Engine.Coordinator.IsHostStreaming || XamlRoot == null) return;
+        var acc = App.Engine.AccountService;
+        var w = new SetPasswordWizard
+        {
+            acc = acc,
+            page = this,
+            dlgCooldownTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) },
+            stepIndicator = new TextBlock { FontSize = 12 },
+            confirmEmailBox = new TextBox { Header = LocalizationService.GetString("Acc_ConfirmEmailHeader"), PlaceholderText = LocalizationService.GetString("Acc_ConfirmEmailPlaceholder") },
+            otpBox = new TextBox { Header = LocalizationService.GetString("Acc_RowOtp"), PlaceholderText = LocalizationService.GetString("Acc_OtpPlaceholder"), MaxLength = 6 },
+            newPwdBox = new Controls.TogglePasswordBox { Header = LocalizationService.GetString("Acc_LblNewPassword"), PlaceholderText = LocalizationService.GetString("Acc_PhNewPwd") },
+            confirmPwdBox = new Controls.TogglePasswordBox { Header = LocalizationService.GetString("Acc_LblNewPassword2"), PlaceholderText = LocalizationService.GetString("Acc_PhConfirmPwd") },
+            resendBtn = new Button { Content = LocalizationService.GetString("Acc_WizardResendBtn") },
+            feedbackText = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap },
+            step0Transform = new TranslateTransform(),
+            step1Transform = new TranslateTransform(),
+        };
+        var haveCodeBtn = new Button { Content = LocalizationService.GetString("Acc_WizardHaveOtpBtn") };
+        w.step0Panel = new StackPanel
+        {
+            Spacing = 10,
+            RenderTransform = w.step0Transform,
+            Children = { new TextBlock { Text = LocalizationService.Format("Acc_ConfirmPrimaryEmailHintFmt", acc.CurrentEmail), TextWrapping = TextWrapping.Wrap }, w.confirmEmailBox, haveCodeBtn },
+        };
+        w.step1Panel = new StackPanel { Spacing = 10, Visibility = Visibility.Collapsed, RenderTransform = w.step1Transform, Children = { w.otpBox, w.newPwdBox, w.confirmPwdBox, w.resendBtn } };
+        // Both steps share one clipped grid cell so they can slide over each other.
+        var slideHost = new Grid { Children = { w.step0Panel, w.step1Panel } };
+        slideHost.SizeChanged += SlideHost_SizeChanged;
+        w.dlg = new ContentDialog
+        {
+            XamlRoot = XamlRoot,
+            RequestedTheme = ActualTheme,
+            Title = LocalizationService.GetString("Acc_SetPasswordBtn"),
+            Content = new StackPanel { Spacing = 10, MinWidth = 340, MaxWidth = 400, Children = { w.stepIndicator, slideHost, w.feedbackText } },
+            CloseButtonText = LocalizationService.GetString("Dialog_Cancel"),
+            DefaultButton = ContentDialogButton.Primary,
+        };
+        w.dlgCooldownTimer.Tick += w.OnCooldownTimerTick;
+        haveCodeBtn.Click += w.OnHaveCodeClicked;
+        w.resendBtn.Click += w.OnResendClicked;
+        w.dlg.SecondaryButtonClick += w.OnSecondaryButtonClick;
+        w.dlg.PrimaryButtonClick += w.OnPrimaryButtonClick;
+        w.GoToStep(0);
+        try
+        {
+            await w.dlg.ShowAsync();
+        }
+        finally
+        {
+            w.dlgCooldownTimer.Stop();
+        }
+    }
+
+    /// <summary>
+    /// Add or change the recovery email: step 0 takes the password, the current email and the
+    /// recovery address and sends a code to it, step 1 takes the code. The steps are run by
+    /// BindRecoveryEmailWizard.
+    /// </summary>
+    private async void BtnManageRecoveryEmail_Click(object sender, RoutedEventArgs e)
+    {
+        if (_isBusy || App.Engine.Coordinator.IsHostStreaming || XamlRoot == null) return;
+        var acc = App.Engine.AccountService;
+        var w = new BindRecoveryEmailWizard
+        {
+            acc = acc,
+            page = this,
+            dlgCooldownTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) },
+            stepIndicator = new TextBlock { FontSize = 12, Text = LocalizationService.Format("Acc_StepProgressFmt", 1, 2) },
+            pwdBox = new Controls.TogglePasswordBox { Header = LocalizationService.GetString("Acc_RowPassword"), PlaceholderText = LocalizationService.GetString("Acc_PasswordPlaceholder") },
+            currentEmailBox = new TextBox { Header = LocalizationService.GetString("Acc_ConfirmCurrentEmailHeader"), PlaceholderText = LocalizationService.GetString("Acc_ConfirmEmailPlaceholder") },
+            recoveryEmailBox = new TextBox { Header = LocalizationService.GetString("Acc_RecoveryEmailHeader"), PlaceholderText = LocalizationService.GetString("Acc_RecoveryEmailPlaceholder") },
+            otpSummaryText = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap },
+            otpBox = new TextBox { Header = LocalizationService.GetString("Acc_RowOtp"), PlaceholderText = LocalizationService.GetString("Acc_OtpPlaceholder"), MaxLength = 6 },
+            resendBtn = new Button { Content = LocalizationService.GetString("Acc_WizardResendBtn") },
+            feedbackText = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap },
+        };
+        w.step0Panel = new StackPanel { Spacing = 10, Children = { w.pwdBox, w.currentEmailBox, w.recoveryEmailBox } };
+        w.step1Panel = new StackPanel { Spacing = 10, Visibility = Visibility.Collapsed, Children = { w.otpSummaryText, w.otpBox, w.resendBtn } };
+        w.dlg = new ContentDialog
+        {
+            XamlRoot = XamlRoot,
+            RequestedTheme = ActualTheme,
+            Title = LocalizationService.GetString(acc.HasRecoveryEmail ? "Acc_RecoveryEmailChangeTitle" : "Acc_RecoveryEmailAddTitle"),
+            Content = new StackPanel { Spacing = 10, MinWidth = 340, MaxWidth = 400, Children = { w.stepIndicator, w.step0Panel, w.step1Panel, w.feedbackText } },
+            CloseButtonText = LocalizationService.GetString("Dialog_Cancel"),
+            DefaultButton = ContentDialogButton.Primary,
+        };
+        w.dlgCooldownTimer.Tick += w.OnCooldownTimerTick;
+        w.resendBtn.Click += w.OnResendClicked;
+        w.dlg.SecondaryButtonClick += w.OnSecondaryButtonClick;
+        w.dlg.PrimaryButtonClick += w.OnPrimaryButtonClick;
+        w.UpdateCooldownUi();
+        try
+        {
+            await w.dlg.ShowAsync();
+        }
+        finally
+        {
+            w.dlgCooldownTimer.Stop();
         }
     }
 

@@ -20,13 +20,13 @@ public sealed partial class AccountPage : Page
 {
     private async Task ShowLockUnlockWithRecoveryWizardAsync(bool isLock)
     {
-        var acc = AccountService.GetInstance();
+        var acc = App.Engine.AccountService;
         var lockTarget = isLock;
 
         string currentRecovery;
         try
         {
-            currentRecovery = await acc.GetRecoveryEmailAsync(forceRefresh: false);
+            currentRecovery = acc.CurrentRecoveryEmail;
         }
         catch
         {
@@ -43,7 +43,7 @@ public sealed partial class AccountPage : Page
 
         // The recovery channel needs both the unbound flag to be clear and a non-blank address. If
         // either check fails, only the primary channel can be chosen.
-        var allowRecoveryChannel = !acc.IsRecoveryEmailUnbound && !string.IsNullOrWhiteSpace(currentRecovery);
+        var allowRecoveryChannel = acc.HasRecoveryEmail && !string.IsNullOrWhiteSpace(currentRecovery);
 
         var stepIndicator = new TextBlock
         {
@@ -441,9 +441,9 @@ public sealed partial class AccountPage : Page
 
     private async Task ShowRemoveRecoveryWizardAsync()
     {
-        var acc = AccountService.GetInstance();
+        var acc = App.Engine.AccountService;
         ContentDialog? dlg = null;
-        if (!acc.IsRecoveryEmailBound)
+        if (!acc.HasRecoveryEmail)
         {
             await new ContentDialog
             {
@@ -763,13 +763,16 @@ public sealed partial class AccountPage : Page
         await dlg.ShowAsync();
     }
 
+#if OSMIUM_OTHER_VERSION
+    // Kept out of the build: a one-step removal through RemoveRecoveryEmailAsync, which exists
+    // nowhere; the page removes the recovery email with ShowRemoveRecoveryWizardAsync.
     /// <summary>
     /// This one-step variant removes the recovery email with the current password alone, with no
     /// email confirmation and no code.
     /// </summary>
     private async Task ShowRemoveRecoveryConfirmDialogAsync()
     {
-        var acc = AccountService.GetInstance();
+        var acc = App.Engine.AccountService;
         var pwdBox = new TogglePasswordBox();
         var errText = new TextBlock
         {
@@ -838,9 +841,11 @@ public sealed partial class AccountPage : Page
         await dialog.ShowAsync();
     }
 
+#endif
+
     private async Task RenderBlacklistAsync(StackPanel listPanel)
     {
-        var acc = AccountService.GetInstance();
+        var acc = App.Engine.AccountService;
 
         async Task RenderAsync()
         {

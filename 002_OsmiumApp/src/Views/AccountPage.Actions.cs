@@ -66,7 +66,7 @@ public sealed partial class AccountPage
         if (_inQrLoginFlow)
         {
             _inQrLoginFlow = false;
-            StopQrLoginSession(animateBack: false);
+            StopQrLoginSession(cancelRemote: false);
             QrLoginFlowPanel.Visibility = Visibility.Collapsed;
         }
 
@@ -172,20 +172,25 @@ public sealed partial class AccountPage
     {
         try
         {
-            AvatrImage.ProfilePictureSource = "pack://application:,,,/Assets/icon.png";
+            AvatrImage.ProfilePicture = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri("ms-appx:///Assets/icon.png"));
 
-            if (!string.IsNullOrWhiteSpace(dataUri))
+            // Only a base64 data URI is decoded; anything else keeps the default icon.
+            int comma = dataUri?.IndexOf(";base64,", StringComparison.Ordinal) ?? -1;
+            if (!string.IsNullOrWhiteSpace(dataUri) && dataUri.StartsWith("data:", StringComparison.Ordinal) && comma > 0)
             {
-                string? custom = await DataUriCache.Shared.GetOrCreateBitmapAsync(dataUri);
-                if (!string.IsNullOrWhiteSpace(custom))
-                {
-                    AvatrImage.ProfilePictureSource = custom;
-                }
+                byte[] bytes = Convert.FromBase64String(dataUri[(comma + 8)..]);
+                using var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
+                await stream.WriteAsync(System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeBufferExtensions.AsBuffer(bytes));
+                stream.Seek(0);
+                var bitmap = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
+                await bitmap.SetSourceAsync(stream);
+                AvatrImage.ProfilePicture = bitmap;
+                StartAvatarLoadedFadeInAnimation(animate: true);
             }
         }
         catch
         {
-            AvatrImage.ProfilePictureSource = "pack://application:,,,/Assets/icon.png";
+            AvatrImage.ProfilePicture = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri("ms-appx:///Assets/icon.png"));
         }
     }
 

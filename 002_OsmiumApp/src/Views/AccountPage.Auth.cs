@@ -6,7 +6,6 @@ using Microsoft.UI.Dispatching;
 using Microsoft.Windows.Storage.Pickers;
 using Osmium.App.Helpers;
 using Osmium.App.Services;
-using Osmium.Core.Constants;
 using Osmium.Core.Models;
 using Osmium.Core.Services;
 using System;
@@ -91,13 +90,13 @@ namespace Osmium.App.Views
         }
 
         private void BtnOAuthGoogle_Click(object sender, RoutedEventArgs e)
-            => _ = StartOAuthLoginFlowAsync("google");
+            => _ = HandleOAuthLoginAsync("google");
 
         private void BtnOAuthQq_Click(object sender, RoutedEventArgs e)
-            => _ = StartOAuthLoginFlowAsync("qq");
+            => _ = HandleOAuthLoginAsync("qq");
 
         private void BtnOAuthWechat_Click(object sender, RoutedEventArgs e)
-            => _ = StartOAuthLoginFlowAsync("wechat");
+            => _ = HandleOAuthLoginAsync("wechat");
 
         private void StopOAuthLoginFlow()
         {
@@ -303,9 +302,9 @@ namespace Osmium.App.Views
             var acc = App.Engine.AccountService;
             if (!acc.IsLoggedIn || acc.IsLocked || !acc.IsProfileComplete) return;
             if (IsOAuthProviderBound(provider))
-                await UnbindOAuthProviderFlowAsync(provider);
+                await HandleOAuthUnbindAsync(provider);
             else
-                await StartOAuthBindFlowAsync(provider);
+                await HandleOAuthBindAsync(provider);
         }
 
         private void EnterQrLoginFlow()
@@ -323,9 +322,9 @@ namespace Osmium.App.Views
                 ModeSelectCardTransform,
                 QrLoginFlowPanel,
                 QrLoginFlowTransform,
-                isSwitchingToPrimary: true,
-                shouldContinue: () => generation == _wizardAnimGen,
-                durationMs: 48);
+                forward: true,
+                isStillCurrent: () => generation == _wizardAnimGen,
+                slideDistance: 48);
 
             _ = StartNewQrSessionAsync();
         }
@@ -346,9 +345,9 @@ namespace Osmium.App.Views
                 QrLoginFlowTransform,
                 ModeSelectCard,
                 ModeSelectCardTransform,
-                isSwitchingToPrimary: false,
-                shouldContinue: () => generation == _wizardAnimGen,
-                durationMs: 48);
+                forward: false,
+                isStillCurrent: () => generation == _wizardAnimGen,
+                slideDistance: 48);
         }
 
         private void BtnQrRefresh_Click(object sender, RoutedEventArgs e)

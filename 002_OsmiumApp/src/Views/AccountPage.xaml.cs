@@ -60,4 +60,56 @@ public sealed partial class AccountPage : Page
     /// </summary>
     [DllImport("comdlg32.dll", EntryPoint = "GetOpenFileNameW", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool GetOpenFileNameW(ref OpenFileName lpofn);
+
+    private const int OFN_NOCHANGEDIR = 0x00000008;
+    private const int OFN_PATHMUSTEXIST = 0x00000800;
+    private const int OFN_FILEMUSTEXIST = 0x00001000;
+    private const int OFN_EXPLORER = 0x00080000;
+
+    private static async System.Threading.Tasks.Task<Windows.Storage.Streams.IRandomAccessStream> OpenSourceStreamForAvatarDecodeAsync(string filePath)
+    {
+        var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(filePath);
+        return await file.OpenReadAsync();
+    }
+
+    private async void BtnToggleLock_Click(object sender, RoutedEventArgs e)
+    {
+        if (_isBusy || App.Engine.Coordinator.IsHostStreaming || XamlRoot == null) return;
+        await ShowLockUnlockWithRecoveryWizardAsync(!App.Engine.AccountService.IsLocked);
+    }
+
+    private async void BtnRemoveRecoveryEmail_Click(object sender, RoutedEventArgs e)
+    {
+        if (_isBusy || App.Engine.Coordinator.IsHostStreaming || XamlRoot == null) return;
+        await ShowRemoveRecoveryWizardAsync();
+    }
+
+    /// <summary>
+    /// Shows the scanning user's avatar on the QR overlay; a missing or undecodable image leaves
+    /// the overlay without one.
+    /// </summary>
+    private async System.Threading.Tasks.Task ApplyQrScannedAvatarAsync(string? dataUri)
+    {
+        if (string.Equals(_appliedQrAvatarUri, dataUri, StringComparison.Ordinal))
+            return;
+        _appliedQrAvatarUri = null;
+        QrScannedAvatarHost.Background = null;
+        int comma = dataUri?.IndexOf(";base64,", StringComparison.Ordinal) ?? -1;
+        if (string.IsNullOrWhiteSpace(dataUri) || !dataUri.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase) || comma < 0)
+            return;
+        try
+        {
+            byte[] bytes = Convert.FromBase64String(dataUri[(comma + 8)..]);
+            using var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
+            await stream.WriteAsync(System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeBufferExtensions.AsBuffer(bytes));
+            stream.Seek(0);
+            var bitmap = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
+            await bitmap.SetSourceAsync(stream);
+            QrScannedAvatarHost.Background = new Microsoft.UI.Xaml.Media.ImageBrush { ImageSource = bitmap };
+            _appliedQrAvatarUri = dataUri;
+        }
+        catch (FormatException)
+        {
+        }
+    }
 }

@@ -166,7 +166,7 @@ public sealed partial class CloudCaptchaWindow : Window
                 _ => ElementTheme.Default
             };
             var immersiveDark = pref == AppThemePreference.Dark ||
-                                (pref == AppThemePreference.OperatingSystem &&
+                                (pref == AppThemePreference.System &&
                                  Application.Current.RequestedTheme == ApplicationTheme.Dark);
             ImmersiveWindowHelper.ApplyImmersiveFrame(this, immersiveDark, true);
         }

@@ -278,6 +278,163 @@ public sealed partial class GamepadMapperPage : Page
             App.Engine.AddGamepadMapping(MappingInputBox.Text.Trim());
     }
 
+    private void PadPart_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button { Tag: string key })
+            return;
+
+        var pad = GetSelectedGamepad();
+        if (pad == null)
+        {
+            SetStatusMessage(LocalizationService.GetString("Gamepad_NoPadTip"));
+            return;
+        }
+
+        // The state at the moment of the click is the baseline: only what changes from it is taken
+        // as the new binding, so a stick resting off-centre or a held button is not captured.
+        Array.Clear(_baselineAxes);
+        _baselineButtonsMask = 0;
+        _baselineHat0 = 0;
+        if (App.Engine.PollGamepadState(pad.Value.JoystickIndex, out var st) && st.Connected != 0)
+        {
+            for (var i = 0; i < _baselineAxes.Length && i < (st.Axes?.Length ?? 0); i++)
+                _baselineAxes[i] = st.Axes![i];
+            for (var i = 0; i < 32 && i < (st.Buttons?.Length ?? 0); i++)
+                if (st.Buttons![i] != 0) _baselineButtonsMask |= 1 << i;
+            _baselineHat0 = st.Hats is { Length: > 0 } ? st.Hats[0] : (byte)0;
+        }
+
+        _listeningKey = key;
+        BindControlBar.Visibility = Visibility.Visible;
+        UpdateBindHintText();
+        SetStatusMessage(string.Empty);
+    }
+
+    /// <summary>
+    /// Returns the SDL mapping token for the first input that moved away from the baseline taken
+    /// when listening began: "aN" for an axis, "bN" for a button, "h0.M" for a hat direction, and
+    /// "+aN"/"-aN" for half an axis bound to a button part. Null while nothing has changed.
+    /// </summary>
+    private string? TryCaptureInput(string key, in OsmiumGamepadLiveState st)
+    {
+        const int axisThreshold = 16000;
+        var axes = st.Axes ?? Array.Empty<short>();
+        for (var i = 0; i < _baselineAxes.Length && i < axes.Length; i++)
+        {
+            var delta = axes[i] - _baselineAxes[i];
+            if (Math.Abs(delta) < axisThreshold)
+                continue;
+            if (IsAxisTarget(key))
+                return $"a{i}";
+            return (axes[i] > 0 ? "+a" : "-a") + i;
+        }
+
+        var buttons = st.Buttons ?? Array.Empty<byte>();
+        for (var i = 0; i < 32 && i < buttons.Length; i++)
+        {
+            if (buttons[i] != 0 && (_baselineButtonsMask & (1 << i)) == 0)
+                return $"b{i}";
+        }
+
+        // Sticks need an axis; a hat or button press does not bind them.
+        if (IsAxisTarget(key) && key != "lefttrigger" && key != "righttrigger")
+            return null;
+
+        var hat = st.Hats is { Length: > 0 } ? st.Hats[0] : (byte)0;
+        var pressed = hat & ~_baselineHat0;
+        foreach (var bit in new[] { 1, 2, 4, 8 })
+        {
+            if ((pressed & bit) != 0)
+                return $"h0.{bit}";
+        }
+
+        return null;
+    }
+
+    /// <summary>Whether the input bound to a part is pressed or deflected in the given state.</summary>
+    private bool IsTokenActive(string key, in OsmiumGamepadLiveState st)
+    {
+        if (!_bindings.TryGetValue(key, out var token) || token.Length < 2)
+            return false;
+
+        if (token[0] == 'b')
+            return int.TryParse(token.AsSpan(1), out var b) && st.Buttons != null && b >= 0 && b < st.Buttons.Length && st.Buttons[b] != 0;
+
+        if (token[0] == 'h')
+        {
+            var dot = token.IndexOf('.');
+            return dot > 1 && int.TryParse(token.AsSpan(1, dot - 1), out var h) && int.TryParse(token.AsSpan(dot + 1), out var mask)
+                   && st.Hats != null && h >= 0 && h < st.Hats.Length && (st.Hats[h] & mask) != 0;
+        }
+
+        if (key == "lefttrigger" || key == "righttrigger")
+            return ReadTriggerNormalized(key, st) > 0.5;
+
+        var v = ReadAxisNormalized(key, st);
+        return token[0] switch
+        {
+            '+' => v > 0.5,
+            '-' => v < -0.5,
+            _ => Math.Abs(v) > 0.5
+        };
+    }
+
+    /// <summary>The bound axis as -1..1 ("aN", "+aN", "-aN"; a trailing "~" inverts it); 0 when the part has no axis.</summary>
+    private double ReadAxisNormalized(string key, in OsmiumGamepadLiveState st)
+    {
+        if (!TryGetBoundAxis(key, st, out var raw, out var inverted))
+            return 0.0;
+
+        var v = Math.Clamp(raw / 32767.0, -1.0, 1.0);
+        return inverted ? -v : v;
+    }
+
+    /// <summary>
+    /// The bound trigger as 0..1. A full axis ("aN") rests at -32768 and reaches 32767; a half axis
+    /// ("+aN") or a button counts from 0.
+    /// </summary>
+    private double ReadTriggerNormalized(string key, in OsmiumGamepadLiveState st)
+    {
+        if (_bindings.TryGetValue(key, out var token) && token.StartsWith('b'))
+            return IsTokenActive(key, st) ? 1.0 : 0.0;
+
+        if (!TryGetBoundAxis(key, st, out var raw, out var inverted))
+            return 0.0;
+
+        if (inverted)
+            raw = -raw;
+        var v = token![0] switch
+        {
+            '+' => raw / 32767.0,
+            '-' => -raw / 32768.0,
+            _ => (raw + 32768.0) / 65535.0
+        };
+        return Math.Clamp(v, 0.0, 1.0);
+    }
+
+    private bool TryGetBoundAxis(string key, in OsmiumGamepadLiveState st, out int raw, out bool inverted)
+    {
+        raw = 0;
+        inverted = false;
+        if (!_bindings.TryGetValue(key, out var token) || st.Axes == null)
+            return false;
+
+        var span = token.AsSpan();
+        if (span.Length > 0 && (span[0] == '+' || span[0] == '-'))
+            span = span[1..];
+        if (span.Length > 0 && span[^1] == '~')
+        {
+            inverted = true;
+            span = span[..^1];
+        }
+
+        if (span.Length < 2 || span[0] != 'a' || !int.TryParse(span[1..], out var index) || index < 0 || index >= st.Axes.Length)
+            return false;
+
+        raw = st.Axes[index];
+        return true;
+    }
+
     private void CancelBinding_Click(object sender, RoutedEventArgs e) => CancelListening(updateStatus: true);
 
     private void ClearBinding_Click(object sender, RoutedEventArgs e)
@@ -325,7 +482,7 @@ public sealed partial class GamepadMapperPage : Page
     {
         var pad = GetSelectedGamepad();
         OsmiumGamepadLiveState state = default;
-        var hasState = pad != null && App.Engine.PollGamepadState(pad.Value.JoystickIndex, ref state) && state.Connected != 0;
+        var hasState = pad != null && App.Engine.PollGamepadState(pad.Value.JoystickIndex, out state) && state.Connected != 0;
         if (!hasState)
         {
             UpdateDiagramVisuals(new OsmiumGamepadLiveState(), connected: false);
@@ -471,15 +628,15 @@ public sealed partial class GamepadMapperPage : Page
         Tag_y.Text = GetBindingText("y");
 
         Tag_leftshoulder.Text = GetBindingText("leftshoulder");
-        Tag_rightshoulder.Text = GetBindingText("");
+        Tag_rightshoulder.Text = GetBindingText("rightshoulder");
         Tag_lefttrigger.Text = GetBindingText("lefttrigger");
-        Tag_righttrigger.Text = GetBindingText("");
+        Tag_righttrigger.Text = GetBindingText("righttrigger");
 
         Tag_back.Text = GetBindingText("back");
         Tag_guide.Text = GetBindingText("guide");
         Tag_start.Text = GetBindingText("start");
         Tag_leftstick.Text = GetBindingText("leftstick");
-        Tag_rightstick.Text = GetBindingText("");
+        Tag_rightstick.Text = GetBindingText("rightstick");
 
         Tag_leftx.Text = "LX:" + GetBindingText("leftx");
         Tag_lefty.Text = "LY:" + GetBindingText("lefty");

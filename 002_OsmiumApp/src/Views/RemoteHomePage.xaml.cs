@@ -508,7 +508,7 @@ public sealed partial class RemoteHomePage : Page
     private void UpdateHostStatusPill()
     {
         var isStreaming = App.Engine.Coordinator.IsHostStreaming;
-        var signalingOnline = App.Engine.Signaling.State == SignalingConnectionState.Registered;
+        var signalingOnline = App.Engine.Signaling.State == SignalingConnectionState.Connected;
 
         string bgKey, fgKey, labelKey;
         if (isStreaming)
@@ -964,7 +964,7 @@ public sealed partial class RemoteHomePage : Page
         if (HeroWallpaperImage == null || HeroWallpaperBackImage == null) return;
 
         var isDark = ActualTheme == ElementTheme.Dark;
-        var isOffline = App.Engine.Signaling.State != SignalingConnectionState.Registered;
+        var isOffline = App.Engine.Signaling.State != SignalingConnectionState.Connected;
         var isBlurred = App.Engine.Coordinator.IsHostStreaming;
 
         // Each call takes a new version number; after every await, a result whose number is no
@@ -993,7 +993,7 @@ public sealed partial class RemoteHomePage : Page
             return;
         }
 
-        var bi = await WallpaperHelper.GetHeroWallpaperVariantAsync(isDark, isOffline, isBlurred, treatAsOobe: false, decodeWidth: 1280, existingPath: wallpaperPath);
+        var bi = await WallpaperHelper.GetHeroWallpaperVariantAsync(isDark, isOffline, isBlurred, preferSecondary: false, decodeWidth: 1280, customImagePath: wallpaperPath);
         // Check the version again after the second await. A null image leaves the cached flags
         // untouched, so the next call tries again instead of treating a failed load as applied.
         if (version != _wallpaperVersion || bi == null) return;

@@ -21,8 +21,6 @@ using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Dispatching;
 using Microsoft.Web.WebView2.Core;
-using Osmium.App.Engine;
-using Osmium.App.Models;
 using Osmium.App.Services;
 using Osmium.Core.Interop;
 using Osmium.Core.Models;
@@ -386,6 +384,8 @@ public sealed partial class RemoteSessionWindow
             var enteredKbps = (int)Math.Round(numberBox.Value * 1000.0);
             var next = OsmiumSettings.NormalizeStreamBitrateKbps(enteredKbps);
             SettingsService.Settings.TargetBitrateKbps = next;
+            _preferredBitrateKbps = next;
+            _autoAdjustBitrate = false;
             SaveSessionProfile();
             SendUpdatedVideoParams();
             // Re-syncs the bitrate menu with the normalised value, which may differ from what was
@@ -616,7 +616,7 @@ public sealed partial class RemoteSessionWindow
             // with no saved placement, the window is maximised.
             if (_lastWindowPlacement is { IsMaximized: false } placement)
             {
-                RestoreRememberedWindowSize(placement, allowMaximize: false);
+                RestoreRememberedWindowSize(placement);
             }
             else if (_appWindow.Presenter is OverlappedPresenter p)
             {
@@ -679,7 +679,7 @@ public sealed partial class RemoteSessionWindow
         // Cursor capture and held remote input are released so the menu gets local mouse and keys;
         // key-up events are not sent to the host.
         ReleaseCursorCapture(false);
-        ReleaseHeldRemoteInput(sendKeyboardRelease: false);
+        ReleaseHeldRemoteInput(includeKeys: false);
         SyncKeyboardHookAndCursorCapture();
     }
 
@@ -726,7 +726,7 @@ public sealed partial class RemoteSessionWindow
         // Input is released before the chat opens so keys typed into chat do not go to the remote
         // machine.
         ReleaseCursorCapture(false);
-        ReleaseHeldRemoteInput(sendKeyboardRelease: false);
+        ReleaseHeldRemoteInput(includeKeys: false);
         if (App.CurrentApp != null)
             await App.CurrentApp.OpenRemoteChatFromControlMenuAsync(ShowTopToast, RootSessionGrid.XamlRoot);
     }

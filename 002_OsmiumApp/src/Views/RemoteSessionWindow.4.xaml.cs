@@ -75,7 +75,7 @@ public sealed partial class RemoteSessionWindow : Window
     /// work area and above a minimum content width. Skipped once the user has a remembered size or
     /// while fullscreen.
     /// </summary>
-    private void TryAdaptWindowSizeToHostAspect(int hostW, int hostH, bool recenter, bool markAdapted)
+    private void TryAdaptWindowSizeToHostAspect(int hostW, int hostH, bool recenter, bool markAdapted = false)
     {
         if (_isClosed || _appWindow == null || _hasRememberedWindowSize || _isFullscreen)
             return;

@@ -594,7 +594,7 @@ public sealed partial class RemoteSessionWindow : Window
 
         var rch = Interlocked.Exchange(ref _reverseArrowHCursor, nint.Zero);
         if (rch != nint.Zero)
-            Osmium.App.Helpers.Win32CursorHelper.DestroyCursorHandle(rch);
+            DestroyCursor(rch);
         // The wake event is disposed only after StopMousePacer has joined the thread or given up
         // waiting.
         _mousePacerWake.Dispose();

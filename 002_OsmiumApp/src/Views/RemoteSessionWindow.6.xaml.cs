@@ -14,7 +14,6 @@ using Microsoft.UI.Xaml.Media;
 using Osmium.App.Controls;
 using Osmium.App.Helpers;
 using Osmium.App.Services;
-using Osmium.Core.Diagnostics;
 using Osmium.Core.Interop;
 using Osmium.Core.Models;
 using Osmium.Core.Network;
@@ -340,7 +339,7 @@ public sealed partial class RemoteSessionWindow : Microsoft.UI.Xaml.Window
                 {
                     _cachedStreamWidth = w;
                     _cachedStreamHeight = h;
-                    TryAdaptWindowSizeToHostAspect(w, h, !_hasAdaptedToStreamAspect, force: true);
+                    TryAdaptWindowSizeToHostAspect(w, h, !_hasAdaptedToStreamAspect, markAdapted: true);
                 }
                 WaitingProgressRing.IsActive = false;
                 WaitingProgressRing.Visibility = UiVisibility.Collapsed;
@@ -472,7 +471,7 @@ public sealed partial class RemoteSessionWindow : Microsoft.UI.Xaml.Window
             _hostStatus = dto;
             if (_fpsPreference == -1 || _fpsPreference == -2)
                 UpdateEffectiveFps();
-            RefreshVideoParamsForRoute(includeTargetSize: false);
+            RefreshVideoParamsForRoute(renderedOnStableRoute: false);
             // The stream size from status is only a fallback until the started callback gives the
             // real size.
             if (dto.StreamWidth > 0 && dto.StreamHeight > 0 && _cachedStreamWidth <= 0)
@@ -497,7 +496,7 @@ public sealed partial class RemoteSessionWindow : Microsoft.UI.Xaml.Window
                 }
                 RebuildScaleOptions(dto.NativeWidth, dto.NativeHeight);
                 if (dto.StreamWidth > 0 && dto.StreamHeight > 0)
-                    TryAdaptWindowSizeToHostAspect(dto.StreamWidth, dto.StreamHeight, !_hasAdaptedToStreamAspect, force: true);
+                    TryAdaptWindowSizeToHostAspect(dto.StreamWidth, dto.StreamHeight, !_hasAdaptedToStreamAspect, markAdapted: true);
             }
 
             HostLockedPillBorder.Visibility = dto.RequiresSecureDesktopInput ? UiVisibility.Visible : UiVisibility.Collapsed;

@@ -102,23 +102,12 @@ public sealed partial class RemoteSessionWindow
 
         auxChannel.ValidateIncomingTransfer = (type, totalBytes) =>
         {
-            // Password injection is checked before the clipboard and file toggles, so it is
-            // accepted even when both are off. Its size must be within 1 byte..4 MiB, and zero or
-            // negative totals are rejected as too large.
-            if (type == AuxTransferType.PasswordInjection)
-            {
-                // Reject unreasonably large requests
-                if (totalBytes <= 0 || totalBytes > 4L * 1024 * 1024)
-                    return AuxTransferRejectReason.TooLarge;
-                return AuxTransferRejectReason.None;
-            }
-
             var settings = App.Engine.SettingsService.Settings;
             if (type == AuxTransferType.ClipboardText)
             {
                 if (!_sharedClipboardEnabled)
                 {
-                    return AuxTransferRejectReason.DisabledByPolicy;
+                    return AuxTransferRejectReason.Disabled;
                 }
 
                 // Clipboard limit from settings, clamped to 1..64 MB, plus 64 KB of headroom for
@@ -134,11 +123,11 @@ public sealed partial class RemoteSessionWindow
                 return AuxTransferRejectReason.None;
             }
 
-            if (type == AuxTransferType.ClipboardImageDib)
+            if (type == AuxTransferType.ClipboardImage)
             {
                 if (!_sharedClipboardEnabled || !settings.SharedClipboardSyncImages)
                 {
-                    return AuxTransferRejectReason.DisabledByPolicy;
+                    return AuxTransferRejectReason.Disabled;
                 }
 
                 var maxClipBytes = (long)Math.Clamp(settings.SharedClipboardMaxSizeMb, 1, 64) * 1024 * 1024 + 64 * 1024;
@@ -151,22 +140,22 @@ public sealed partial class RemoteSessionWindow
             }
 
             // Any other transfer type is refused.
-            if (type != AuxTransferType.FileTransfer)
+            if (type != AuxTransferType.FileBatch)
             {
-                return AuxTransferRejectReason.DisabledByPolicy;
+                return AuxTransferRejectReason.Disabled;
             }
 
             if (!_fileTransferEnabled)
             {
-                return AuxTransferRejectReason.DisabledByPolicy;
+                return AuxTransferRejectReason.Disabled;
             }
 
             // Incoming files travel host to client, so only Bidirectional or HostToClient may
             // accept them.
             if (settings.FileTransferDirection != FileTransferDirection.Bidirectional &&
-                settings.FileTransferDirection != FileTransferDirection.HostToClient)
+                settings.FileTransferDirection != FileTransferDirection.HostToControllerOnly)
             {
-                return AuxTransferRejectReason.DirectionBlocked;
+                return AuxTransferRejectReason.DirectionNotAllowed;
             }
 
             // File limit clamped to 1..4096 MB, plus 4 MB of headroom. For example, a setting of
@@ -461,7 +450,7 @@ public sealed partial class RemoteSessionWindow
         }
 
         var direction = App.Engine.SettingsService.Settings.FileTransferDirection;
-        return direction is FileTransferDirection.Bidirectional or FileTransferDirection.ClientToHost;
+        return direction is FileTransferDirection.Bidirectional or FileTransferDirection.ControllerToHostOnly;
     }
 
     /// <summary>
@@ -573,7 +562,7 @@ public sealed partial class RemoteSessionWindow
 
             // For clipboard transfers, only a size rejection is shown to the user. Other clipboard
             // progress is silent.
-            if (p.TransferType is AuxTransferType.ClipboardText or AuxTransferType.ClipboardImageDib)
+            if (p.TransferType is AuxTransferType.ClipboardText or AuxTransferType.ClipboardImage)
             {
                 if (p.State == AuxTransferState.Rejected)
                 {
@@ -587,7 +576,7 @@ public sealed partial class RemoteSessionWindow
                 return;
             }
 
-            if (p.TransferType != AuxTransferType.FileTransfer)
+            if (p.TransferType != AuxTransferType.FileBatch)
             {
                 return;
             }
@@ -607,8 +596,8 @@ public sealed partial class RemoteSessionWindow
 
             switch (p.State)
             {
-                case AuxTransferState.Preparing:
-                case AuxTransferState.Transferring:
+                case AuxTransferState.Started:
+                case AuxTransferState.Progress:
                 {
                     var pretty = p.IsOutgoing
                         ? LocalizationService.Format("Session_FileSendingFmt", subject, pct)
@@ -644,11 +633,11 @@ public sealed partial class RemoteSessionWindow
                         var maxMb = Math.Clamp(App.Engine.SettingsService.Settings.FileTransferMaxSizeMb, 1, 4096);
                         ShowTopToast(LocalizationService.Format("Session_ToastFileTooLargeFmt", maxMb));
                     }
-                    else if (p.RejectReason == AuxTransferRejectReason.DisabledByPolicy)
+                    else if (p.RejectReason == AuxTransferRejectReason.Disabled)
                     {
                         ShowTopToast(LocalizationService.GetString("Session_ToastHostFileTransferDisabled"));
                     }
-                    else if (p.RejectReason == AuxTransferRejectReason.DirectionBlocked)
+                    else if (p.RejectReason == AuxTransferRejectReason.DirectionNotAllowed)
                     {
                         ShowTopToast(LocalizationService.GetString("Session_ToastFileDirectionBlocked"));
                     }

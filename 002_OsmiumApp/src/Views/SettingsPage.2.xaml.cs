@@ -427,7 +427,7 @@ namespace Osmium.App.Views
             try
             {
                 var accepted =
-                    await ShowAdvancedSettingsWarningDialogAsync();
+                    await ConfirmHighRiskAsync();
 
                 // The unlock flag is saved only after the user confirms. Until then settings still
                 // say locked.
@@ -458,6 +458,9 @@ namespace Osmium.App.Views
             }
         }
 
+#if OSMIUM_SETTINGS_REPEAT
+        // Kept out of the build: a shorter repeat of ConfirmHighRiskAsync (SettingsPage.10), which
+        // EnableAdvancedSettingsSwitch_Toggled shows (risk list and countdown).
         private async Task<bool> ShowAdvancedSettingsWarningDialogAsync()
         {
             var textBlock = new TextBlock
@@ -486,6 +489,7 @@ namespace Osmium.App.Views
             return
                 result == ContentDialogResult.Primary;
         }
+#endif
 
         private void ResetAdvancedDefaultsBtn_Click(
             object sender,
@@ -801,6 +805,11 @@ namespace Osmium.App.Views
                 !hostBusy;
         }
 
+#if OSMIUM_OTHER_VERSION
+        // Kept out of the build: an older privacy-wallpaper picker that stores the image in the
+        // package LocalFolder, where the host does not read it, and calls App.MainAppWindow and
+        // Osmium.Core.PrivacyWallpaperService, which exist nowhere. HostPrivacyWallpaperBtn is wired
+        // to SelectPrivacyWallpaper_Click (SettingsPage.9), which writes <data>\privacy-wallpaper.jpg.
         private async void HostPrivacyWallpaperBtn_Click(
             object sender,
             RoutedEventArgs e)
@@ -927,6 +936,7 @@ namespace Osmium.App.Views
                 RefreshPrivacyWallpaperButtons();
             }
         }
+#endif
 
         private void HostResetPrivacyWallpaperBtn_Click(
             object sender,

@@ -391,6 +391,13 @@ namespace Osmium.App.Views
                 var norm = DeviceIdentity.NormalizeDeviceId(dev.DeviceId);
                 var isSelf = string.Equals(norm, selfId, StringComparison.Ordinal);
                 var name = string.IsNullOrWhiteSpace(dev.DeviceName) ? dev.FormattedDeviceId : dev.DeviceName;
+#if !OSMIUM_OTHER_VERSION
+                // The row handlers are the context classes of SettingsPage.UpdatesAndRecoverySection and
+                // .YouAndDevicesSections (rename and power dialogs, remove device); the lambdas under
+                // OSMIUM_OTHER_VERSION call account-service members that exist nowhere.
+                var rowContext = new DeviceRowContext { page = this, capturedDevForRename = dev, capturedIsSelf = isSelf, capturedLabel = name + " - " + dev.FormattedDeviceId, targetId = dev.DeviceId, capturedNormForSignOut = norm };
+                var powerContext = new PowerContext { capturedPowerDev = dev, sidebarContext = new SidebarToggleContext { capturedNormId = norm, rowContext = rowContext } };
+#endif
                 var titleText = isSelf
                     ? $"{name} - {dev.FormattedDeviceId} - {LocalizationService.GetString("Set_DeviceThisTag")}"
                     : $"{name} - {dev.FormattedDeviceId}";
@@ -434,6 +441,7 @@ namespace Osmium.App.Views
                                 ToolTipService.SetToolTip(wakeBtn, LocalizationService.GetString("Power_ProfileIncompleteHint"));
                             else if (!hasTargetMac)
                                 ToolTipService.SetToolTip(wakeBtn, LocalizationService.GetString("Power_TargetNoMacHint"));
+#if OSMIUM_OTHER_VERSION
                             wakeBtn.Click += async (_, _) =>
                             {
                                 try
@@ -458,6 +466,9 @@ namespace Osmium.App.Views
                                     DevicesStatusBar.IsOpen = true;
                                 }
                             };
+#else
+                            wakeBtn.Click += new WakeButtonContext { wakeBtn = wakeBtn, powerContext = powerContext }.OnWakeClick;
+#endif
                             actions.Children.Add(wakeBtn);
                         }
                         else
@@ -477,6 +488,7 @@ namespace Osmium.App.Views
                                 ToolTipService.SetToolTip(restartBtn, tip);
                                 ToolTipService.SetToolTip(shutdownBtn, tip);
                             }
+#if OSMIUM_OTHER_VERSION
                             // Shared by Restart and Shutdown. The op string is passed to the
                             // account service as-is.
                             async System.Threading.Tasks.Task RunPower(string op)
@@ -501,6 +513,11 @@ namespace Osmium.App.Views
                             }
                             restartBtn.Click += async (_, _) => await RunPower("restart");
                             shutdownBtn.Click += async (_, _) => await RunPower("shutdown");
+#else
+                            var restartShutdown = new RestartShutdownContext { restartBtn = restartBtn, shutdownBtn = shutdownBtn, powerContext = powerContext };
+                            restartBtn.Click += restartShutdown.OnRestartClick;
+                            shutdownBtn.Click += restartShutdown.OnShutdownClick;
+#endif
                             actions.Children.Add(restartBtn);
                             actions.Children.Add(shutdownBtn);
                         }
@@ -526,6 +543,7 @@ namespace Osmium.App.Views
                         IsEnabled = sidebarMasterOn
                     };
                     var capturedNormId = norm;
+#if OSMIUM_OTHER_VERSION
                     sidebarSwitch.Toggled += (_, _) =>
                     {
                         if (sidebarSwitch.IsOn)
@@ -535,6 +553,10 @@ namespace Osmium.App.Views
                         App.Engine.SettingsService.SaveSettings();
                         App.MainWindowInstance?.SyncSameAccountPeerNavItems();
                     };
+#else
+                    powerContext.sidebarContext.sidebarSwitch = sidebarSwitch;
+                    sidebarSwitch.Toggled += powerContext.sidebarContext.OnSidebarToggled;
+#endif
                     toggleWrap.Children.Add(sidebarSwitch);
                     actions.Children.Add(toggleWrap);
                 }
@@ -545,6 +567,7 @@ namespace Osmium.App.Views
                     CornerRadius = new CornerRadius(6),
                     IsEnabled = !streaming
                 };
+#if OSMIUM_OTHER_VERSION
                 var capturedDevForRename = dev;
                 renameBtn.Click += async (_, _) =>
                 {
@@ -595,6 +618,9 @@ namespace Osmium.App.Views
                         renameBtn.IsEnabled = !App.Engine.Coordinator.IsHostStreaming;
                     }
                 };
+#else
+                renameBtn.Click += rowContext.OnRenameClick;
+#endif
                 actions.Children.Add(renameBtn);
 
                 var signOutBtn = new Button
@@ -603,6 +629,7 @@ namespace Osmium.App.Views
                     CornerRadius = new CornerRadius(6),
                     IsEnabled = !streaming
                 };
+#if OSMIUM_OTHER_VERSION
                 var targetId = dev.DeviceId;
                 var capturedLabel = name + " - " + dev.FormattedDeviceId;
                 var capturedIsSelf = isSelf;
@@ -661,6 +688,10 @@ namespace Osmium.App.Views
                         signOutBtn.IsEnabled = !App.Engine.Coordinator.IsHostStreaming;
                     }
                 };
+#else
+                rowContext.signOutBtn = signOutBtn;
+                signOutBtn.Click += rowContext.OnSignOutClick;
+#endif
                 actions.Children.Add(signOutBtn);
 
                 row.ActionContent = actions;

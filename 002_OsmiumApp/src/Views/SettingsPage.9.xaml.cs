@@ -281,7 +281,7 @@ namespace Osmium.App.Views
             }
         }
 
-        private async Task RefreshLocalLogStatsAsync()
+        private async Task RefreshLocalLogSizeAsync()
         {
             // The controls can be null if this runs before the page has finished loading, so it
             // returns without doing anything.

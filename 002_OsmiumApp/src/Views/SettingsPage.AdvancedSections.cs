@@ -14,7 +14,6 @@ using Windows.ApplicationModel.DataTransfer;
 using Osmium.Core.Interop;
 using Osmium.Core.Models;
 using Osmium.Core.Services;
-using Osmium.Core.Utilities;
 using Osmium.App.Helpers;
 using Osmium.App.Services;
 

@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Osmium.Core.Interop;
-using Osmium.Core.Utilities;
 using Osmium.App.Helpers;
 using Osmium.App.Services;
 using Osmium.Core.Models;

@@ -2,7 +2,6 @@ using Windows.ApplicationModel.DataTransfer;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Osmium.Core.Services;
-using Osmium.Core.Utilities;
 using Osmium.App.Helpers;
 using Osmium.App.Services;
 

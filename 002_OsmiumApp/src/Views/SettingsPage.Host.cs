@@ -1,7 +1,9 @@
+using System.Diagnostics;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Osmium.App.Helpers;
 using Osmium.App.Services;
+using Osmium.Core.Interop;
 
 namespace Osmium.App.Views;
 
@@ -209,5 +211,126 @@ public sealed partial class SettingsPage : Page
         }
         // False selects the uninstall path of the shared system-service operation.
         await ExecuteHostSystemServiceOpAsync(false);
+    }
+
+    private async void InstallSystemServiceBtn_Click(object sender, RoutedEventArgs e) => await ExecuteHostSystemServiceOpAsync(true);
+
+    private async void InstallDriversBtn_Click(object sender, RoutedEventArgs e) => await ExecuteHostDriverOpAsync(true);
+
+    /// <summary>Install and uninstall of the virtual display driver share this handler.</summary>
+    private async void VddDriverBtn_Click(object sender, RoutedEventArgs e) =>
+        await ExecuteHostDriverOpAsync(ReferenceEquals(sender, InstallVddDriverBtn), displayDriver: true);
+
+    private void BtnRefreshRemotePowerStatus_Click(object sender, RoutedEventArgs e) => RefreshHostRemotePowerRowStatus();
+
+    /// <summary>Installs or uninstalls the Windows system service through SystemServiceHelper (runas when needed).</summary>
+    private async Task ExecuteHostSystemServiceOpAsync(bool install)
+    {
+        if (App.Engine.Coordinator.IsHostStreaming) return;
+        InstallSystemServiceBtn.IsEnabled = false;
+        UninstallSystemServiceBtn.IsEnabled = false;
+        var ok = false;
+        try
+        {
+            ok = install ? await SystemServiceHelper.InstallAsync() : await SystemServiceHelper.UninstallAsync();
+        }
+        finally
+        {
+            RefreshHostSystemServiceRowStatus();
+        }
+        ShowHostOpResult(ok);
+    }
+
+    /// <summary>
+    /// Installs or uninstalls the virtual drivers, or with displayDriver the virtual display
+    /// driver: the native call when elevated, otherwise this executable again through "runas"
+    /// with the matching switch (Program.cs), whose exit code 0 is success.
+    /// </summary>
+    private async Task ExecuteHostDriverOpAsync(bool install, bool displayDriver = false)
+    {
+        if (App.Engine.Coordinator.IsHostStreaming) return;
+        InstallDriversBtn.IsEnabled = UninstallDriversBtn.IsEnabled = false;
+        InstallVddDriverBtn.IsEnabled = UninstallVddDriverBtn.IsEnabled = false;
+        Func<int> nativeOp = displayDriver
+            ? (install ? NativeMethods.Osmium_InstallVirtualDisplayDriver : UninstallVirtualDisplayDriverNative)
+            : (install ? NativeMethods.Osmium_InstallVirtualDrivers : NativeMethods.Osmium_UninstallVirtualDrivers);
+        var argument = (install ? "--install-" : "--uninstall-") + (displayDriver ? "vdd" : "drivers");
+        var ok = false;
+        try
+        {
+            if (SystemServiceHelper.IsCurrentProcessElevated())
+            {
+                ok = await Task.Run(nativeOp) != 0;
+            }
+            else if (!string.IsNullOrEmpty(Environment.ProcessPath))
+            {
+                using var proc = Process.Start(new ProcessStartInfo
+                {
+                    FileName = Environment.ProcessPath,
+                    Arguments = argument,
+                    UseShellExecute = true,
+                    Verb = "runas",
+                    WindowStyle = ProcessWindowStyle.Hidden
+                });
+                if (proc != null)
+                {
+                    await proc.WaitForExitAsync();
+                    ok = proc.ExitCode == 0;
+                }
+            }
+        }
+        catch
+        {
+            // A declined elevation prompt throws; it counts as a failure.
+        }
+        finally
+        {
+            RefreshHostDriverRowStatus();
+        }
+        ShowHostOpResult(ok);
+    }
+
+    private void ShowHostOpResult(bool ok)
+    {
+        LangRestartBar.Severity = ok ? InfoBarSeverity.Success : InfoBarSeverity.Error;
+        LangRestartBar.Message = LocalizationService.GetString(ok ? "Host_OpSucceeded" : "Host_OpFailed");
+        LangRestartBar.IsOpen = true;
+    }
+
+    private void RefreshHostSystemServiceRowStatus()
+    {
+        if (RowHostSystemService == null) return;
+        var ready = SystemServiceHelper.IsServiceReady();
+        var streaming = App.Engine.Coordinator.IsHostStreaming;
+        RowHostSystemService.Description = LocalizationService.GetString(ready ? "Host_StatusReady" : "Host_StatusNotReady");
+        InstallSystemServiceBtn.Content = LocalizationService.GetString("Host_InstallBtn");
+        UninstallSystemServiceBtn.Content = LocalizationService.GetString("Host_UninstallBtn");
+        InstallSystemServiceBtn.IsEnabled = !streaming;
+        UninstallSystemServiceBtn.IsEnabled = !streaming && ready;
+    }
+
+    /// <summary>
+    /// The engine reports the virtual display driver's state; the other virtual drivers have no
+    /// status call, so their row only offers both buttons.
+    /// </summary>
+    private void RefreshHostDriverRowStatus()
+    {
+        if (RowHostVddDriver == null) return;
+        var streaming = App.Engine.Coordinator.IsHostStreaming;
+        var vddReady = App.Engine.Coordinator.IsVirtualDisplayDriverReady(out var vddInstalled, out _);
+        RowHostVddDriver.Description = LocalizationService.GetString(
+            vddReady ? "Host_StatusReady" : vddInstalled ? "Host_StatusInstalled" : "Host_StatusNotInstalled");
+        InstallDriversBtn.Content = InstallVddDriverBtn.Content = LocalizationService.GetString("Host_InstallBtn");
+        UninstallDriversBtn.Content = UninstallVddDriverBtn.Content = LocalizationService.GetString("Host_UninstallBtn");
+        InstallDriversBtn.IsEnabled = UninstallDriversBtn.IsEnabled = InstallVddDriverBtn.IsEnabled = !streaming;
+        UninstallVddDriverBtn.IsEnabled = !streaming && vddInstalled;
+    }
+
+    /// <summary>Starting the host service at boot is offered with launch on startup, or while it is on.</summary>
+    private void UpdateServiceAutoStartRowVisibility()
+    {
+        RowServiceAutoStart.Visibility = LaunchOnStartupSwitch.IsOn || ServiceAutoStartSwitch.IsOn
+            ? Visibility.Visible
+            : Visibility.Collapsed;
     }
 }

@@ -48,4 +48,38 @@ public sealed partial class SettingsPage
             ClearLogsBtn.IsEnabled = true;
         }
     }
+
+    /// <summary>Bytes as B, KB, MB or GB (binary units), for example 1536 gives "1.5 KB".</summary>
+    private static string FormatByteSize(long bytes) => bytes switch
+    {
+        < 1024 => $"{bytes} B",
+        < 1024 * 1024 => $"{bytes / 1024.0:F1} KB",
+        < 1024L * 1024 * 1024 => $"{bytes / (1024.0 * 1024):F1} MB",
+        _ => $"{bytes / (1024.0 * 1024 * 1024):F2} GB",
+    };
+
+    /// <summary>Opens the log folder (LoggingService, &lt;data&gt;\logs) in the shell.</summary>
+    private void OpenLogDirBtn_Click(object sender, RoutedEventArgs e)
+    {
+        var dir = App.Engine.Logging.LogDirectory;
+        Directory.CreateDirectory(dir);
+        OpenExternalUrl(dir);
+    }
+
+    /// <summary>Clears the file-transfer staging folder (%TEMP%\OsmiumFileTransfer).</summary>
+    private async void ClearTransferCacheBtn_Click(object sender, RoutedEventArgs e)
+    {
+        ClearTransferCacheBtn.IsEnabled = false;
+        try
+        {
+            var clearedBytes = await Task.Run(WindowsClipboardHelper.ClearAllStagingCache);
+            LangRestartBar.Severity = InfoBarSeverity.Success;
+            LangRestartBar.Message = LocalizationService.Format("Set_TransferCacheClearedFmt", FormatByteSize(clearedBytes));
+            LangRestartBar.IsOpen = true;
+        }
+        finally
+        {
+            ClearTransferCacheBtn.IsEnabled = true;
+        }
+    }
 }

@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml.Controls;
 using Osmium.Core.Models;
 using Osmium.Core.Services;
 using Osmium.App.Services;
-using Osmium.Core.Utilities;
 
 using DrawingColor = System.Drawing.Color;
 

@@ -5,7 +5,6 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Automation;
 using Osmium.Core.Services;
-using Osmium.Core.Utilities;
 using Osmium.App.Services;
 
 namespace Osmium.App.Views;

@@ -3,7 +3,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Osmium.Core.Services;
-using Osmium.Core.Utilities;
 using Osmium.App.Helpers;
 using Osmium.App.Services;
 

@@ -2,7 +2,6 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Osmium.Core.Interop;
-using Osmium.Core.Utilities;
 using Osmium.App.Services;
 
 namespace Osmium.App.Views;

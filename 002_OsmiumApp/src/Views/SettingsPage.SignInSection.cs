@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Osmium.Core.Models;
 using Osmium.Core.Services;
 using Osmium.Core.Interop;
-using Osmium.Core.Utilities;
 using Osmium.App.Services;
 using Osmium.App.Helpers;
 
@@ -17,6 +16,9 @@ namespace Osmium.App.Views;
 
 public sealed partial class SettingsPage
 {
+#if OSMIUM_SETTINGS_REPEAT
+    // Kept out of the build: repeats StreamGpuMatch (SettingsPage.StreamSection), which the GPU
+    // combos use.
     /// <summary>
     /// Captures the chosen GPU id for a predicate; the match ignores case, so ids differing only in
     /// letter case count as the same GPU.
@@ -30,4 +32,5 @@ public sealed partial class SettingsPage
             return string.Equals(g.Id, this.selectedId, StringComparison.OrdinalIgnoreCase);
         }
     }
+#endif
 }

@@ -34,6 +34,9 @@ public sealed partial class SettingsPage
         }
     }
 
+#if OSMIUM_SETTINGS_REPEAT
+    // Kept out of the build: repeats the countdown built into ConfirmHighRiskAsync
+    // (SettingsPage.10); nothing creates it.
     /// <summary>
     /// Keeps a warning dialog's confirm button locked until remainingSeconds ticks down to zero,
     /// relabelling it on each tick.
@@ -70,5 +73,24 @@ public sealed partial class SettingsPage
         {
             this.timer.Stop();
         }
+    }
+#endif
+
+    /// <summary>Re-selects the client resolution from settings after a custom size is saved.</summary>
+    private void UpdateResolutionSelection()
+    {
+        var prev = _loading;
+        _loading = true;
+        PopulateResolutionCombo(App.Engine.SettingsService.Settings.TargetWidth, App.Engine.SettingsService.Settings.TargetHeight);
+        _loading = prev;
+    }
+
+    /// <summary>Re-selects the client frame rate from settings after a custom rate is saved.</summary>
+    private void UpdateFpsSelection()
+    {
+        var prev = _loading;
+        _loading = true;
+        PopulateFpsCombo(App.Engine.SettingsService.Settings.Fps);
+        _loading = prev;
     }
 }

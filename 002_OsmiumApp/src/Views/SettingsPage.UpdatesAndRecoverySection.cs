@@ -13,7 +13,6 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Osmium.Core.Models;
 using Osmium.Core.Services;
-using Osmium.Core.Hotkeys;
 using Osmium.App.Helpers;
 using Osmium.App.Services;
 using Windows.System;

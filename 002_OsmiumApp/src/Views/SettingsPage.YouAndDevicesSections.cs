@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Osmium.Core.Models;
 using Osmium.Core.Services;
-using Osmium.Core.Utilities;
 using Osmium.App.Helpers;
 using Osmium.App.Services;
 
