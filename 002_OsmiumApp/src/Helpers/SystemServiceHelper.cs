@@ -95,7 +95,7 @@ internal static class SystemServiceHelper
     /// relaunches this executable with the switch through "runas" and takes exit code 0 as
     /// success; a declined prompt is a failure.
     /// </summary>
-    private static async Task<bool> RunServiceOpAsync(Func<int> nativeOp, string argument)
+    internal static async Task<bool> RunServiceOpAsync(Func<int> nativeOp, string argument)
     {
         bool ok = false;
         try

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Osmium.App.Helpers;
@@ -255,33 +254,10 @@ public sealed partial class SettingsPage : Page
             ? (install ? NativeMethods.Osmium_InstallVirtualDisplayDriver : UninstallVirtualDisplayDriverNative)
             : (install ? NativeMethods.Osmium_InstallVirtualDrivers : NativeMethods.Osmium_UninstallVirtualDrivers);
         var argument = (install ? "--install-" : "--uninstall-") + (displayDriver ? "vdd" : "drivers");
-        var ok = false;
+        bool ok;
         try
         {
-            if (SystemServiceHelper.IsCurrentProcessElevated())
-            {
-                ok = await Task.Run(nativeOp) != 0;
-            }
-            else if (!string.IsNullOrEmpty(Environment.ProcessPath))
-            {
-                using var proc = Process.Start(new ProcessStartInfo
-                {
-                    FileName = Environment.ProcessPath,
-                    Arguments = argument,
-                    UseShellExecute = true,
-                    Verb = "runas",
-                    WindowStyle = ProcessWindowStyle.Hidden
-                });
-                if (proc != null)
-                {
-                    await proc.WaitForExitAsync();
-                    ok = proc.ExitCode == 0;
-                }
-            }
-        }
-        catch
-        {
-            // A declined elevation prompt throws; it counts as a failure.
+            ok = await SystemServiceHelper.RunServiceOpAsync(nativeOp, argument);
         }
         finally
         {
