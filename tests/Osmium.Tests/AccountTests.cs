@@ -56,10 +56,15 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task WrongPassword_IsRefused()
+    public async Task WrongPassword_AndAPasswordEqualToTheEmail_AreRefused()
     {
         await using var server = await StartServerAsync();
         using var engine = TestHost.CreateEngine(TestHost.NewDataDirectory(), server);
+        Assert.True((await engine.AccountService.StartRegisterSendCodeAsync("b@example.test")).Ok);
+        var same = await engine.AccountService.ConfirmRegisterAsync(
+            "b@example.test", "tester", "B@Example.test", server.LastMailedCode("b@example.test")!);
+        Assert.Equal(1015, same.Code);
+
         await RegisterAsync(engine, server, "b@example.test", "Secret-123");
         Assert.True((await engine.AccountService.LogoutAsync()).Ok);
 
@@ -77,5 +82,40 @@ public class AccountTests
         Assert.True(engine.Initialize());
         await TestHost.WaitUntilAsync(() => engine.Signaling.IsAccountAuthenticated);
         await TestHost.WaitUntilAsync(() => engine.AccountService.SameAccountDevices.Count == 1);
+    }
+
+    [Fact]
+    public async Task TwoFa_AtSignIn_AsksForTheCode_RefusesAWrongOne_AndSignsInWithTheRightOne()
+    {
+        await using var server = await StartServerAsync();
+        using var engine = TestHost.CreateEngine(TestHost.NewDataDirectory(), server);
+        var account = engine.AccountService;
+        await RegisterAsync(engine, server, "2fa@example.test", "Secret-123");
+        var setup = (await account.StartTwoFaSetupAsync("Secret-123")).Data!;
+        string Code() => StandInServer.ComputeTotp(setup.Secret, DateTimeOffset.UtcNow);
+        Assert.True((await account.ConfirmTwoFaSetupAsync(setup.SetupToken, Code())).Ok);
+        Assert.True((await account.LogoutAsync()).Ok);
+
+        var login = await account.StartLoginAsync("2fa@example.test", "Secret-123");
+        Assert.True(login.RequiresTwoFa);
+        string token = login.TwoFaChallenge!.TwoFaToken;
+        Assert.False((await account.VerifyTwoFaLoginAsync(token, "000000" == Code() ? "111111" : "000000")).Ok);
+        var verified = await account.VerifyTwoFaLoginAsync(token, Code());
+        Assert.True(verified.Ok);
+        account.ApplyLoginSession("2fa@example.test", verified.Data!);
+        Assert.True(account.IsLoggedIn && account.TwoFaEnabled);
+    }
+
+    [Fact]
+    public async Task ARefusedLtoken_IsRotatedFromTheStoken_AndTheCallRetried()
+    {
+        await using var server = await StartServerAsync();
+        using var engine = TestHost.CreateEngine(TestHost.NewDataDirectory(), server);
+        await RegisterAsync(engine, server, "rotate@example.test", "Secret-123");
+        string before = engine.AccountService.CurrentLtoken;
+
+        server.ExpireLtokens();
+        Assert.True((await engine.AccountService.GetAccountStatusAsync()).Ok);
+        Assert.NotEqual(before, engine.AccountService.CurrentLtoken);
     }
 }
