@@ -36,17 +36,11 @@ public sealed partial class MainWindow : Window
     /// <summary>The string parameter of the page on show (settings tab, device id), if any.</summary>
     private string? _currentParameter;
 
-    public static MainWindow Instance { get; private set; } = null!;
-
-    /// <summary>The XamlRoot that dialogs about the main window's content are shown on.</summary>
-    public XamlRoot MainXamlRoot => Content.XamlRoot;
-
     /// <summary>Raised after the tray menu has switched launch-on-startup on or off.</summary>
     public event Action? AutoStartChangedFromTray;
 
     public MainWindow()
     {
-        Instance = this;
         InitializeComponent();
         Title = "Osmium";
 

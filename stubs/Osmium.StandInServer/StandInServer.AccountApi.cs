@@ -22,7 +22,6 @@ public sealed partial class StandInServer
         public DevInfo? Login;           // the device that asked to be signed in
         public Dictionary<string, object?>? Session;
         public string? TwoFaToken;
-        public string? Username, AvatarData;
         public int FailCode;
         public DateTimeOffset Expires = DateTimeOffset.UtcNow.AddMinutes(5);
     }
@@ -90,7 +89,7 @@ public sealed partial class StandInServer
     private void MapAccountApi(WebApplication app)
     {
         // ---------------------------------------------------------------- registration and login
-        Map(app, "GET", "/api/auth/registration-config", false, _ => Ok(new { enabled = RegistrationEnabled, verify_email = true }));
+        Map(app, "GET", "/api/auth/registration-config", false, _ => Ok(new { enabled = true, verify_email = true }));
         Map(app, "POST", "/api/auth/register/send-code", false, r =>
         {
             var email = r.Str("email");
@@ -103,7 +102,6 @@ public sealed partial class StandInServer
         {
             var email = r.Str("email");
             var password = r.Raw("password") ?? "";
-            if (!RegistrationEnabled) return Fail(4026);
             if (FindByEmail(email) is not null) return Fail(2003, 409);
             if (password.Length is < 8 or > 128) return Fail(1005);
             if (r.Str("username").Length == 0) return Fail(1007);
@@ -143,7 +141,6 @@ public sealed partial class StandInServer
             data["device_id"] = s.DeviceId;
             data["ltoken"] = s.Ltoken;
             data["expires_in"] = LtokenLifetimeSeconds;
-            data["ltoken_expires_in"] = LtokenLifetimeSeconds;
             return Ok(data);
         });
         Map(app, "POST", "/api/auth/logout", true, r =>
@@ -210,7 +207,8 @@ public sealed partial class StandInServer
         // ---------------------------------------------------------------- QR login
         Map(app, "POST", "/api/auth/qr/create", false, r =>
         {
-            var f = new Flow { Login = r.Dev, Expires = DateTimeOffset.UtcNow.AddMinutes(2) };
+            // No phone ever scans the code here, so the flow stays pending until it is cancelled or expires.
+            var f = new Flow { Expires = DateTimeOffset.UtcNow.AddMinutes(2) };
             _qrFlows[f.Id] = f;
             return Ok(new
             {
@@ -223,10 +221,8 @@ public sealed partial class StandInServer
         {
             if (!_qrFlows.TryGetValue(r.Str("qr_id"), out var f) || f.Secret != r.Header("X-QR-Poll-Secret")) return Fail(3013, 404);
             if (f.State == "cancelled") return Fail(3016, 410);
-            if (f.State != "confirmed" && f.Expires <= DateTimeOffset.UtcNow) return Fail(3011, 410);
-            var data = new { state = f.State, expires_in = (int)Math.Max(0, (f.Expires - DateTimeOffset.UtcNow).TotalSeconds), username = f.Username, avatar_data = f.AvatarData, session = f.Session };
-            if (f.State == "confirmed") _qrFlows.Remove(f.Id);
-            return Ok(data);
+            if (f.Expires <= DateTimeOffset.UtcNow) return Fail(3011, 410);
+            return Ok(new { state = f.State, expires_in = (int)(f.Expires - DateTimeOffset.UtcNow).TotalSeconds });
         });
         Map(app, "POST", "/api/auth/qr/cancel", false, r =>
         {
@@ -246,7 +242,7 @@ public sealed partial class StandInServer
             if (f.State == "failed") return Fail(f.FailCode, 409);
             if (f.State == "pending" && f.Expires <= DateTimeOffset.UtcNow) return Fail(3017, 410);
             if (f.State != "pending") _oauthFlows.Remove(f.Id);
-            return Ok(new { state = f.State, provider = f.Provider, session = f.Session, two_fa_token = f.TwoFaToken, bound = f.BindUserId is not null && f.State == "completed" });
+            return Ok(new { state = f.State, session = f.Session, two_fa_token = f.TwoFaToken, bound = f.BindUserId is not null && f.State == "completed" });
         });
         Map(app, "POST", "/api/auth/oauth/cancel", false, r =>
         {
@@ -431,7 +427,7 @@ public sealed partial class StandInServer
                 ["created_at"] = NowMs, ["last_used_at"] = 0L, ["key"] = key,
             };
             r.Account.LoginKeys.Add(item);
-            return Ok(new { id = item["id"], name = item["name"], key_prefix = item["key_prefix"], created_at = item["created_at"], login_key = key });
+            return Ok(new { login_key = key });
         });
         Map(app, "POST", "/api/account/login-keys/delete", true, r =>
             r.Account.LoginKeys.RemoveAll(k => (string?)k["id"] == r.Str("id")) > 0 ? Ok() : Fail(2019, 404));
@@ -505,7 +501,7 @@ public sealed partial class StandInServer
             return Ok(Login(a, dev, outbox, method));
         var token = NewToken();
         _twoFaPending[token] = (a.Id, dev);
-        return Fail(102, 200, new { two_fa_token = token, expires_in = 300 });
+        return Fail(102, 200, new { two_fa_token = token });
     }
 
     private Reply MailToAccount(Req r, string purpose)
@@ -530,9 +526,9 @@ public sealed partial class StandInServer
         _oauthFlows[f.Id] = f;
         return Ok(new
         {
-            state = f.Id, poll_secret = f.Secret, provider,
+            state = f.Id, poll_secret = f.Secret,
             authorize_url = new Uri(BaseUrl, $"/oauth/authorize?state={f.Id}").ToString(),
-            poll_url = $"/api/auth/oauth/status?state={f.Id}", expires_in = 300, poll_interval_ms = 1500,
+            poll_url = $"/api/auth/oauth/status?state={f.Id}", poll_interval_ms = 1500,
         });
     }
 
@@ -541,7 +537,7 @@ public sealed partial class StandInServer
     /// in. A sign-in flow logs into the account bound to that provider user (creating one with that
     /// email when none is bound); a bind flow binds it to the flow's account.
     /// </summary>
-    public async Task<bool> CompleteOAuthAsync(string state, string providerEmail)
+    private async Task<bool> CompleteOAuthAsync(string state, string providerEmail)
     {
         var outbox = new List<(Conn, object)>();
         lock (_gate)
@@ -577,37 +573,6 @@ public sealed partial class StandInServer
         }
         await SendAllAsync(outbox);
         return true;
-    }
-
-    /// <summary>
-    /// Plays the phone that scans and confirms a QR login: the QR flow moves to "scanned" and then,
-    /// with <paramref name="confirm"/>, to "confirmed" with a session for <paramref name="email"/>'s account.
-    /// </summary>
-    public async Task<bool> ApproveQrLoginAsync(string qrId, string email, bool confirm = true)
-    {
-        var outbox = new List<(Conn, object)>();
-        lock (_gate)
-        {
-            if (!_qrFlows.TryGetValue(qrId, out var f) || f.State is "cancelled" or "confirmed" || FindByEmail(email) is not { } a)
-                return false;
-            f.State = "scanned";
-            f.Username = a.Username;
-            f.AvatarData = a.AvatarData;
-            if (confirm)
-            {
-                f.Session = Login(a, f.Login!, outbox, "qr_login");
-                f.State = "confirmed";
-            }
-        }
-        await SendAllAsync(outbox);
-        return true;
-    }
-
-    /// <summary>Ids of the QR login flows waiting to be scanned.</summary>
-    public IReadOnlyList<string> PendingQrLogins()
-    {
-        lock (_gate)
-            return _qrFlows.Values.Where(f => f.State == "pending").Select(f => f.Id).ToList();
     }
 
     private Dictionary<string, object?> QuickLaunchAppDto(Dictionary<string, object?> app)

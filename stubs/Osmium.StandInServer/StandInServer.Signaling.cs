@@ -13,7 +13,6 @@ public sealed partial class StandInServer
     private const int StunPort = 3478;
 
     private readonly Dictionary<string, Rendezvous> _rendezvous = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, string> _invites = new(); // inviteId -> inviting device
     private readonly Dictionary<(string SessionId, string Path), string> _relayTokens = new();
     private readonly Dictionary<(string SessionId, string Path), RelayPair> _relays = new();
 
@@ -157,7 +156,7 @@ public sealed partial class StandInServer
                 return replaced;
             }
             case "ping":
-                outbox.Add((conn, new { type = "pong", clientTs = E(m, "clientTs"), serverTs = NowMs }));
+                outbox.Add((conn, new { type = "pong", clientTs = E(m, "clientTs") }));
                 break;
             case "auth_update":
             {
@@ -198,8 +197,7 @@ public sealed partial class StandInServer
                 StoreCandidates(rv, me, m);
                 Push(outbox, rv.ClientId, new
                 {
-                    type = "connect_auth_verified", sessionId = rv.Id, hostDeviceId = me, hostVersion = S(m, "hostVersion"),
-                    webrtc = false, stunHost = StunHost, stunPort = StunPort,
+                    type = "connect_auth_verified", sessionId = rv.Id, hostDeviceId = me, webrtc = false, stunHost = StunHost, stunPort = StunPort,
                 });
                 TryBridge(rv, outbox);
                 break;
@@ -241,11 +239,9 @@ public sealed partial class StandInServer
                     outbox.Add((rejected, Forward(m, ("fromDeviceId", me))));
                 EndRendezvous(rv, outbox);
                 break;
-            case "chat_signal" or "webrtc_answer" or "webrtc_ice" or "webrtc_offer" when inSession:
+            case "chat_signal" or "webrtc_answer" or "webrtc_ice" when inSession:
                 if (Online(rv!.Peer(me)) is { } chatPeer)
-                    outbox.Add((chatPeer, Forward(m, ("fromDeviceId", me), ("fromRole", rv.HostId == me ? "host" : "client"),
-                        ("stunHost", StunHost), ("stunPort", StunPort),
-                        ("samePublicNetwork", chatPeer.Ip == conn.Ip), ("punchDelayMs", 0))));
+                    outbox.Add((chatPeer, Forward(m, ("fromDeviceId", me), ("fromRole", rv.HostId == me ? "host" : "client"))));
                 break;
             case "quick_launch_browse_req" or "quick_launch_validate_req" or "quick_launch_start_req" or "quick_launch_cancel":
             {
@@ -285,24 +281,15 @@ public sealed partial class StandInServer
                 break;
             }
             case "extended_display_invite":
-            {
-                var inviteId = S(m, "inviteId");
+                // An online target gets the invite; an offline one is answered here.
                 if (Online(S(m, "targetDeviceId")) is { } invited)
-                {
-                    _invites[inviteId] = me;
-                    outbox.Add((invited, Forward(m, ("fromDeviceId", me), ("hostDeviceId", me))));
-                }
+                    outbox.Add((invited, Forward(m, ("fromDeviceId", me))));
                 else
                     outbox.Add((conn, new
                     {
-                        type = "extended_display_invite_reply", inviteId, targetDeviceId = NormalizeDeviceId(S(m, "targetDeviceId")),
+                        type = "extended_display_invite_reply", inviteId = S(m, "inviteId"), targetDeviceId = NormalizeDeviceId(S(m, "targetDeviceId")),
                         accepted = false, code = "PEER_OFFLINE", reason = "Target device is offline",
                     }));
-                break;
-            }
-            case "extended_display_invite_reply":
-                if (_invites.Remove(S(m, "inviteId"), out var inviter) && Online(inviter) is { } inviterConn)
-                    outbox.Add((inviterConn, Forward(m, ("targetDeviceId", me), ("targetDeviceName", _devices[me].CustomName ?? _devices[me].Name))));
                 break;
         }
         return null;
@@ -497,11 +484,9 @@ public sealed partial class StandInServer
                     if (r.MessageType == WebSocketMessageType.Close) return;
                     length += r.Count;
                 } while (!r.EndOfMessage && length < buffer.Length);
-                var peer = isHost ? pair.Client : pair.Host;
+                // Only binary batches are relayed; flow control is off, so no relay_ack text arrives.
                 if (r.MessageType == WebSocketMessageType.Binary)
-                    await RelaySendAsync(peer, buffer.AsMemory(0, length), WebSocketMessageType.Binary);
-                else if (!isHost && Encoding.UTF8.GetString(buffer, 0, length).Contains("\"relay_ack\""))
-                    await RelaySendAsync(peer, buffer.AsMemory(0, length), WebSocketMessageType.Text);
+                    await RelaySendAsync(isHost ? pair.Client : pair.Host, buffer.AsMemory(0, length), WebSocketMessageType.Binary);
             }
         }
         catch (Exception ex) when (ex is WebSocketException or IOException or OperationCanceledException) { }

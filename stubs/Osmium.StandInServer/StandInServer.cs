@@ -33,15 +33,12 @@ public sealed partial class StandInServer : IAsyncDisposable
     private readonly ConcurrentDictionary<string, string> _mailed = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<Dictionary<string, object?>> _announcements = new();
 
-    public int Port { get; private set; }
-    public Uri BaseUrl => new($"http://127.0.0.1:{Port}/");
+    private int Port { get; set; }
+    private Uri BaseUrl => new($"http://127.0.0.1:{Port}/");
     public Uri SignalingUrl => new($"ws://127.0.0.1:{Port}");
 
-    /// <summary>Answer of GET /api/auth/registration-config.</summary>
-    public bool RegistrationEnabled { get; set; } = true;
-
-    /// <summary>OAuth providers offered by /api/auth/oauth/providers.</summary>
-    public List<string> OAuthProviders { get; } = new() { "google" };
+    /// <summary>OAuth providers offered by /api/auth/oauth/providers; the stand-in plays each one.</summary>
+    private static readonly List<string> OAuthProviders = new() { "google" };
 
     /// <summary>The release GET /api/update reports (null: none).</summary>
     public (string Version, string Notes, string DownloadUrl)? LatestRelease { get; set; }
@@ -88,8 +85,7 @@ public sealed partial class StandInServer : IAsyncDisposable
 
     public static async Task Main(string[] args)
     {
-        int port = args.Length > 0 && int.TryParse(args[0], out var p) ? p
-            : int.TryParse(Environment.GetEnvironmentVariable("OSMIUM_STANDIN_PORT"), out var e) ? e : 8080;
+        int port = args.Length > 0 && int.TryParse(args[0], out var p) ? p : 8080;
         await using var server = await StartAsync(port);
         // Ctrl+C or SIGTERM stops the host (its console lifetime).
         await server._app.WaitForShutdownAsync();
@@ -118,12 +114,12 @@ public sealed partial class StandInServer : IAsyncDisposable
     }
 
     /// <summary>Adds an announcement served by /api/announcements/active and pushes it to every connected device.</summary>
-    public async Task<string> AddAnnouncementAsync(string title, string content, bool important = false, int closeDelaySec = 0)
+    public async Task<string> AddAnnouncementAsync(string title, string content)
     {
         var a = new Dictionary<string, object?>
         {
             ["id"] = NewId(8), ["title"] = title, ["content"] = content,
-            ["important"] = important, ["close_delay_sec"] = closeDelaySec,
+            ["important"] = false, ["close_delay_sec"] = 0,
             ["created_at"] = DateTimeOffset.UtcNow.ToString("o"),
         };
         List<(Conn, object)> outbox;

@@ -7,7 +7,7 @@
  *   - enumerations find nothing (no displays, GPUs, microphones or gamepads) and the capability
  *     probe reports no hardware encoder or decoder;
  *   - transports are real allocations with distinct handles and no candidates (this stand-in opens
- *     no sockets); their settings are kept; Osmium_DestroyTransport frees them;
+ *     no sockets); Osmium_DestroyTransport frees them;
  *   - connecting, punching, relaying, authenticating and starting a client or host session fail
  *     (no peer ever answers), so callers take their own error paths;
  *   - installs, uninstalls and the service modes report failure.
@@ -59,25 +59,11 @@ typedef struct {
 } OsmiumClientConfig;
 
 typedef struct {
-    int32_t kcp_interval_ms, kcp_min_rto_ms, kcp_wnd_size, swap_chain_buffer_count,
-        present_sync_mode, sw_decode_threads, host_gpu_zero_copy_encode, host_fec_mode,
-        host_capture_mode;
-} OsmiumAdvancedTuning;
-
-typedef struct {
     int closed;
-    int encryption;
-    int has_key;
     uint8_t key[32];
-    int kcp;
-    int punch_delay_ms;
-    int same_public_network;
-    int p2p_upgrade;
 } OsmiumTransport;
 
 static OsmiumLogFn g_log;
-static OsmiumAdvancedTuning g_tuning;
-static int g_nat_punch_conservative;
 
 static void log_line(const char *message)
 {
@@ -128,11 +114,7 @@ OSM_API void Osmium_Shutdown(void)
     g_log = NULL;
 }
 
-OSM_API void Osmium_SetAdvancedTuning(const OsmiumAdvancedTuning *tuning)
-{
-    if (tuning)
-        g_tuning = *tuning;
-}
+OSM_API void Osmium_SetAdvancedTuning(const void *tuning) { (void)tuning; }
 
 OSM_API int Osmium_EnumDisplays(void *displays, int max) { (void)displays; (void)max; return 0; }
 OSM_API int Osmium_EnumGpus(void *gpus, int max) { (void)gpus; (void)max; return 0; }
@@ -201,48 +183,27 @@ OSM_API void Osmium_DestroyTransport(void *transport)
     free(transport);
 }
 
-OSM_API void Osmium_SetTransportEncryption(void *transport, int enabled)
-{
-    OsmiumTransport *t = open_transport(transport);
-    if (t)
-        t->encryption = enabled != 0;
-}
-
 OSM_API int Osmium_SetTransportKey(void *transport, const uint8_t *key32)
 {
     OsmiumTransport *t = open_transport(transport);
     if (!t || !key32)
         return 0;
     memcpy(t->key, key32, sizeof t->key);
-    t->has_key = 1;
     return 1;
 }
 
-OSM_API void Osmium_SetTransportKcpEnabled(void *transport, int enabled)
-{
-    OsmiumTransport *t = open_transport(transport);
-    if (t)
-        t->kcp = enabled != 0;
-}
-
-OSM_API void Osmium_SetNatPunchConservative(int enabled) { g_nat_punch_conservative = enabled != 0; }
-
+/* Transport settings only shape traffic this stand-in never sends. */
+OSM_API void Osmium_SetTransportEncryption(void *transport, int enabled) { (void)transport; (void)enabled; }
+OSM_API void Osmium_SetTransportKcpEnabled(void *transport, int enabled) { (void)transport; (void)enabled; }
+OSM_API void Osmium_SetNatPunchConservative(int enabled) { (void)enabled; }
 OSM_API void Osmium_SetTransportPunchHint(void *transport, int delay_ms, int same_public_network)
 {
-    OsmiumTransport *t = open_transport(transport);
-    if (!t)
-        return;
-    t->punch_delay_ms = delay_ms;
-    t->same_public_network = same_public_network != 0;
+    (void)transport; (void)delay_ms; (void)same_public_network;
 }
-
 OSM_API void Osmium_ConfigureTransportP2pUpgrade(void *transport, int enabled, const char *stun_host,
     uint16_t stun_port, int initial_delay_ms, int interval_ms)
 {
-    OsmiumTransport *t = open_transport(transport);
-    (void)stun_host; (void)stun_port; (void)initial_delay_ms; (void)interval_ms;
-    if (t)
-        t->p2p_upgrade = enabled != 0;
+    (void)transport; (void)enabled; (void)stun_host; (void)stun_port; (void)initial_delay_ms; (void)interval_ms;
 }
 
 /* Without sockets no peer is ever reached: every attempt to connect fails at once. */

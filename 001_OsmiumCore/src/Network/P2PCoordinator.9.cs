@@ -7,8 +7,8 @@ using Osmium.Core.Services;
 
 namespace Osmium.Core.Network;
 
-// Members the other parts call that the first commit does not define. The host aux members are
-// the local functions of P2PCoordinator.5.cs (out of the build), made members.
+// Members the other parts call. The host aux members are the local functions of
+// P2PCoordinator.5.cs (kept out of the build), made members.
 public sealed partial class P2PCoordinator
 {
     private volatile bool _hasClientError;

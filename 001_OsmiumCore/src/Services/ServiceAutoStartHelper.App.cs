@@ -28,8 +28,8 @@ public static partial class ServiceAutoStartHelper
     private static readonly string[] StagedProfileFiles =
     {
         ServiceSessionFileName,
-        "osmium_identity.svc.json",
-        "osmium_settings.json",
+        SettingsService.ServiceIdentityFileName,
+        SettingsService.SettingsFileName,
         "privacy-wallpaper.jpg",
     };
 

@@ -15,9 +15,9 @@ namespace Osmium.Core.Services;
 /// </summary>
 public sealed class SettingsService
 {
-    private const string SettingsFileName = "osmium_settings.json";
+    internal const string SettingsFileName = "osmium_settings.json";
     private const string IdentityFileName = "osmium_identity.json";
-    private const string ServiceIdentityFileName = "osmium_identity.svc.json";
+    internal const string ServiceIdentityFileName = "osmium_identity.svc.json";
     private const int MaxRecentSessions = 20;
 
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };

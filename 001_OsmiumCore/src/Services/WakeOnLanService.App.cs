@@ -149,7 +149,17 @@ public static partial class WakeOnLanService
     private static List<NetworkInterface> GetWakeAdapters()
     {
         var result = new List<NetworkInterface>();
-        foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
+        NetworkInterface[] nics;
+        try
+        {
+            nics = NetworkInterface.GetAllNetworkInterfaces();
+        }
+        catch (NetworkInformationException)
+        {
+            nics = Array.Empty<NetworkInterface>();
+        }
+
+        foreach (var nic in nics)
         {
             if (nic.OperationalStatus != OperationalStatus.Up)
                 continue;

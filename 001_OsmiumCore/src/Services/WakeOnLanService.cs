@@ -28,32 +28,8 @@ public static partial class WakeOnLanService
     {
         var adapters = new List<(NetworkInterface Nic, string Mac, bool HasGateway)>();
         var broadcasts = new List<string>();
-        NetworkInterface[] nics;
-        try
+        foreach (var nic in GetWakeAdapters())
         {
-            nics = NetworkInterface.GetAllNetworkInterfaces();
-        }
-        catch (NetworkInformationException)
-        {
-            nics = Array.Empty<NetworkInterface>();
-        }
-
-        foreach (var nic in nics)
-        {
-            if (nic.OperationalStatus != OperationalStatus.Up)
-                continue;
-            if (nic.NetworkInterfaceType is not (NetworkInterfaceType.Ethernet
-                or NetworkInterfaceType.GigabitEthernet
-                or NetworkInterfaceType.FastEthernetT
-                or NetworkInterfaceType.FastEthernetFx
-                or NetworkInterfaceType.Ethernet3Megabit
-                or NetworkInterfaceType.Wireless80211))
-                continue;
-
-            byte[] mac = nic.GetPhysicalAddress().GetAddressBytes();
-            if (mac.Length != 6 || mac.All(b => b == 0))
-                continue;
-
             IPInterfaceProperties props;
             try
             {
@@ -89,7 +65,7 @@ public static partial class WakeOnLanService
 
             bool hasGateway = props.GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork
                                                                && !g.Address.Equals(IPAddress.Any));
-            adapters.Add((nic, FormatMac(mac), hasGateway));
+            adapters.Add((nic, FormatMac(nic.GetPhysicalAddress().GetAddressBytes()), hasGateway));
         }
 
         var ordered = adapters
@@ -211,7 +187,7 @@ public static partial class WakeOnLanService
         try
         {
             using var key = OpenAdapterKey(interfaceId, writable: false);
-            return key?.GetValue("*WakeOnMagicPacket") is { } v
+            return key?.GetValue(MagicPacketKeyword) is { } v
                    && string.Equals(Convert.ToString(v, CultureInfo.InvariantCulture), "1", StringComparison.Ordinal);
         }
         catch (Exception)

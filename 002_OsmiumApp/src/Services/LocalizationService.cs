@@ -34,8 +34,6 @@ public static class LocalizationService
         return CultureInfo.CurrentUICulture.Name.StartsWith("zh", StringComparison.OrdinalIgnoreCase) ? "zh-CN" : "en-US";
     }
 
-    public static string GetCurrentLanguage() => ActiveLanguage;
-
     public static string GetString(string key) =>
         _strings.TryGetValue(key, out var value) ? value : key;
 

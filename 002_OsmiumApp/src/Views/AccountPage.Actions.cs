@@ -175,15 +175,8 @@ public sealed partial class AccountPage
             AvatrImage.ProfilePicture = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri("ms-appx:///Assets/icon.png"));
 
             // Only a base64 data URI is decoded; anything else keeps the default icon.
-            int comma = dataUri?.IndexOf(";base64,", StringComparison.Ordinal) ?? -1;
-            if (!string.IsNullOrWhiteSpace(dataUri) && dataUri.StartsWith("data:", StringComparison.Ordinal) && comma > 0)
+            if (!string.IsNullOrWhiteSpace(dataUri) && await QuickLaunchPage.DecodeDataUriToBitmapAsync(dataUri) is { } bitmap)
             {
-                byte[] bytes = Convert.FromBase64String(dataUri[(comma + 8)..]);
-                using var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
-                await stream.WriteAsync(System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeBufferExtensions.AsBuffer(bytes));
-                stream.Seek(0);
-                var bitmap = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
-                await bitmap.SetSourceAsync(stream);
                 AvatrImage.ProfilePicture = bitmap;
                 StartAvatarLoadedFadeInAnimation(animate: true);
             }

@@ -94,22 +94,9 @@ public sealed partial class AccountPage : Page
             return;
         _appliedQrAvatarUri = null;
         QrScannedAvatarHost.Background = null;
-        int comma = dataUri?.IndexOf(";base64,", StringComparison.Ordinal) ?? -1;
-        if (string.IsNullOrWhiteSpace(dataUri) || !dataUri.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase) || comma < 0)
+        if (string.IsNullOrWhiteSpace(dataUri) || await QuickLaunchPage.DecodeDataUriToBitmapAsync(dataUri) is not { } bitmap)
             return;
-        try
-        {
-            byte[] bytes = Convert.FromBase64String(dataUri[(comma + 8)..]);
-            using var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
-            await stream.WriteAsync(System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeBufferExtensions.AsBuffer(bytes));
-            stream.Seek(0);
-            var bitmap = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
-            await bitmap.SetSourceAsync(stream);
-            QrScannedAvatarHost.Background = new Microsoft.UI.Xaml.Media.ImageBrush { ImageSource = bitmap };
-            _appliedQrAvatarUri = dataUri;
-        }
-        catch (FormatException)
-        {
-        }
+        QrScannedAvatarHost.Background = new Microsoft.UI.Xaml.Media.ImageBrush { ImageSource = bitmap };
+        _appliedQrAvatarUri = dataUri;
     }
 }

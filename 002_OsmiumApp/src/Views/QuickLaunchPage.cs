@@ -1648,7 +1648,7 @@ namespace Osmium.App.Views
             }
         }
 
-        private static async Task<BitmapImage?> DecodeDataUriToBitmapAsync(string dataUri)
+        internal static async Task<BitmapImage?> DecodeDataUriToBitmapAsync(string dataUri)
         {
             if (string.IsNullOrWhiteSpace(dataUri)) return null;
             int comma = dataUri.IndexOf(',');
