@@ -9,16 +9,14 @@ public sealed class TwoFaRequiredData
 }
 
 /// <summary>
-/// Reply of login, registration, recovery login, 2FA verification and login-key sign-in.
-/// HasEmail and HasPassword default to true, as in AccountPasswordSetData.
+/// Reply of GET /api/account/status and of the lock/unlock confirmations; the session replies
+/// below carry the same fields. HasEmail and HasPassword default to true, as in
+/// AccountPasswordSetData.
 /// </summary>
-public sealed class AccountLoginSessionData
+public class AccountStatusData
 {
     [JsonPropertyName("user_id")]
     public string UserId { get; set; } = string.Empty;
-
-    [JsonPropertyName("device_id")]
-    public string DeviceId { get; set; } = string.Empty;
 
     [JsonPropertyName("email")]
     public string Email { get; set; } = string.Empty;
@@ -43,6 +41,24 @@ public sealed class AccountLoginSessionData
 
     [JsonPropertyName("two_fa_enabled")]
     public bool TwoFaEnabled { get; set; }
+
+    [JsonPropertyName("account_status")]
+    public string AccountStatus { get; set; } = string.Empty;
+
+    [JsonPropertyName("locked")]
+    public bool Locked { get; set; }
+
+    [JsonPropertyName("locked_at")]
+    public string? LockedAt { get; set; }
+}
+
+/// <summary>
+/// Reply of login, registration, recovery login, 2FA verification and login-key sign-in.
+/// </summary>
+public sealed class AccountLoginSessionData : AccountStatusData
+{
+    [JsonPropertyName("device_id")]
+    public string DeviceId { get; set; } = string.Empty;
 
     [JsonPropertyName("stoken")]
     public string Stoken { get; set; } = string.Empty;
@@ -55,51 +71,15 @@ public sealed class AccountLoginSessionData
 
     [JsonPropertyName("ltoken_expires_in")]
     public long LtokenExpiresIn { get; set; }
-
-    [JsonPropertyName("account_status")]
-    public string AccountStatus { get; set; } = string.Empty;
-
-    [JsonPropertyName("locked")]
-    public bool Locked { get; set; }
-
-    [JsonPropertyName("locked_at")]
-    public string? LockedAt { get; set; }
 }
 
 /// <summary>
 /// Reply of POST /api/auth/ltoken (X-SToken): the session state without the Stoken.
 /// </summary>
-public sealed class AccountLtokenIssueData
+public sealed class AccountLtokenIssueData : AccountStatusData
 {
-    [JsonPropertyName("user_id")]
-    public string UserId { get; set; } = string.Empty;
-
     [JsonPropertyName("device_id")]
     public string DeviceId { get; set; } = string.Empty;
-
-    [JsonPropertyName("email")]
-    public string Email { get; set; } = string.Empty;
-
-    [JsonPropertyName("recovery_email")]
-    public string RecoveryEmail { get; set; } = string.Empty;
-
-    [JsonPropertyName("username")]
-    public string Username { get; set; } = string.Empty;
-
-    [JsonPropertyName("avatar_data")]
-    public string? AvatarData { get; set; }
-
-    [JsonPropertyName("has_email")]
-    public bool HasEmail { get; set; } = true;
-
-    [JsonPropertyName("has_recovery_email")]
-    public bool HasRecoveryEmail { get; set; }
-
-    [JsonPropertyName("has_password")]
-    public bool HasPassword { get; set; } = true;
-
-    [JsonPropertyName("two_fa_enabled")]
-    public bool TwoFaEnabled { get; set; }
 
     [JsonPropertyName("ltoken")]
     public string Ltoken { get; set; } = string.Empty;
@@ -107,57 +87,6 @@ public sealed class AccountLtokenIssueData
     /// <summary>Ltoken lifetime in seconds; 0 or less means no local expiry.</summary>
     [JsonPropertyName("expires_in")]
     public long ExpiresIn { get; set; }
-
-    [JsonPropertyName("account_status")]
-    public string AccountStatus { get; set; } = string.Empty;
-
-    [JsonPropertyName("locked")]
-    public bool Locked { get; set; }
-
-    [JsonPropertyName("locked_at")]
-    public string? LockedAt { get; set; }
-}
-
-/// <summary>
-/// Reply of GET /api/account/status and of the lock/unlock confirmations.
-/// </summary>
-public sealed class AccountStatusData
-{
-    [JsonPropertyName("user_id")]
-    public string UserId { get; set; } = string.Empty;
-
-    [JsonPropertyName("email")]
-    public string Email { get; set; } = string.Empty;
-
-    [JsonPropertyName("recovery_email")]
-    public string RecoveryEmail { get; set; } = string.Empty;
-
-    [JsonPropertyName("username")]
-    public string Username { get; set; } = string.Empty;
-
-    [JsonPropertyName("avatar_data")]
-    public string? AvatarData { get; set; }
-
-    [JsonPropertyName("has_email")]
-    public bool HasEmail { get; set; } = true;
-
-    [JsonPropertyName("has_recovery_email")]
-    public bool HasRecoveryEmail { get; set; }
-
-    [JsonPropertyName("has_password")]
-    public bool HasPassword { get; set; } = true;
-
-    [JsonPropertyName("two_fa_enabled")]
-    public bool TwoFaEnabled { get; set; }
-
-    [JsonPropertyName("account_status")]
-    public string AccountStatus { get; set; } = string.Empty;
-
-    [JsonPropertyName("locked")]
-    public bool Locked { get; set; }
-
-    [JsonPropertyName("locked_at")]
-    public string? LockedAt { get; set; }
 }
 
 public sealed class AccountProfileUpdateData
