@@ -178,7 +178,7 @@ public sealed class AccountService : IDisposable
     public Uri ResolveServiceUri(string relativeOrAbsoluteUrl)
     {
         var serviceBase = GetServiceBaseUri();
-        if (Uri.TryCreate(relativeOrAbsoluteUrl, UriKind.Absolute, out var absolute))
+        if (Uri.TryCreate(relativeOrAbsoluteUrl, UriKind.Absolute, out var absolute) && !absolute.IsFile)
         {
             if (string.Equals(absolute.Scheme, serviceBase.Scheme, StringComparison.OrdinalIgnoreCase) &&
                 string.Equals(absolute.Host, serviceBase.Host, StringComparison.OrdinalIgnoreCase) &&
