@@ -11,6 +11,7 @@ public sealed partial class StandInServer
     private readonly Dictionary<string, string> _recoveryTokens = new(); // token -> user id
     private readonly Dictionary<string, Flow> _qrFlows = new();
     private readonly Dictionary<string, Flow> _oauthFlows = new();
+    private readonly Dictionary<string, Challenge> _challenges = new();
 
     private sealed class Flow
     {
@@ -19,10 +20,22 @@ public sealed partial class StandInServer
         public string State = "pending";
         public string Provider = "";
         public string? BindUserId;       // OAuth bind flows
+        public string? ScannedBy;        // QR flows: the account of the phone that scanned
         public DevInfo? Login;           // the device that asked to be signed in
         public Dictionary<string, object?>? Session;
         public string? TwoFaToken;
         public int FailCode;
+        public DateTimeOffset Expires = DateTimeOffset.UtcNow.AddMinutes(5);
+    }
+
+    /// <summary>A send-code call held behind a captcha until its page is solved.</summary>
+    private sealed class Challenge
+    {
+        public string Id = NewId(16);
+        public string Secret = NewToken();
+        public bool Solved;
+        public Req Held = null!;
+        public Func<Req, Reply> Call = null!;
         public DateTimeOffset Expires = DateTimeOffset.UtcNow.AddMinutes(5);
     }
 
@@ -121,6 +134,7 @@ public sealed partial class StandInServer
             if (!_twoFaPending.TryGetValue(r.Str("two_fa_token"), out var pending) || !_accounts.TryGetValue(pending.UserId, out var a))
                 return Fail(3020, 401);
             if (!VerifyTotp(a.TwoFaSecret, r.Str("code"))) return Fail(3019, 401);
+            if (a.Locked) return Fail(2005, 423);
             _twoFaPending.Remove(r.Str("two_fa_token"));
             return Ok(Login(a, pending.Login, r.Out, "two_fa_login"));
         });
@@ -129,6 +143,7 @@ public sealed partial class StandInServer
             var key = r.Str("login_key");
             var a = _accounts.Values.FirstOrDefault(a => a.LoginKeys.Any(k => key.Length > 0 && (string?)k["key"] == key));
             if (a is null) return Fail(2019, 401);
+            if (a.Locked) return Fail(2005, 423);
             a.LoginKeys.First(k => (string?)k["key"] == key)["last_used_at"] = NowMs;
             return Ok(Login(a, r.Dev, r.Out, "login_key_login"));
         });
@@ -169,7 +184,7 @@ public sealed partial class StandInServer
             if (a.RecoveryEmail.Length > 0) channels.Add(new { channel = "recovery", masked = Mask(a.RecoveryEmail) });
             return Ok(new { recovery_token = token, expires_in = 600, channels });
         });
-        Map(app, "POST", "/api/auth/reset-password/send-code", false, r =>
+        Map(app, "POST", "/api/auth/reset-password/send-code", false, Challenged(r =>
         {
             if (!_recoveryTokens.TryGetValue(r.Str("recovery_token"), out var uid) || !_accounts.TryGetValue(uid, out var a)) return Fail(3021, 401);
             var address = r.Str("channel") == "recovery" ? a.RecoveryEmail : a.Email;
@@ -177,7 +192,7 @@ public sealed partial class StandInServer
             if (!SameText(address, r.Str("confirm_email"))) return Fail(2008);
             Mail(address, "reset-password", a.Id);
             return Ok(new { expires_in = 600 });
-        });
+        }));
         Map(app, "POST", "/api/auth/reset-password/confirm", false, r =>
         {
             if (!_recoveryTokens.TryGetValue(r.Str("recovery_token"), out var uid) || !_accounts.TryGetValue(uid, out var a)) return Fail(3021, 401);
@@ -188,14 +203,14 @@ public sealed partial class StandInServer
             _recoveryTokens.Remove(r.Str("recovery_token"));
             return Ok();
         });
-        Map(app, "POST", "/api/auth/recovery-login/send-code", false, r =>
+        Map(app, "POST", "/api/auth/recovery-login/send-code", false, Challenged(r =>
         {
             if (!_recoveryTokens.TryGetValue(r.Str("recovery_token"), out var uid) || !_accounts.TryGetValue(uid, out var a)) return Fail(3021, 401);
             if (a.RecoveryEmail.Length == 0) return Fail(2020);
             if (!SameText(a.RecoveryEmail, r.Str("confirm_email"))) return Fail(2008);
             Mail(a.RecoveryEmail, "recovery-login", a.Id);
             return Ok(new { expires_in = 600 });
-        });
+        }));
         Map(app, "POST", "/api/auth/recovery-login/confirm", false, r =>
         {
             if (!_recoveryTokens.TryGetValue(r.Str("recovery_token"), out var uid) || !_accounts.TryGetValue(uid, out var a)) return Fail(3021, 401);
@@ -207,8 +222,7 @@ public sealed partial class StandInServer
         // ---------------------------------------------------------------- QR login
         Map(app, "POST", "/api/auth/qr/create", false, r =>
         {
-            // No phone ever scans the code here, so the flow stays pending until it is cancelled or expires.
-            var f = new Flow { Expires = DateTimeOffset.UtcNow.AddMinutes(2) };
+            var f = new Flow { Login = r.Dev, Expires = DateTimeOffset.UtcNow.AddMinutes(2) };
             _qrFlows[f.Id] = f;
             return Ok(new
             {
@@ -222,13 +236,77 @@ public sealed partial class StandInServer
             if (!_qrFlows.TryGetValue(r.Str("qr_id"), out var f) || f.Secret != r.Header("X-QR-Poll-Secret")) return Fail(3013, 404);
             if (f.State == "cancelled") return Fail(3016, 410);
             if (f.Expires <= DateTimeOffset.UtcNow) return Fail(3011, 410);
-            return Ok(new { state = f.State, expires_in = (int)(f.Expires - DateTimeOffset.UtcNow).TotalSeconds });
+            var scanner = f.ScannedBy is { } uid ? _accounts.GetValueOrDefault(uid) : null;
+            var reply = Ok(new
+            {
+                state = f.State, expires_in = (int)(f.Expires - DateTimeOffset.UtcNow).TotalSeconds,
+                username = scanner?.Username, avatar_data = scanner?.AvatarData, session = f.Session,
+            });
+            // Once the desktop has shown the scan, it waits for the phone to confirm; a confirmed
+            // session is handed out once.
+            if (f.State == "scanned") f.State = "awaiting_confirm";
+            else if (f.State == "confirmed") _qrFlows.Remove(f.Id);
+            return reply;
         });
         Map(app, "POST", "/api/auth/qr/cancel", false, r =>
         {
             if (!_qrFlows.TryGetValue(r.Str("qr_id"), out var f) || f.Secret != r.Header("X-QR-Poll-Secret")) return Fail(3013, 404);
             f.State = "cancelled";
             return Ok();
+        });
+        // The phone's side: a signed-in device scans the QR id, then confirms, which signs the
+        // desktop that created it into the phone's account.
+        Map(app, "POST", "/api/account/qr/scan", true, r =>
+        {
+            if (!_qrFlows.TryGetValue(r.Str("qr_id"), out var f) || f.Expires <= DateTimeOffset.UtcNow) return Fail(3012, 404);
+            if (f.State != "pending") return Fail(3014, 409);
+            f.State = "scanned";
+            f.ScannedBy = r.Account.Id;
+            return Ok();
+        });
+        Map(app, "POST", "/api/account/qr/confirm", true, r =>
+        {
+            if (!_qrFlows.TryGetValue(r.Str("qr_id"), out var f) || f.Expires <= DateTimeOffset.UtcNow) return Fail(3012, 404);
+            if (f.State is not ("scanned" or "awaiting_confirm") || f.ScannedBy != r.Account.Id) return Fail(3014, 409);
+            if (r.Account.Locked) return Fail(2005, 423);
+            f.Session = Login(r.Account, f.Login!, r.Out, "qr_login");
+            f.State = "confirmed";
+            return Ok();
+        });
+
+        // ---------------------------------------------------------------- captcha challenges
+        // A send-code start is held behind a challenge (see Challenged); its page has one button.
+        app.MapGet("/captcha", (HttpContext ctx) =>
+        {
+            var id = Uri.EscapeDataString(ctx.Request.Query["challenge_id"].ToString());
+            return Results.Content("<!doctype html><html><body><p>Security check</p>" +
+                $"<form method=\"post\" action=\"/captcha/submit?challenge_id={id}\"><button type=\"submit\">I am not a robot</button></form>" +
+                "</body></html>", "text/html");
+        });
+        app.MapPost("/captcha/submit", (HttpContext ctx) =>
+        {
+            lock (_gate)
+            {
+                if (!_challenges.TryGetValue(ctx.Request.Query["challenge_id"].ToString(), out var c) || c.Expires <= DateTimeOffset.UtcNow)
+                    return Results.Text("Unknown or expired check.", "text/plain", Encoding.UTF8, 404);
+                c.Solved = true;
+            }
+            return Results.Redirect("/api/auth/result");
+        });
+        app.MapGet("/api/auth/result", () => Results.Text("Verified. You can close this window.", "text/plain"));
+        Map(app, "GET", "/api/auth/challenge/status", false, r =>
+        {
+            if (!_challenges.TryGetValue(r.Str("challenge_id"), out var c) || c.Secret != r.Header("X-Challenge-Secret")) return Fail(3002, 404);
+            if (c.Expires <= DateTimeOffset.UtcNow)
+            {
+                _challenges.Remove(c.Id);
+                return Fail(3001, 410);
+            }
+            if (!c.Solved) return new Reply(202, true, 101, new { state = "pending" });
+            // Solved: the held call is carried out now, once, and its answer is the poll's.
+            _challenges.Remove(c.Id);
+            c.Held.Out = r.Out;
+            return c.Call(c.Held);
         });
 
         // ---------------------------------------------------------------- OAuth (the stand-in is also the provider)
@@ -280,7 +358,7 @@ public sealed partial class StandInServer
             if (r.Raw("avatar_data") is { } avatar) r.Account.AvatarData = avatar.Length == 0 ? null : avatar;
             return Ok(new { username = r.Account.Username, avatar_data = r.Account.AvatarData });
         });
-        Map(app, "POST", "/api/account/email/send-code", true, r =>
+        Map(app, "POST", "/api/account/email/send-code", true, Challenged(r =>
         {
             var a = r.Account;
             var newEmail = r.Str("new_email");
@@ -290,7 +368,7 @@ public sealed partial class StandInServer
             if (FindByEmail(newEmail) is not null) return Fail(2003, 409);
             Mail(newEmail, "email", a.Id + newEmail);
             return Ok(new { expires_in = 600 });
-        });
+        }));
         Map(app, "POST", "/api/account/email/confirm", true, r =>
         {
             var a = r.Account;
@@ -300,7 +378,7 @@ public sealed partial class StandInServer
             a.Email = newEmail;
             return Ok(new { email = a.Email, has_email = true, has_password = a.Password is not null });
         });
-        Map(app, "POST", "/api/account/recovery-email/send-code", true, r =>
+        Map(app, "POST", "/api/account/recovery-email/send-code", true, Challenged(r =>
         {
             var a = r.Account;
             var recovery = r.Str("recovery_email");
@@ -311,7 +389,7 @@ public sealed partial class StandInServer
             if (_accounts.Values.Any(o => o != a && (SameText(o.Email, recovery) || SameText(o.RecoveryEmail, recovery)))) return Fail(2021, 409);
             Mail(recovery, "recovery-email", a.Id + recovery);
             return Ok(new { expires_in = 600 });
-        });
+        }));
         Map(app, "POST", "/api/account/recovery-email/confirm", true, r =>
         {
             var a = r.Account;
@@ -320,7 +398,7 @@ public sealed partial class StandInServer
             a.RecoveryEmail = r.Str("recovery_email");
             return Ok(new { has_recovery_email = true, recovery_email = a.RecoveryEmail });
         });
-        Map(app, "POST", "/api/account/recovery-email/remove/send-code", true, r =>
+        Map(app, "POST", "/api/account/recovery-email/remove/send-code", true, Challenged(r =>
         {
             var a = r.Account;
             if (a.RecoveryEmail.Length == 0) return Fail(2020);
@@ -329,7 +407,7 @@ public sealed partial class StandInServer
             if (!SameText(a.Email, address) && !SameText(a.RecoveryEmail, address)) return Fail(2008);
             Mail(address, "recovery-email-remove", a.Id);
             return Ok(new { expires_in = 600 });
-        });
+        }));
         Map(app, "POST", "/api/account/recovery-email/remove/confirm", true, r =>
         {
             var a = r.Account;
@@ -338,7 +416,7 @@ public sealed partial class StandInServer
             a.RecoveryEmail = "";
             return Ok(new { has_recovery_email = false, recovery_email = "" });
         });
-        Map(app, "POST", "/api/account/password/send-code", true, r => MailToAccount(r, "password"));
+        Map(app, "POST", "/api/account/password/send-code", true, Challenged(r => MailToAccount(r, "password")));
         Map(app, "POST", "/api/account/password/confirm", true, r =>
         {
             var password = r.Raw("new_password") ?? "";
@@ -347,7 +425,7 @@ public sealed partial class StandInServer
             r.Account.Password = password;
             return Ok(new { has_email = r.Account.Email.Length > 0, has_password = true, profile_complete = r.Account.Email.Length > 0 });
         });
-        Map(app, "POST", "/api/account/lock/send-code", true, r => r.Account.Locked ? Fail(2005, 423) : MailToAccount(r, "lock"));
+        Map(app, "POST", "/api/account/lock/send-code", true, Challenged(r => r.Account.Locked ? Fail(2006, 409) : MailToAccount(r, "lock")));
         Map(app, "POST", "/api/account/lock/confirm", true, r =>
         {
             if (!TakeCode("lock", r.Account.Id, r.Str("code"))) return Fail(1006);
@@ -355,7 +433,7 @@ public sealed partial class StandInServer
             r.Account.LockedAt = NowIso;
             return Ok(Profile(r.Account));
         });
-        Map(app, "POST", "/api/account/unlock/send-code", true, r => !r.Account.Locked ? Fail(2007) : MailToAccount(r, "unlock"));
+        Map(app, "POST", "/api/account/unlock/send-code", true, Challenged(r => !r.Account.Locked ? Fail(2007) : MailToAccount(r, "unlock")));
         Map(app, "POST", "/api/account/unlock/confirm", true, r =>
         {
             if (!TakeCode("unlock", r.Account.Id, r.Str("code"))) return Fail(1006);
@@ -415,7 +493,7 @@ public sealed partial class StandInServer
             keys = r.Account.LoginKeys.Select(k => k.Where(kv => kv.Key != "key").ToDictionary()).ToList(),
             max_keys = 10,
         }));
-        Map(app, "POST", "/api/account/login-keys/send-code", true, r => MailToAccount(r, "login-key"));
+        Map(app, "POST", "/api/account/login-keys/send-code", true, Challenged(r => MailToAccount(r, "login-key")));
         Map(app, "POST", "/api/account/login-keys/create", true, r =>
         {
             if (r.Account.LoginKeys.Count >= 10) return Fail(4022);
@@ -495,14 +573,41 @@ public sealed partial class StandInServer
             : null));
     }
 
+    /// <summary>
+    /// A locked account is refused at every sign-in but recovery login, which proves the same
+    /// mail access an unlock code does and so is the way back in to unlock.
+    /// </summary>
     private Reply LoginOrTwoFa(Account a, DevInfo dev, List<(Conn, object)> outbox, string method)
     {
+        if (a.Locked)
+            return Fail(2005, 423);
         if (a.TwoFaSecret is null)
             return Ok(Login(a, dev, outbox, method));
         var token = NewToken();
         _twoFaPending[token] = (a.Id, dev);
         return Fail(102, 200, new { two_fa_token = token });
     }
+
+    /// <summary>
+    /// Holds a send-code call behind a captcha: the start is answered 202 with code 100 and a
+    /// challenge, and the call runs when the challenge's poll finds its page solved. Caller holds _gate.
+    /// </summary>
+    private Func<Req, Reply> Challenged(Func<Req, Reply> call) => r =>
+    {
+        var held = new Req
+        {
+            Body = r.Body.ValueKind == JsonValueKind.Undefined ? default : r.Body.Clone(),
+            Http = new DefaultHttpContext(), Ip = r.Ip, Account = r.Account, Session = r.Session,
+        };
+        held.Http.Request.QueryString = r.Http.Request.QueryString;
+        var c = new Challenge { Held = held, Call = call };
+        _challenges[c.Id] = c;
+        return new Reply(202, false, 100, new
+        {
+            challenge_id = c.Id, challenge_secret = c.Secret, expires_in = (int)(c.Expires - DateTimeOffset.UtcNow).TotalSeconds,
+            captcha_url = $"/captcha?challenge_id={c.Id}", poll_url = $"/api/auth/challenge/status?challenge_id={c.Id}",
+        });
+    };
 
     private Reply MailToAccount(Req r, string purpose)
     {
@@ -560,7 +665,12 @@ public sealed partial class StandInServer
                 _accounts[owner.Id] = owner;
             }
             var reply = LoginOrTwoFa(owner, f.Login!, outbox, "oauth_" + f.Provider);
-            if (reply.Code == 102)
+            if (!reply.Ok && reply.Code != 102)
+            {
+                f.State = "failed";
+                f.FailCode = reply.Code;
+            }
+            else if (reply.Code == 102)
             {
                 f.State = "two_fa_required";
                 f.TwoFaToken = _twoFaPending.Last(p => p.Value.UserId == owner.Id).Key;

@@ -1,3 +1,6 @@
+using System.Net.Http.Json;
+using System.Text.RegularExpressions;
+using Osmium.Core.Models;
 using Osmium.Core.Services;
 
 namespace Osmium.Tests;
@@ -117,5 +120,93 @@ public class AccountTests
         server.ExpireLtokens();
         Assert.True((await engine.AccountService.GetAccountStatusAsync()).Ok);
         Assert.NotEqual(before, engine.AccountService.CurrentLtoken);
+    }
+
+    /// <summary>
+    /// What the captcha window does: opens the challenge's page, presses its one button (the POST
+    /// its form makes), then polls for the held call's answer.
+    /// </summary>
+    private static async Task<AccountApiResult<AccountOtpSentData>> SolveCaptchaAsync(AccountService account, AccountChallengeInfo challenge)
+    {
+        using var http = new HttpClient();
+        string page = await http.GetStringAsync(account.ResolveServiceUri(challenge.CaptchaUrl));
+        string action = Regex.Match(page, "<form[^>]*action=\"([^\"]+)\"").Groups[1].Value;
+        (await http.PostAsync(account.ResolveServiceUri(action), null)).EnsureSuccessStatusCode();
+        return await account.PollChallengeAsync<AccountOtpSentData>(challenge.PollUrl, challenge.ChallengeSecret);
+    }
+
+    [Fact]
+    public async Task ASendCode_WaitsForTheCaptcha_ThenTheMailedCodeConfirmsTheChange()
+    {
+        await using var server = await StartServerAsync();
+        using var engine = TestHost.CreateEngine(TestHost.NewDataDirectory(), server);
+        var account = engine.AccountService;
+        await RegisterAsync(engine, server, "captcha@example.test", "Secret-123");
+
+        var start = await account.StartSetPasswordSendCodeAsync("captcha@example.test");
+        Assert.True(start.RequiresCaptcha);
+        var challenge = start.Challenge!;
+        Assert.True((await account.PollChallengeAsync<AccountOtpSentData>(challenge.PollUrl, challenge.ChallengeSecret)).IsPending);
+        var wrongSecret = await account.PollChallengeAsync<AccountOtpSentData>(challenge.PollUrl, "not-the-secret");
+        Assert.False(wrongSecret.Ok || wrongSecret.IsPending);
+
+        Assert.True((await SolveCaptchaAsync(account, challenge)).Ok);
+        Assert.True((await account.ConfirmSetPasswordAsync(server.LastMailedCode("captcha@example.test")!, "Changed-456")).Ok);
+        Assert.True((await account.LogoutAsync()).Ok);
+        Assert.True(await SignInAsync(engine, "captcha@example.test", "Changed-456"));
+    }
+
+    [Fact]
+    public async Task QrSignIn_CompletesAfterThePhoneScansAndConfirms()
+    {
+        await using var server = await StartServerAsync();
+        using var phone = TestHost.CreateEngine(TestHost.NewDataDirectory(), server);
+        await RegisterAsync(phone, server, "qr@example.test", "Secret-123");
+        using var desktop = TestHost.CreateEngine(TestHost.NewDataDirectory(), server);
+        var account = desktop.AccountService;
+        var qr = (await account.CreateQrLoginAsync()).Data!;
+
+        using var http = new HttpClient();
+        async Task PhoneAsync(string step)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, account.ResolveServiceUri("/api/account/qr/" + step))
+            {
+                Content = JsonContent.Create(new { qr_id = qr.QrId }),
+            };
+            request.Headers.Add("X-LToken", phone.AccountService.CurrentLtoken);
+            (await http.SendAsync(request)).EnsureSuccessStatusCode();
+        }
+
+        await PhoneAsync("scan");
+        Assert.Equal("scanned", (await account.PollQrLoginStatusAsync(qr.PollUrl, qr.PollSecret)).Data!.State);
+        await PhoneAsync("confirm");
+        var confirmed = (await account.PollQrLoginStatusAsync(qr.PollUrl, qr.PollSecret)).Data!;
+        Assert.Equal("confirmed", confirmed.State);
+        account.ApplyLoginSession(confirmed.Session!.Email, confirmed.Session);
+        Assert.True(account.IsLoggedIn);
+        Assert.Equal("qr@example.test", account.CurrentEmail);
+        Assert.True((await account.GetAccountStatusAsync()).Ok);
+    }
+
+    [Fact]
+    public async Task ALockedAccount_CannotSignIn_UntilItIsUnlocked()
+    {
+        await using var server = await StartServerAsync();
+        using var engine = TestHost.CreateEngine(TestHost.NewDataDirectory(), server);
+        var account = engine.AccountService;
+        await RegisterAsync(engine, server, "lock@example.test", "Secret-123");
+        Assert.True((await SolveCaptchaAsync(account, (await account.SendLockCodeAsync("lock@example.test")).Challenge!)).Ok);
+        Assert.True((await account.ConfirmLockAsync(server.LastMailedCode("lock@example.test")!)).Ok);
+        Assert.True(account.IsLocked);
+
+        using var other = TestHost.CreateEngine(TestHost.NewDataDirectory(), server);
+        var refused = await other.AccountService.StartLoginAsync("lock@example.test", "Secret-123");
+        Assert.False(refused.Ok);
+        Assert.Equal("Account is currently locked", other.AccountService.FormatFriendlyError(refused.Code, refused.HttpStatusCode));
+
+        Assert.True((await SolveCaptchaAsync(account, (await account.SendUnlockCodeAsync("lock@example.test")).Challenge!)).Ok);
+        Assert.True((await account.ConfirmUnlockAsync(server.LastMailedCode("lock@example.test")!)).Ok);
+        Assert.False(account.IsLocked);
+        Assert.True(await SignInAsync(other, "lock@example.test", "Secret-123"));
     }
 }
