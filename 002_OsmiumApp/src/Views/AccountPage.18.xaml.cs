@@ -190,10 +190,22 @@ public sealed partial class AccountPage : Page
                             terminalError = acc.FormatFriendlyError(-3);
                         finishedByPoll = true;
                         break;
+                    case "failed":
+                        terminalError = acc.FormatFriendlyError(OsmiumErrorCode.OAuthFailed);
+                        finishedByPoll = true;
+                        break;
+                    case "expired":
+                        terminalError = acc.FormatFriendlyError(OsmiumErrorCode.OAuthExpired);
+                        finishedByPoll = true;
+                        break;
                 }
 
                 break;
             }
+
+            // Hide must run on the UI thread, so it is queued through the page's dispatcher.
+            if (finishedByPoll)
+                DispatcherQueue.TryEnqueue(() => dlg.Hide());
         }, ct);
 
         ContentDialogResult dr;
@@ -367,10 +379,21 @@ public sealed partial class AccountPage : Page
 
                         finishedByPoll = true;
                         break;
+                    case "failed":
+                        terminalError = acc.FormatFriendlyError(OsmiumErrorCode.OAuthFailed);
+                        finishedByPoll = true;
+                        break;
+                    case "expired":
+                        terminalError = acc.FormatFriendlyError(OsmiumErrorCode.OAuthExpired);
+                        finishedByPoll = true;
+                        break;
                 }
 
                 break;
             }
+
+            if (finishedByPoll)
+                DispatcherQueue.TryEnqueue(() => dlg.Hide());
         }, ct);
 
         try
