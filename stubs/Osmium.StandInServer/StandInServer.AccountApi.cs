@@ -428,7 +428,7 @@ public sealed partial class StandInServer
         Map(app, "POST", "/api/account/lock/send-code", true, Challenged(r => r.Account.Locked ? Fail(2006, 409) : MailToAccount(r, "lock")));
         Map(app, "POST", "/api/account/lock/confirm", true, r =>
         {
-            if (!TakeCode("lock", r.Account.Id, r.Str("code"))) return Fail(1006);
+            if (!TakeCode("lock", r.Account.Id, r.Str("code"))) return Fail(3008);
             r.Account.Locked = true;
             r.Account.LockedAt = NowIso;
             return Ok(Profile(r.Account));
@@ -436,7 +436,7 @@ public sealed partial class StandInServer
         Map(app, "POST", "/api/account/unlock/send-code", true, Challenged(r => !r.Account.Locked ? Fail(2007) : MailToAccount(r, "unlock")));
         Map(app, "POST", "/api/account/unlock/confirm", true, r =>
         {
-            if (!TakeCode("unlock", r.Account.Id, r.Str("code"))) return Fail(1006);
+            if (!TakeCode("unlock", r.Account.Id, r.Str("code"))) return Fail(3008);
             r.Account.Locked = false;
             r.Account.LockedAt = null;
             return Ok(Profile(r.Account));
