@@ -104,6 +104,8 @@ public sealed partial class MainWindow : Window
 
     public void NavigateToRemoteConnect() => NavigateTo(typeof(RemoteConnectPage), null);
 
+    public void NavigateToQuickLaunch() => NavigateTo(typeof(QuickLaunchPage), null);
+
     public void NavigateToGamepadMapper() => NavigateTo(typeof(GamepadMapperPage), null);
 
     public void NavigateToSettings(string? tab) => NavigateTo(typeof(SettingsPage), tab);
@@ -225,7 +227,7 @@ public sealed partial class MainWindow : Window
                 NavigateToRemoteConnect();
                 break;
             case "QuickLaunch":
-                NavigateTo(typeof(QuickLaunchPage), null);
+                NavigateToQuickLaunch();
                 break;
             case "Gamepad":
                 NavigateToGamepadMapper();

@@ -632,6 +632,11 @@ public sealed partial class GamepadMapperPage : Page
         Tag_lefttrigger.Text = GetBindingText("lefttrigger");
         Tag_righttrigger.Text = GetBindingText("righttrigger");
 
+        Tag_dpup.Text = GetBindingText("dpup");
+        Tag_dpdown.Text = GetBindingText("dpdown");
+        Tag_dpleft.Text = GetBindingText("dpleft");
+        Tag_dpright.Text = GetBindingText("dpright");
+
         Tag_back.Text = GetBindingText("back");
         Tag_guide.Text = GetBindingText("guide");
         Tag_start.Text = GetBindingText("start");

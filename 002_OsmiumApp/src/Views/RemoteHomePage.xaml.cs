@@ -750,6 +750,11 @@ public sealed partial class RemoteHomePage : Page
         App.MainWindowInstance?.NavigateToRemoteConnect();
     }
 
+    private void GoToQuickLaunch_Click(object sender, RoutedEventArgs e)
+    {
+        App.MainWindowInstance?.NavigateToQuickLaunch();
+    }
+
     private void GoToGamepad_Click(object sender, RoutedEventArgs e)
     {
         App.MainWindowInstance?.NavigateToGamepadMapper();

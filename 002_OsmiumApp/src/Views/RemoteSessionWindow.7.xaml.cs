@@ -359,11 +359,11 @@ public sealed partial class RemoteSessionWindow : Microsoft.UI.Xaml.Window
 
         // Mouse
         MenuSubMouse = new MenuFlyoutSubItem();
-        MouseModeControllerMenuItem = new RadioMenuFlyoutItem();
+        MouseModeControllerMenuItem = new RadioMenuFlyoutItem { Tag = "0" };
         MouseModeControllerMenuItem.Click += MouseModeMenuItem_Click;
-        MouseModeVirtualMenuItem = new RadioMenuFlyoutItem();
+        MouseModeVirtualMenuItem = new RadioMenuFlyoutItem { Tag = "1" };
         MouseModeVirtualMenuItem.Click += MouseModeMenuItem_Click;
-        MouseModeSmartMenuItem = new RadioMenuFlyoutItem();
+        MouseModeSmartMenuItem = new RadioMenuFlyoutItem { Tag = "2" };
         MouseModeSmartMenuItem.Click += MouseModeMenuItem_Click;
         ReleaseCursorLockMenuItem = new MenuFlyoutItem();
         ReleaseCursorLockMenuItem.Click += ReleaseCursorLockItem_Click;
@@ -421,11 +421,11 @@ public sealed partial class RemoteSessionWindow : Microsoft.UI.Xaml.Window
         OsdToggleMenuItem = new ToggleMenuFlyoutItem();
         OsdToggleMenuItem.Click += OsdToggleMenuItem_Click;
         MenuSubOsdDetail = new MenuFlyoutSubItem();
-        OsdDetailCompactMenuItem = new RadioMenuFlyoutItem();
+        OsdDetailCompactMenuItem = new RadioMenuFlyoutItem { Tag = "0" };
         OsdDetailCompactMenuItem.Click += OsdDetailMenuItem_Click;
-        OsdDetailStandardMenuItem = new RadioMenuFlyoutItem();
+        OsdDetailStandardMenuItem = new RadioMenuFlyoutItem { Tag = "1" };
         OsdDetailStandardMenuItem.Click += OsdDetailMenuItem_Click;
-        OsdDetailDetailedMenuItem = new RadioMenuFlyoutItem();
+        OsdDetailDetailedMenuItem = new RadioMenuFlyoutItem { Tag = "2" };
         OsdDetailDetailedMenuItem.Click += OsdDetailMenuItem_Click;
         MenuSubOsdDetail.Items.Add(OsdDetailCompactMenuItem);
         MenuSubOsdDetail.Items.Add(OsdDetailStandardMenuItem);

@@ -139,6 +139,12 @@ public sealed partial class RemoteSessionWindow
                 return AuxTransferRejectReason.None;
             }
 
+            // The host's desktop wallpaper, kept for the device page, is taken as it comes.
+            if (type == AuxTransferType.DesktopWallpaper)
+            {
+                return AuxTransferRejectReason.None;
+            }
+
             // Any other transfer type is refused.
             if (type != AuxTransferType.FileBatch)
             {
