@@ -444,7 +444,7 @@ public sealed partial class StandInServer
         Map(app, "POST", "/api/account/delete", true, r =>
         {
             var a = r.Account;
-            if (!r.Bool("confirm")) return Fail(1001);
+            if (!r.Bool("confirm")) return Fail(1011);
             if (CheckPassword(a, r.Raw("password")) is { } bad) return bad;
             foreach (var s in _sessions.Values.Where(s => s.UserId == a.Id).ToList())
                 _sessions.Remove(s.Stoken);
@@ -514,7 +514,7 @@ public sealed partial class StandInServer
         Map(app, "GET", "/api/account/devices", true, r => Ok(new { devices = AccountDevices(r.Account.Id), max_devices = 1000 }));
         Map(app, "POST", "/api/account/devices/remove", true, r =>
         {
-            if (!_devices.TryGetValue(NormalizeDeviceId(r.Str("device_id")), out var d) || d.UserId != r.Account.Id) return Fail(2004, 404);
+            if (!_devices.TryGetValue(NormalizeDeviceId(r.Str("device_id")), out var d) || d.UserId != r.Account.Id) return Fail(1013, 404);
             d.UserId = null;
             foreach (var s in _sessions.Values.Where(s => s.DeviceId == d.Id).ToList())
                 _sessions.Remove(s.Stoken);
@@ -529,7 +529,7 @@ public sealed partial class StandInServer
         });
         Map(app, "POST", "/api/account/devices/rename", true, r =>
         {
-            if (!_devices.TryGetValue(NormalizeDeviceId(r.Str("device_id")), out var d) || d.UserId != r.Account.Id) return Fail(2004, 404);
+            if (!_devices.TryGetValue(NormalizeDeviceId(r.Str("device_id")), out var d) || d.UserId != r.Account.Id) return Fail(1013, 404);
             d.CustomName = r.Str("custom_name").Length == 0 ? null : r.Str("custom_name");
             QueueDevicesSync(r.Out, r.Account.Id);
             return Ok(new { devices = AccountDevices(r.Account.Id), max_devices = 1000 });
@@ -544,9 +544,9 @@ public sealed partial class StandInServer
         }));
         Map(app, "POST", "/api/account/quick-launch/apps", true, r =>
         {
-            if (!_devices.TryGetValue(NormalizeDeviceId(r.Str("device_id")), out var d) || d.UserId != r.Account.Id) return Fail(2004, 404);
+            if (!_devices.TryGetValue(NormalizeDeviceId(r.Str("device_id")), out var d) || d.UserId != r.Account.Id) return Fail(1013, 404);
             if (r.Str("name").Length == 0 || r.Str("exe_path").Length == 0) return Fail(1001);
-            if (r.Account.QuickLaunchApps.Count >= 100) return Fail(4022);
+            if (r.Account.QuickLaunchApps.Count >= 100) return Fail(4020);
             var app = new Dictionary<string, object?>
             {
                 ["id"] = NewId(8), ["device_id"] = d.Id, ["name"] = r.Str("name"),
@@ -558,13 +558,13 @@ public sealed partial class StandInServer
         });
         Map(app, "POST", "/api/account/quick-launch/apps/delete", true, r =>
         {
-            if (r.Account.QuickLaunchApps.RemoveAll(a => (string?)a["id"] == r.Str("app_id")) == 0) return Fail(2004, 404);
+            if (r.Account.QuickLaunchApps.RemoveAll(a => (string?)a["id"] == r.Str("app_id")) == 0) return Fail(4019, 404);
             QueueQuickLaunchSync(r);
             return Ok();
         });
         Map(app, "GET", "/api/account/blacklist", true, r => Ok(new { items = r.Account.Blacklist }));
         Map(app, "POST", "/api/account/blacklist/remove", true, r =>
-            r.Account.Blacklist.RemoveAll(b => (string?)b["blocked_user_id"] == r.Str("blocked_user_id")) > 0 ? Ok() : Fail(2004, 404));
+            r.Account.Blacklist.RemoveAll(b => (string?)b["blocked_user_id"] == r.Str("blocked_user_id")) > 0 ? Ok() : Fail(1013, 404));
 
         // ---------------------------------------------------------------- app-level endpoints
         Map(app, "GET", "/api/announcements/active", false, _ => Ok(new { announcements = _announcements.ToList() }));
@@ -708,7 +708,7 @@ public sealed partial class StandInServer
     {
         var action = r.Str("action").ToLowerInvariant();
         var requester = _devices.GetValueOrDefault(r.Session.DeviceId);
-        if (!_devices.TryGetValue(NormalizeDeviceId(r.Str("device_id")), out var target) || target.UserId != r.Account.Id) return Fail(2004, 404);
+        if (!_devices.TryGetValue(NormalizeDeviceId(r.Str("device_id")), out var target) || target.UserId != r.Account.Id) return Fail(1013, 404);
         if (target.Id == r.Session.DeviceId) return Fail(4008);
         var result = new Dictionary<string, object?>
         {

@@ -72,7 +72,7 @@ public sealed partial class StandInServer
                 }
                 catch (Exception ex) when (ex is JsonException or InvalidOperationException or KeyNotFoundException)
                 {
-                    outbox.Add((conn, new { type = "error", code = "BAD_MESSAGE", message = ex.Message }));
+                    outbox.Add((conn, new { type = "error", code = 4010 /* SignalingProtocolError */, message = ex.Message }));
                 }
                 replaced?.Ws.Abort();
                 await SendAllAsync(outbox);
@@ -202,7 +202,7 @@ public sealed partial class StandInServer
                 TryBridge(rv, outbox);
                 break;
             case "connect_challenge" or "connect_auth" or "connect_auth_verified":
-                outbox.Add((conn, new { type = "error", code = "SESSION_NOT_FOUND", message = "Unknown session", sessionId = S(m, "sessionId") }));
+                outbox.Add((conn, new { type = "error", code = 1013 /* NotFound */, message = "Unknown session", sessionId = S(m, "sessionId") }));
                 break;
             case "bridge_candidates" when inSession:
                 StoreCandidates(rv!, me, m);
@@ -252,6 +252,7 @@ public sealed partial class StandInServer
                     outbox.Add((conn, new
                     {
                         type = type[..^4] + "_res", requestId = S(m, "requestId"), requesterDeviceId = me, ok = false,
+                        code = target?.Conn is null ? 4006 : 2001, // DeviceOffline, Forbidden
                         reason = target?.Conn is null ? "Target device is offline" : "Target device is not on this account",
                     }));
                 break;
@@ -288,7 +289,7 @@ public sealed partial class StandInServer
                     outbox.Add((conn, new
                     {
                         type = "extended_display_invite_reply", inviteId = S(m, "inviteId"), targetDeviceId = NormalizeDeviceId(S(m, "targetDeviceId")),
-                        accepted = false, code = "PEER_OFFLINE", reason = "Target device is offline",
+                        accepted = false, code = 4006 /* DeviceOffline */, reason = "Target device is offline",
                     }));
                 break;
         }
@@ -319,17 +320,19 @@ public sealed partial class StandInServer
         var target = _devices.GetValueOrDefault(NormalizeDeviceId(S(m, "targetDeviceId")));
         var controllerUser = UserOfLtoken(S(m, "ltoken")) ?? conn.UserId;
         var hostUser = target?.Conn?.UserId;
-        string? Reject(string code, string reason)
+        // Codes are the project's OsmiumErrorCode numbers.
+        string? Reject(int code, string reason)
         {
             outbox.Add((conn, new { type = "connect_reject", sessionId, code, reason }));
             return null;
         }
-        if (sessionId.Length != 32 || _rendezvous.ContainsKey(sessionId)) { Reject("BAD_SESSION", "Invalid session id"); return; }
-        if (target?.Conn is null) { Reject("PEER_OFFLINE", "Target device is offline"); return; }
-        if (target.Id == conn.DeviceId) { Reject("SELF_CONNECT", "Cannot connect to this device"); return; }
+        if (sessionId.Length != 32) { Reject(4010, "Invalid session id"); return; } // SignalingProtocolError
+        if (_rendezvous.ContainsKey(sessionId)) { Reject(4009, "Session id already in use"); return; } // DuplicateSession
+        if (target?.Conn is null) { Reject(4006, "Target device is offline"); return; } // DeviceOffline
+        if (target.Id == conn.DeviceId) { Reject(4008, "Cannot connect to this device"); return; } // SelfConnect
         if (hostUser is not null && controllerUser is not null &&
             _accounts.GetValueOrDefault(hostUser)?.Blacklist.Any(b => (string?)b["blocked_user_id"] == controllerUser) == true)
-        { Reject("BLACKLISTED", "You are blocked by the owner of this device"); return; }
+        { Reject(2011, "You are blocked by the owner of this device"); return; } // BlacklistedByHost
 
         bool sameAccount = B(m, "sameAccountConnect") && controllerUser is not null && controllerUser == hostUser;
         var rv = new Rendezvous

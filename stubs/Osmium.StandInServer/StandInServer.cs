@@ -87,6 +87,19 @@ public sealed partial class StandInServer : IAsyncDisposable
     {
         int port = args.Length > 0 && int.TryParse(args[0], out var p) ? p : 8080;
         await using var server = await StartAsync(port);
+        // A second argument names a JSON file read here, at start: {"announcements": [{"title",
+        // "content", "important", "close_delay_sec"}, ...], "release": {"version", "notes", "download_url"}}.
+        if (args.Length > 1)
+        {
+            using var content = JsonDocument.Parse(File.ReadAllText(args[1]));
+            var root = content.RootElement;
+            if (root.TryGetProperty("announcements", out var list))
+                foreach (var a in list.EnumerateArray())
+                    await server.AddAnnouncementAsync(S(a, "title"), S(a, "content"), B(a, "important"),
+                        a.TryGetProperty("close_delay_sec", out var delay) ? delay.GetInt32() : 0);
+            if (root.TryGetProperty("release", out var release) && release.ValueKind == JsonValueKind.Object)
+                server.LatestRelease = (S(release, "version"), S(release, "notes"), S(release, "download_url"));
+        }
         // Ctrl+C or SIGTERM stops the host (its console lifetime).
         await server._app.WaitForShutdownAsync();
     }
@@ -114,12 +127,12 @@ public sealed partial class StandInServer : IAsyncDisposable
     }
 
     /// <summary>Adds an announcement served by /api/announcements/active and pushes it to every connected device.</summary>
-    public async Task<string> AddAnnouncementAsync(string title, string content)
+    public async Task<string> AddAnnouncementAsync(string title, string content, bool important = false, int closeDelaySec = 0)
     {
         var a = new Dictionary<string, object?>
         {
             ["id"] = NewId(8), ["title"] = title, ["content"] = content,
-            ["important"] = false, ["close_delay_sec"] = 0,
+            ["important"] = important, ["close_delay_sec"] = closeDelaySec,
             ["created_at"] = DateTimeOffset.UtcNow.ToString("o"),
         };
         List<(Conn, object)> outbox;

@@ -1,3 +1,4 @@
+using Osmium.Core.Models;
 using Osmium.Core.Network;
 
 namespace Osmium.Tests;
@@ -32,10 +33,14 @@ public class ConnectTests
     public async Task ConnectToAnOfflineDevice_IsRefused()
     {
         await using var pair = await EnginePair.StartAsync("offline@example.test");
+        var rejected = new TaskCompletionSource<ConnectRejectEventArgs>();
+        pair.A.Signaling.ConnectRejected += e => rejected.TrySetResult(e);
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        var (ok, message) = await pair.A.Coordinator.ConnectToRemoteAsync("987654321", "123456", cts.Token);
+        var (ok, _) = await pair.A.Coordinator.ConnectToRemoteAsync("987654321", "123456", cts.Token);
         Assert.False(ok);
-        Assert.Contains("offline", message);
+        // The refusal's numeric code, as the coordinator reads it.
+        Assert.True(int.TryParse((await rejected.Task).Code, out var code));
+        Assert.Equal(OsmiumErrorCode.DeviceOffline, code);
     }
 
     [Fact]
