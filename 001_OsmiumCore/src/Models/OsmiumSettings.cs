@@ -18,8 +18,6 @@ public sealed class OsmiumSettings
     // Hosting
     public bool AllowRemoteControl { get; set; } = true;
     public bool RequireApprovalDialog { get; set; }
-    public bool AllowRemoteClipboard { get; set; } = true;
-    public bool AllowRemoteFileTransfer { get; set; } = true;
     public int HostDisplayIndex { get; set; }
     /// <summary>0x0 means the display's native size.</summary>
     public int HostMaxWidth { get; set; }
@@ -46,9 +44,6 @@ public sealed class OsmiumSettings
     public bool HostPopupWindowOnConnect { get; set; }
     public bool HostPopupWindowOnlyNonSameAccount { get; set; }
     public bool HostLockWindowDuringRemote { get; set; }
-    public int HostInboundMaxFileTransferMb { get; set; } = 256;
-    public int HostInboundMaxClipboardMb { get; set; } = 16;
-    public int HostInboundMaxClipboardFilesMb { get; set; } = 256;
 
     // Network
     /// <summary>Blank means the built-in server (see SignalingClient.NormalizeServerUrl).</summary>

@@ -236,7 +236,6 @@ namespace Osmium.Core.Network
                         Convert.ToBase64String(hostPubKeyDer),
                         Convert.ToBase64String(authNonce),
                         transportEncryption,
-                        webrtcSupported: true,
                         relayOnly: relayOnly);
 
                     string? stunHost;
@@ -952,7 +951,7 @@ namespace Osmium.Core.Network
                         null);
 #else
                     // The block above was written against another AuxTransferChannel API; this is
-                    // the same wiring with the members that exist (from P2PCoordinator.5.cs).
+                    // the wiring of P2PCoordinator.5.cs, whose handlers are built in P2PCoordinator.9.cs.
                     var aux = new AuxTransferChannel(false, SendHostAuxData, _log, reliableTunnel);
                     aux.GetHostAllowsFileTransfer = IsHostFileTransferAllowed;
                     aux.ValidateIncomingTransfer = GetHostAuxRejectReason;

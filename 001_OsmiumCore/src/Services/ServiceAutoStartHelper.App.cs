@@ -299,10 +299,7 @@ public static partial class ServiceAutoStartHelper
         {
             string profileDir = GetServiceProfileDirectory();
             Directory.CreateDirectory(profileDir);
-            string destination = Path.Combine(profileDir, fileName);
-            string temp = destination + ".tmp";
-            File.Copy(sourcePath, temp, overwrite: true);
-            File.Move(temp, destination, overwrite: true);
+            File.Copy(sourcePath, Path.Combine(profileDir, fileName), overwrite: true);
         }
         catch (IOException)
         {

@@ -37,18 +37,12 @@ public static partial class ServiceAutoStartHelper
         }
     }
 
-    /// <summary>
-    /// Writes the service host's session blob into the profile directory, through a temporary
-    /// file so the service never reads a half-written one.
-    /// </summary>
+    /// <summary>Writes the service host's session blob into the profile directory.</summary>
     public static void WriteServiceSessionBytes(byte[] cipher)
     {
         string dir = GetServiceProfileDirectory();
         Directory.CreateDirectory(dir);
-        string path = Path.Combine(dir, ServiceSessionFileName);
-        string temp = path + ".tmp";
-        File.WriteAllBytes(temp, cipher);
-        File.Move(temp, path, overwrite: true);
+        File.WriteAllBytes(Path.Combine(dir, ServiceSessionFileName), cipher);
     }
 
     public static void RemoveServiceSessionFile()

@@ -129,10 +129,7 @@ public sealed class SettingsService
     {
         lock (_saveLock)
         {
-            Settings.SessionProfiles = new Dictionary<string, RemoteSessionProfile>(Settings.SessionProfiles)
-            {
-                [DeviceIdentity.NormalizeDeviceId(deviceId)] = profile
-            };
+            Settings.SessionProfiles[DeviceIdentity.NormalizeDeviceId(deviceId)] = profile;
         }
 
         SaveSettings();
@@ -147,10 +144,7 @@ public sealed class SettingsService
     {
         lock (_saveLock)
         {
-            Settings.SessionWindowSizes = new Dictionary<string, RemoteSessionWindowSize>(Settings.SessionWindowSizes)
-            {
-                [DeviceIdentity.NormalizeDeviceId(deviceId)] = size
-            };
+            Settings.SessionWindowSizes[DeviceIdentity.NormalizeDeviceId(deviceId)] = size;
         }
 
         SaveSettings();
@@ -158,8 +152,7 @@ public sealed class SettingsService
 
     /// <summary>
     /// Moves the device to the top of the recent list under the given name, keeping its remark.
-    /// The list keeps the newest 20. Each change replaces the list, so a reader enumerating the old
-    /// one is not disturbed.
+    /// The list keeps the newest 20.
     /// </summary>
     public void RecordRecentSession(string deviceId, string name)
     {
@@ -169,20 +162,18 @@ public sealed class SettingsService
 
         lock (_saveLock)
         {
-            var old = Settings.RecentSessions;
-            var existing = old.FirstOrDefault(r => IsSameDevice(r, normalized));
-            var record = new RecentSessionRecord
+            var recent = Settings.RecentSessions;
+            var existing = recent.FirstOrDefault(r => IsSameDevice(r, normalized));
+            recent.RemoveAll(r => IsSameDevice(r, normalized));
+            recent.Insert(0, new RecentSessionRecord
             {
                 DeviceId = normalized,
                 Alias = name ?? string.Empty,
                 Remark = existing?.Remark,
                 LastConnectedAt = DateTimeOffset.UtcNow
-            };
-            Settings.RecentSessions = old
-                .Where(r => !IsSameDevice(r, normalized))
-                .Prepend(record)
-                .Take(MaxRecentSessions)
-                .ToList();
+            });
+            if (recent.Count > MaxRecentSessions)
+                recent.RemoveRange(MaxRecentSessions, recent.Count - MaxRecentSessions);
         }
 
         SaveSettings();
@@ -205,9 +196,7 @@ public sealed class SettingsService
         var normalized = DeviceIdentity.NormalizeDeviceId(deviceId);
         lock (_saveLock)
         {
-            Settings.RecentSessions = Settings.RecentSessions
-                .Where(r => !IsSameDevice(r, normalized))
-                .ToList();
+            Settings.RecentSessions.RemoveAll(r => IsSameDevice(r, normalized));
         }
 
         SaveSettings();
@@ -217,7 +206,7 @@ public sealed class SettingsService
     {
         lock (_saveLock)
         {
-            Settings.RecentSessions = new List<RecentSessionRecord>();
+            Settings.RecentSessions.Clear();
         }
 
         SaveSettings();
@@ -259,17 +248,11 @@ public sealed class SettingsService
         }
     }
 
-    /// <summary>
-    /// Writes a temporary file and moves it over the target, so a reader never sees half a file.
-    /// </summary>
     private void Write<T>(string path, T value)
     {
         lock (_saveLock)
         {
-            var json = JsonSerializer.Serialize(value, JsonOptions);
-            var tempPath = path + ".tmp";
-            File.WriteAllText(tempPath, json);
-            File.Move(tempPath, path, overwrite: true);
+            File.WriteAllText(path, JsonSerializer.Serialize(value, JsonOptions));
         }
     }
 }
