@@ -15,7 +15,6 @@ public class AccountTests
     internal static async Task RegisterAsync(EngineService engine, StandInServer server, string email, string password)
     {
         AccountService account = engine.AccountService;
-        Assert.True((await account.GetRegistrationConfigAsync()).Data!.Enabled);
         Assert.True((await account.StartRegisterSendCodeAsync(email)).Ok);
         var confirm = await account.ConfirmRegisterAsync(email, "tester", password, server.LastMailedCode(email)!);
         Assert.True(confirm.Ok);

@@ -1,20 +1,21 @@
 using Osmium.Core.Models;
+using Osmium.Core.Network;
 
 namespace Osmium.Tests;
+
+using StandInServer = Osmium.StandInServer.StandInServer;
 
 public class EngineTests
 {
     [Fact]
-    public void Initialize_StartsTheEngineAndReadsBackWhatItReports()
+    public async Task Initialize_StartsTheEngine_AndRegistersThisDeviceWithSignaling()
     {
-        using var engine = TestHost.CreateEngine(TestHost.NewDataDirectory(), server: null);
+        await using var server = await StandInServer.StartAsync(0, _ => { });
+        using var engine = TestHost.CreateEngine(TestHost.NewDataDirectory(), server);
 
         Assert.True(engine.Initialize());
-        Assert.Empty(engine.Displays);
-        Assert.Empty(engine.Gpus);
-        engine.RefreshHardwareInfo();
-        Assert.Equal(0, engine.Capabilities.HasHardwareDecoder);
-        Assert.Equal(0, engine.Capabilities.HasHardwareEncoder);
+        await TestHost.WaitUntilAsync(() => engine.Signaling.State == SignalingConnectionState.Connected);
+        Assert.Matches("^[1-9][0-9]{8}$", engine.SettingsService.Identity.DeviceId);
     }
 
     [Fact]
