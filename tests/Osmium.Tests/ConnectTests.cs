@@ -39,7 +39,7 @@ public class ConnectTests
         var (ok, _) = await pair.A.Coordinator.ConnectToRemoteAsync("987654321", "123456", cts.Token);
         Assert.False(ok);
         // The refusal's numeric code, as the coordinator reads it.
-        Assert.True(int.TryParse((await rejected.Task).Code, out var code));
+        Assert.True(int.TryParse((await rejected.Task.WaitAsync(TimeSpan.FromSeconds(5))).Code, out var code));
         Assert.Equal(OsmiumErrorCode.DeviceOffline, code);
     }
 
