@@ -5,11 +5,14 @@ namespace Osmium.Tests;
 
 public class ConnectTests
 {
-    [Fact]
-    public async Task ConnectByIdAndCode_ReachesTheHostsIncomingHandler_AndEndsOnTheEnginesErrorPath()
+    [Theory]
+    [InlineData(false, TransportRoutes.Direct)]
+    [InlineData(true, TransportRoutes.CloudRelay)]
+    public async Task ConnectByIdAndCode_WithTheHostsApproval_EstablishesTheSessionOnBothSides(bool relayOnly, int route)
     {
-        await using var pair = await EnginePair.StartAsync("connect@example.test");
+        await using var pair = await EnginePair.StartAsync($"connect{route}@example.test");
         var (a, b) = (pair.A, pair.B);
+        a.SettingsService.Settings.RelayOnly = relayOnly;
         b.SettingsService.Settings.RequireApprovalDialog = true;
         var asked = new TaskCompletionSource<IncomingConnectEventArgs>();
         b.Coordinator.ConfirmIncomingConnectionAsync = args =>
@@ -18,15 +21,15 @@ public class ConnectTests
             return Task.FromResult(true);
         };
 
-        string code = b.SettingsService.Identity.TemporaryAccessCode;
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-        var (ok, message) = await a.Coordinator.ConnectToRemoteAsync(pair.IdOf(b), code, cts.Token);
+        var window = await SessionWindowStandIn.ConnectAsync(a, b);
 
-        var incoming = await asked.Task.WaitAsync(TimeSpan.FromSeconds(5));
-        Assert.Equal(pair.IdOf(a), incoming.ClientDeviceId);
-        Assert.False(ok);
-        Assert.False(string.IsNullOrWhiteSpace(message));
-        Assert.False(b.Coordinator.IsHostStreaming);
+        Assert.Equal(pair.IdOf(a), (await asked.Task).ClientDeviceId);
+        Assert.Equal(route, window.Args.TransportRoute);
+        Assert.Equal(route, window.Host.TransportRoute);
+        Assert.True(b.Coordinator.IsHostStreaming);
+        Assert.True(a.Coordinator.IsClientSessionActive);
+        window.Close();
+        Assert.True((await window.Connect).Success);
     }
 
     [Fact]
