@@ -1,3 +1,4 @@
+using Osmium.Core.Models;
 using Osmium.Core.Network;
 using Osmium.Core.Services;
 
@@ -143,6 +144,7 @@ public class SessionTests
             pair.IdOf(b), b.SettingsService.Identity.TemporaryAccessCode, CancellationToken.None);
         Assert.False(ok);
         var reject = await refusal.Task.WaitAsync(TimeSpan.FromSeconds(1));
+        Assert.Equal(OsmiumErrorCode.BlacklistedByHost.ToString(), reject.Code);
         Assert.Equal(c.Signaling.NormalizeRemoteLimitRejectForController(reject).Message, message);
     }
 }
