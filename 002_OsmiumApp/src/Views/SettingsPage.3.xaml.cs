@@ -393,8 +393,9 @@ namespace Osmium.App.Views
                 var name = string.IsNullOrWhiteSpace(dev.DeviceName) ? dev.FormattedDeviceId : dev.DeviceName;
 #if !OSMIUM_OTHER_VERSION
                 // The row handlers are the context classes of SettingsPage.UpdatesAndRecoverySection and
-                // .YouAndDevicesSections (rename and power dialogs, remove device); the lambdas under
-                // OSMIUM_OTHER_VERSION call account-service members that exist nowhere.
+                // .YouAndDevicesSections (rename and power dialogs, remove device); under
+                // OSMIUM_OTHER_VERSION, the sidebar and rename lambdas repeat them and the power and
+                // sign-out lambdas call account-service members that exist nowhere.
                 var rowContext = new DeviceRowContext { page = this, capturedDevForRename = dev, capturedIsSelf = isSelf, capturedLabel = name + " - " + dev.FormattedDeviceId, targetId = dev.DeviceId, capturedNormForSignOut = norm };
                 var powerContext = new PowerContext { capturedPowerDev = dev, sidebarContext = new SidebarToggleContext { capturedNormId = norm, rowContext = rowContext } };
 #endif
