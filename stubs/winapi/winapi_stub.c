@@ -16,6 +16,8 @@
  *   in-memory clipboard per process, which one caller at a time may open, holding a memory block
  *   per format, with a sequence number that grows on each write (EmptyClipboard,
  *   SetClipboardData). A global handle is a block with its size in front of the data.
+ * - user32.dll GetForegroundWindow, which WindowsFileClipboard asks before it requests the peer's
+ *   copied files: always another program's window, never the remote session window.
  * Built on non-Windows hosts only, as crypt32.dll.so, kernel32.dll.so, user32.dll.so and
  * shell32.dll.so (see stubs/engine/OsmiumEngine.targets).
  */
@@ -259,6 +261,13 @@ int DestroyWindow(void *window)
 {
     free(window);
     return window != NULL;
+}
+
+/* The user works in another program: a handle no window of this process has. */
+void *GetForegroundWindow(void)
+{
+    static char other_program;
+    return &other_program;
 }
 
 /* CF_HDROP: a DROPFILES header (pFiles offset, ..., fWide) and UTF-16 paths, each ending in 0,

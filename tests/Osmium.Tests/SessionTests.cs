@@ -4,6 +4,8 @@ using Osmium.Core.Services;
 
 namespace Osmium.Tests;
 
+using StandInServer = Osmium.StandInServer.StandInServer;
+
 /// <summary>
 /// A running session between two engines: chat, the aux channel, and each way it ends. The
 /// controller's window is <see cref="SessionWindowStandIn"/>.
@@ -76,6 +78,32 @@ public class SessionTests
         Assert.Equal(text, await clipboard.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         window.Close();
         Assert.True((await window.Connect).Success);
+    }
+
+    [Fact]
+    public async Task AFileCopiedOnEitherSide_ReachesTheOtherSidesClipboard_EachSideInItsOwnProcess()
+    {
+        await using var server = await StandInServer.StartAsync(0, _ => { });
+        using (var account = TestHost.CreateEngine(TestHost.NewDataDirectory(), server))
+            await AccountTests.RegisterAsync(account, server, "files@example.test", "Secret-123");
+        using var host = await PeerProcess.StartAsync(server, "files@example.test", "Secret-123");
+        using var controller = await PeerProcess.StartAsync(server, "files@example.test", "Secret-123");
+        await controller.AskAsync($"connect\t{host.Ready[0]}\t{host.Ready[1]}");
+
+        foreach (var (from, to) in new[] { (controller, host), (host, controller) })
+        {
+            string source = NewFile($"copied-{Guid.NewGuid():N}.bin", 60_000);
+            await from.AskAsync("copy\t" + source);
+            var deadline = DateTime.UtcNow.AddSeconds(20);
+            string[] files;
+            while ((files = await to.AskAsync("clipboard")).All(f => Path.GetFileName(f) != Path.GetFileName(source)))
+            {
+                Assert.True(DateTime.UtcNow < deadline, "the copied file did not reach the other clipboard");
+                await Task.Delay(200);
+            }
+            Assert.NotEqual(source, Assert.Single(files));
+            Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(files[0]));
+        }
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using Osmium.Core.Interop;
+using Osmium.Core.Models;
 using Osmium.Core.Network;
 using Osmium.Core.Services;
 
@@ -7,9 +8,11 @@ namespace Osmium.Tests;
 
 /// <summary>
 /// What RemoteSessionWindow (WinUI, not run here) does through NativeMethods for one session: the
-/// aux channel as RemoteSessionWindow.xaml.cs sets it up, Osmium_StartClientEmbedded, the session
-/// confirm on OnStarted, and on close Osmium_StopClientEmbedded. Installed as the coordinator's
-/// LaunchRemoteSessionAsync, whose task ends when the "window" closes.
+/// aux channel with its file clipboard and the host's file policy, Osmium_StartClientEmbedded,
+/// the session confirm on OnStarted, the feature config, and on close OnClientHandleReady(0) and
+/// Osmium_StopClientEmbedded. Installed as the coordinator's LaunchRemoteSessionAsync, whose task
+/// ends when the "window" closes. Left out: the incoming-transfer check (ValidateIncomingTransfer),
+/// writing received text and images to the clipboard, video, input and every control.
 /// </summary>
 internal sealed class SessionWindowStandIn
 {
@@ -20,6 +23,7 @@ internal sealed class SessionWindowStandIn
     private OsmiumHostEndedDelegate? _endedDel;
     private OsmiumEmbeddedClientAuxDataDelegate? _auxDataDel;
     private nint _clientHandle;
+    private volatile bool _hostAllowsFileTransfer;
 
     private SessionWindowStandIn(EngineService engine, RemoteSessionLaunchArgs args)
     {
@@ -40,28 +44,41 @@ internal sealed class SessionWindowStandIn
     /// </summary>
     public static async Task<SessionWindowStandIn> ConnectAsync(EngineService controller, EngineService host)
     {
-        var opened = InstallOn(controller);
         var hostStarted = new TaskCompletionSource<HostSessionActiveInfo>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var established = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         Action<HostSessionActiveInfo> onHost = info => hostStarted.TrySetResult(info);
-        Action<string, long> onEstablished = (sid, _) => established.TrySetResult(sid);
         host.Coordinator.HostSessionStarted += onHost;
-        controller.Coordinator.ClientSessionEstablished += onEstablished;
         try
         {
             var identity = host.SettingsService.Identity;
-            var connect = controller.Coordinator.ConnectToRemoteAsync(identity.DeviceId, identity.TemporaryAccessCode, CancellationToken.None);
-            if (await Task.WhenAny(opened, connect).WaitAsync(TimeSpan.FromSeconds(30)) == connect)
-                Assert.Fail("no session: " + (await connect).Message);
-            var window = await opened;
-            window.Connect = connect;
+            var window = await ConnectAsync(controller, identity.DeviceId, identity.TemporaryAccessCode);
             window.Host = await hostStarted.Task.WaitAsync(TimeSpan.FromSeconds(15));
-            Assert.Equal(window.Args.SessionId, await established.Task.WaitAsync(TimeSpan.FromSeconds(15)));
             return window;
         }
         finally
         {
             host.Coordinator.HostSessionStarted -= onHost;
+        }
+    }
+
+    /// <summary>The same for a host in another process: returns once the controller's session is established.</summary>
+    public static async Task<SessionWindowStandIn> ConnectAsync(EngineService controller, string deviceId, string code)
+    {
+        var opened = InstallOn(controller);
+        var established = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Action<string, long> onEstablished = (sid, _) => established.TrySetResult(sid);
+        controller.Coordinator.ClientSessionEstablished += onEstablished;
+        try
+        {
+            var connect = controller.Coordinator.ConnectToRemoteAsync(deviceId, code, CancellationToken.None);
+            if (await Task.WhenAny(opened, connect).WaitAsync(TimeSpan.FromSeconds(30)) == connect)
+                Assert.Fail("no session: " + (await connect).Message);
+            var window = await opened;
+            window.Connect = connect;
+            Assert.Equal(window.Args.SessionId, await established.Task.WaitAsync(TimeSpan.FromSeconds(15)));
+            return window;
+        }
+        finally
+        {
             controller.Coordinator.ClientSessionEstablished -= onEstablished;
         }
     }
@@ -92,13 +109,25 @@ internal sealed class SessionWindowStandIn
             },
             _engine.Logging,
             _args.TransportRoute == 4 || _args.KcpEnabled);
+        Aux.HostFileTransferPolicyReceived += allows => _hostAllowsFileTransfer = allows;
+        // CanSendFilesToHostNow; the foreground window is never this one, which has no handle.
+        Aux.AttachWindowsFileClipboard(
+            () => _hostAllowsFileTransfer && settings.EnableFileTransfer
+                && settings.FileTransferDirection is FileTransferDirection.Bidirectional or FileTransferDirection.ControllerToHostOnly
+                ? Math.Clamp(settings.FileTransferMaxSizeMb, 1, 4096) * 1024L * 1024
+                : 0,
+            _ => { },
+            window => window == nint.Zero);
         _startedDel = (_, _, _, _) => { _engine.Coordinator.ConfirmClientSessionAsync(_args.SessionId); };
         _endedDel = (code, msg) =>
         {
             Ended.TrySetResult(msg);
             var handle = Interlocked.Exchange(ref _clientHandle, IntPtr.Zero);
             if (handle != IntPtr.Zero)
+            {
+                _args.OnClientHandleReady?.Invoke(nint.Zero);
                 _ = Task.Run(() => NativeMethods.Osmium_StopClientEmbedded(handle));
+            }
         };
         _auxDataDel = (dataPtr, length) =>
         {
@@ -134,7 +163,10 @@ internal sealed class SessionWindowStandIn
         Aux.Dispose();
         var handle = Interlocked.Exchange(ref _clientHandle, IntPtr.Zero);
         if (handle != IntPtr.Zero)
+        {
+            _args.OnClientHandleReady?.Invoke(nint.Zero);
             NativeMethods.Osmium_StopClientEmbedded(handle);
+        }
         _closed.TrySetResult();
     }
 }

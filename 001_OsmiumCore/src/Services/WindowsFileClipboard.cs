@@ -71,8 +71,6 @@ internal sealed class WindowsFileClipboard : IDisposable
     /// </summary>
     public bool PublishSelection()
     {
-        if (!OperatingSystem.IsWindows())
-            return false;
         if (!WindowsClipboardHelper.TryReadDropFiles(out var paths, out uint sequence))
         {
             WithdrawLocalOffer();
@@ -108,7 +106,7 @@ internal sealed class WindowsFileClipboard : IDisposable
 
     public void HandleMessage(byte[] message)
     {
-        if (message is null || message.Length != MessageLength || !OperatingSystem.IsWindows())
+        if (message is null || message.Length != MessageLength)
             return;
         byte kind = message[0];
         uint offerId = BinaryPrimitives.ReadUInt32LittleEndian(message.AsSpan(1, 4));
@@ -325,7 +323,7 @@ internal sealed class WindowsFileClipboard : IDisposable
             _localOffer = null;
         }
         _pollTimer.Dispose();
-        if (offer is not null && OperatingSystem.IsWindows())
+        if (offer is not null)
         {
             try
             {
