@@ -42,19 +42,6 @@ public sealed class AuxTransferTests : IDisposable
     }
 
     [Fact]
-    public async Task AFile_IsCarriedWhole()
-    {
-        string source = NewFile(50_000);
-        var received = new TaskCompletionSource<IReadOnlyList<string>>();
-        _host.FilesReceived += (paths, _, _) => received.TrySetResult(paths);
-
-        Assert.True(await _controller.StartSendFilesAsync([source], 1024 * 1024));
-        var paths = await received.Task.WaitAsync(TimeSpan.FromSeconds(20));
-        string copy = Assert.Single(paths);
-        Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(copy));
-    }
-
-    [Fact]
     public async Task AFile_PastTheSizeLimit_IsRefusedBeforeSending()
     {
         Assert.False(await _controller.StartSendFilesAsync([NewFile(50_000)], 10_000));

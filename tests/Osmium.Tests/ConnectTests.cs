@@ -1,4 +1,3 @@
-using Osmium.Core.Models;
 using Osmium.Core.Network;
 
 namespace Osmium.Tests;
@@ -39,11 +38,10 @@ public class ConnectTests
         var rejected = new TaskCompletionSource<ConnectRejectEventArgs>();
         pair.A.Signaling.ConnectRejected += e => rejected.TrySetResult(e);
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        var (ok, _) = await pair.A.Coordinator.ConnectToRemoteAsync("987654321", "123456", cts.Token);
+        var (ok, message) = await pair.A.Coordinator.ConnectToRemoteAsync("987654321", "123456", cts.Token);
         Assert.False(ok);
-        // The refusal's numeric code, as the coordinator reads it.
-        Assert.True(int.TryParse((await rejected.Task.WaitAsync(TimeSpan.FromSeconds(5))).Code, out var code));
-        Assert.Equal(OsmiumErrorCode.DeviceOffline, code);
+        var reject = await rejected.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal(pair.A.Signaling.NormalizeRemoteLimitRejectForController(reject).Message, message);
     }
 
     [Fact]

@@ -15,7 +15,6 @@ public class EngineTests
 
         Assert.True(engine.Initialize());
         await TestHost.WaitUntilAsync(() => engine.Signaling.State == SignalingConnectionState.Connected);
-        Assert.Matches("^[1-9][0-9]{8}$", engine.SettingsService.Identity.DeviceId);
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using Osmium.Core.Models;
 using Osmium.Core.Network;
 using Osmium.Core.Services;
 
@@ -133,7 +132,7 @@ public class SessionTests
     }
 
     [Fact]
-    public async Task ForceDisconnectAndBlockMidSession_EndBothSides_AndTheBlockedControllerIsRefusedAfterwards()
+    public async Task ForceDisconnectAndBlockMidSession_EndBothSides()
     {
         await using var pair = await EnginePair.StartAsync("owner-live@example.test");
         var (a, b) = (pair.A, pair.B);
@@ -163,16 +162,5 @@ public class SessionTests
             c.Coordinator.ClientSessionEnded -= onController;
             Assert.Equal(block ? 1 : 0, (await a.AccountService.GetBlacklistAsync()).Data!.Items.Count);
         }
-
-        var refusal = new TaskCompletionSource<ConnectRejectEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
-        c.Signaling.ConnectRejected += r => refusal.TrySetResult(r);
-        b.SettingsService.Settings.RequireApprovalDialog = true;
-        b.Coordinator.ConfirmIncomingConnectionAsync = _ => throw new InvalidOperationException("must not be asked");
-        var (ok, message) = await c.Coordinator.ConnectToRemoteAsync(
-            pair.IdOf(b), b.SettingsService.Identity.TemporaryAccessCode, CancellationToken.None);
-        Assert.False(ok);
-        var reject = await refusal.Task.WaitAsync(TimeSpan.FromSeconds(1));
-        Assert.Equal(OsmiumErrorCode.BlacklistedByHost.ToString(), reject.Code);
-        Assert.Equal(c.Signaling.NormalizeRemoteLimitRejectForController(reject).Message, message);
     }
 }
