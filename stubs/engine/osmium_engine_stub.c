@@ -8,7 +8,9 @@
  *     probe reports no hardware encoder or decoder;
  *   - transports carry packets for real, over loopback TCP in place of UDP/KCP: each opens a
  *     listener on 127.0.0.1 and reports it as one host candidate
- *     ([{"type":"host","ip":"127.0.0.1","port":N}]); Osmium_ConnectPeerP2P dials the peer's
+ *     ([{"type":"host","ip":"127.0.0.1","port":N}]), but the extended-display binding transport
+ *     (Osmium_StartBindingTransport) opens none and reports none ([]), since no virtual display
+ *     can be plugged here; Osmium_ConnectPeerP2P dials the peer's
  *     candidates (client role) or accepts (host role), and both ends prove the session token
  *     before the route is direct (1). Osmium_EnableTransportRelay sends through the relay's
  *     callback instead and Osmium_PushTransportRelayBatch splits the batches it is given
@@ -18,12 +20,13 @@
  *   - tunnel auth: each side sends a value derived from the key of Osmium_SetTransportKey and the
  *     token (a plain mix, not cryptography) and compares it with the peer's: equal is 1,
  *     different -1, nothing within the time-out 0;
- *   - sessions carry no video, audio or input: the host announces that it started, the client's
- *     OnStarted fires when that arrives, aux data goes both ways to OnAuxData, and both ends send
- *     a keep-alive every 500 ms. A stop sends a goodbye; the other end's OnEnded fires on the
- *     goodbye, on a lost stream or after 3 s of silence (15 s before the peer was first heard);
+ *   - sessions carry no video, audio or input: the host announces that it started, the embedded
+ *     client's OnStarted fires when that arrives and aux data goes both ways to OnAuxData. A stop
+ *     sends a goodbye; the other end's OnEnded fires on the goodbye or on a lost stream. The
+ *     client's own window (Osmium_RunClient) has nothing to show: it refuses at once, and
+ *     Osmium_StopClientSession does nothing;
  *   - encryption, KCP, punch hints, audio attach, extended-display UDP calls and client input do
- *     nothing; the client auth of extended displays (Osmium_AuthenticateClient) times out;
+ *     nothing; the client auth of extended displays (Osmium_AuthenticateClient) answers 0 at once;
  *   - installs, uninstalls and the service modes report failure.
  * Built on Linux by stubs/engine/OsmiumEngine.targets; layouts mirror NativeMethods.cs.
  */
@@ -146,7 +149,7 @@ OSM_API int Osmium_AddGamepadMapping(const char *mapping) { (void)mapping; retur
 
 /* Transports. */
 
-enum { PKT_DATA = 0, PKT_AUTH = 0xF0, PKT_STARTED, PKT_AUX, PKT_KEEPALIVE, PKT_GOODBYE };
+enum { PKT_DATA = 0, PKT_AUTH = 0xF0, PKT_STARTED, PKT_AUX, PKT_GOODBYE };
 enum { ROUTE_NONE = 0, ROUTE_DIRECT = 1, ROUTE_RELAY = 4 };
 #define HEADER_BYTES 10
 #define HELLO_BYTES 21
@@ -188,7 +191,16 @@ static int64_t now_ms(void)
     return (int64_t)ts.tv_sec * 1000 + ts.tv_nsec / 1000000;
 }
 
-static OsmiumTransport *new_transport(void **out, char *candidates, int cap)
+/* The transport's one host candidate, or none without a listener. */
+static void candidates_json(const OsmiumTransport *t, char json[96])
+{
+    if (t->port)
+        snprintf(json, 96, "[{\"type\":\"host\",\"ip\":\"127.0.0.1\",\"port\":%d}]", t->port);
+    else
+        strcpy(json, "[]");
+}
+
+static OsmiumTransport *new_transport(void **out, char *candidates, int cap, int listening)
 {
     OsmiumTransport *t = calloc(1, sizeof *t);
     struct sockaddr_in addr = { .sin_family = AF_INET, .sin_addr.s_addr = htonl(INADDR_LOOPBACK) };
@@ -199,9 +211,9 @@ static OsmiumTransport *new_transport(void **out, char *candidates, int cap)
         *out = NULL;
     if (!t)
         return NULL;
-    t->listen_fd = socket(AF_INET, SOCK_STREAM | SOCK_CLOEXEC, 0);
-    if (t->listen_fd < 0 || bind(t->listen_fd, (struct sockaddr *)&addr, sizeof addr) != 0
-        || listen(t->listen_fd, 8) != 0 || getsockname(t->listen_fd, (struct sockaddr *)&addr, &len) != 0)
+    t->listen_fd = listening ? socket(AF_INET, SOCK_STREAM | SOCK_CLOEXEC, 0) : -1;
+    if (listening && (t->listen_fd < 0 || bind(t->listen_fd, (struct sockaddr *)&addr, sizeof addr) != 0
+        || listen(t->listen_fd, 8) != 0 || getsockname(t->listen_fd, (struct sockaddr *)&addr, &len) != 0))
     {
         if (t->listen_fd >= 0)
             close(t->listen_fd);
@@ -216,8 +228,8 @@ static OsmiumTransport *new_transport(void **out, char *candidates, int cap)
     pthread_condattr_destroy(&attr);
     t->refs = 1;
     t->fd = -1;
-    t->port = ntohs(addr.sin_port);
-    snprintf(json, sizeof json, "[{\"type\":\"host\",\"ip\":\"127.0.0.1\",\"port\":%d}]", t->port);
+    t->port = listening ? ntohs(addr.sin_port) : 0;
+    candidates_json(t, json);
     write_text(candidates, cap, json);
     if (out)
         *out = t;
@@ -378,12 +390,12 @@ OSM_API int Osmium_CreateTransport(const char *stun_host, uint16_t stun_port, vo
     char *candidates, int cap)
 {
     (void)stun_host; (void)stun_port;
-    return new_transport(transport, candidates, cap) != NULL;
+    return new_transport(transport, candidates, cap, 1) != NULL;
 }
 
 OSM_API int Osmium_CreateLocalTransport(void **transport, char *candidates, int cap)
 {
-    return new_transport(transport, candidates, cap) != NULL;
+    return new_transport(transport, candidates, cap, 1) != NULL;
 }
 
 OSM_API int Osmium_CreateHostTransportEx(int mode, const uint8_t *token, int token_length,
@@ -391,16 +403,17 @@ OSM_API int Osmium_CreateHostTransportEx(int mode, const uint8_t *token, int tok
 {
     OsmiumTransport *t;
     (void)mode; (void)stun_host; (void)stun_port;
-    t = new_transport(transport, candidates, cap);
+    t = new_transport(transport, candidates, cap, 1);
     if (t && token)
         memcpy(t->token, token, token_length < 16 ? (size_t)(token_length > 0 ? token_length : 0) : 16);
     return t != NULL;
 }
 
+/* No virtual display can be plugged here, so no peer will dial the extended display's transport. */
 OSM_API void *Osmium_StartBindingTransport(const char *stun_host, uint16_t stun_port)
 {
     (void)stun_host; (void)stun_port;
-    return new_transport(NULL, NULL, 0);
+    return new_transport(NULL, NULL, 0, 0);
 }
 
 OSM_API int Osmium_GetLocalCandidatesJson(void *transport, char *candidates, int cap)
@@ -409,7 +422,7 @@ OSM_API int Osmium_GetLocalCandidatesJson(void *transport, char *candidates, int
     char json[96];
     if (!t)
         return -1;
-    snprintf(json, sizeof json, "[{\"type\":\"host\",\"ip\":\"127.0.0.1\",\"port\":%d}]", t->port);
+    candidates_json(t, json);
     return write_text(candidates, cap, json);
 }
 
@@ -804,19 +817,17 @@ OSM_API int Osmium_WaitClientAuthHost(void *transport, const uint8_t *expected_t
     return rc;
 }
 
-/* Sessions: no video, audio or input; the start, aux data, keep-alives and the end. */
+/* Sessions: no video, audio or input; the start, aux data and the end. */
 
 typedef void (*HostEndedFn)(int code, const char *message);
 typedef void (*HostAuxFn)(void *session, const uint8_t *data, int length);
 typedef void (*EmbeddedStartedFn)(int width, int height, const char *codec, const char *decoder);
 typedef void (*EmbeddedAuxFn)(const uint8_t *data, int length);
-typedef void (*RunStartedFn)(void *client);
-typedef void (*RunEndedFn)(void *client, int code, const char *message);
 
 typedef struct { void *on_stats, *on_ended, *on_log, *on_confirm_driver, *on_aux; } HostCallbacks;
 typedef struct { void *on_started, *on_stats, *on_ended, *on_log, *on_status_json, *on_aux; } ClientCallbacks;
 
-enum { SESSION_HOST, SESSION_EMBEDDED, SESSION_RUN };
+enum { SESSION_HOST, SESSION_EMBEDDED };
 
 typedef struct {
     int kind;
@@ -828,9 +839,6 @@ typedef struct {
     int ended;
     int free_on_exit;
 } Session;
-
-static pthread_mutex_t g_run_lock = PTHREAD_MUTEX_INITIALIZER;
-static Session *g_run_client;
 
 static Session *new_session(int kind, void *transport, void *on_started, void *on_ended, void *on_aux)
 {
@@ -862,11 +870,7 @@ static void end_by_peer(Session *s, int code, const char *message)
     pthread_mutex_lock(&s->lock);
     s->ended = 1;
     pthread_mutex_unlock(&s->lock);
-    if (!s->on_ended)
-        return;
-    if (s->kind == SESSION_RUN)
-        ((RunEndedFn)s->on_ended)(s, code, message);
-    else
+    if (s->on_ended)
         ((HostEndedFn)s->on_ended)(code, message);
 }
 
@@ -881,15 +885,13 @@ static int stop_requested(Session *s)
 
 static void run_session(Session *s)
 {
-    int64_t last_heard = now_ms(), last_sent = 0;
-    int heard = 0, started = 0;
+    int started = 0;
     if (s->kind == SESSION_HOST)
         send_packet(s->t, PKT_STARTED, NULL, 0);
     while (!stop_requested(s))
     {
         Packet *p = NULL;
         int rc = dequeue(s->t, 100, &p);
-        int64_t now = now_ms();
         if (rc < 0)
         {
             end_by_peer(s, 1, "Connection lost");
@@ -897,21 +899,17 @@ static void run_session(Session *s)
         }
         if (rc > 0)
         {
-            last_heard = now;
-            heard = 1;
             if (p->type == PKT_GOODBYE)
             {
                 free(p);
                 end_by_peer(s, 0, s->kind == SESSION_HOST ? "Controller ended the session" : "Host ended the session");
                 break;
             }
-            if (p->type == PKT_STARTED && s->kind != SESSION_HOST && !started)
+            if (p->type == PKT_STARTED && s->kind == SESSION_EMBEDDED && !started)
             {
                 started = 1;
-                if (s->kind == SESSION_EMBEDDED && s->on_started)
+                if (s->on_started)
                     ((EmbeddedStartedFn)s->on_started)(0, 0, "none", "none");
-                else if (s->on_started)
-                    ((RunStartedFn)s->on_started)(s);
             }
             else if (p->type == PKT_AUX && s->on_aux)
             {
@@ -921,16 +919,6 @@ static void run_session(Session *s)
                     ((HostAuxFn)s->on_aux)(s, p->data, p->length);
             }
             free(p);
-        }
-        if (now - last_sent >= 500 && !stop_requested(s))
-        {
-            send_packet(s->t, PKT_KEEPALIVE, NULL, 0);
-            last_sent = now;
-        }
-        if (now - last_heard > (heard ? 3000 : 15000))
-        {
-            end_by_peer(s, 2, "Connection timed out");
-            break;
         }
     }
 }
@@ -993,44 +981,16 @@ static int send_aux(Session *s, const uint8_t *data, int length)
     return s && !s->ended && !s->stop && length > 0 && send_packet(s->t, PKT_AUX, data, length);
 }
 
-/* Client sessions. */
+/* Client sessions: the client's own window has nothing to decode or show, so none starts. */
 
-/* Blocks until the session ends, by the peer or by Osmium_StopClientSession. */
 OSM_API int Osmium_RunClient(void *transport, const void *callbacks, const OsmiumClientConfig *config)
 {
-    const ClientCallbacks *cb = callbacks;
-    Session *s;
-    (void)config;
-    s = cb ? new_session(SESSION_RUN, transport, cb->on_started, cb->on_ended, cb->on_aux) : NULL;
-    if (!s)
-        return -1;
-    s->thread = pthread_self();
-    pthread_mutex_lock(&g_run_lock);
-    g_run_client = s;
-    pthread_mutex_unlock(&g_run_lock);
-    run_session(s);
-    pthread_mutex_lock(&g_run_lock);
-    g_run_client = NULL;
-    pthread_mutex_unlock(&g_run_lock);
-    free_session(s);
-    return 0;
+    (void)transport; (void)callbacks; (void)config;
+    log_line("OsmiumEngine stand-in: no video client available");
+    return -1;
 }
 
-OSM_API void Osmium_StopClientSession(void)
-{
-    pthread_mutex_lock(&g_run_lock);
-    if (g_run_client)
-    {
-        Session *s = g_run_client;
-        pthread_mutex_lock(&s->lock);
-        if (!s->ended && !s->stop)
-            send_packet(s->t, PKT_GOODBYE, NULL, 0);
-        s->stop = 1;
-        pthread_mutex_unlock(&s->lock);
-    }
-    pthread_mutex_unlock(&g_run_lock);
-}
-
+OSM_API void Osmium_StopClientSession(void) { }
 OSM_API void Osmium_ToggleClientOverlay(void) { }
 OSM_API void Osmium_AttachClientAudioTransport(void *client, void *audio_transport) { (void)client; (void)audio_transport; }
 

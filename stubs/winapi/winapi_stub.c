@@ -1,5 +1,6 @@
 /*
- * Stand-in for the few Windows API functions the core needs before any Windows-only work:
+ * Stand-in for the few Windows API functions the core calls on Linux, for the account session
+ * file and the clipboard:
  * - the data-protection API (crypt32.dll CryptProtectData / CryptUnprotectData, and kernel32.dll
  *   LocalFree that releases their output), which AccountService uses to keep the account session
  *   file. Windows binds the blob to the user or machine; that can't be had on Linux, so this
@@ -7,7 +8,7 @@
  *   entropy, and unprotecting with other entropy fails as it does on Windows;
  * - user32.dll RegisterClipboardFormatW, which WindowsClipboardHelper calls when the type is
  *   first used (the file-transfer staging folder lives there): one id per format name, from
- *   0xC000 up as on Windows.
+ *   0xC000 up as on Windows;
  * - the clipboard calls of WindowsClipboardHelper (user32.dll OpenClipboard, CloseClipboard,
  *   EmptyClipboard, GetClipboardData, SetClipboardData, IsClipboardFormatAvailable,
  *   GetClipboardSequenceNumber, and CreateWindowExW / DestroyWindow for the owner window it opens

@@ -156,8 +156,8 @@ public sealed partial class RemoteSessionWindow
                 return AuxTransferRejectReason.Disabled;
             }
 
-            // Incoming files travel host to client, so only Bidirectional or HostToClient may
-            // accept them.
+            // Incoming files travel host to client, so only Bidirectional or HostToControllerOnly
+            // may accept them.
             if (settings.FileTransferDirection != FileTransferDirection.Bidirectional &&
                 settings.FileTransferDirection != FileTransferDirection.HostToControllerOnly)
             {
