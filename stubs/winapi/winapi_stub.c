@@ -16,7 +16,7 @@
  *   for the memory it hands over; shell32.dll DragQueryFileW for the file drops it reads): one
  *   in-memory clipboard per process, which one caller at a time may open, holding a memory block
  *   per format, with a sequence number that grows on each write (EmptyClipboard,
- *   SetClipboardData). A global handle is a block with its size in front of the data.
+ *   SetClipboardData). A global handle is a block with its size in front of the data;
  * - user32.dll GetForegroundWindow, which WindowsFileClipboard asks before it requests the peer's
  *   copied files: always another program's window, never the remote session window.
  * Built on non-Windows hosts only, as crypt32.dll.so, kernel32.dll.so, user32.dll.so and
