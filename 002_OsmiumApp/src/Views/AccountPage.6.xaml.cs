@@ -550,6 +550,9 @@ namespace Osmium.App.Views
             // swallowed because the key already exists.
             if (createdKey != null)
             {
+                // The wizard has closed, so the one-time disclosure dialog can open (WinUI shows
+                // one ContentDialog at a time).
+                await ShowCreatedLoginKeyOnceDialogAsync(createdKey);
                 await RefreshAllAccountDataAsync();
             }
         }
