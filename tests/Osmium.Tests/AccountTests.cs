@@ -154,6 +154,15 @@ public class AccountTests
     }
 
     [Fact]
+    public void AFileUrlGivenByTheServer_IsRebasedOntoTheServiceHost()
+    {
+        using var engine = TestHost.CreateEngine(TestHost.NewDataDirectory(), null);
+        var account = engine.AccountService;
+        Assert.Equal(new Uri(account.GetServiceBaseUri(), "api/auth/challenge/status?challenge_id=c1"),
+            account.ResolveServiceUri("file:///api/auth/challenge/status?challenge_id=c1"));
+    }
+
+    [Fact]
     public async Task QrSignIn_CompletesAfterThePhoneScansAndConfirms()
     {
         await using var server = await StartServerAsync();

@@ -178,7 +178,9 @@ public sealed class AccountService : IDisposable
     public Uri ResolveServiceUri(string relativeOrAbsoluteUrl)
     {
         var serviceBase = GetServiceBaseUri();
-        if (Uri.TryCreate(relativeOrAbsoluteUrl, UriKind.Absolute, out var absolute) && !absolute.IsFile)
+        // A path from the root is relative here; on Linux Uri would read it as a file path and
+        // escape its query.
+        if (!relativeOrAbsoluteUrl.StartsWith('/') && Uri.TryCreate(relativeOrAbsoluteUrl, UriKind.Absolute, out var absolute))
         {
             if (string.Equals(absolute.Scheme, serviceBase.Scheme, StringComparison.OrdinalIgnoreCase) &&
                 string.Equals(absolute.Host, serviceBase.Host, StringComparison.OrdinalIgnoreCase) &&
