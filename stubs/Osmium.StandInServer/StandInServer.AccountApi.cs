@@ -613,6 +613,8 @@ public sealed partial class StandInServer
     {
         var a = r.Account;
         var address = purpose == "unlock" && r.Str("channel") == "recovery" ? a.RecoveryEmail : a.Email;
+        // A lock code goes to the address typed when it is the recovery address (the page hints it).
+        if (purpose == "lock" && a.RecoveryEmail.Length > 0 && SameText(a.RecoveryEmail, r.Str("confirm_email"))) address = a.RecoveryEmail;
         if (address.Length == 0) return Fail(purpose == "unlock" ? 2020 : 2013);
         if (!SameText(address, r.Str("confirm_email"))) return Fail(2008);
         Mail(address, purpose, a.Id);

@@ -86,20 +86,27 @@ public sealed partial class StandInServer : IAsyncDisposable
     public static async Task Main(string[] args)
     {
         int port = args.Length > 0 && int.TryParse(args[0], out var p) ? p : 8080;
-        await using var server = await StartAsync(port);
-        // A second argument names a JSON file read here, at start: {"announcements": [{"title",
-        // "content", "important", "close_delay_sec"}, ...], "release": {"version", "notes", "download_url"}}.
+        // A second argument names a JSON file read here, before the server listens, so a malformed
+        // file stops the start: {"announcements": [{"id", "title", "content", "important",
+        // "close_delay_sec"}, ...], "release": {"version", "notes", "download_url"}}. An announcement
+        // without an id gets a new one.
+        var announcements = new List<(string Id, string Title, string Content, bool Important, int Delay)>();
+        (string, string, string)? latest = null;
         if (args.Length > 1)
         {
             using var content = JsonDocument.Parse(File.ReadAllText(args[1]));
             var root = content.RootElement;
             if (root.TryGetProperty("announcements", out var list))
                 foreach (var a in list.EnumerateArray())
-                    await server.AddAnnouncementAsync(S(a, "title"), S(a, "content"), B(a, "important"),
-                        a.TryGetProperty("close_delay_sec", out var delay) ? delay.GetInt32() : 0);
+                    announcements.Add((S(a, "id"), S(a, "title"), S(a, "content"), B(a, "important"),
+                        a.TryGetProperty("close_delay_sec", out var delay) ? delay.GetInt32() : 0));
             if (root.TryGetProperty("release", out var release) && release.ValueKind == JsonValueKind.Object)
-                server.LatestRelease = (S(release, "version"), S(release, "notes"), S(release, "download_url"));
+                latest = (S(release, "version"), S(release, "notes"), S(release, "download_url"));
         }
+        await using var server = await StartAsync(port);
+        foreach (var a in announcements)
+            await server.AddAnnouncementAsync(a.Title, a.Content, a.Important, a.Delay, a.Id);
+        server.LatestRelease = latest;
         // Ctrl+C or SIGTERM stops the host (its console lifetime).
         await server._app.WaitForShutdownAsync();
     }
@@ -127,11 +134,11 @@ public sealed partial class StandInServer : IAsyncDisposable
     }
 
     /// <summary>Adds an announcement served by /api/announcements/active and pushes it to every connected device.</summary>
-    public async Task<string> AddAnnouncementAsync(string title, string content, bool important = false, int closeDelaySec = 0)
+    public async Task<string> AddAnnouncementAsync(string title, string content, bool important = false, int closeDelaySec = 0, string id = "")
     {
         var a = new Dictionary<string, object?>
         {
-            ["id"] = NewId(8), ["title"] = title, ["content"] = content,
+            ["id"] = id.Length > 0 ? id : NewId(8), ["title"] = title, ["content"] = content,
             ["important"] = important, ["close_delay_sec"] = closeDelaySec,
             ["created_at"] = DateTimeOffset.UtcNow.ToString("o"),
         };
