@@ -752,6 +752,8 @@ public sealed partial class RemoteHomePage : Page
 
     private void GoToQuickLaunch_Click(object sender, RoutedEventArgs e)
     {
+        if (App.Engine.Coordinator.IsHostStreaming)
+            return;
         App.MainWindowInstance?.NavigateToQuickLaunch();
     }
 
