@@ -106,9 +106,16 @@ namespace Osmium.App.Views
             if (removedOk)
             {
                 // The page is redrawn at once, then the account status is fetched again so the 2FA
-                // flag comes from the server.
+                // flag comes from the server. The refresh is best effort: the removal itself has
+                // already succeeded.
                 RefreshViewState();
-                await RefreshAllAccountDataAsync();
+                try
+                {
+                    await RefreshAllAccountDataAsync();
+                }
+                catch
+                {
+                }
             }
         }
 
@@ -553,7 +560,13 @@ namespace Osmium.App.Views
                 // The wizard has closed, so the one-time disclosure dialog can open (WinUI shows
                 // one ContentDialog at a time).
                 await ShowCreatedLoginKeyOnceDialogAsync(createdKey);
-                await RefreshAllAccountDataAsync();
+                try
+                {
+                    await RefreshAllAccountDataAsync();
+                }
+                catch
+                {
+                }
             }
         }
 
