@@ -63,6 +63,23 @@ public sealed class AuxTransferTests : IDisposable
         Assert.False(filesArrived);
     }
 
+    [Fact]
+    public async Task AFile_DeletedBeforeItsBytesAreRead_FailsThatTransferOnly()
+    {
+        string deleted = NewFile(5_000);
+        // The host deletes the file while it weighs the start, before the sender reads a byte.
+        _host.ValidateIncomingTransfer = (_, _) => { File.Delete(deleted); return AuxTransferRejectReason.None; };
+        Assert.True(await _controller.StartSendFilesAsync([deleted], 1024 * 1024));
+        await TestHost.WaitUntilAsync(() => _controllerProgress.Any(p =>
+            p.State == AuxTransferState.Failed && p.RejectReason == AuxTransferRejectReason.IoError));
+
+        _host.ValidateIncomingTransfer = null;
+        var filesArrived = false;
+        _host.FilesReceived += (_, _, _) => filesArrived = true;
+        Assert.True(await _controller.StartSendFilesAsync([NewFile(5_000)], 1024 * 1024));
+        await TestHost.WaitUntilAsync(() => filesArrived);
+    }
+
     public void Dispose()
     {
         foreach (var link in _links)

@@ -475,7 +475,13 @@ namespace Osmium.Core.Network
                             var seq = tr.NextReadSeq;
                             // Reads happen under tr.Sync, so a cancel cannot dispose the source
                             // stream while a chunk is being read.
-                            var chunk = ReadNextChunkFromStream(tr.SourceStream, ChunkPayloadSize);
+                            byte[]? chunk;
+                            try { chunk = ReadNextChunkFromStream(tr.SourceStream, ChunkPayloadSize); }
+                            catch (Exception ex)
+                            {
+                                FailOutgoingLocked(tr, AuxTransferRejectReason.IoError, ex.Message);
+                                break;
+                            }
                             if (chunk == null || chunk.Length == 0)
                             {
                                 FailOutgoingLocked(tr, AuxTransferRejectReason.IoError, "Unexpected end of stream");
