@@ -229,6 +229,7 @@ public sealed partial class P2PCoordinator : IDisposable
         void onWebrtcOffer(WebRtcSdpEventArgs offer) { if (offer.SessionId == args.SessionId) webrtcOfferTcs.TrySetResult(offer); }
         var earlyIceLock = new object();
         var earlyWebRtcIce = new List<WebRtcIceEventArgs>();
+        bool keepWebRtcIceHandler = false;
         // Candidates that arrive before the peer exists are buffered. The same lock guards the
         // hand-over below, so no candidate falls between buffering and flushing.
         void onWebrtcIce(WebRtcIceEventArgs ice)
@@ -335,6 +336,7 @@ public sealed partial class P2PCoordinator : IDisposable
                         webrtc.AddRemoteIceCandidate(ice.Candidate, ice.SdpMid, ice.SdpMLineIndex);
                 }
                 _log.Info($"Host transport ready via Osmium-managed RTP (session {args.SessionId.Substring(0, 8)})");
+                keepWebRtcIceHandler = true;
                 // The WebRTC path returns here, before the direct/relay setup and the confirmation
                 // watchdog.
                 return true;
@@ -518,12 +520,14 @@ public sealed partial class P2PCoordinator : IDisposable
         }
         finally
         {
-            // Handlers are detached on every exit, including timeouts and thrown errors.
+            // Handlers are detached on every exit, including timeouts and thrown errors; the ICE
+            // handler stays attached once a WebRTC peer is ready, so trickled candidates still arrive.
             _signaling.ConnectRequestAcceptedReceived -= onAuth;
             _signaling.BridgeReadyReceived -= onBridgeReady;
             _signaling.RelayFallbackReceived -= onRelayFallback;
             _signaling.WebRtcOfferReceived -= onWebrtcOffer;
-            _signaling.WebRtcIceReceived -= onWebrtcIce;
+            if (!keepWebRtcIceHandler)
+                _signaling.WebRtcIceReceived -= onWebrtcIce;
         }
     }
 }
