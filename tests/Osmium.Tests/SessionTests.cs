@@ -45,6 +45,11 @@ public class SessionTests
         var atController = Incoming(controller, m => m.FileName == "to-controller.bin")!;
         Assert.Equal(File.ReadAllBytes(toHost), File.ReadAllBytes(atHost.EphemeralFilePath!));
         Assert.Equal(File.ReadAllBytes(toController), File.ReadAllBytes(atController.EphemeralFilePath!));
+
+        // The host's end of the chat link goes away unannounced: the controller reports it lost.
+        host.DestroyCurrentSession();
+        await TestHost.WaitUntilAsync(() => controller.ConnectionState == RemoteChatConnectionState.Failed
+            && controller.StatusDetail == "LINK_LOST");
         window.Close();
         Assert.True((await window.Connect).Success);
     }

@@ -660,6 +660,10 @@ public sealed class RemoteChatService : IDisposable
         {
             // The buffer held chat payloads, so it is wiped when the loop ends.
             CryptographicOperations.ZeroMemory(buffer);
+            // A loop that ended without cancellation means the link failed, so it is torn down if
+            // it is still the current one.
+            if (!link.Cts.IsCancellationRequested && IsCurrentGeneration(link.Generation))
+                TearDownCurrentLink(RemoteChatConnectionState.Failed, "LINK_LOST");
         }
     }
 
