@@ -193,7 +193,7 @@ internal sealed class ChatVoicePlayer : IDisposable
             var id = $"{(char)wav[pos]}{(char)wav[pos + 1]}{(char)wav[pos + 2]}{(char)wav[pos + 3]}";
             var sz = BinaryPrimitives.ReadInt32LittleEndian(wav.AsSpan(pos + 4, 4));
             pos += 8;
-            if (sz < 0 || pos + sz > wav.Length) break;
+            if (sz < 0 || sz > wav.Length - pos) break;
             if (id == "fmt " && sz >= 16)
             {
                 format = new ChatVoiceRecorder.WaveFormatEx
