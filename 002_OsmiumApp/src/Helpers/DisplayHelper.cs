@@ -68,7 +68,7 @@ public static partial class DisplayHelper
         public uint StatusFlags;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
     private struct DisplayConfigPathTargetInfo
     {
         public Luid AdapterId;
