@@ -71,7 +71,11 @@ public static class TrimmedToolTip
     private static void OnTextChanged(DependencyObject sender, DependencyProperty dp)
     {
         if (sender is TextBlock tb)
+        {
+            // New text may not change the size, so lay out first to refresh IsTextTrimmed.
+            tb.UpdateLayout();
             UpdateToolTip(tb);
+        }
     }
 
     private static void OnLoadedOrSized(object sender, RoutedEventArgs e)
