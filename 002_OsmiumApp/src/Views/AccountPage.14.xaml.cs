@@ -335,6 +335,7 @@ public sealed partial class AccountPage : Page, IComponentConnector
                     // Leaving Cancel false lets the dialog close once the deferral completes.
                     args.Cancel = false;
                     feedbackText.Text = string.Empty;
+                    dlg.Hide();
 
                     await ShowMessageAsync(
                         LocalizationService.GetString("Acc_RowSetPassword"),
