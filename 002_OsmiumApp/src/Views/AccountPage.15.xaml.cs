@@ -283,9 +283,9 @@ public sealed partial class AccountPage : Page
                 1 => LocalizationService.GetString("Acc_WizardSendCodeBtn"),
                 _ => LocalizationService.GetString("Acc_RecoveryResetBtn")
             };
-            dlg.CloseButtonText = dlgStep switch
+            dlg.SecondaryButtonText = dlgStep switch
             {
-                0 => LocalizationService.GetString("Dialog_Cancel"),
+                0 => string.Empty,
                 _ => LocalizationService.GetString("Acc_WizardBackBtn")
             };
 
@@ -368,6 +368,9 @@ public sealed partial class AccountPage : Page
 
             // A null default clears the action selection, which makes step 1 report missing
             // options.
+            actionCombo.Items.Clear();
+            if (ch.Allowed != null)
+                foreach (var allowedAction in ch.Allowed) actionCombo.Items.Add(allowedAction);
             actionCombo.SelectedItem = defaultAction;
 
             if (defaultAction != null)
@@ -555,11 +558,12 @@ public sealed partial class AccountPage : Page
                     {
                         var embeddedHtml = GetNestedJson(ch.Attributes,
                             "VerificationResult", "CommunicationChannel", "ShowMessage");
-                        // Every listed channel is created with Type 0, which the step 2 branch
-                        // below tests for.
+                        // Every listed channel keeps its own type, which the branches below
+                        // test for.
                         channelCombo.Items.Add(new RecoveryChannelDto
                         {
-                            Type = 0,
+                            Type = ch.Type,
+                            Allowed = ch.Allowed,
                             ActionType = ch.ActionType ?? string.Empty,
                             MaskedValue = ch.MaskedValue ?? string.Empty,
                             ChannelDescription = ch.ChannelDescription,
