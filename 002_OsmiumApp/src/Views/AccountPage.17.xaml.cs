@@ -66,10 +66,11 @@ public sealed partial class AccountPage : Page
             if (string.IsNullOrWhiteSpace(keyBox.Password))
                 feedbackMsg = LocalizationService.GetString("Acc_ErrLoginKeyRequired");
 
-            // Validation failures return without setting args.Cancel, so this check relies on the
-            // dialog's own closing behaviour rather than keeping it open explicitly.
+            // Validation failures set args.Cancel before returning, so the dialog stays open and
+            // the message can be read.
             if (!string.IsNullOrEmpty(feedbackMsg))
             {
+                args.Cancel = true;
                 feedbackText.Text = feedbackMsg;
                 SpeakA11y(feedbackMsg);
                 return;
@@ -269,6 +270,7 @@ public sealed partial class AccountPage : Page
 
             if (!string.IsNullOrEmpty(feedbackMsg))
             {
+                args.Cancel = true;
                 feedbackText.Text = feedbackMsg;
                 SpeakA11y(feedbackMsg);
                 return;
