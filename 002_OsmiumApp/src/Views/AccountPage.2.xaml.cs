@@ -868,7 +868,15 @@ public sealed partial class AccountPage : Page
         SetBusy(true);
         try
         {
-            var compressedDataUri = await CompressAvatarToDataUriAsync(path);
+            string? compressedDataUri;
+            try
+            {
+                compressedDataUri = await CompressAvatarToDataUriAsync(path);
+            }
+            catch (Exception)
+            {
+                compressedDataUri = null;
+            }
             if (string.IsNullOrEmpty(compressedDataUri))
             {
                 ShowStatus(InfoBarSeverity.Error, LocalizationService.GetString("Acc_ErrInvalidAvatar"));
