@@ -565,8 +565,12 @@ namespace Osmium.App.Views
             // a create or a delete.
             RenderKeys(App.Engine.AccountService.GetLoginKeyList());
 
+            ContentDialog? keysDialog = null;
             createButton.Click += async (_, _) =>
             {
+                // Only one content dialog may be open at a time, so the list closes while the
+                // create dialog is up and opens again afterwards.
+                keysDialog?.Hide();
                 var created = await ShowCreateLoginKeyDialogAsync();
                 if (created)
                 {
@@ -575,6 +579,11 @@ namespace Osmium.App.Views
                     {
                         RenderKeys(AccountService.BuildLoginKeyList(refreshed.Data));
                     }
+                }
+                if (keysDialog != null)
+                {
+                    await keysDialog.ShowAsync();
+                    RefreshStatusCard();
                 }
             };
 
@@ -595,6 +604,7 @@ namespace Osmium.App.Views
                 Content = panel,
                 XamlRoot = this.XamlRoot
             };
+            keysDialog = dialog;
             await dialog.ShowAsync();
             // The status card is refreshed once the dialog closes, to pick up any change in the
             // key count.
