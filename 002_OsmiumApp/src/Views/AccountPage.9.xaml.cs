@@ -479,6 +479,7 @@ public sealed partial class AccountPage : Page
         DateTimeOffset dlgCooldownUntil = DateTimeOffset.MinValue;
         var dlgCooldownTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         Button resendBtn = null!;
+        int dlgStep = 0;
 
         void RefreshDlgCooldown()
         {
@@ -495,8 +496,8 @@ public sealed partial class AccountPage : Page
                 resendBtn.IsEnabled = false;
                 resendBtn.Content = LocalizationService.Format("Acc_OtpResendCooldownFmt", remain);
                 // dlg is null until the dialog is built, so only the resend button is updated
-                // before then.
-                if (dlg is not null)
+                // before then. Step 1 owns its own primary text, so the timer leaves it alone there.
+                if (dlg is not null && dlgStep == 0)
                 {
                     dlg.PrimaryButtonText = LocalizationService.Format("Acc_OtpSendCooldownFmt", remain);
                     dlg.IsPrimaryButtonEnabled = false;
@@ -510,7 +511,7 @@ public sealed partial class AccountPage : Page
                 }
                 resendBtn.IsEnabled = true;
                 resendBtn.Content = LocalizationService.GetString("Acc_RemoveWizardResendBtn");
-                if (dlg is not null)
+                if (dlg is not null && dlgStep == 0)
                 {
                     dlg.PrimaryButtonText = LocalizationService.GetString("Acc_RemoveWizardSendAndNextBtn");
                     dlg.IsPrimaryButtonEnabled = true;
@@ -680,8 +681,6 @@ public sealed partial class AccountPage : Page
             CloseButtonText = LocalizationService.GetString("Dialog_Cancel"),
             DefaultButton = ContentDialogButton.Primary
         };
-
-        int dlgStep = 0;
 
         void SetStep(int step)
         {
