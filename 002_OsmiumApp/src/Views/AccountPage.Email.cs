@@ -105,7 +105,6 @@ public sealed partial class AccountPage : Page
         step1Panel.Children.Add(targetEmailSummary);
         step1Panel.Children.Add(otpBox);
         var feedbackText = new TextBlock { Foreground = (Microsoft.UI.Xaml.Media.Brush)Application.Current.Resources["OsmiumTerminalErrorBrush"], TextWrapping = TextWrapping.Wrap, FontSize = 12 };
-        step1Panel.Children.Add(feedbackText);
         var resendBtn = new Button
         {
             Style = (Style)Application.Current.Resources["OsmiumBracketLinkButtonStyle"],
@@ -117,6 +116,8 @@ public sealed partial class AccountPage : Page
         step1Panel.Children.Add(resendBtn);
 
         dlgStack.Children.Add(step1Panel);
+        // Feedback sits outside both step panels so it stays visible on either step.
+        dlgStack.Children.Add(feedbackText);
 
         // MinValue means no cooldown, so the first refresh shows the send button enabled.
         var dlgCooldownUntil = DateTimeOffset.MinValue;
