@@ -415,8 +415,10 @@ namespace Osmium.App.Views
             }
 
             var dev = App.Engine.AccountService.FindPeerDevice(_targetDeviceId);
-            // Invites are sent only to online devices that are not computers.
-            if (dev == null || !dev.IsOnline || dev.IsComputerDevice) return;
+            // Invites are sent only to online devices that are not computers, or that run macOS.
+            if (dev == null || !dev.IsOnline
+                || (dev.IsComputerDevice && (string.IsNullOrWhiteSpace(dev.OsVersion)
+                    || !dev.OsVersion.Contains("mac", StringComparison.OrdinalIgnoreCase)))) return;
 
             // The refresh disables the extended-display buttons while the invite runs.
             _isConnecting = true;
