@@ -1849,7 +1849,19 @@ namespace Osmium.App.Views
 
                 if (ReferenceEquals(winner, flow))
                 {
-                    (bool ok, string errorMsg) = await flow;
+                    bool ok;
+                    string errorMsg;
+                    try
+                    {
+                        (ok, errorMsg) = await flow;
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        // The progress dialog is still open, so the error is shown in it below
+                        // instead of in a second dialog.
+                        ok = false;
+                        errorMsg = ex.Message;
+                    }
                     // On success, cancel or stream start, the dialog is closed here;
                     // closedForStream is set first so the Closing handler does not count this Hide
                     // as a user cancel.
