@@ -44,6 +44,7 @@ public sealed partial class RemoteSessionWindow : Window
     
     private readonly Stopwatch _sessionClock = new();
     private nint _clientHandle = nint.Zero;
+    private Task? _backgroundStopTask;
     private volatile bool _isWindowFocused = true;
     private readonly object _subclassLock = new();
     private readonly List<nint> _ownedSubclassedHwnds = new();
@@ -199,7 +200,7 @@ public sealed partial class RemoteSessionWindow : Window
             // Owners are told the handle is gone before it is stopped, so nothing goes on using
             // it.
             _launchArgs.OnClientHandleReady?.Invoke(nint.Zero);
-            _ = Task.Run(() => NativeMethods.Osmium_StopClientEmbedded(cleanupH));
+            _backgroundStopTask = Task.Run(() => NativeMethods.Osmium_StopClientEmbedded(cleanupH));
         }
     }    
 
@@ -609,17 +610,25 @@ public sealed partial class RemoteSessionWindow : Window
             NativeMethods.Osmium_StopClientEmbedded(closeH);
         }
 
-        // The delegate fields are cleared only after the native client has stopped and the hooks
-        // and WndProc are detached, so no native callback can still reach them.
-        _startedDel = null;
-        _statsDel = null;
-        _endedDel = null;
-        _statusJsonDel = null;
-        _cursorShapeDel = null;
-        _auxDataDel = null;
-        _logDel = null;
-        _wndProcDel = null;
-        _enumChildDel = null;
+        // The delegate fields are cleared only after the native client has stopped (including a
+        // stop still running in the background) and the hooks and WndProc are detached, so no
+        // native callback can still reach them.
+        void ClearNativeDelegates()
+        {
+            _startedDel = null;
+            _statsDel = null;
+            _endedDel = null;
+            _statusJsonDel = null;
+            _cursorShapeDel = null;
+            _auxDataDel = null;
+            _logDel = null;
+            _wndProcDel = null;
+            _enumChildDel = null;
+        }
+        if (_backgroundStopTask is { IsCompleted: false } pendingStop)
+            pendingStop.ContinueWith(_ => ClearNativeDelegates(), TaskScheduler.Default);
+        else
+            ClearNativeDelegates();
     }
 
     private static nint GetWindowLongPtr(nint hWnd, int nIndex)
