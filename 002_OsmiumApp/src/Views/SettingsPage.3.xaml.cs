@@ -37,38 +37,39 @@ namespace Osmium.App.Views
             SponsorQrImage.Source = QrCodeBitmap.Create(SponsorLink.NavigateUri.AbsoluteUri, 224);
             this.Loaded += SettingsPage_Loaded;
             this.Unloaded += SettingsPage_Unloaded;
-            // These lambdas are subscribed once per page instance and are never removed in
-            // Unloaded. The page stays reachable from these static and app-wide events for as long
-            // as they live.
-            LocalizationService.LanguageChanged += () => DispatcherQueue.TryEnqueue(() =>
+        }
+
+        private void OnLanguageChanged()
+        {
+            DispatcherQueue.TryEnqueue(() =>
             {
                 ApplyLocalization();
                 LoadValues();
             });
+        }
 
-            if (App.MainWindowInstance != null)
+        // Fired when auto-start is changed from the tray. The switches are set under
+        // _loading so that their Toggled handlers do not write the same setting straight
+        // back. The previous flag value is restored rather than set to false, in case this
+        // runs while the page is still loading.
+        private void OnAutoStartChangedFromTray()
+        {
+            DispatcherQueue.TryEnqueue(() =>
             {
-                // Fired when auto-start is changed from the tray. The switches are set under
-                // _loading so that their Toggled handlers do not write the same setting straight
-                // back. The previous flag value is restored rather than set to false, in case this
-                // runs while the page is still loading.
-                App.MainWindowInstance.AutoStartChangedFromTray += () => DispatcherQueue.TryEnqueue(() =>
-                {
-                    var wasLoading = _loading;
-                    _loading = true;
-                    LaunchOnStartupSwitch.IsOn = StartupHelper.IsAutoStartEnabled();
-                    ServiceAutoStartSwitch.IsOn = StartupHelper.IsServiceAutoStartEnabled();
-                    UpdateServiceAutoStartRowVisibility();
-                    _loading = wasLoading;
-                });
-            }
+                var wasLoading = _loading;
+                _loading = true;
+                LaunchOnStartupSwitch.IsOn = StartupHelper.IsAutoStartEnabled();
+                ServiceAutoStartSwitch.IsOn = StartupHelper.IsServiceAutoStartEnabled();
+                UpdateServiceAutoStartRowVisibility();
+                _loading = wasLoading;
+            });
+        }
 
-            // Host session start and end can arrive off the UI thread, so the lock state is
-            // marshalled through DispatcherQueue before it touches controls.
-            App.Engine.Coordinator.HostSessionStarted += _ =>
-                DispatcherQueue.TryEnqueue(ApplyHostSecurityLockState);
-            App.Engine.Coordinator.HostSessionEnded += _ =>
-                DispatcherQueue.TryEnqueue(ApplyHostSecurityLockState);
+        // Host session start and end can arrive off the UI thread, so the lock state is
+        // marshalled through DispatcherQueue before it touches controls.
+        private void OnHostSessionChanged<T>(T _)
+        {
+            DispatcherQueue.TryEnqueue(ApplyHostSecurityLockState);
         }
 
         private void OnAccountSessionChanged()
@@ -119,6 +120,17 @@ namespace Osmium.App.Views
             App.Engine.AccountService.SameAccountDevicesChanged += OnSameAccountDevicesChanged;
             SystemServiceHelper.StatusChanged -= OnSystemServiceStatusChanged;
             SystemServiceHelper.StatusChanged += OnSystemServiceStatusChanged;
+            LocalizationService.LanguageChanged -= OnLanguageChanged;
+            LocalizationService.LanguageChanged += OnLanguageChanged;
+            if (App.MainWindowInstance != null)
+            {
+                App.MainWindowInstance.AutoStartChangedFromTray -= OnAutoStartChangedFromTray;
+                App.MainWindowInstance.AutoStartChangedFromTray += OnAutoStartChangedFromTray;
+            }
+            App.Engine.Coordinator.HostSessionStarted -= OnHostSessionChanged;
+            App.Engine.Coordinator.HostSessionStarted += OnHostSessionChanged;
+            App.Engine.Coordinator.HostSessionEnded -= OnHostSessionChanged;
+            App.Engine.Coordinator.HostSessionEnded += OnHostSessionChanged;
             // Everything from here to the reset below fills controls from saved values. Their
             // Toggled handlers must not save during this span.
             _loading = true;
@@ -149,6 +161,11 @@ namespace Osmium.App.Views
             App.Engine.AccountService.SessionChanged -= OnAccountSessionChanged;
             App.Engine.AccountService.SameAccountDevicesChanged -= OnSameAccountDevicesChanged;
             SystemServiceHelper.StatusChanged -= OnSystemServiceStatusChanged;
+            LocalizationService.LanguageChanged -= OnLanguageChanged;
+            if (App.MainWindowInstance != null)
+                App.MainWindowInstance.AutoStartChangedFromTray -= OnAutoStartChangedFromTray;
+            App.Engine.Coordinator.HostSessionStarted -= OnHostSessionChanged;
+            App.Engine.Coordinator.HostSessionEnded -= OnHostSessionChanged;
         }
 
         private void RefreshHostRemotePowerRowStatus()
