@@ -327,7 +327,7 @@ public sealed partial class SettingsPage : Microsoft.UI.Xaml.Controls.Page
         var options = new SortedSet<int> { 30, 60, 90, 120, 144, 165, 240 };
         // The stored rate is added to the list so a non-standard value can still be selected. The
         // SortedSet removes duplicates and keeps the list in ascending order.
-        if (currentFps >= TabCount && currentFps <= 240)
+        if (currentFps >= 10 && currentFps <= 240)
         {
             options.Add(currentFps);
         }

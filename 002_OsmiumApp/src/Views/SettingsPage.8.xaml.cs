@@ -257,7 +257,7 @@ public sealed partial class SettingsPage : Page
         var settings = App.Engine.SettingsService.Settings;
         var fpsBox = new NumberBox
         {
-            Header = $"FPS ({TabCount}–240)",
+            Header = $"FPS (10–240)",
             Value = Osmium.Core.Models.OsmiumSettings.ResolveStreamFps(settings.Fps, 0, 0),
             Minimum = 10,
             Maximum = 240,
@@ -279,7 +279,7 @@ public sealed partial class SettingsPage : Page
             // to NaN.
             int fps = double.IsNaN(fpsBox.Value)
                 ? Osmium.Core.Models.OsmiumSettings.ResolveStreamFps(settings.Fps, 0, 0)
-                : System.Math.Clamp((int)fpsBox.Value, TabCount, 240);
+                : System.Math.Clamp((int)fpsBox.Value, 10, 240);
             settings.Fps = fps;
             _loading = true;
             PopulateFpsCombo(fps);
