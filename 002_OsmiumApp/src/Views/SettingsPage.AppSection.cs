@@ -12,8 +12,9 @@ public sealed partial class SettingsPage
 {
     /// <summary>
     /// Shared Toggled handler for the plain preference switches: writes the switch that changed
-    /// to its setting and saves. Sessions (P2PCoordinator.6 client config, RemoteSessionWindow),
-    /// the tray (MainWindow) and the chat service read these settings when they next use them.
+    /// to its setting and saves. Sessions (P2PCoordinator.ControllerConnect client config,
+    /// RemoteSessionWindow), the tray (MainWindow) and the chat service read these settings when
+    /// they next use them.
     /// </summary>
     private void PreferenceSwitch_Toggled(object sender, RoutedEventArgs e)
     {

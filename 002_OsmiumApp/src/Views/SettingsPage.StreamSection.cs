@@ -36,7 +36,7 @@ public sealed partial class SettingsPage
 
 #if OSMIUM_SETTINGS_REPEAT
     // Kept out of the build: repeats the countdown built into ConfirmHighRiskAsync
-    // (SettingsPage.10); nothing creates it.
+    // (SettingsPage.HighRiskConfirmDialog); nothing creates it.
     /// <summary>
     /// Keeps a warning dialog's confirm button locked until remainingSeconds ticks down to zero,
     /// relabelling it on each tick.

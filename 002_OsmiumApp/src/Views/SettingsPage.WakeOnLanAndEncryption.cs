@@ -193,8 +193,9 @@ public sealed partial class SettingsPage : Page
     }
 
 #if OSMIUM_SETTINGS_REPEAT
-    // Kept out of the build: repeats of CustomRes_Click and CustomFps_Click (SettingsPage.2),
-    // which BtnCustomRes and BtnCustomFps are wired to; nothing calls these two.
+    // Kept out of the build: repeats of CustomRes_Click and CustomFps_Click
+    // (SettingsPage.AdvancedTuningAndClientVideo), which BtnCustomRes and BtnCustomFps are wired
+    // to; nothing calls these two.
     private async void ShowCustomResolutionDialogAsync()
     {
         var settings = App.Engine.SettingsService.Settings;

@@ -951,7 +951,8 @@ namespace Osmium.Core.Network
                         null);
 #else
                     // The block above was written against another AuxTransferChannel API; this is
-                    // the wiring of P2PCoordinator.5.cs, whose handlers are built in P2PCoordinator.9.cs.
+                    // the wiring of P2PCoordinator.RepeatedHostIncomingConnect.cs, whose handlers
+                    // are built in P2PCoordinator.HostAuxAndRelayHelpers.cs.
                     var aux = new AuxTransferChannel(false, SendHostAuxData, _log, reliableTunnel);
                     aux.GetHostAllowsFileTransfer = IsHostFileTransferAllowed;
                     aux.ValidateIncomingTransfer = GetHostAuxRejectReason;

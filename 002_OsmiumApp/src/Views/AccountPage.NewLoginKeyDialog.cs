@@ -13,7 +13,8 @@ public sealed partial class AccountPage : Page
 #if OSMIUM_OTHER_VERSION
     // Kept out of the build: another version's create-key wizard through App.Engine.Cloud and the
     // results' IsSuccess and Message, which exist nowhere; the page creates keys with the wizard
-    // of AccountPage.6 (OnManageEmailClick), which shows the key with the dialog below.
+    // of AccountPage.LoginKeyAndRemoveTwoFaDialogs (OnManageEmailClick), which shows the key with
+    // the dialog below.
     /// <summary>
     /// Two-step wizard. Step 0 checks the key name and the confirmation email, then emails a
     /// one-time code. Step 1 sends that code with the name to create the key. Returns true only
@@ -344,7 +345,7 @@ public sealed partial class AccountPage : Page
 #if OSMIUM_OTHER_VERSION
     // Kept out of the build: another version's enable-2FA wizard through App.Engine.Cloud and
     // AccountId, which exist nowhere; the page enables 2FA with ShowEnableTwoFaDialogAsync
-    // (AccountPage.4).
+    // (AccountPage.LifecycleAndTwoFaDialogs).
     /// <summary>
     /// Interactive wizard that initializes TOTP two-factor authentication,
     /// verifies the code, and activates the option.

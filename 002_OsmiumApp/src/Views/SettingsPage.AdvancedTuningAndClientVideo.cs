@@ -459,8 +459,9 @@ namespace Osmium.App.Views
         }
 
 #if OSMIUM_SETTINGS_REPEAT
-        // Kept out of the build: a shorter repeat of ConfirmHighRiskAsync (SettingsPage.10), which
-        // EnableAdvancedSettingsSwitch_Toggled shows (risk list and countdown).
+        // Kept out of the build: a shorter repeat of ConfirmHighRiskAsync
+        // (SettingsPage.HighRiskConfirmDialog), which EnableAdvancedSettingsSwitch_Toggled shows
+        // (risk list and countdown).
         private async Task<bool> ShowAdvancedSettingsWarningDialogAsync()
         {
             var textBlock = new TextBlock
@@ -809,7 +810,8 @@ namespace Osmium.App.Views
         // Kept out of the build: an older privacy-wallpaper picker that stores the image in the
         // package LocalFolder, where the host does not read it, and calls App.MainAppWindow and
         // Osmium.Core.PrivacyWallpaperService, which exist nowhere. HostPrivacyWallpaperBtn is wired
-        // to SelectPrivacyWallpaper_Click (SettingsPage.9), which writes <data>\privacy-wallpaper.jpg.
+        // to SelectPrivacyWallpaper_Click (SettingsPage.RemotePowerWallpaperAndLanguage), which
+        // writes <data>\privacy-wallpaper.jpg.
         private async void HostPrivacyWallpaperBtn_Click(
             object sender,
             RoutedEventArgs e)

@@ -379,7 +379,8 @@ namespace Osmium.App.Views
 #if OSMIUM_OTHER_VERSION
         // Kept out of the build: another program version's remove-2FA and login-key dialogs
         // (ToggleTwoFaAsync, GetAccountDevicesAsync, LoginKeyRecordDto, ... exist nowhere). The page
-        // uses OnRemoveTwoFaClick, OnManageLoginKeysClick and OnManageEmailClick (AccountPage.6).
+        // uses OnRemoveTwoFaClick, OnManageLoginKeysClick and OnManageEmailClick
+        // (AccountPage.LoginKeyAndRemoveTwoFaDialogs).
         private async Task ShowRemoveTwoFaDialogAsync()
         {
             var account = App.Engine.AccountService;

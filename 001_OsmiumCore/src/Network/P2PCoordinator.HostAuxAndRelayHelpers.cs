@@ -8,7 +8,7 @@ using Osmium.Core.Services;
 namespace Osmium.Core.Network;
 
 // Members the other parts call. The host aux members are the local functions of
-// P2PCoordinator.5.cs (kept out of the build), made members.
+// P2PCoordinator.RepeatedHostIncomingConnect.cs (kept out of the build), made members.
 public sealed partial class P2PCoordinator
 {
     private volatile bool _hasClientError;

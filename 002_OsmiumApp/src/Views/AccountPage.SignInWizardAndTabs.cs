@@ -484,7 +484,7 @@ public sealed partial class AccountPage : Page
 #if OSMIUM_OTHER_VERSION
     // Kept out of the build: a recovery by security code or POS ID through GetProfileAsync,
     // ClipboardScanner, Presets and RetrieveAccountStep2Async, which exist nowhere; the version
-    // below drives RecoveryWizardState (AccountPage.10) on the recovery endpoints.
+    // below drives RecoveryWizardState (AccountPage.DialogStates) on the recovery endpoints.
     private async Task ShowAccountRecoveryDialogAsync()
     {
         var panel = new StackPanel { Spacing = 8 };
