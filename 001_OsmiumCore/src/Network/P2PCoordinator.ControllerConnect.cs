@@ -416,7 +416,7 @@ public sealed partial class P2PCoordinator
 
                     // KCP is used only when the host offers it, the route is not the relay and
                     // local settings allow it.
-                    bool kcpEnabled = bridge.KcpEnabled && transportRoute != 4 && GetEffectiveKcpAllowed();
+                    bool kcpEnabled = bridge.KcpEnabled && transportRoute != TransportRoutes.CloudRelay && GetEffectiveKcpAllowed();
                     NativeMethods.Osmium_SetTransportKcpEnabled(transport, kcpEnabled ? 1 : 0);
 
                     var settings = _settings.Settings;
@@ -450,7 +450,7 @@ public sealed partial class P2PCoordinator
                     var clientCfg = new OsmiumClientConfig {
                         WindowTitle = $"Osmium - {challenge.HostName} ({DeviceIdentity.FormatDeviceId(normalizedId)})",
                         TargetWidth = targetWidth, TargetHeight = targetHeight, Fps = targetClientFps,
-                        BitrateKbps = transportRoute == 4
+                        BitrateKbps = transportRoute == TransportRoutes.CloudRelay
                             ? Math.Min(bitrateLimit, _signaling.RelayBitrateLimitKbps(sessionId)) : bitrateLimit,
                         WindowMode = (int)settings.WindowMode, CodecPreference = (int)settings.VideoCodec, DecoderPreference = (int)settings.VideoDecoderMode,
                         CaptureSysKeysMode = (int)settings.CaptureSysKeys,
@@ -466,7 +466,7 @@ public sealed partial class P2PCoordinator
                         PreferredDecoderGpuId = string.IsNullOrWhiteSpace(settings.PreferredDecoderGpuId) ? null : settings.PreferredDecoderGpuId.Trim(),
                     };
 
-                    ClientStageUpdated?.Invoke(transportRoute == 4
+                    ClientStageUpdated?.Invoke(transportRoute == TransportRoutes.CloudRelay
                         ? Tr("Conn_VerifyingRelay", "Cloud relay active, verifying access code...") : Tr("Conn_VerifyingDirect", "Direct channel active, verifying access code..."));
 
                     int authResult;
@@ -475,12 +475,12 @@ public sealed partial class P2PCoordinator
                         // Relay verification gets 10 s. Direct verification gets 5 s, or 2.5 s
                         // once the server has already sent a relay fallback. Result 1 means
                         // success, -1 means a wrong access code and 0 means a timeout.
-                        int authTimeoutMs = transportRoute == 4 ? 10000 : relayFallbackTcs.Task.IsCompleted ? 2500 : 5000;
+                        int authTimeoutMs = transportRoute == TransportRoutes.CloudRelay ? 10000 : relayFallbackTcs.Task.IsCompleted ? 2500 : 5000;
                         authResult = await Task.Run(() => NativeMethods.Osmium_VerifyAuthenticity(transport, authTimeoutMs), ct);
                         // A direct route that timed out gets one more try over the relay, with KCP
                         // turned off, the bitrate capped to the relay limit and the longer 10 s
                         // timeout.
-                        if (authResult == 0 && transportRoute != 4 && await StartRelayTransportAsync())
+                        if (authResult == 0 && transportRoute != TransportRoutes.CloudRelay && await StartRelayTransportAsync())
                         {
                             kcpEnabled = false;
                             NativeMethods.Osmium_SetTransportKcpEnabled(transport, 0);
@@ -589,7 +589,7 @@ public sealed partial class P2PCoordinator
                             _activeClientTargetId = normalizedId;
                             _peerEndedClientSession = false;
                             _activeClientSessionEstablished = false;
-                            _activeClientDirectRoute = transportRoute != 4;
+                            _activeClientDirectRoute = transportRoute != TransportRoutes.CloudRelay;
                         }
 
                         Exception? clientFailure = null;
@@ -690,7 +690,7 @@ public sealed partial class P2PCoordinator
                         _activeClientTargetId = normalizedId;
                         _peerEndedClientSession = false;
                         _activeClientSessionEstablished = false;
-                        _activeClientDirectRoute = transportRoute != 4;
+                        _activeClientDirectRoute = transportRoute != TransportRoutes.CloudRelay;
                     }
 
                     Exception? compatClientFailure = null;
@@ -752,7 +752,7 @@ public sealed partial class P2PCoordinator
                             return false;
                         clientRelay?.Dispose();
                         clientRelay = relay;
-                        transportRoute = 4;
+                        transportRoute = TransportRoutes.CloudRelay;
                         epSb.Clear();
                         epSb.Append(relay.EndpointLabel);
                         return true;

@@ -402,7 +402,7 @@ public sealed partial class P2PCoordinator : IDisposable
                     hostRelay = relay;
                     // KCP is never used on the relay route, whose route value is 4.
                     NativeMethods.Osmium_SetTransportKcpEnabled(transport, 0);
-                    transportRoute = 4;
+                    transportRoute = TransportRoutes.CloudRelay;
                     _log.Warn("Host mutual direct-media fallback: using InternetRelay UDP path");
                     return true;
                 }
@@ -468,7 +468,7 @@ public sealed partial class P2PCoordinator : IDisposable
                 int presetNewTransport;
                 // KCP is used only when the client asked for it, the route is not relay, and the
                 // settings allow it.
-                if (!bridge.KcpEnabled || transportRoute == 4 || !GetEffectiveKcpAllowed())
+                if (!bridge.KcpEnabled || transportRoute == TransportRoutes.CloudRelay || !GetEffectiveKcpAllowed())
                     presetNewTransport = 0;
                 else
                     presetNewTransport = 1;
@@ -479,12 +479,12 @@ public sealed partial class P2PCoordinator : IDisposable
                 // Relay auth gets 12 s. If the client has already asked for relay fallback, the
                 // direct path only gets 2.5 s, so the switch happens sooner. Otherwise it gets 5.5
                 // s.
-                var authWait = transportRoute == 4 ? 12000 : relayFallbackTcs.Task.IsCompleted ? 2500 : 5500;
+                var authWait = transportRoute == TransportRoutes.CloudRelay ? 12000 : relayFallbackTcs.Task.IsCompleted ? 2500 : 5500;
                 var authOk = NativeMethods.Osmium_WaitClientAuthHost(root, tempTag, emptyFixed, 0, authWait, out var negotiatedProfile);
 
                 // A failed tunnel auth on a direct route is retried once over the relay, with KCP
                 // off and a 12 s wait. A failure that is already on the relay route is final.
-                var authFailure = authOk != 1 && transportRoute != 4;
+                var authFailure = authOk != 1 && transportRoute != TransportRoutes.CloudRelay;
                 var despiteFail = false;
                 if (authFailure)
                     despiteFail = await TryInternetRelayFallbackAsync();
@@ -554,7 +554,7 @@ public sealed partial class P2PCoordinator : IDisposable
                 negotiatedProfile.TargetHeight = vddInfo.Height;
                 negotiatedProfile.Fps = reqHz;
                 if (negotiatedProfile.BitrateKbps <= 0)
-                    negotiatedProfile.BitrateKbps = transportRoute == 4 ? 12000 : 25000;
+                    negotiatedProfile.BitrateKbps = transportRoute == TransportRoutes.CloudRelay ? 12000 : 25000;
 
                 var deviceLabel = _account.ResolveAccountDeviceName(
                     args.ClientDeviceId,

@@ -702,13 +702,13 @@ namespace Osmium.Core.Network
                         // KCP is used only when the bridge enables it, the route is not 4 and
                         // local settings allow it.
                         var useKcp = bridge.KcpEnabled &&
-                                     transportRoute != 4 &&
+                                     transportRoute != TransportRoutes.CloudRelay &&
                                      GetEffectiveKcpAllowed();
                         Osmium_SetTransportKcpEnabled(transport, useKcp ? 1 : 0);
 
                         // The auth wait is 12 seconds on route 4. On other routes it is 2.5
                         // seconds if the relay fallback already arrived, otherwise 5.5 seconds.
-                        var authWaitMs = transportRoute == 4 ? 12000 :
+                        var authWaitMs = transportRoute == TransportRoutes.CloudRelay ? 12000 :
                             relayFallbackTcs.Task.IsCompleted ? 2500 : 5500;
                         var hostDataAuth = Osmium_WaitClientAuthHost(
                             transport, expectedAccessMac, expectedAccountAccessMac,
@@ -716,7 +716,7 @@ namespace Osmium.Core.Network
                         // If auth fails on a non-4 route and the relay fallback then succeeds,
                         // auth is retried once for 12 seconds with KCP turned off.
                         if (hostDataAuth != 1 &&
-                            transportRoute != 4 &&
+                            transportRoute != TransportRoutes.CloudRelay &&
                             await WaitForRelayFallbackOrTimeoutAsync(
                                 hostRelay!, relayFallbackTcs, args.SessionId,
                                 CancellationToken.None))
@@ -744,7 +744,7 @@ namespace Osmium.Core.Network
                             return;
                         }
 
-                        reliableTunnel = transportRoute == 4 || useKcp;
+                        reliableTunnel = transportRoute == TransportRoutes.CloudRelay || useKcp;
 
                         // Punches the direct path as host, resending the candidates before each
                         // retry; stops on success, on a failure within 200 ms or once a relay
@@ -787,7 +787,7 @@ namespace Osmium.Core.Network
                                 return false;
                             current?.Dispose();
                             hostRelay = relay;
-                            transportRoute = 4;
+                            transportRoute = TransportRoutes.CloudRelay;
                             epSb.Clear();
                             epSb.Append(relay.EndpointLabel);
                             return true;

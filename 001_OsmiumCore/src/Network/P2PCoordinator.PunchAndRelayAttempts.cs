@@ -442,7 +442,7 @@ namespace Osmium.Core.Network
 
             // The route is set to 4 for the relayed path. Direct attempts set it through the
             // native out value instead.
-            ctx.transportRoute = 4;
+            ctx.transportRoute = TransportRoutes.CloudRelay;
             bool relayUpgrade = GetEffectiveRelayAutoUpgrade(ctx.relayOnly);
             string? upgradeStunHost = null;
             ushort upgradeStunPort = 0;

@@ -449,7 +449,7 @@ public sealed partial class P2PCoordinator : IDisposable
                     return false;
                 }
 
-                transportRoute = 4;
+                transportRoute = TransportRoutes.CloudRelay;
                 epSb.Clear();
                 epSb.Append(hostRelay.EndpointLabel);
 
