@@ -149,7 +149,7 @@ public sealed partial class P2PCoordinator : IDisposable
                 DisconnectExtendedDisplayByDevice(args.ClientDeviceId, notifyPeer: false);
 
             // There can be at most 8 concurrent wireless extended displays.
-            if (_extendedDisplays.Count >= 8)
+            if (_extendedDisplays.Count >= MaxConcurrentExtendedDisplays)
             {
                 await _signaling.SendConnectRejectAsync(args.SessionId, args.ClientDeviceId, "HOST_BUSY",
                     "Maximum wireless extended displays already connected");
