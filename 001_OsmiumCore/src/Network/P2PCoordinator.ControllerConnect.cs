@@ -183,7 +183,7 @@ public sealed partial class P2PCoordinator
                                 return await ConnectToRemoteAsync(targetDeviceId, accessCode, ct, sameAccountConnect, viewOnly, captchaRetried, true);
                             }
                         }
-                        if (!captchaRetried && codeParsed && rejectCode == 100
+                        if (!captchaRetried && codeParsed && rejectCode == OsmiumErrorCode.CaptchaRequired
                                 && rejectResult.Challenge != null && SolveRemoteCaptchaAsync != null)
                         {
                             ClientStageUpdated?.Invoke(Tr("Conn_CaptchaRequired", "Daily remote control limit reached; please complete security verification"));
