@@ -932,7 +932,7 @@ namespace Osmium.Core.Network
                 {
                     tr.LastProgressReportMs = now;
                     // Clamped so the reported progress never exceeds TotalBytes.
-                    progressToReport = Math.Min(tr.TotalBytes, (long)tr.AckedBytes);
+                    progressToReport = Math.Min(tr.TotalBytes, tr.AckedBytes);
                 }
             }
 
