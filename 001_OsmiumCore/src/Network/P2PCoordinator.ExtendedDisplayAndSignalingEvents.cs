@@ -390,7 +390,7 @@ public sealed partial class P2PCoordinator : IDisposable
                     // in hostRelay and later in the runtime.
                     if (NativeMethods.Osmium_UseUdpSocket(
                             transport,
-                            unchecked((nint)(long)relay.UdpSocket.Handle),
+                            relay.UdpSocket.Handle,
                             relay.TargetUdpAddr,
                             relay.TargetUdpPort) != 0)
                     {
