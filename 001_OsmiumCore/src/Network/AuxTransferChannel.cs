@@ -1480,11 +1480,10 @@ namespace Osmium.Core.Network
                 if (transferType == AuxTransferType.FileBatch)
                 {
                     var root = WindowsClipboardHelper.StagingRootDir;
-                    var sub  = stagingSubDir;
                     // Each batch gets its own folder under ClientIn or HostIn, named from the UTC
                     // time, the transfer ID and six GUID characters, so repeated IDs never share a
                     // folder.
-                    var dir  = Path.Combine(root, sub, $"{DateTime.UtcNow:yyyyMMdd_HHmmss}_{transferId}_{Guid.NewGuid().ToString("N")[..6]}");
+                    var dir  = Path.Combine(root, stagingSubDir, $"{DateTime.UtcNow:yyyyMMdd_HHmmss}_{transferId}_{Guid.NewGuid().ToString("N")[..6]}");
                     _fileSink = new FileBatchWriteSink(dir, totalBytes);
                 }
                 else
