@@ -473,14 +473,13 @@ public sealed partial class P2PCoordinator : IDisposable
                 else
                     presetNewTransport = 1;
 
-                var root = transport;
-                NativeMethods.Osmium_SetTransportKcpEnabled(root, presetNewTransport);
+                NativeMethods.Osmium_SetTransportKcpEnabled(transport, presetNewTransport);
 
                 // Relay auth gets 12 s. If the client has already asked for relay fallback, the
                 // direct path only gets 2.5 s, so the switch happens sooner. Otherwise it gets 5.5
                 // s.
                 var authWait = transportRoute == TransportRoutes.CloudRelay ? 12000 : relayFallbackTcs.Task.IsCompleted ? 2500 : 5500;
-                var authOk = NativeMethods.Osmium_WaitClientAuthHost(root, tempTag, emptyFixed, 0, authWait, out var negotiatedProfile);
+                var authOk = NativeMethods.Osmium_WaitClientAuthHost(transport, tempTag, emptyFixed, 0, authWait, out var negotiatedProfile);
 
                 // A failed tunnel auth on a direct route is retried once over the relay, with KCP
                 // off and a 12 s wait. A failure that is already on the relay route is final.
@@ -491,9 +490,9 @@ public sealed partial class P2PCoordinator : IDisposable
 
                 if (authFailure && despiteFail)
                 {
-                    NativeMethods.Osmium_SetTransportKcpEnabled(root, 0);
+                    NativeMethods.Osmium_SetTransportKcpEnabled(transport, 0);
 
-                    authOk = NativeMethods.Osmium_WaitClientAuthHost(root, tempTag, emptyFixed, 0, 12000, out negotiatedProfile);
+                    authOk = NativeMethods.Osmium_WaitClientAuthHost(transport, tempTag, emptyFixed, 0, 12000, out negotiatedProfile);
                 }
 
                 // The key is cleared as soon as tunnel auth is done. Nulling it keeps the finally
