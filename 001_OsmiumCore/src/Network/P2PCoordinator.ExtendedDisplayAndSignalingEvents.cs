@@ -190,7 +190,7 @@ public sealed partial class P2PCoordinator : IDisposable
             var clientPubBytes = Convert.FromBase64String(args.ClientPublicKeyBase64);
             // The tag binds the shared account secret, the session token, the host nonce and both
             // public keys. The client must send back the same 32-byte value.
-            var tempTag = ComputeAccessAuthTag(args.SameAccountAuthSecret, sessionToken, hostNonce, clientPubBytes,
+            var expectedTag = ComputeAccessAuthTag(args.SameAccountAuthSecret, sessionToken, hostNonce, clientPubBytes,
                 hostPubBytes);
             var emptyFixed = new byte[32];
             byte[]? aesKey = null;
@@ -313,7 +313,7 @@ public sealed partial class P2PCoordinator : IDisposable
 
                 // The length is checked first, and the constant-time compare keeps the match time
                 // independent of where the tags differ.
-                if (receivedTag.Length != 32 || !CryptographicOperations.FixedTimeEquals(receivedTag, tempTag))
+                if (receivedTag.Length != 32 || !CryptographicOperations.FixedTimeEquals(receivedTag, expectedTag))
                 {
                     await _signaling.SendConnectRejectAsync(args.SessionId, args.ClientDeviceId, "INVALID_ACCESS_CODE",
                         "Auth failed");
@@ -465,34 +465,34 @@ public sealed partial class P2PCoordinator : IDisposable
                 if (!await TryDirectMediaPathAsync() && !await TryInternetRelayFallbackAsync())
                     return;
 
-                int presetNewTransport;
+                int kcpEnabled;
                 // KCP is used only when the client asked for it, the route is not relay, and the
                 // settings allow it.
                 if (!bridge.KcpEnabled || transportRoute == TransportRoutes.CloudRelay || !GetEffectiveKcpAllowed())
-                    presetNewTransport = 0;
+                    kcpEnabled = 0;
                 else
-                    presetNewTransport = 1;
+                    kcpEnabled = 1;
 
-                NativeMethods.Osmium_SetTransportKcpEnabled(transport, presetNewTransport);
+                NativeMethods.Osmium_SetTransportKcpEnabled(transport, kcpEnabled);
 
                 // Relay auth gets 12 s. If the client has already asked for relay fallback, the
                 // direct path only gets 2.5 s, so the switch happens sooner. Otherwise it gets 5.5
                 // s.
                 var authWait = transportRoute == TransportRoutes.CloudRelay ? 12000 : relayFallbackTcs.Task.IsCompleted ? 2500 : 5500;
-                var authOk = NativeMethods.Osmium_WaitClientAuthHost(transport, tempTag, emptyFixed, 0, authWait, out var negotiatedProfile);
+                var authOk = NativeMethods.Osmium_WaitClientAuthHost(transport, expectedTag, emptyFixed, 0, authWait, out var negotiatedProfile);
 
                 // A failed tunnel auth on a direct route is retried once over the relay, with KCP
                 // off and a 12 s wait. A failure that is already on the relay route is final.
                 var authFailure = authOk != 1 && transportRoute != TransportRoutes.CloudRelay;
-                var despiteFail = false;
+                var relayFallbackOk = false;
                 if (authFailure)
-                    despiteFail = await TryInternetRelayFallbackAsync();
+                    relayFallbackOk = await TryInternetRelayFallbackAsync();
 
-                if (authFailure && despiteFail)
+                if (authFailure && relayFallbackOk)
                 {
                     NativeMethods.Osmium_SetTransportKcpEnabled(transport, 0);
 
-                    authOk = NativeMethods.Osmium_WaitClientAuthHost(transport, tempTag, emptyFixed, 0, 12000, out negotiatedProfile);
+                    authOk = NativeMethods.Osmium_WaitClientAuthHost(transport, expectedTag, emptyFixed, 0, 12000, out negotiatedProfile);
                 }
 
                 // The key is cleared as soon as tunnel auth is done. Nulling it keeps the finally
@@ -599,10 +599,10 @@ public sealed partial class P2PCoordinator : IDisposable
                     OnAuxData = IntPtr.Zero,
                 };
 
-                var hostHandle = NativeMethods.Osmium_StartHostSession(transport, in cfg, in negotiatedProfile, in callbacks, out var handle);
+                var hostStartRc = NativeMethods.Osmium_StartHostSession(transport, in cfg, in negotiatedProfile, in callbacks, out var handle);
                 // Both the return value and the output handle must be non-zero to count as
                 // started.
-                if (hostHandle == 0 || handle == IntPtr.Zero)
+                if (hostStartRc == 0 || handle == IntPtr.Zero)
                 {
                     await _signaling.SendConnectRejectAsync(args.SessionId, args.ClientDeviceId, "HOST_START_FAILED",
                         "Failed to start extended display streaming session");
@@ -798,9 +798,9 @@ public sealed partial class P2PCoordinator : IDisposable
 
         if (sameClient)
         {
-            var localizedReason = string.IsNullOrWhiteSpace(reason) ? "Host ended the session" : reason;
-            _log.Info($"Host signaled session_end ({sessionId}): {localizedReason}");
-            ClientSessionEnded?.Invoke(localizedReason);
+            var endReason = string.IsNullOrWhiteSpace(reason) ? "Host ended the session" : reason;
+            _log.Info($"Host signaled session_end ({sessionId}): {endReason}");
+            ClientSessionEnded?.Invoke(endReason);
         }
     }
 
