@@ -125,13 +125,13 @@ namespace Osmium.Core.Network
                     authNonce,
                     clientPubKeyDer,
                     hostPubKeyDer);
-                var fixedAccountPasswordEnabled =
+                var fixedAccessCodeEnabled =
                     identity.UseFixedAccessCode &&
                     !string.IsNullOrWhiteSpace(identity.FixedAccessCode);
                 // When no fixed code is set, this 32-byte buffer keeps the argument non-null for
                 // the native auth call and for zeroing in finally. It is compared only when
-                // fixedAccountPasswordEnabled is true.
-                var expectedAccountAccessMac = fixedAccountPasswordEnabled
+                // fixedAccessCodeEnabled is true.
+                var expectedFixedAccessMac = fixedAccessCodeEnabled
                     ? ComputeAccessAuthTag(
                         identity.FixedAccessCode,
                         sessionToken,
@@ -327,8 +327,8 @@ namespace Osmium.Core.Network
                     // many bytes match.
                     if (authTag.Length != 32 ||
                         (!CryptographicOperations.FixedTimeEquals(authTag, expectedAccessMac) &&
-                        (!fixedAccountPasswordEnabled ||
-                         !CryptographicOperations.FixedTimeEquals(authTag, expectedAccountAccessMac))))
+                        (!fixedAccessCodeEnabled ||
+                         !CryptographicOperations.FixedTimeEquals(authTag, expectedFixedAccessMac))))
                     {
                         _log.Warn($"Rejected incoming connection from {args.ClientDeviceId}: invalid access code");
                         await _signaling.SendConnectRejectAsync(args.SessionId, args.ClientDeviceId,
@@ -499,8 +499,8 @@ namespace Osmium.Core.Network
                         Osmium_SetTransportKcpEnabled(transport, 0);
 
                         var hostDataAuth = Osmium_WaitClientAuthHost(
-                            transport, expectedAccessMac, expectedAccountAccessMac,
-                            fixedAccountPasswordEnabled ? 1 : 0, 12000, out clientConfig);
+                            transport, expectedAccessMac, expectedFixedAccessMac,
+                            fixedAccessCodeEnabled ? 1 : 0, 12000, out clientConfig);
                         CryptographicOperations.ZeroMemory(sessionKey);
                         sessionKey = null;
 
@@ -711,8 +711,8 @@ namespace Osmium.Core.Network
                         var authWaitMs = transportRoute == TransportRoutes.CloudRelay ? 12000 :
                             relayFallbackTcs.Task.IsCompleted ? 2500 : 5500;
                         var hostDataAuth = Osmium_WaitClientAuthHost(
-                            transport, expectedAccessMac, expectedAccountAccessMac,
-                            fixedAccountPasswordEnabled ? 1 : 0, authWaitMs, out clientConfig);
+                            transport, expectedAccessMac, expectedFixedAccessMac,
+                            fixedAccessCodeEnabled ? 1 : 0, authWaitMs, out clientConfig);
                         // If auth fails on a non-4 route and the relay fallback then succeeds,
                         // auth is retried once for 12 seconds with KCP turned off.
                         if (hostDataAuth != 1 &&
@@ -724,8 +724,8 @@ namespace Osmium.Core.Network
                             useKcp = false;
                             Osmium_SetTransportKcpEnabled(transport, 0);
                             hostDataAuth = Osmium_WaitClientAuthHost(
-                                transport, expectedAccessMac, expectedAccountAccessMac,
-                                fixedAccountPasswordEnabled ? 1 : 0, 12000, out clientConfig);
+                                transport, expectedAccessMac, expectedFixedAccessMac,
+                                fixedAccessCodeEnabled ? 1 : 0, 12000, out clientConfig);
                         }
 
                         // The chat key must be derived before the session key is wiped, and only
@@ -1172,7 +1172,7 @@ namespace Osmium.Core.Network
                     if (sessionKey != null) CryptographicOperations.ZeroMemory(sessionKey);
                     if (chatAesKey != null) CryptographicOperations.ZeroMemory(chatAesKey);
                     CryptographicOperations.ZeroMemory(expectedAccessMac);
-                    CryptographicOperations.ZeroMemory(expectedAccountAccessMac);
+                    CryptographicOperations.ZeroMemory(expectedFixedAccessMac);
 
                     if (!connectionEstablished)
                     {
