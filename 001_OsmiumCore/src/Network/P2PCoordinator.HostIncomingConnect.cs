@@ -876,9 +876,9 @@ namespace Osmium.Core.Network
                             _hostRemoteMaxClipboardMb = cfg.MaxClipboardMb >= 0 ? cfg.MaxClipboardMb : 16;
                             // The host sends its own feature config back only after the aux
                             // handshake has verified.
-                            var auxAve = aux.State == AuxTransferChannel.HandshakeState.AuxVerified;
-                            _hostRemoteClipboardSyncViaAux.Value = auxAve;
-                            if (auxAve)
+                            var auxVerified = aux.State == AuxTransferChannel.HandshakeState.AuxVerified;
+                            _hostRemoteClipboardSyncViaAux.Value = auxVerified;
+                            if (auxVerified)
                             {
                                 var caps = new[]
                                 {
