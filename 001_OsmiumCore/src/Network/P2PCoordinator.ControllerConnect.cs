@@ -544,9 +544,9 @@ public sealed partial class P2PCoordinator
 
                     if (LaunchRemoteSessionAsync != null)
                     {
-                        string hostUrl = SignalingClient.NormalizeServerUrl(settings.SignalingServerUrl);
-                        string hostHost = new Uri(hostUrl).Host;
-                        string? hostIp = hostHost;
+                        string signalingUrl = SignalingClient.NormalizeServerUrl(settings.SignalingServerUrl);
+                        string signalingHost = new Uri(signalingUrl).Host;
+                        string? signalingIp = signalingHost;
 
                         string displayController = usePeerAccountName
                             ? _account.GetEffectiveLocalDeviceName()
@@ -555,26 +555,26 @@ public sealed partial class P2PCoordinator
                                 : !string.IsNullOrWhiteSpace(challenge.ControllerUserName)
                                     ? challenge.ControllerUserName!
                                     : _account.GetEffectiveLocalDeviceName();
-                        string hostVolunteerWhoControlling = Tr("Session_WhoControllingWhomFmt", "{0} is controlling {1}",
+                        string whoIsControllingWhom = Tr("Session_WhoControllingWhomFmt", "{0} is controlling {1}",
                             displayController, hostNameForProfile);
                         // The host name is used as the IP unless the signalling client has
                         // resolved an address.
-                        if (!string.IsNullOrWhiteSpace(_signaling.ResolvedServerIp)) hostIp = _signaling.ResolvedServerIp;
+                        if (!string.IsNullOrWhiteSpace(_signaling.ResolvedServerIp)) signalingIp = _signaling.ResolvedServerIp;
 
                         var launchArgs = new RemoteSessionLaunchArgs
                         {
                             Transport = transport,
                             SessionId = sessionId,
                             TargetDeviceId = normalizedId,
-                            HostName = hostVolunteerWhoControlling,
+                            HostName = whoIsControllingWhom,
                             TargetDeviceName = sessionTargetNameForBanner,
                             TransportRoute = transportRoute,
                             ActiveEndpoint = epSb.ToString(),
                             GetVideoRelayInfo = () => CreateRelayInfoForLaunch(forAudio: false),
                             GetAudioRelayInfo = () => CreateRelayInfoForLaunch(forAudio: true),
-                            SignalingServerUrl = hostUrl,
-                            SignalingServerHost = hostHost,
-                            SignalingServerIp = hostIp,
+                            SignalingServerUrl = signalingUrl,
+                            SignalingServerHost = signalingHost,
+                            SignalingServerIp = signalingIp,
                             InitialConfig = clientCfg,
                             KcpEnabled = kcpEnabled,
                             ChatSupported = bridge.ChatSupported,
