@@ -132,7 +132,7 @@ public sealed partial class P2PCoordinator
                 _signaling.RelayFallbackReceived += onRelayFallback;
                 _signaling.ConnectRejected += onReject;
 
-                byte[]? decryptedSessionKey = null, chatAesKey = null;
+                byte[]? sessionAesKey = null, chatAesKey = null;
                 byte[]? computedAuthTag = null;
 
                 try
@@ -224,7 +224,7 @@ public sealed partial class P2PCoordinator
 
                     // Host publishes a P-256 SPKI public key; the controller derives the
                     // session transport key and access auth tag from the same exchanged material.
-                    decryptedSessionKey = DeriveSessionAesKey(ecdh, hostPubKey, sessionToken);
+                    sessionAesKey = DeriveSessionAesKey(ecdh, hostPubKey, sessionToken);
                     // The tag ties the access code to this session token, the host nonce and both
                     // public keys, so it cannot be replayed in another exchange.
                     computedAuthTag = ComputeAccessAuthTag(effectiveAuthCode, sessionToken, nonceBytes, localPubKeySpki, hostPubKey);
@@ -354,12 +354,12 @@ public sealed partial class P2PCoordinator
                     // establishment.
                     if (audioTransport != IntPtr.Zero)
                     {
-                        var decryptedAudioSessionKey = DeriveAudioAesKey(decryptedSessionKey);
+                        var audioSessionAesKey = DeriveAudioAesKey(sessionAesKey);
                         try
                         {
                             NativeMethods.Osmium_SetTransportEncryption(audioTransport, encryptionEnabled ? 1 : 0);
                             if (encryptionEnabled)
-                                NativeMethods.Osmium_SetTransportKey(audioTransport, decryptedAudioSessionKey);
+                                NativeMethods.Osmium_SetTransportKey(audioTransport, audioSessionAesKey);
                             // KCP is always off on the audio transport.
                             NativeMethods.Osmium_SetTransportKcpEnabled(audioTransport, 0);
                         }
@@ -367,7 +367,7 @@ public sealed partial class P2PCoordinator
                         {
                             // The native transport has its copy, so the derived audio key is
                             // zeroed right away, even if a native call throws.
-                            System.Security.Cryptography.CryptographicOperations.ZeroMemory(decryptedAudioSessionKey);
+                            System.Security.Cryptography.CryptographicOperations.ZeroMemory(audioSessionAesKey);
                         }
                         var audioCt = probeCts.Token;
                         // CancellationToken.None makes sure the punch task always starts; it stops
@@ -387,7 +387,7 @@ public sealed partial class P2PCoordinator
                     int transportRoute = 0;
                     NativeMethods.Osmium_SetTransportEncryption(transport, encryptionEnabled ? 1 : 0);
                     if (encryptionEnabled)
-                        NativeMethods.Osmium_SetTransportKey(transport, decryptedSessionKey);
+                        NativeMethods.Osmium_SetTransportKey(transport, sessionAesKey);
 
                     bool punchCompleted = false;
                     try
@@ -491,15 +491,15 @@ public sealed partial class P2PCoordinator
                         // A chat key is derived only after verification succeeds and only when the
                         // host supports chat.
                         if (authResult == 1 && bridge.ChatSupported)
-                            chatAesKey = DeriveChatAesKey(decryptedSessionKey);
+                            chatAesKey = DeriveChatAesKey(sessionAesKey);
                     }
                     finally
                     {
                         // Post-verification: zero session key everywhere. Transport manages own copy.
-                        if (decryptedSessionKey is not null)
+                        if (sessionAesKey is not null)
                         {
-                            System.Security.Cryptography.CryptographicOperations.ZeroMemory(decryptedSessionKey);
-                            decryptedSessionKey = null;
+                            System.Security.Cryptography.CryptographicOperations.ZeroMemory(sessionAesKey);
+                            sessionAesKey = null;
                         }
                         if (computedAuthTag is not null)
                         {
@@ -765,7 +765,7 @@ public sealed partial class P2PCoordinator
                 }
                 finally
                 {
-                    if (decryptedSessionKey is not null) System.Security.Cryptography.CryptographicOperations.ZeroMemory(decryptedSessionKey);
+                    if (sessionAesKey is not null) System.Security.Cryptography.CryptographicOperations.ZeroMemory(sessionAesKey);
                     if (chatAesKey is not null) System.Security.Cryptography.CryptographicOperations.ZeroMemory(chatAesKey);
                     if (computedAuthTag is not null) System.Security.Cryptography.CryptographicOperations.ZeroMemory(computedAuthTag);
                     _signaling.ConnectChallengeReceived -= onChallenge;
