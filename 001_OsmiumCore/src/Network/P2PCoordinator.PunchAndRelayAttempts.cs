@@ -196,18 +196,18 @@ namespace Osmium.Core.Network
                     // side finds both the transport connected and the client handle set marks the
                     // transport attached, so the attach happens once. The native attach runs
                     // outside the lock.
-                    IntPtr audioIcClient = IntPtr.Zero;
+                    IntPtr clientToAttach = IntPtr.Zero;
                     lock (ctx.state.audioAttachLock)
                     {
                         ctx.state.audioTransportConnected = true;
                         if (ctx.state.activeClientHandleForAudio != IntPtr.Zero && !ctx.state.audioTransportAttached)
                         {
-                            audioIcClient = ctx.state.activeClientHandleForAudio;
+                            clientToAttach = ctx.state.activeClientHandleForAudio;
                             ctx.state.audioTransportAttached = true;
                         }
                     }
-                    if (audioIcClient != IntPtr.Zero)
-                        NativeMethods.Osmium_AttachClientAudioTransport(audioIcClient, ctx.state.audioTransport);
+                    if (clientToAttach != IntPtr.Zero)
+                        NativeMethods.Osmium_AttachClientAudioTransport(clientToAttach, ctx.state.audioTransport);
                 }
             }
             catch (Exception ex)
