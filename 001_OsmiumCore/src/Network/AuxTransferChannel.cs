@@ -446,17 +446,17 @@ namespace Osmium.Core.Network
 
                         // New chunks are read only up to 256 (WindowSize) past the cumulative ack
                         // base. The last chunk is capped at TotalChunks.
-                        var retransmitLimitExclusive =
+                        var windowEndExclusive =
                             (uint)Math.Min(tr.TotalChunks, (long)tr.BaseSeq + WindowSize);
                         // Only the base chunk and the next 64 are candidates for retransmission,
                         // because that is as far as the receiver's SACK mask can report. Chunks
                         // beyond it wait until the base moves.
-                        var firstSeqToRetransmit =
+                        var retransmitEndExclusive =
                             (uint)Math.Min(tr.NextReadSeq, (long)tr.BaseSeq + SackRange + 1);
                         // Retransmits come first and share the per-tick burst limit with new
                         // chunks, so a lossy link spends its budget on the oldest gaps.
                         for (var candidate = tr.BaseSeq;
-                             candidate < firstSeqToRetransmit && sentThisTick < maxBurstPerTransferTick;
+                             candidate < retransmitEndExclusive && sentThisTick < maxBurstPerTransferTick;
                              candidate++)
                         {
                             if (tr.InFlight.TryGetValue(candidate, out var inFlight)
@@ -470,7 +470,7 @@ namespace Osmium.Core.Network
                             }
                         }
 
-                        while (tr.NextReadSeq < retransmitLimitExclusive && sentThisTick < maxBurstPerTransferTick)
+                        while (tr.NextReadSeq < windowEndExclusive && sentThisTick < maxBurstPerTransferTick)
                         {
                             var seq = tr.NextReadSeq;
                             // Reads happen under tr.Sync, so a cancel cannot dispose the source
@@ -765,7 +765,7 @@ namespace Osmium.Core.Network
             if (!_incoming.TryGetValue(transferId, out var inc)) return;
 
             var completedFlag = false;
-            var needsFinArAck = false;
+            var writeFailed = false;
             string? errorMsg = null;
             var shouldSendAck = false;
             uint ackBase = 0;
@@ -811,11 +811,11 @@ namespace Osmium.Core.Network
                     }
                     catch (Exception ex)
                     {
-                        needsFinArAck  = true;
+                        writeFailed    = true;
                         errorMsg       = ex.Message;
                     }
 
-                    if (!needsFinArAck)
+                    if (!writeFailed)
                     {
                         inc.AckDirty = true;
                         inc.ChunksSinceLastAck++;
@@ -846,7 +846,7 @@ namespace Osmium.Core.Network
 
             // The cancel packet and the progress event are sent outside inc.Sync so no lock is
             // held while sending or calling subscribers.
-            if (needsFinArAck)
+            if (writeFailed)
             {
                 _log?.Warn($"Incoming transfer {transferId} write error: {errorMsg}");
                 CancelIncoming(transferId, AuxTransferRejectReason.IoError, true);
@@ -1062,12 +1062,12 @@ namespace Osmium.Core.Network
                     {
                         // The file clipboard gets the staged roots first, and whether it took them
                         // is passed on in the Completed progress event.
-                        var selection = _fileClipboard?.ReceiveFiles(stagedRoots, inc.ClipboardRequestId) == true;
+                        var placedOnClipboard = _fileClipboard?.ReceiveFiles(stagedRoots, inc.ClipboardRequestId) == true;
                         FilesReceived?.Invoke(stagedRoots, inc.ItemCount, inc.TotalBytes);
                         RaiseProgress(new AuxTransferProgress(
                             false, AuxTransferType.FileBatch, inc.SummaryName, inc.ItemCount,
                             inc.TotalBytes, inc.TotalBytes, AuxTransferState.Completed,
-                            AuxTransferRejectReason.None, null, selection));
+                            AuxTransferRejectReason.None, null, placedOnClipboard));
                     }
                 }
                 catch (Exception ex)
