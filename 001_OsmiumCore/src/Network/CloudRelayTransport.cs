@@ -129,8 +129,8 @@ public sealed class CloudRelayTransport : IDisposable
     public static Uri BuildRelayUri(string signalingServerUrl, string relayPath, string sessionId, string role, string relayToken, string? routeId = null)
     {
         string path = string.IsNullOrWhiteSpace(relayPath) ? "/relay" : relayPath.Trim();
-        string authority = routeId is null ? $"token={Uri.EscapeDataString(relayToken)}" : $"routeId={Uri.EscapeDataString(routeId)}";
-        string query = $"sessionId={Uri.EscapeDataString(sessionId)}&role={Uri.EscapeDataString(role)}&{authority}&flow=1";
+        string authParam = routeId is null ? $"token={Uri.EscapeDataString(relayToken)}" : $"routeId={Uri.EscapeDataString(routeId)}";
+        string query = $"sessionId={Uri.EscapeDataString(sessionId)}&role={Uri.EscapeDataString(role)}&{authParam}&flow=1";
 
         if (Uri.TryCreate(path, UriKind.Absolute, out Uri? absolute)
             && (string.Equals(absolute.Scheme, "ws", StringComparison.OrdinalIgnoreCase)
@@ -141,15 +141,15 @@ public sealed class CloudRelayTransport : IDisposable
             // http and ws map to ws, and https and wss map to wss.
             string scheme = string.Equals(absolute.Scheme, "http", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(absolute.Scheme, "ws", StringComparison.OrdinalIgnoreCase) ? "ws" : "wss";
-            UriBuilder native = new(absolute)
+            UriBuilder builder = new(absolute)
             {
                 Scheme = scheme,
                 Path = string.IsNullOrWhiteSpace(absolute.AbsolutePath) || absolute.AbsolutePath == "/" ? "/relay" : absolute.AbsolutePath,
                 Query = query,
             };
             // A default port is dropped so the built URI carries no explicit port.
-            if (absolute.IsDefaultPort) native.Port = -1;
-            return native.Uri;
+            if (absolute.IsDefaultPort) builder.Port = -1;
+            return builder.Uri;
         }
 
         // A relative relay path is resolved against the signaling server's host.
