@@ -1930,8 +1930,8 @@ public sealed class SignalingClient : IDisposable
                                       kcp.ValueKind == JsonValueKind.True,
                         SamePublicNetwork = root.TryGetProperty("samePublicNetwork", out var sameNet) &&
                                             sameNet.ValueKind == JsonValueKind.True,
-                        ChatSupported = root.TryGetProperty("chatSupported", out var chatEnc) &&
-                                        chatEnc.ValueKind == JsonValueKind.True,
+                        ChatSupported = root.TryGetProperty("chatSupported", out var chatSupportedEl) &&
+                                        chatSupportedEl.ValueKind == JsonValueKind.True,
                         PunchDelayMs = root.TryGetProperty("punchDelayMs", out var punchDelayEl)
                             && punchDelayEl.ValueKind == JsonValueKind.Number
                                 ? Math.Clamp(punchDelayEl.GetInt32(), 0, 300)
