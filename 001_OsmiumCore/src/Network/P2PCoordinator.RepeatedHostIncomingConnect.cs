@@ -274,13 +274,13 @@ public sealed partial class P2PCoordinator : IDisposable
                 using var ctsOffer = new CancellationTokenSource(TimeSpan.FromSeconds(12));
                 using var rOffer = ctsOffer.Token.Register(() => webrtcOfferTcs.TrySetCanceled());
                 var offer = await webrtcOfferTcs.Task;
-                var iceServers = _signaling.System ?? new SignalingClient.SystemInfo();
+                var systemInfo = _signaling.System ?? new SignalingClient.SystemInfo();
                 var stunUrls = new List<string>();
-                if (iceServers.IceServers != null)
+                if (systemInfo.IceServers != null)
                 {
-                    for (var i = 0; i < iceServers.IceServers.Length; i++)
+                    for (var i = 0; i < systemInfo.IceServers.Length; i++)
                     {
-                        var raw = (iceServers.IceServers[i] ?? string.Empty).Trim();
+                        var raw = (systemInfo.IceServers[i] ?? string.Empty).Trim();
                         if (raw.Length == 0)
                             continue;
 
@@ -310,8 +310,8 @@ public sealed partial class P2PCoordinator : IDisposable
                 var webrtc = WebRtcPeerTransport.CreateRtpModePeer(stunUrls, _log, videoGate);
                 try
                 {
-                    var remoteAnswerSdp = webrtc.ApplyRemoteOfferGetAnswer(offer.Sdp);
-                    await _signaling.SendWebRtcAnswerAsync(sid, remoteAnswerSdp);
+                    var answerSdp = webrtc.ApplyRemoteOfferGetAnswer(offer.Sdp);
+                    await _signaling.SendWebRtcAnswerAsync(sid, answerSdp);
                     _log.Info($"Host WebRTC answer sent to controller {args.ClientName}");
                 }
                 catch
