@@ -1240,7 +1240,7 @@ public sealed class AccountService : IDisposable
         }
 
         var waitText = FormatWaitDuration(retryAfter);
-        var localized = code switch
+        return code switch
         {
             2005 or 2006 => Tr("Acc_ErrLocked", "Account is currently locked"),
             2007 => Tr("Acc_StatusNormal", "Account is not locked"),
@@ -1326,7 +1326,6 @@ public sealed class AccountService : IDisposable
                         ? $"{Tr("Acc_ErrGeneric", "Request failed; please try again")} - {code}"
                         : Tr("Acc_ErrGeneric", "Request failed; please try again")
         };
-        return localized;
     }
 
     /// <summary>
