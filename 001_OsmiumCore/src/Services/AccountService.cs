@@ -335,7 +335,7 @@ public sealed class AccountService : IDisposable
         {
             return new AccountApiResult<AccountLoginSessionData>
             {
-                Code = 1015,
+                Code = OsmiumErrorCode.PasswordMatchesAccount,
                 HttpStatusCode = (int)HttpStatusCode.BadRequest,
             };
         }
@@ -655,7 +655,7 @@ public sealed class AccountService : IDisposable
                 {
                     Ok = true,
                     HttpStatusCode = (int)HttpStatusCode.OK,
-                    Code = 0,
+                    Code = OsmiumErrorCode.Ok,
                     Data = new AccountLtokenIssueData
                     {
                         UserId = _userId,
@@ -789,7 +789,7 @@ public sealed class AccountService : IDisposable
         }
         else
         {
-            result = new AccountApiResult<object> { Ok = true, HttpStatusCode = (int)HttpStatusCode.OK, Code = 0 };
+            result = new AccountApiResult<object> { Ok = true, HttpStatusCode = (int)HttpStatusCode.OK, Code = OsmiumErrorCode.Ok };
         }
 
         ClearSessionState(clearEmail: false);
@@ -1505,14 +1505,14 @@ public sealed class AccountService : IDisposable
     {
         Ok = false,
         HttpStatusCode = 0,
-        Code = -1,
+        Code = OsmiumErrorCode.NetworkError,
     };
 
     private static AccountApiResult<T> UnauthorizedResult<T>() => new()
     {
         Ok = false,
         HttpStatusCode = (int)HttpStatusCode.Forbidden,
-        Code = 2001,
+        Code = OsmiumErrorCode.Forbidden,
     };
 
     /// <summary>
@@ -1529,7 +1529,7 @@ public sealed class AccountService : IDisposable
                 Ok = false,
                 HttpStatusCode = statusCode,
                 RetryAfter = retryAfter,
-                Code = statusCode >= 500 ? -4 : -2
+                Code = statusCode >= 500 ? OsmiumErrorCode.UpstreamError : OsmiumErrorCode.InvalidResponse
             };
         }
 
@@ -1543,7 +1543,7 @@ public sealed class AccountService : IDisposable
                     Ok = false,
                     HttpStatusCode = statusCode,
                     RetryAfter = retryAfter,
-                    Code = -2
+                    Code = OsmiumErrorCode.InvalidResponse
                 };
             }
 
@@ -1567,19 +1567,19 @@ public sealed class AccountService : IDisposable
                 // when T is AccountChallengeInfo; otherwise the challenge is exposed through
                 // Challenge alone.
                 if (statusCode == (int)HttpStatusCode.Accepted &&
-                    envelope.Code == 100)
+                    envelope.Code == OsmiumErrorCode.CaptchaRequired)
                 {
                     challenge = JsonSerializer.Deserialize<AccountChallengeInfo>(envelope.Data.Value, JsonOptions);
                     if (typeof(T) == typeof(AccountChallengeInfo))
                         data = (T?)(object?)challenge;
                 }
-                else if (envelope.Code == 102)
+                else if (envelope.Code == OsmiumErrorCode.TwoFaRequired)
                 {
                     twoFaChallenge = JsonSerializer.Deserialize<TwoFaRequiredData>(envelope.Data.Value, JsonOptions);
                     if (typeof(T) == typeof(TwoFaRequiredData))
                         data = (T?)(object?)twoFaChallenge;
                 }
-                else if (envelope.Ok && envelope.Code != 101)
+                else if (envelope.Ok && envelope.Code != OsmiumErrorCode.ChallengePending)
                 {
                     data = JsonSerializer.Deserialize<T>(envelope.Data.Value, JsonOptions);
                 }
@@ -1603,7 +1603,7 @@ public sealed class AccountService : IDisposable
                 Ok = false,
                 HttpStatusCode = statusCode,
                 RetryAfter = retryAfter,
-                Code = -3
+                Code = OsmiumErrorCode.ParseError
             };
         }
     }
