@@ -1242,81 +1242,82 @@ public sealed class AccountService : IDisposable
         var waitText = FormatWaitDuration(retryAfter);
         return code switch
         {
-            2005 or 2006 => Tr("Acc_ErrLocked", "Account is currently locked"),
-            2007 => Tr("Acc_StatusNormal", "Account is not locked"),
-            2002 => Tr("Acc_ErrInvalidCredentials", "Incorrect email or password"),
-            2003 => Tr("Acc_ErrEmailRegistered", "Email is already registered"),
-            2008 => Tr("Acc_ErrEmailMismatch", "Entered email does not match the bound email"),
-            1004 or 1012 => Tr("Acc_ErrInvalidEmail", "Invalid email address"),
-            2020 => Tr("Acc_ErrRecoveryEmailNotSet", "No recovery email is set for this account"),
-            2021 => Tr("Acc_ErrRecoveryEmailUsed", "This email is already used by another account"),
-            2022 => Tr("Acc_ErrRecoveryEmailSameAsPrimary", "Recovery email cannot be the same as the primary email"),
-            1005 => Tr("Acc_ErrPasswordLength", "Password must be 8-128 characters"),
-            1015 => Tr("Acc_ErrPasswordMatchesAccount", "Password cannot match your username or email address"),
-            2004 => Tr("Acc_ErrAccountNotFound", "Account not found"),
-            1006 or 3008 => Tr("Acc_ErrOtpInvalid", "Incorrect verification code"),
-            2009 => Tr("Acc_ErrDeviceLimit", "Maximum of 1000 logged-in devices reached; please remove an unused device first"),
-            1003 or 1008 => Tr("Acc_ErrInvalidAvatar", "Invalid avatar image or file size too large"),
-            1007 => Tr("Acc_ErrInvalidUsername", "Please enter a valid username"),
-            2001 or 2010 => Tr("Acc_ErrAuthRequired", "Please sign in first"),
-            2012 => Tr("Acc_ErrProfileIncomplete", "Please link an email address and set a login password first"),
-            2013 => Tr("Acc_ErrEmailRequired", "Please link an email address first"),
-            2014 => Tr("Acc_ErrPasswordAlreadySet", "A login password is already set for this account"),
-            2015 => Tr("Acc_ErrOAuthAlreadyBound", "This account is already linked to another Osmium account"),
-            2016 => Tr("Acc_ErrOAuthProviderAlreadyBound", "This sign-in method is already linked to your account"),
-            1014 => Tr("Acc_ErrOAuthInvalidProvider", "Unsupported sign-in method"),
-            2017 => Tr("Acc_ErrTwoFaAlreadyEnabled", "Two-factor authentication is already enabled"),
-            2018 => Tr("Acc_ErrTwoFaNotEnabled", "Two-factor authentication is not enabled"),
-            2019 => Tr("Acc_ErrLoginKeyInvalid", "Invalid or revoked login key"),
-            -1 => Tr("Acc_ErrNetwork", "Network connection failed; please check your connection"),
-            3001 or 3002 or 3003 or 3004 or 3005 or 3006
+            OsmiumErrorCode.AccountLocked or OsmiumErrorCode.AccountAlreadyLocked => Tr("Acc_ErrLocked", "Account is currently locked"),
+            OsmiumErrorCode.AccountNotLocked => Tr("Acc_StatusNormal", "Account is not locked"),
+            OsmiumErrorCode.InvalidCredentials => Tr("Acc_ErrInvalidCredentials", "Incorrect email or password"),
+            OsmiumErrorCode.EmailAlreadyRegistered => Tr("Acc_ErrEmailRegistered", "Email is already registered"),
+            OsmiumErrorCode.EmailMismatch => Tr("Acc_ErrEmailMismatch", "Entered email does not match the bound email"),
+            OsmiumErrorCode.InvalidEmail or OsmiumErrorCode.InvalidEmailHeader => Tr("Acc_ErrInvalidEmail", "Invalid email address"),
+            OsmiumErrorCode.RecoveryEmailNotSet => Tr("Acc_ErrRecoveryEmailNotSet", "No recovery email is set for this account"),
+            OsmiumErrorCode.RecoveryEmailAlreadyUsed => Tr("Acc_ErrRecoveryEmailUsed", "This email is already used by another account"),
+            OsmiumErrorCode.RecoveryEmailSameAsPrimary => Tr("Acc_ErrRecoveryEmailSameAsPrimary", "Recovery email cannot be the same as the primary email"),
+            OsmiumErrorCode.InvalidPassword => Tr("Acc_ErrPasswordLength", "Password must be 8-128 characters"),
+            OsmiumErrorCode.PasswordMatchesAccount => Tr("Acc_ErrPasswordMatchesAccount", "Password cannot match your username or email address"),
+            OsmiumErrorCode.AccountNotFound => Tr("Acc_ErrAccountNotFound", "Account not found"),
+            OsmiumErrorCode.InvalidOtpFormat or OsmiumErrorCode.OtpInvalid => Tr("Acc_ErrOtpInvalid", "Incorrect verification code"),
+            OsmiumErrorCode.DeviceLimitExceeded => Tr("Acc_ErrDeviceLimit", "Maximum of 1000 logged-in devices reached; please remove an unused device first"),
+            OsmiumErrorCode.PayloadTooLarge or OsmiumErrorCode.InvalidAvatar => Tr("Acc_ErrInvalidAvatar", "Invalid avatar image or file size too large"),
+            OsmiumErrorCode.InvalidUsername => Tr("Acc_ErrInvalidUsername", "Please enter a valid username"),
+            OsmiumErrorCode.Forbidden or OsmiumErrorCode.AccountAuthRequired => Tr("Acc_ErrAuthRequired", "Please sign in first"),
+            OsmiumErrorCode.AccountProfileIncomplete => Tr("Acc_ErrProfileIncomplete", "Please link an email address and set a login password first"),
+            OsmiumErrorCode.AccountEmailRequired => Tr("Acc_ErrEmailRequired", "Please link an email address first"),
+            OsmiumErrorCode.PasswordAlreadySet => Tr("Acc_ErrPasswordAlreadySet", "A login password is already set for this account"),
+            OsmiumErrorCode.OAuthAlreadyBound => Tr("Acc_ErrOAuthAlreadyBound", "This account is already linked to another Osmium account"),
+            OsmiumErrorCode.OAuthProviderAlreadyBound => Tr("Acc_ErrOAuthProviderAlreadyBound", "This sign-in method is already linked to your account"),
+            OsmiumErrorCode.OAuthProviderInvalid => Tr("Acc_ErrOAuthInvalidProvider", "Unsupported sign-in method"),
+            OsmiumErrorCode.TwoFaAlreadyEnabled => Tr("Acc_ErrTwoFaAlreadyEnabled", "Two-factor authentication is already enabled"),
+            OsmiumErrorCode.TwoFaNotEnabled => Tr("Acc_ErrTwoFaNotEnabled", "Two-factor authentication is not enabled"),
+            OsmiumErrorCode.LoginKeyInvalid => Tr("Acc_ErrLoginKeyInvalid", "Invalid or revoked login key"),
+            OsmiumErrorCode.NetworkError => Tr("Acc_ErrNetwork", "Network connection failed; please check your connection"),
+            OsmiumErrorCode.ChallengeExpired or OsmiumErrorCode.ChallengeNotFound or OsmiumErrorCode.CsrfInvalid
+                or OsmiumErrorCode.CaptchaFailed or OsmiumErrorCode.CaptchaUpstreamError or OsmiumErrorCode.TicketExpired
                 => Tr("Acc_ErrCaptchaFailed", "Security verification failed or expired"),
-            3011 => Tr("Acc_ErrQrExpired", "QR code has expired; please refresh"),
-            3012 or 3013 or 3014
+            OsmiumErrorCode.QrExpired => Tr("Acc_ErrQrExpired", "QR code has expired; please refresh"),
+            OsmiumErrorCode.QrNotFound or OsmiumErrorCode.QrInvalidSignature or OsmiumErrorCode.QrStateInvalid
                 => Tr("Acc_ErrQrInvalid", "QR login session is invalid; please refresh"),
-            3015 => Tr("Acc_ErrQrCooldown", "Please wait a moment before confirming"),
-            3016 => Tr("Acc_ErrQrCancelled", "QR login was cancelled"),
-            3017 => Tr("Acc_ErrOAuthExpired", "Authorization timed out; please try again"),
-            3018 => Tr("Acc_ErrOAuthFailed", "Sign-in was not completed; please try again"),
-            5003 => Tr("Acc_ErrGeetestNotConfigured", "Security verification is temporarily unavailable; please try again later"),
-            5004 => Tr("Acc_ErrSmtpNotConfigured", "Email verification service is temporarily unavailable; please try again later"),
-            5005 or 5006
+            OsmiumErrorCode.QrConfirmCooldown => Tr("Acc_ErrQrCooldown", "Please wait a moment before confirming"),
+            OsmiumErrorCode.QrCancelled => Tr("Acc_ErrQrCancelled", "QR login was cancelled"),
+            OsmiumErrorCode.OAuthExpired => Tr("Acc_ErrOAuthExpired", "Authorization timed out; please try again"),
+            OsmiumErrorCode.OAuthFailed => Tr("Acc_ErrOAuthFailed", "Sign-in was not completed; please try again"),
+            OsmiumErrorCode.GeetestNotConfigured => Tr("Acc_ErrGeetestNotConfigured", "Security verification is temporarily unavailable; please try again later"),
+            OsmiumErrorCode.SmtpNotConfigured => Tr("Acc_ErrSmtpNotConfigured", "Email verification service is temporarily unavailable; please try again later"),
+            OsmiumErrorCode.SmtpSendFailed or OsmiumErrorCode.SmtpTimeout
                 => Tr("Acc_ErrSmtpSendFailed", "Failed to send verification email; please try again later"),
-            5007 => Tr("Acc_ErrOAuthNotConfigured", "This sign-in method is currently unavailable; please try again later or sign in with email"),
-            3019 => Tr("Acc_ErrTwoFaInvalid", "Incorrect 2FA verification code"),
-            3020 => Tr("Acc_ErrTwoFaExpired", "2FA session has expired; please sign in again"),
-            4022 => Tr("Acc_ErrLoginKeyLimit", "Maximum number of login keys reached"),
-            4023 => Tr("Acc_ErrVersionUnsupported", "This client version is no longer supported; please update Osmium"),
-            4024 => Tr("Acc_ErrDeviceIdConflict", "Device ID conflict detected; please try again"),
-            4001 or 4002 or 4003
+            OsmiumErrorCode.OAuthNotConfigured => Tr("Acc_ErrOAuthNotConfigured", "This sign-in method is currently unavailable; please try again later or sign in with email"),
+            OsmiumErrorCode.TwoFaInvalid => Tr("Acc_ErrTwoFaInvalid", "Incorrect 2FA verification code"),
+            OsmiumErrorCode.TwoFaExpired => Tr("Acc_ErrTwoFaExpired", "2FA session has expired; please sign in again"),
+            OsmiumErrorCode.LoginKeyLimitExceeded => Tr("Acc_ErrLoginKeyLimit", "Maximum number of login keys reached"),
+            OsmiumErrorCode.VersionUnsupported => Tr("Acc_ErrVersionUnsupported", "This client version is no longer supported; please update Osmium"),
+            OsmiumErrorCode.DeviceIdConflict => Tr("Acc_ErrDeviceIdConflict", "Device ID conflict detected; please try again"),
+            OsmiumErrorCode.RateLimited or OsmiumErrorCode.UserDailyOpsExceeded or OsmiumErrorCode.ConcurrentOperation
                 => Tr("Acc_ErrRateLimited", "Too many requests; please try again shortly"),
-            4026 => Tr("Acc_ErrRegistrationDailyLimit", "Today's registration limit has been reached"),
-            3021 => Tr("Acc_ErrRecoverySessionExpired", "Recovery session has expired; please start over"),
-            3022 => Tr("Acc_ErrEmailConfirmAttempts", "Too many incorrect email verification attempts; please try again later"),
-            3007 => Tr("Acc_ErrOtpExpired", "Verification code has expired"),
-            3009 => Tr("Acc_ErrOtpAttempts", "Too many verification code attempts"),
-            3010 => Tr("Acc_ErrOtpCooldown", "Verification code requested too frequently"),
-            4006 => Tr("Power_ErrDeviceOffline", "Target computer is currently offline"),
-            4008 => Tr("Power_ErrSelfTarget", "Cannot execute remote power command on the current device"),
-            4011 => Tr("Power_ErrDisabled", "Remote power control is not enabled in the target computer's settings"),
-            4012 => Tr("Power_ErrUnsupported", "Target device does not support this power operation or has no recorded NIC MAC address"),
-            4013 => Tr("Power_ErrCooldown", "Power command sent too frequently; please wait a few seconds"),
-            4014 => string.IsNullOrEmpty(waitText)
+            OsmiumErrorCode.RegistrationDailyLimit => Tr("Acc_ErrRegistrationDailyLimit", "Today's registration limit has been reached"),
+            OsmiumErrorCode.RecoverySessionExpired => Tr("Acc_ErrRecoverySessionExpired", "Recovery session has expired; please start over"),
+            OsmiumErrorCode.EmailConfirmTooManyAttempts => Tr("Acc_ErrEmailConfirmAttempts", "Too many incorrect email verification attempts; please try again later"),
+            OsmiumErrorCode.OtpExpired => Tr("Acc_ErrOtpExpired", "Verification code has expired"),
+            OsmiumErrorCode.OtpTooManyAttempts => Tr("Acc_ErrOtpAttempts", "Too many verification code attempts"),
+            OsmiumErrorCode.OtpCooldown => Tr("Acc_ErrOtpCooldown", "Verification code requested too frequently"),
+            OsmiumErrorCode.DeviceOffline => Tr("Power_ErrDeviceOffline", "Target computer is currently offline"),
+            OsmiumErrorCode.SelfConnect => Tr("Power_ErrSelfTarget", "Cannot execute remote power command on the current device"),
+            OsmiumErrorCode.PowerDisabled => Tr("Power_ErrDisabled", "Remote power control is not enabled in the target computer's settings"),
+            OsmiumErrorCode.PowerUnsupported => Tr("Power_ErrUnsupported", "Target device does not support this power operation or has no recorded NIC MAC address"),
+            OsmiumErrorCode.PowerCooldown => Tr("Power_ErrCooldown", "Power command sent too frequently; please wait a few seconds"),
+            OsmiumErrorCode.UsernameChangeCooldown => string.IsNullOrEmpty(waitText)
                 ? Tr("Acc_ErrUsernameCooldown", "Username can only be changed once per hour; please try again later")
                 : FormatLocalized("Acc_ErrUsernameCooldownFmt", "Username can only be changed once per hour; please try again in {0}", waitText),
-            4015 => string.IsNullOrEmpty(waitText)
+            OsmiumErrorCode.AvatarChangeCooldown => string.IsNullOrEmpty(waitText)
                 ? Tr("Acc_ErrAvatarCooldown", "Avatar can only be changed once per hour; please try again later")
                 : FormatLocalized("Acc_ErrAvatarCooldownFmt", "Avatar can only be changed once per hour; please try again in {0}", waitText),
-            4016 => string.IsNullOrEmpty(waitText)
+            OsmiumErrorCode.EmailChangeCooldown => string.IsNullOrEmpty(waitText)
                 ? Tr("Acc_ErrEmailCooldown", "Email can only be changed once every 24 hours; please try again later")
                 : FormatLocalized("Acc_ErrEmailCooldownFmt", "Email can only be changed once every 24 hours; please try again in {0}", waitText),
-            4025 => string.IsNullOrEmpty(waitText)
+            OsmiumErrorCode.RecoveryEmailChangeCooldown => string.IsNullOrEmpty(waitText)
                 ? Tr("Acc_ErrRecoveryEmailCooldown", "Recovery email can only be changed once every 24 hours; please try again later")
                 : FormatLocalized("Acc_ErrRecoveryEmailCooldownFmt", "Recovery email can only be changed once every 24 hours; please try again in {0}", waitText),
-            4017 => string.IsNullOrEmpty(waitText)
+            OsmiumErrorCode.PasswordResetCooldown => string.IsNullOrEmpty(waitText)
                 ? Tr("Acc_ErrPasswordResetCooldown", "Password can only be reset once every 24 hours; please try again later")
                 : FormatLocalized("Acc_ErrPasswordResetCooldownFmt", "Password can only be reset once every 24 hours; please try again in {0}", waitText),
-            4004 or 5001 or 5002
+            OsmiumErrorCode.ServiceQuotaExceeded or OsmiumErrorCode.InternalError or OsmiumErrorCode.ServerMisconfigured
                 => Tr("Acc_ErrServiceBusy", "Service is temporarily unavailable; please try again later"),
             _ => statusCode == (int)HttpStatusCode.Locked
                 ? Tr("Acc_ErrLocked", "Account is currently locked")
