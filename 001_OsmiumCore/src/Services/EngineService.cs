@@ -355,9 +355,9 @@ public sealed class EngineService : IDisposable
             return new RemotePowerActionOutcome
             {
                 Ok = false,
-                Code = 2010,
+                Code = OsmiumErrorCode.AccountAuthRequired,
                 Action = normAction,
-                ErrorMessage = AccountService.FormatFriendlyError(2010, (int)System.Net.HttpStatusCode.Unauthorized)
+                ErrorMessage = AccountService.FormatFriendlyError(OsmiumErrorCode.AccountAuthRequired, (int)System.Net.HttpStatusCode.Unauthorized)
             };
         }
 
@@ -366,9 +366,9 @@ public sealed class EngineService : IDisposable
             return new RemotePowerActionOutcome
             {
                 Ok = false,
-                Code = 2012,
+                Code = OsmiumErrorCode.AccountProfileIncomplete,
                 Action = normAction,
-                ErrorMessage = AccountService.FormatFriendlyError(2012, (int)System.Net.HttpStatusCode.Forbidden)
+                ErrorMessage = AccountService.FormatFriendlyError(OsmiumErrorCode.AccountProfileIncomplete, (int)System.Net.HttpStatusCode.Forbidden)
             };
         }
 
@@ -416,7 +416,7 @@ public sealed class EngineService : IDisposable
         return new RemotePowerActionOutcome
         {
             Ok = true,
-            Code = 0,
+            Code = OsmiumErrorCode.Ok,
             Action = normAction,
             AlreadyOnline = apiRes.Data.AlreadyOnline,
             DelaySeconds = apiRes.Data.DelaySeconds,

@@ -267,7 +267,7 @@ public sealed class QuickLaunchHostService : IDisposable
         Process? proc = null;
         try
         {
-            await SendStartAsync(e, "launching", true, 0, string.Empty, 0).ConfigureAwait(false);
+            await SendStartAsync(e, "launching", true, OsmiumErrorCode.Ok, string.Empty, 0).ConfigureAwait(false);
             try
             {
                 proc = StartProcess(path);
@@ -282,7 +282,7 @@ public sealed class QuickLaunchHostService : IDisposable
             if (proc is null)
             {
                 // The shell handed the file to an already running program.
-                await SendStartAsync(e, "ready", true, 0, string.Empty, 0).ConfigureAwait(false);
+                await SendStartAsync(e, "ready", true, OsmiumErrorCode.Ok, string.Empty, 0).ConfigureAwait(false);
                 return;
             }
 
@@ -294,13 +294,13 @@ public sealed class QuickLaunchHostService : IDisposable
                 {
                     bool handedOver = proc.ExitCode == 0;
                     await SendStartAsync(e, handedOver ? "ready" : "failed", handedOver,
-                        handedOver ? 0 : OsmiumErrorCode.QuickLaunchNotFound,
+                        handedOver ? OsmiumErrorCode.Ok : OsmiumErrorCode.QuickLaunchNotFound,
                         handedOver ? string.Empty : "PROCESS_EXITED_EARLY", proc.Id).ConfigureAwait(false);
                     return;
                 }
                 if (proc.MainWindowHandle != IntPtr.Zero)
                 {
-                    await SendStartAsync(e, "ready", true, 0, string.Empty, proc.Id).ConfigureAwait(false);
+                    await SendStartAsync(e, "ready", true, OsmiumErrorCode.Ok, string.Empty, proc.Id).ConfigureAwait(false);
                     return;
                 }
                 if (DateTime.UtcNow >= deadline)
@@ -458,7 +458,7 @@ public sealed class QuickLaunchHostService : IDisposable
                 return Resolved(res, exes[0].Path);
 
             res.Ok = true;
-            res.Code = 0;
+            res.Code = OsmiumErrorCode.Ok;
             res.NeedsExeSelection = true;
             res.DirectoryPath = full;
             res.Candidates = exes;
@@ -478,7 +478,7 @@ public sealed class QuickLaunchHostService : IDisposable
         static QuickLaunchValidateResult Resolved(QuickLaunchValidateResult r, string exe)
         {
             r.Ok = true;
-            r.Code = 0;
+            r.Code = OsmiumErrorCode.Ok;
             r.ResolvedExePath = exe;
             r.DirectoryPath = Path.GetDirectoryName(exe) ?? string.Empty;
             r.SuggestedName = SuggestName(exe);
