@@ -688,7 +688,7 @@ namespace Osmium.Core.Services
                         var effectPtr = GlobalLock(effectMem);
                         if (effectPtr != IntPtr.Zero)
                         {
-                            try { Marshal.WriteInt32(effectPtr, 1 /* DROPEFFECT_COPY */); }
+                            try { Marshal.WriteInt32(effectPtr, (int)DropEffectCopy); }
                             finally { GlobalUnlock(effectMem); }
 
                             if (SetClipboardData(CfPreferredDropEffect, effectMem) == IntPtr.Zero)
