@@ -65,7 +65,7 @@ public class AccountTests
         Assert.True((await engine.AccountService.StartRegisterSendCodeAsync("b@example.test")).Ok);
         var same = await engine.AccountService.ConfirmRegisterAsync(
             "b@example.test", "tester", "B@Example.test", server.LastMailedCode("b@example.test")!);
-        Assert.Equal(1015, same.Code);
+        Assert.Equal(OsmiumErrorCode.PasswordMatchesAccount, same.Code);
 
         await RegisterAsync(engine, server, "b@example.test", "Secret-123");
         Assert.True((await engine.AccountService.LogoutAsync()).Ok);

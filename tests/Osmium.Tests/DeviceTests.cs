@@ -1,3 +1,4 @@
+using Osmium.Core.Models;
 using Osmium.Core.Services;
 
 namespace Osmium.Tests;
@@ -83,6 +84,6 @@ public class DeviceTests
 
         // Without a signed-in account the request is refused before reaching the server.
         Assert.True((await a.AccountService.LogoutAsync()).Ok);
-        Assert.Equal(2010, (await a.RequestRemotePowerAsync(target, "shutdown")).Code);
+        Assert.Equal(OsmiumErrorCode.AccountAuthRequired, (await a.RequestRemotePowerAsync(target, "shutdown")).Code);
     }
 }

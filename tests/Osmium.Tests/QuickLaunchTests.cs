@@ -1,3 +1,5 @@
+using Osmium.Core.Models;
+
 namespace Osmium.Tests;
 
 public class QuickLaunchTests
@@ -14,7 +16,7 @@ public class QuickLaunchTests
         b.SettingsService.Settings.HostAllowQuickLaunch = false;
         var refused = await a.QuickLaunch.BrowseAsync(pair.IdOf(b), folder);
         Assert.False(refused.Ok);
-        Assert.Equal(4018, refused.Code);
+        Assert.Equal(OsmiumErrorCode.QuickLaunchDisabled, refused.Code);
 
         b.SettingsService.Settings.HostAllowQuickLaunch = true;
         var browse = await a.QuickLaunch.BrowseAsync(pair.IdOf(b), folder);
