@@ -108,7 +108,7 @@ internal sealed class SessionWindowStandIn
                 return handle != IntPtr.Zero && NativeMethods.Osmium_ClientSendAuxData(handle, data, len) != 0;
             },
             _engine.Logging,
-            _args.TransportRoute == 4 || _args.KcpEnabled);
+            _args.TransportRoute == TransportRoutes.CloudRelay || _args.KcpEnabled);
         Aux.HostFileTransferPolicyReceived += allows => _hostAllowsFileTransfer = allows;
         // CanSendFilesToHostNow; the foreground window is never this one, which has no handle.
         Aux.AttachWindowsFileClipboard(
