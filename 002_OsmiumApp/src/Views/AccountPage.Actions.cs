@@ -172,18 +172,18 @@ public sealed partial class AccountPage
     {
         try
         {
-            AvatrImage.ProfilePicture = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri("ms-appx:///Assets/icon.png"));
+            AvatarImage.ProfilePicture = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri("ms-appx:///Assets/icon.png"));
 
             // Only a base64 data URI is decoded; anything else keeps the default icon.
             if (!string.IsNullOrWhiteSpace(dataUri) && await QuickLaunchPage.DecodeDataUriToBitmapAsync(dataUri) is { } bitmap)
             {
-                AvatrImage.ProfilePicture = bitmap;
+                AvatarImage.ProfilePicture = bitmap;
                 StartAvatarLoadedFadeInAnimation(animate: true);
             }
         }
         catch
         {
-            AvatrImage.ProfilePicture = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri("ms-appx:///Assets/icon.png"));
+            AvatarImage.ProfilePicture = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri("ms-appx:///Assets/icon.png"));
         }
     }
 

@@ -579,14 +579,14 @@ namespace Osmium.App.Views
             this._avatarFadeStoryboard?.Stop();
             if (animate)
             {
-                this.AvatrImage.Opacity = 0.0;
+                this.AvatarImage.Opacity = 0.0;
                 var fade = new DoubleAnimation
                 {
                     From     = 0.0,
                     To       = 1.0,
                     Duration = new Duration(TimeSpan.FromMilliseconds(600)),
                 };
-                Storyboard.SetTarget(fade, this.AvatrImage);
+                Storyboard.SetTarget(fade, this.AvatarImage);
                 Storyboard.SetTargetProperty(fade, "Opacity");
                 Storyboard sb = new Storyboard();
                 sb.Children.Add(fade);
@@ -600,7 +600,7 @@ namespace Osmium.App.Views
                     }
                     // Opacity is pinned to 1 at the end so the avatar stays fully visible once the
                     // animation no longer holds the value.
-                    this.AvatrImage.Opacity = 1.0;
+                    this.AvatarImage.Opacity = 1.0;
                     this._avatarFadeStoryboard = null;
                 };
                 this._avatarFadeStoryboard = sb;
@@ -608,7 +608,7 @@ namespace Osmium.App.Views
             }
             else
             {
-                this.AvatrImage.Opacity = 1.0;
+                this.AvatarImage.Opacity = 1.0;
             }
         }
     }
