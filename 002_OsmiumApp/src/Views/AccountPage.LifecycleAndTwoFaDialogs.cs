@@ -379,7 +379,7 @@ namespace Osmium.App.Views
 #if OSMIUM_OTHER_VERSION
         // Kept out of the build: another program version's remove-2FA and login-key dialogs
         // (ToggleTwoFaAsync, GetAccountDevicesAsync, LoginKeyRecordDto, ... exist nowhere). The page
-        // uses OnRemoveTwoFaClick, OnManageLoginKeysClick and OnManageEmailClick
+        // uses OnRemoveTwoFaClick, OnManageLoginKeysClick and OnCreateLoginKeyClick
         // (AccountPage.LoginKeyAndRemoveTwoFaDialogs).
         private async Task ShowRemoveTwoFaDialogAsync()
         {

@@ -266,7 +266,7 @@ namespace Osmium.App.Views
             // afterwards; its Create button then opens the create-key wizard.
             var showTask = dialog.ShowAsync();
             await RefreshListAsync();
-            if (await showTask == ContentDialogResult.Primary) OnManageEmailClick(sender, e);
+            if (await showTask == ContentDialogResult.Primary) OnCreateLoginKeyClick(sender, e);
         }
 
         /// <summary>
@@ -274,7 +274,7 @@ namespace Osmium.App.Views
         /// Step 1 takes the code and an optional key name. Both steps share one dialog whose
         /// primary button is reused.
         /// </summary>
-        private async void OnManageEmailClick(object sender, RoutedEventArgs e)
+        private async void OnCreateLoginKeyClick(object sender, RoutedEventArgs e)
         {
             var acc = App.Engine.AccountService;
             // This step number drives the primary button's meaning and decides whether the

@@ -13,7 +13,7 @@ public sealed partial class AccountPage : Page
 #if OSMIUM_OTHER_VERSION
     // Kept out of the build: another version's create-key wizard through App.Engine.Cloud and the
     // results' IsSuccess and Message, which exist nowhere; the page creates keys with the wizard
-    // of AccountPage.LoginKeyAndRemoveTwoFaDialogs (OnManageEmailClick), which shows the key with
+    // of AccountPage.LoginKeyAndRemoveTwoFaDialogs (OnCreateLoginKeyClick), which shows the key with
     // the dialog below.
     /// <summary>
     /// Two-step wizard. Step 0 checks the key name and the confirmation email, then emails a
