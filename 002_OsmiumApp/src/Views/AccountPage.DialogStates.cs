@@ -19,7 +19,7 @@ public sealed partial class AccountPage : Page
         public AccountService acc;
         public TogglePasswordBox pwdBox;
         public TextBlock errText;
-        public AccountPage adf;
+        public AccountPage page;
 
         /// <summary>
         /// Handles the user's confirmation of the destructive account-deletion
@@ -47,8 +47,8 @@ public sealed partial class AccountPage : Page
 
                 // Setting the wizard step to -1 before refreshing puts the page back to its state
                 // before any wizard.
-                adf._wizardStep = -1;
-                adf.RefreshViewState();
+                page._wizardStep = -1;
+                page.RefreshViewState();
             }
             finally
             {

@@ -406,7 +406,7 @@ public sealed partial class AccountPage : Page
             CloseButtonText = LocalizationService.GetString("Dialog_Cancel"),
             DefaultButton = ContentDialogButton.Close,
         };
-        var state = new DeleteAccountDialogState { acc = acc, pwdBox = pwdBox, errText = errText, adf = this };
+        var state = new DeleteAccountDialogState { acc = acc, pwdBox = pwdBox, errText = errText, page = this };
         dlg.PrimaryButtonClick += state.DeleteAccountDialog_PrimaryButtonClick;
         await dlg.ShowAsync();
     }
