@@ -20,11 +20,11 @@ public sealed partial class AccountPage : Page
     private sealed partial class StepAnimationGuard
     {
         public int gen;
-        public SetPasswordWizard abh;
+        public SetPasswordWizard wizard;
 
         internal bool IsCurrentGeneration()
         {
-            return gen == abh.dlgAnimGen;
+            return gen == wizard.dlgAnimGen;
         }
     }
 
