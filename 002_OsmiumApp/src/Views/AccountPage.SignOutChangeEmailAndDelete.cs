@@ -249,9 +249,9 @@ public sealed partial class AccountPage : Page
         // solved. A rate limit (3010) still counts as sent so an earlier code can be entered.
         async System.Threading.Tasks.Task<bool> SendCodeAsync()
         {
-            string nv = newEmailBox.Text.Trim();
+            string newEmail = newEmailBox.Text.Trim();
             var start = await acc.StartChangeEmailSendCodeAsync(
-                isAddEmail ? null : pwdBox.Password, isAddEmail ? null : currentEmailBox.Text.Trim(), nv);
+                isAddEmail ? null : pwdBox.Password, isAddEmail ? null : currentEmailBox.Text.Trim(), newEmail);
             var sent = start.RequiresCaptcha && start.Challenge is not null
                 ? await CloudCaptchaWindow.ShowChallengeAsync<AccountOtpSentData>(acc, start.Challenge)
                 : null;
@@ -272,14 +272,14 @@ public sealed partial class AccountPage : Page
             dlgCooldownTimer.Start();
             feedbackText.Text = sent is null
                 ? acc.FormatFriendlyError(start.Code, start.HttpStatusCode, null)
-                : LocalizationService.Format("Acc_OtpSentFmt", nv);
+                : LocalizationService.Format("Acc_OtpSentFmt", newEmail);
             return true;
         }
         // A code already received skips the send; the new address is still needed to confirm.
         btnHaveOtp.Click += (_, _) =>
         {
-            string nv = newEmailBox.Text.Trim();
-            feedbackText.Text = string.IsNullOrEmpty(nv) || !nv.Contains("@") ? LocalizationService.GetString("Acc_GotchaEmailInvalid") : string.Empty;
+            string newEmail = newEmailBox.Text.Trim();
+            feedbackText.Text = string.IsNullOrEmpty(newEmail) || !newEmail.Contains("@") ? LocalizationService.GetString("Acc_GotchaEmailInvalid") : string.Empty;
             if (feedbackText.Text.Length == 0) GoToStep(1);
         };
         resendBtn.Click += async (_, _) =>
@@ -299,8 +299,8 @@ public sealed partial class AccountPage : Page
             if (dlgStep == 0)
             {
                 string pwdTrim = pwdBox.Password.Trim();
-                string otpTrimOri = currentEmailBox.Text.Trim();
-                string nv = newEmailBox.Text.Trim();
+                string origEmail = currentEmailBox.Text.Trim();
+                string newEmail = newEmailBox.Text.Trim();
                 // Change mode requires a non-blank password before a code is sent.
                 if (!isAddEmail && string.IsNullOrEmpty(pwdTrim))
                 {
@@ -312,7 +312,7 @@ public sealed partial class AccountPage : Page
                 // trimming both. The second branch only counts when the account has no password
                 // and the password box is empty.
                 bool origMatch = !isAddEmail &&
-                    (otpTrimOri == (acc.CurrentEmail ?? string.Empty).Trim() ||
+                    (origEmail == (acc.CurrentEmail ?? string.Empty).Trim() ||
                      (acc.HasPassword != true && pwdBox.Password.Length == 0));
                 if (!isAddEmail && !origMatch)
                 {
@@ -321,7 +321,7 @@ public sealed partial class AccountPage : Page
                     return;
                 }
                 // This is only a rough check: the address must be non-empty and contain an @.
-                if (string.IsNullOrEmpty(nv) || !nv.Contains("@"))
+                if (string.IsNullOrEmpty(newEmail) || !newEmail.Contains("@"))
                 {
                     feedbackText.Text = LocalizationService.GetString("Acc_GotchaEmailInvalid");
                     ce.Cancel = true;
