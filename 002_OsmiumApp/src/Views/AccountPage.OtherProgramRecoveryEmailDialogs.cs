@@ -387,7 +387,7 @@ public sealed partial class AccountPage : Page
                     // other result falls through to line 388 and keeps it open for a retry.
                     if (result == UpdateAccountResult.Success)
                     {
-                        var c2 = App.Engine.Coordinator;
+                        var coordinator = App.Engine.Coordinator;
                         // After a recovery email has been set, these notices are closed and the
                         // linked-ID card is shown.
                         UpdateApiKeyInfoBar.IsOpen       = false;
@@ -400,7 +400,7 @@ public sealed partial class AccountPage : Page
                         // The linked ID is the user id and the email hash from the coordinator's
                         // app state, joined by a hyphen.
                         LinkedProdIdText.Text            =
-                            $"{c2.AppStateManager.AppState.UserId}-{c2.AppStateManager.AppState.UserEmailHash}";
+                            $"{coordinator.AppStateManager.AppState.UserId}-{coordinator.AppStateManager.AppState.UserEmailHash}";
                         RecoveryEmailHintText.Visibility = Visibility.Visible;
                         SupportNoteBorder.Visibility     = Visibility.Visible;
                         var darkHint = Application.Current.RequestedTheme != ApplicationTheme.Light;
