@@ -502,8 +502,8 @@ public sealed partial class AccountPage : Page
             XamlRoot = XamlRoot
         };
 
-        string? prefillA = null;
-        string? prefillV = null;
+        string? prefillEmail = null;
+        string? prefillId = null;
         // A signed-in user's email is preferred for the prefill, and the username is used only
         // when there is no email.
         if (App.Engine?.AccountService.IsLoggedIn == true)
@@ -511,26 +511,26 @@ public sealed partial class AccountPage : Page
             var profile = await App.Engine!.AccountService.GetProfileAsync();
             if (profile.Ok && profile.Data is { } u)
             {
-                if (!string.IsNullOrWhiteSpace(u.Email)) prefillA = u.Email;
-                else if (!string.IsNullOrWhiteSpace(u.Username)) prefillV = u.Username;
+                if (!string.IsNullOrWhiteSpace(u.Email)) prefillEmail = u.Email;
+                else if (!string.IsNullOrWhiteSpace(u.Username)) prefillId = u.Username;
             }
         }
 
         // 剪贴板中可能是安全码或 POS ID
-        if (prefillA is null && prefillV is null)
+        if (prefillEmail is null && prefillId is null)
         {
             var paste = await ClipboardScanner.TryReadClipboardAsync();
             if (paste is not null)
             {
                 if (paste.Kind == ClipboardHitKind.SecurityCode && paste.SecurityCode is { } sc)
-                    prefillV = sc;
+                    prefillId = sc;
                 else if (paste.Kind == ClipboardHitKind.Pos && paste.Pos is { Length: 19 } px && px.All(char.IsAsciiDigit))
-                    prefillV = px;
+                    prefillId = px;
             }
         }
 
-        if (prefillA is not null) input.Text = prefillA;
-        else if (prefillV is not null) input.Text = prefillV;
+        if (prefillEmail is not null) input.Text = prefillEmail;
+        else if (prefillId is not null) input.Text = prefillId;
 
         if (await dlg.ShowAsync() != ContentDialogResult.Primary) return;
 
