@@ -21,7 +21,7 @@ public sealed partial class AccountPage : Page
     /// when a key was created and its one-time disclosure dialog was shown. Returns false with no
     /// XamlRoot, with no email on the account, or when the user cancels.
     /// </summary>
-    private async Task<bool> ShowEnableExternalLoginWizardDialogAsync()
+    private async Task<bool> ShowCreateLoginKeyWizardDialogAsync()
     {
         if (XamlRoot is null)
         {
