@@ -156,7 +156,7 @@ namespace Osmium.App.Views
                 listPanel.Children.Clear();
                 // On failure the list stays empty and only the feedback text explains why. A null
                 // Data is treated the same as a failed call.
-                if (!res.Ok || (object)res.Data == null)
+                if (!res.Ok || res.Data == null)
                 {
                     feedbackText.Text = acc.FormatFriendlyError(res.Code, res.HttpStatusCode, res.RetryAfter);
                     return;
@@ -437,12 +437,12 @@ namespace Osmium.App.Views
                         : TimeSpan.FromSeconds(60);
                     dlgCooldownUntil = DateTimeOffset.UtcNow.Add(wait);
                     UpdateDialogCooldown();
-                    feedbackText.Text = acc.FormatFriendlyError(startSend.Code, startSend.HttpStatusCode, (TimeSpan?)null);
+                    feedbackText.Text = acc.FormatFriendlyError(startSend.Code, startSend.HttpStatusCode, null);
                     return true;
                 }
                 // Any other reply without a captcha challenge is treated as an error. The code is
                 // sent only after the captcha succeeds.
-                if (!startSend.RequiresCaptcha || (object)startSend.Challenge == null)
+                if (!startSend.RequiresCaptcha || startSend.Challenge == null)
                 {
                     feedbackText.Text = acc.FormatFriendlyError(startSend.Code, startSend.HttpStatusCode, startSend.RetryAfter);
                     return false;
@@ -453,7 +453,7 @@ namespace Osmium.App.Views
                     startSend.Challenge);
                 // A null result means the captcha window returned nothing; the code reports this
                 // as a cancelled captcha.
-                if ((object)sent == null)
+                if (sent == null)
                 {
                     feedbackText.Text = LocalizationService.GetString("Conn_CaptchaCancelled");
                     return false;
@@ -536,7 +536,7 @@ namespace Osmium.App.Views
                     var resCreate = await acc.CreateLoginKeyAsync(otp, keyName);
                     // A success reply that carries no key string is treated as a failure, so
                     // createdKey is set only when a usable key exists.
-                    if (!resCreate.Ok || (object)resCreate.Data == null || string.IsNullOrWhiteSpace(resCreate.Data.LoginKey))
+                    if (!resCreate.Ok || resCreate.Data == null || string.IsNullOrWhiteSpace(resCreate.Data.LoginKey))
                     {
                         args.Cancel = true;
                         feedbackText.Text = acc.FormatFriendlyError(resCreate.Code, resCreate.HttpStatusCode, resCreate.RetryAfter);
