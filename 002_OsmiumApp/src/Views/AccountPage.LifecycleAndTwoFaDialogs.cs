@@ -1116,8 +1116,7 @@ namespace Osmium.App.Views
             OAuthWechatBtnText.Text = LocalizationService.GetString("Acc_OAuthWechatBtn");
             BtnQrBackText.Text = LocalizationService.GetString("Acc_WizardBackBtn");
 
-            var qrRefreshText = LocalizationService.GetString("Acc_QrRefreshBtn");
-            BtnQrRefresh.Content = qrRefreshText;
+            BtnQrRefresh.Content = LocalizationService.GetString("Acc_QrRefreshBtn");
             BtnQrOverlayRefresh.Content = LocalizationService.GetString("Acc_QrRefreshBtn");
             RefreshQrLocalization();
 
