@@ -118,7 +118,7 @@ public sealed partial class AccountPage : Page
 
                 // Code 3020 or HTTP 410 means the two-factor token itself is no longer usable, so
                 // the dialog closes with expired set instead of asking for another code.
-                if (result.Code == 3020 || result.HttpStatusCode == 410)
+                if (result.Code == OsmiumErrorCode.TwoFaExpired || result.HttpStatusCode == 410)
                 {
                     expired = true;
                     return;
@@ -507,7 +507,7 @@ public sealed partial class AccountPage : Page
             // Code 3010 is a rate limit: the cooldown uses RetryAfter when it is positive, else 60
             // seconds. It returns true so the wizard moves to the code step, treating an earlier
             // code as still usable.
-            if (sent.Code == 3010)
+            if (sent.Code == OsmiumErrorCode.OtpCooldown)
             {
                 TimeSpan wait = sent.RetryAfter.HasValue && sent.RetryAfter.Value.TotalSeconds > 0d
                     ? sent.RetryAfter.Value
@@ -523,7 +523,7 @@ public sealed partial class AccountPage : Page
                 feedbackText.Text = acc.FormatFriendlyError(sent.Code, sent.HttpStatusCode, sent.RetryAfter);
                 // Codes 3021 and 3022 clear the recovery token and return to the lookup step,
                 // since the session cannot continue.
-                if (sent.Code == 3021 || sent.Code == 3022)
+                if (sent.Code == OsmiumErrorCode.RecoverySessionExpired || sent.Code == OsmiumErrorCode.EmailConfirmTooManyAttempts)
                 {
                     recoveryToken = string.Empty;
                     ShowStep(0);
@@ -548,7 +548,7 @@ public sealed partial class AccountPage : Page
                 return true;
             }
 
-            if (captchaResult.Code == 3010)
+            if (captchaResult.Code == OsmiumErrorCode.OtpCooldown)
             {
                 TimeSpan wait = captchaResult.RetryAfter.HasValue && captchaResult.RetryAfter.Value.TotalSeconds > 0d
                     ? captchaResult.RetryAfter.Value
@@ -713,7 +713,7 @@ public sealed partial class AccountPage : Page
                 args.Cancel = true;
                 // Code 3021 means the recovery token is gone, so the wizard starts over at lookup;
                 // other errors stay on the code step for another try.
-                if (failCode == 3021)
+                if (failCode == OsmiumErrorCode.RecoverySessionExpired)
                 {
                     recoveryToken = string.Empty;
                     ShowStep(0);

@@ -236,7 +236,7 @@ public sealed partial class AccountPage : Page
             var r = await _acc.StartChangeEmailSendCodeAsync(pwd, currentEmail, nextMail);
             // Code 3010 is handled as a cooldown: the server's retry delay is used, or 60 s when
             // none is given, and it returns true so the wizard still moves on to code entry.
-            if (r.Code == 3010)
+            if (r.Code == OsmiumErrorCode.OtpCooldown)
             {
                 dlgCooldownUntil = DateTimeOffset.UtcNow.Add(
                     r.RetryAfter is { TotalSeconds: > 0 } ra ? ra : TimeSpan.FromSeconds(60));
@@ -268,7 +268,7 @@ public sealed partial class AccountPage : Page
             }
             // After the captcha a 3010 still starts the cooldown, but returns false so step 0
             // stays visible with the error.
-            if (send.Code == 3010)
+            if (send.Code == OsmiumErrorCode.OtpCooldown)
             {
                 dlgCooldownUntil = DateTimeOffset.UtcNow.Add(
                     send.RetryAfter is { TotalSeconds: > 0 } ra2 ? ra2 : TimeSpan.FromSeconds(60));

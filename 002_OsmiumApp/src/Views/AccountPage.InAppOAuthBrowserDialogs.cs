@@ -113,7 +113,7 @@ public sealed partial class AccountPage : Page
 
                     // Code -1 is treated as a transport failure and retried; only ten in a row end
                     // the flow, since any other response resets the count.
-                    if (poll.Code == -1)
+                    if (poll.Code == OsmiumErrorCode.NetworkError)
                     {
                         transportFailures++;
                         if (transportFailures >= 10)
@@ -253,7 +253,7 @@ public sealed partial class AccountPage : Page
                     var poll = await _acc.PollOAuthStatusAsync(activeSession.PollUrl, activeSession.PollSecret);
                     if (ct.IsCancellationRequested) break;
 
-                    if (poll.Code == -1)
+                    if (poll.Code == OsmiumErrorCode.NetworkError)
                     {
                         transportFailures++;
                         if (transportFailures >= 10)

@@ -206,7 +206,7 @@ public sealed partial class AccountPage : Page
             // and a code sent earlier can be entered. The server's RetryAfter is used when
             // positive, otherwise 60 seconds. For example, a RetryAfter of 42.3 s shows 43 on the
             // buttons, because RefreshCooldownVisual rounds up.
-            if (first.Code == 3010)
+            if (first.Code == OsmiumErrorCode.OtpCooldown)
             {
                 // A RetryAfter of null, zero or negative fails the property pattern and falls back
                 // to 60 seconds, so the cooldown is always armed here.
@@ -245,7 +245,7 @@ public sealed partial class AccountPage : Page
 
             // A 3010 after the captcha arms the cooldown but still returns false, so the wizard
             // does not advance.
-            if (resp.Code == 3010)
+            if (resp.Code == OsmiumErrorCode.OtpCooldown)
             {
                 lockCooldownUntil = DateTimeOffset.UtcNow.Add(resp.RetryAfter is { TotalSeconds: > 0 }
                     ? resp.RetryAfter!.Value
@@ -539,7 +539,7 @@ public sealed partial class AccountPage : Page
 
             var first = await acc.StartRemoveRecoveryEmailSendCodeAsync(pwd, currentEmail);
             // As in the lock wizard, code 3010 arms the cooldown and advances to code entry.
-            if (first.Code == 3010)
+            if (first.Code == OsmiumErrorCode.OtpCooldown)
             {
                 dlgCooldownUntil = DateTimeOffset.UtcNow.Add(first.RetryAfter is { TotalSeconds: > 0 }
                     ? first.RetryAfter!.Value

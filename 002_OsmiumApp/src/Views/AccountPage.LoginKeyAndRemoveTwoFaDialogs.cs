@@ -430,7 +430,7 @@ namespace Osmium.App.Views
                 // positive; otherwise the wait falls back to 60 s. The call still returns true so
                 // the wizard advances to code entry, and null is passed to the error formatter
                 // because the countdown already shows the wait.
-                if (startSend.Code == 3010)
+                if (startSend.Code == OsmiumErrorCode.OtpCooldown)
                 {
                     TimeSpan wait = startSend.RetryAfter != null && startSend.RetryAfter.Value.TotalSeconds > 0
                         ? startSend.RetryAfter.Value

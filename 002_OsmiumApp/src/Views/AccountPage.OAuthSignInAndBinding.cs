@@ -181,13 +181,13 @@ public sealed partial class AccountPage : Page
                         // A completed sign-in carries the session; anything else is an unusable reply.
                         completedSession = poll.Data.Session;
                         if (completedSession is null)
-                            terminalError = acc.FormatFriendlyError(-3);
+                            terminalError = acc.FormatFriendlyError(OsmiumErrorCode.ParseError);
                         finishedByPoll = true;
                         break;
                     case "two_fa_required":
                         pendingTwoFaToken = poll.Data.TwoFaToken;
                         if (string.IsNullOrEmpty(pendingTwoFaToken))
-                            terminalError = acc.FormatFriendlyError(-3);
+                            terminalError = acc.FormatFriendlyError(OsmiumErrorCode.ParseError);
                         finishedByPoll = true;
                         break;
                     case "failed":
@@ -373,7 +373,7 @@ public sealed partial class AccountPage : Page
                         continue;
                     case "completed":
                         if (!poll.Data.Bound)
-                            terminalError = acc.FormatFriendlyError(-3);
+                            terminalError = acc.FormatFriendlyError(OsmiumErrorCode.ParseError);
                         else
                             bindSucceeded = true;
 

@@ -369,7 +369,7 @@ namespace Osmium.App.Views
                         feedbackText.Text = acc.FormatFriendlyError(loginResult.Code, loginResult.HttpStatusCode, loginResult.RetryAfter);
                         // For result code 3021 the token is discarded and the flow restarts at
                         // lookup. Other errors stay on step 2 so the code can be retyped.
-                        if (loginResult.Code == 3021)
+                        if (loginResult.Code == OsmiumErrorCode.RecoverySessionExpired)
                         {
                             recoveryToken = string.Empty;
                             SetStep(0);
@@ -401,7 +401,7 @@ namespace Osmium.App.Views
                     {
                         args.Cancel = true;
                         feedbackText.Text = acc.FormatFriendlyError(resetResult.Code, resetResult.HttpStatusCode, resetResult.RetryAfter);
-                        if (resetResult.Code == 3021)
+                        if (resetResult.Code == OsmiumErrorCode.RecoverySessionExpired)
                         {
                             recoveryToken = string.Empty;
                             SetStep(0);

@@ -251,7 +251,7 @@ public sealed partial class AccountPage : Page
             AccountApiResult<AccountChallengeInfo> start = await acc.StartSetPasswordSendCodeAsync(email);
             // Code 3010 is handled as a rate limit: the send counts as done so the wizard can
             // advance to code entry, and a cooldown is started from the server delay.
-            if (start.Code == 3010)
+            if (start.Code == OsmiumErrorCode.OtpCooldown)
             {
                 // Uses the server's RetryAfter only when it is positive; a missing, zero or
                 // negative value falls back to 60 seconds.
@@ -287,7 +287,7 @@ public sealed partial class AccountPage : Page
             }
             // A rate limit reported after the captcha still sets the cooldown but, unlike the
             // start call, returns false so the step stays put.
-            if (sent.Code == 3010)
+            if (sent.Code == OsmiumErrorCode.OtpCooldown)
             {
                 TimeSpan delay = sent.RetryAfter is { TotalSeconds: > 0d } retry ? retry : TimeSpan.FromSeconds(60d);
                 dlgCooldownUntil = DateTimeOffset.UtcNow.Add(delay);
@@ -477,7 +477,7 @@ public sealed partial class AccountPage : Page
             AccountApiResult<AccountChallengeInfo> start = await acc.StartBindRecoveryEmailSendCodeAsync(password, currentEmail, recMail);
             // As in the set-password flow, a rate limit on the start call counts as sent so the
             // dialog moves to code entry.
-            if (start.Code == 3010)
+            if (start.Code == OsmiumErrorCode.OtpCooldown)
             {
                 TimeSpan delay = start.RetryAfter is { TotalSeconds: > 0d } retry ? retry : TimeSpan.FromSeconds(60d);
                 dlgCooldownUntil = DateTimeOffset.UtcNow.Add(delay);

@@ -47,7 +47,7 @@ public sealed partial class AccountPage
             // Code -1 is treated as a network failure. Isolated failures are retried on the next
             // tick, and six in a row, about 6–24 seconds at the clamped interval, end the session
             // as expired.
-            if (poll.Code == -1)
+            if (poll.Code == OsmiumErrorCode.NetworkError)
             {
                 consecutiveNetworkErrors++;
                 if (consecutiveNetworkErrors >= 6)
@@ -65,7 +65,7 @@ public sealed partial class AccountPage
             // expired.
             if (!poll.Ok || poll.Data is null)
             {
-                if (poll.Code == 3016) ApplyQrOverlayState("cancelled");
+                if (poll.Code == OsmiumErrorCode.QrCancelled) ApplyQrOverlayState("cancelled");
                 else ApplyQrOverlayState("expired");
                 return;
             }

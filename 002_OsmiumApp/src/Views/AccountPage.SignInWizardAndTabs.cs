@@ -105,7 +105,7 @@ public sealed partial class AccountPage : Page
             // The server reports that a code was sent too recently. This still counts as success,
             // so the wizard moves on to the code step with the server's retry time as the
             // cooldown, or 60 seconds if none was given.
-            if (r.Code == 3010)
+            if (r.Code == OsmiumErrorCode.OtpCooldown)
             {
                 var cooldownSec = r.RetryAfter is { TotalSeconds: > 0 } retryAfter
                     ? retryAfter : TimeSpan.FromSeconds(60);
@@ -152,7 +152,7 @@ public sealed partial class AccountPage : Page
 
             // The captcha retry can also hit the send limit. The cooldown is recorded so the
             // button stays blocked, but the step does not advance.
-            if (captcha.Code == 3010)
+            if (captcha.Code == OsmiumErrorCode.OtpCooldown)
             {
                 var cooldownSec = captcha.RetryAfter is { TotalSeconds: > 0 } retryAfter
                     ? retryAfter : TimeSpan.FromSeconds(60);
@@ -466,8 +466,8 @@ public sealed partial class AccountPage : Page
                         ShowStatus(InfoBarSeverity.Error, acc.FormatFriendlyError(r.Code, r.HttpStatusCode));
                         // These codes send the user back to the code step to fix the code, keeping
                         // the email and password that were entered.
-                        if (r.Code == 1006 ||
-                            (r.Code >= 3007 && r.Code <= 3009))
+                        if (r.Code == OsmiumErrorCode.InvalidOtpFormat ||
+                            (r.Code >= OsmiumErrorCode.OtpExpired && r.Code <= OsmiumErrorCode.OtpTooManyAttempts))
                         {
                             TransitionWizardToStep(1, false); // go back to OTP step instead of the start
                         }

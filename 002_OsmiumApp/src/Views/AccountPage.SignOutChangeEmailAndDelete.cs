@@ -255,7 +255,7 @@ public sealed partial class AccountPage : Page
             var sent = start.RequiresCaptcha && start.Challenge is not null
                 ? await CloudCaptchaWindow.ShowChallengeAsync<AccountOtpSentData>(acc, start.Challenge)
                 : null;
-            if (start.Code != 3010 && sent is null)
+            if (start.Code != OsmiumErrorCode.OtpCooldown && sent is null)
             {
                 feedbackText.Text = start.RequiresCaptcha
                     ? LocalizationService.GetString("Conn_CaptchaCancelled")
