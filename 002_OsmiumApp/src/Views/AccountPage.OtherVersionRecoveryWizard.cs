@@ -102,7 +102,7 @@ public sealed partial class AccountPage : Page
 
                     // 49152 bytes is 48 KB (48 * 1024). The limit applies to the raw JPEG, not to
                     // the longer base64 text.
-                    if (output.Size <= 49152)
+                    if (output.Size <= MaxCompressedAvatarBytes)
                     {
                         // The int cast cannot overflow here because the size is at most 49152.
                         var bytes = new byte[(int)output.Size];
