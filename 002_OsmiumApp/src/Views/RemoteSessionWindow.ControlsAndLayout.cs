@@ -545,22 +545,22 @@ public sealed partial class RemoteSessionWindow : Microsoft.UI.Xaml.Window
         }
     }
 
-    private static void AddElementRegion(FrameworkElement el, double? maxWidth, ref InteractiveRegionState a)
+    private static void AddElementRegion(FrameworkElement el, double? maxWidth, ref InteractiveRegionState state)
     {
         // Hidden elements and those at most one pixel wide or high add no region.
         if (el.Visibility != Visibility.Visible || el.ActualWidth <= 1d || el.ActualHeight <= 1d)
             return;
         // maxWidth caps the width of the region, for example 300 wide with a cap of 120 gives 120
         // before scaling.
-        var num = maxWidth.HasValue ? Math.Min(el.ActualWidth, maxWidth.Value) : el.ActualWidth;
-        if (num <= 1d)
+        var width = maxWidth.HasValue ? Math.Min(el.ActualWidth, maxWidth.Value) : el.ActualWidth;
+        if (width <= 1d)
             return;
         // Transforming to the null visual gives the element's origin relative to the window
         // content.
-        var num2 = el.TransformToVisual(null).TransformPoint(new Windows.Foundation.Point(0.0, 0.0));
+        var origin = el.TransformToVisual(null).TransformPoint(new Windows.Foundation.Point(0.0, 0.0));
         // The origin is floored and the size is ceiled, so the rect never comes out smaller than
         // the element; at scale 1.5 an origin of 10.3 gives 15 and a width of 20.1 gives 31.
-        a.rects.Add(new Windows.Graphics.RectInt32((int)Math.Floor(num2.X * a.scale), (int)Math.Floor(num2.Y * a.scale), (int)Math.Ceiling(num * a.scale), (int)Math.Ceiling(el.ActualHeight * a.scale)));
+        state.rects.Add(new Windows.Graphics.RectInt32((int)Math.Floor(origin.X * state.scale), (int)Math.Floor(origin.Y * state.scale), (int)Math.Ceiling(width * state.scale), (int)Math.Ceiling(el.ActualHeight * state.scale)));
     }
 
     private void OnEmbeddedStreamActive(int w, int h, string codec, string dec)
