@@ -322,12 +322,12 @@ public sealed partial class RemoteSessionWindow
             }
 
             float uiScale = (float)AppTitleBar.XamlRoot.RasterizationScale;
-            var dragRects = new List<RectInt32>();
+            var passthroughRects = new List<RectInt32>();
 
             TryRect(BrowserTabsArea);
             TryRect(SessionMenuButton);
 
-            inputNonClientPointerSource.SetRegionRects(Microsoft.UI.Input.NonClientRegionKind.Passthrough, dragRects.ToArray());
+            inputNonClientPointerSource.SetRegionRects(Microsoft.UI.Input.NonClientRegionKind.Passthrough, passthroughRects.ToArray());
 
             // Elements that are hidden or at most 1 px are skipped; a failing transform drops only
             // that rectangle, not the others.
@@ -340,7 +340,7 @@ public sealed partial class RemoteSessionWindow
                     double h = inset > 0 ? Math.Max(1, element.ActualHeight - inset * 2) : element.ActualHeight;
                     if (w <= 1 || h <= 1) return;
                     var tl = element.TransformToVisual(null).TransformPoint(new Windows.Foundation.Point(inset, inset));
-                    dragRects.Add(new RectInt32(
+                    passthroughRects.Add(new RectInt32(
                         (int)Math.Floor(tl.X * uiScale),
                         (int)Math.Floor(tl.Y * uiScale),
                         (int)Math.Ceiling(w * uiScale),
