@@ -486,11 +486,11 @@ public sealed partial class RemoteSessionWindow : Window
             bool modifiersDown = AreTripleShortcutModifiersDown((kbd.Flags & 0x20) != 0);
             var shortcutKey = (VirtualKey)vk;
             bool shouldExitCapture = modifiersDown && shortcutKey == VirtualKey.M;
-            bool shouldToggleFullscreen = alreadyForeground && modifiersDown &&
-                                          (shortcutKey == VirtualKey.F || shortcutKey == VirtualKey.O || shortcutKey == VirtualKey.Q);
-            bool shouldCloseSession = alreadyForeground && shortcutKey == VirtualKey.F11 &&
-                                      !IsTextInputFocused();
-            if (shouldExitCapture || shouldToggleFullscreen || shouldCloseSession)
+            bool shouldRunTripleShortcut = alreadyForeground && modifiersDown &&
+                                           (shortcutKey == VirtualKey.F || shortcutKey == VirtualKey.O || shortcutKey == VirtualKey.Q);
+            bool shouldToggleFullscreen = alreadyForeground && shortcutKey == VirtualKey.F11 &&
+                                          !IsTextInputFocused();
+            if (shouldExitCapture || shouldRunTripleShortcut || shouldToggleFullscreen)
             {
                 // Add fails on auto-repeat down events, so the shortcut runs once per physical
                 // press while every repeat is still swallowed.
