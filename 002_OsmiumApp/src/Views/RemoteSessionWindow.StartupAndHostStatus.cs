@@ -316,7 +316,7 @@ public sealed partial class RemoteSessionWindow : Microsoft.UI.Xaml.Window
         int pixH = Math.Max(64, (int)Math.Ceiling(xamlH * scaleX));
         // This is the ratio of pixel width to XAML width after the 320 DIP and 64 px floors, so it
         // can differ from the composition scale when those floors apply.
-        float renderScaleY = (float)(pixW / xamlW);
+        float renderScale = (float)(pixW / xamlW);
 
         IntPtr swapChainPanelPtr = ((WinRT.IWinRTObject)VideoSwapChainPanel).NativeObject.ThisPtr;
 
@@ -389,7 +389,7 @@ public sealed partial class RemoteSessionWindow : Microsoft.UI.Xaml.Window
                 swapChainPanelPtr,
                 pixW,
                 pixH,
-                renderScaleY,
+                renderScale,
                 ref cfg,
                 ref callbacks,
                 out var handle) == 0 || handle == IntPtr.Zero)
