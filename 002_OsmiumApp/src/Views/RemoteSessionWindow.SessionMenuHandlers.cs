@@ -80,13 +80,13 @@ public sealed partial class RemoteSessionWindow
             $"{stats.Fps:F1}", stats.RttMs, $"{stats.DecodeLatencyMs:F2}"));
         // A missing active display or a zero rate both end up as 0, which is printed as a dash
         // below.
-        var relayDisplay = _hostStatus.Displays.FirstOrDefault(d => d.Index == _hostStatus.ActiveDisplayIndex)?.RefreshRate ?? 0;
+        var hostDisplayHz = _hostStatus.Displays.FirstOrDefault(d => d.Index == _hostStatus.ActiveDisplayIndex)?.RefreshRate ?? 0;
         int localDisplayHz = GetSessionMonitorRefreshRate();
         debugText.AppendLine(LocalizationService.Format("Session_DbgLineFpsPathFmt",
             _currentFps,
             _hostStatus.Fps > 0 ? _hostStatus.Fps.ToString() : "—",
             _receivedVideoFps?.ToString("F1") ?? "—",
-            relayDisplay > 0 ? relayDisplay.ToString() : "—",
+            hostDisplayHz > 0 ? hostDisplayHz.ToString() : "—",
             localDisplayHz > 0 ? localDisplayHz.ToString() : "—",
             LocalizationService.GetString(_enableVsync ? "Common_On" : "Common_Off")));
         debugText.AppendLine(LocalizationService.Format("Session_DbgLineBitrateFmt",
@@ -129,9 +129,9 @@ public sealed partial class RemoteSessionWindow
         // At most 16 monitors are checked; the loop bound also guards against a count larger than
         // the buffer.
         var displaysLocal = new OsmiumDisplayInfo[16];
-        var numOnDisplays = NativeMethods.Osmium_EnumDisplays(displaysLocal, displaysLocal.Length);
+        var displayCount = NativeMethods.Osmium_EnumDisplays(displaysLocal, displaysLocal.Length);
         int result = 0;
-        for (int i = 0; i < Math.Min(numOnDisplays, displaysLocal.Length); i++)
+        for (int i = 0; i < Math.Min(displayCount, displaysLocal.Length); i++)
         {
             var d = displaysLocal[i];
             // A monitor is matched only when all four edges equal the display area's outer bounds,
