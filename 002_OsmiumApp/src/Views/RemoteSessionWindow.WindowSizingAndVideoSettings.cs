@@ -437,17 +437,17 @@ public sealed partial class RemoteSessionWindow : Window
         if (_clientHandle == IntPtr.Zero || route <= 0 || route == _videoParamsRoute)
             return;
 
-        bool hostRelay = route == 4;
+        bool clientRelay = route == 4;
         int hostRoute = _hostStatus.TransportRoute;
         bool hostAlreadyStable = hostRoute > 0
-            ? hostRoute == 4 == hostRelay
+            ? hostRoute == 4 == clientRelay
             : renderedOnStableRoute;
         if (!hostAlreadyStable)
             return;
 
         int previousRoute = _videoParamsRoute;
         _videoParamsRoute = route;
-        if (hostRelay != (previousRoute == 4))
+        if (clientRelay != (previousRoute == 4))
             SendUpdatedVideoParams();
     }
     /// <summary>
