@@ -999,13 +999,13 @@ namespace Osmium.App.Views
         private void UpdateDockPowerState(AccountDeviceDto? dev)
         {
             if (DockWakeBtn == null || DockRestartBtn == null || DockShutdownBtn == null) return;
-            // Despite its name, this flag also requires AllowRemotePower, so unauthorized
+            // Only a computer that allows remote power qualifies, so unauthorized
             // computers hide all power buttons.
-            bool isComputerDevice = dev != null && dev.IsComputerDevice && dev.AllowRemotePower;
+            bool canUseRemotePower = dev != null && dev.IsComputerDevice && dev.AllowRemotePower;
             // Wake appears only when offline, restart and shutdown only when online, so the two
             // groups never show together.
-            bool showWake = isComputerDevice && !dev!.IsOnline;
-            bool showRestartShutdown = isComputerDevice && dev!.IsOnline;
+            bool showWake = canUseRemotePower && !dev!.IsOnline;
+            bool showRestartShutdown = canUseRemotePower && dev!.IsOnline;
 
             DockWakeBtn.Visibility = showWake ? Visibility.Visible : Visibility.Collapsed;
             DockWakeDivider.Visibility = showWake ? Visibility.Visible : Visibility.Collapsed;
@@ -1020,7 +1020,7 @@ namespace Osmium.App.Views
             ColDockShutdown.Width = showRestartShutdown ? new GridLength(1, GridUnitType.Star) : new GridLength(0);
 
             // Hidden buttons need no enabled state or tooltip.
-            if (!isComputerDevice || dev == null) return;
+            if (!canUseRemotePower || dev == null) return;
             bool hostStreaming = App.Engine.Coordinator.IsHostStreaming;
             bool profileComplete = App.Engine.AccountService.IsProfileComplete;
             bool enabled = !hostStreaming && App.Engine.AccountService.IsLoggedIn && profileComplete && !_isPowerBusy;
