@@ -1129,7 +1129,7 @@ public sealed partial class RemoteHomePage : Page
         if (App.Engine.Coordinator.IsHostStreaming && info != null)
         {
             var same = IsSameAccountController(info);
-            var controllerLocal = App.Engine.AccountService.GetEffectiveLocalDeviceName();
+            var localDeviceName = App.Engine.AccountService.GetEffectiveLocalDeviceName();
 
             string controllerLabel;
             string hostLabel;
@@ -1137,12 +1137,12 @@ public sealed partial class RemoteHomePage : Page
             {
                 var rawName = !string.IsNullOrWhiteSpace(info.ControllerDeviceName) ? info.ControllerDeviceName : info.PeerName;
                 controllerLabel = App.Engine.AccountService.ResolveAccountDeviceName(info.PeerDeviceId, rawName);
-                hostLabel = controllerLocal;
+                hostLabel = localDeviceName;
             }
             else
             {
                 controllerLabel = string.IsNullOrWhiteSpace(info.ControllerDisplayName) ? info.PeerName : info.ControllerDisplayName;
-                hostLabel = string.IsNullOrWhiteSpace(info.HostDisplayName) ? controllerLocal : info.HostDisplayName;
+                hostLabel = string.IsNullOrWhiteSpace(info.HostDisplayName) ? localDeviceName : info.HostDisplayName;
             }
 
             var headline = LocalizationService.Format("Session_WhoControllingWhomFmt", controllerLabel, hostLabel);
