@@ -75,7 +75,7 @@ public sealed partial class SettingsPage : Page
         }
         // The page may have been unloaded while waiting, leaving no root to show the result on.
         if (XamlRoot is null) return;
-        var ok = new ContentDialog
+        var resultDialog = new ContentDialog
         {
             XamlRoot = XamlRoot,
             RequestedTheme = ActualTheme,
@@ -90,7 +90,7 @@ public sealed partial class SettingsPage : Page
             CloseButtonText = LocalizationService.GetString("Assist_OkBtn"),
             DefaultButton = ContentDialogButton.Close
         };
-        await ok.ShowAsync();
+        await resultDialog.ShowAsync();
     }
     private async void ServiceAutoStartSwitch_Toggled(object sender, RoutedEventArgs e)
     {
