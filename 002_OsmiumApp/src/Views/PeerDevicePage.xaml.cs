@@ -131,7 +131,7 @@ namespace Osmium.App.Views
                 return;
 
             var dev = App.Engine.AccountService.FindPeerDevice(_targetDeviceId);
-            bool isDark = ((FrameworkElement)this).ActualTheme == ElementTheme.Dark;
+            bool isDark = ActualTheme == ElementTheme.Dark;
             bool isOffline = dev == null || !dev.IsOnline;
             // The blurred variant is used while the device is being controlled.
             bool isBlurred = dev != null && dev.IsBeingControlled;
@@ -315,7 +315,7 @@ namespace Osmium.App.Views
                 var dlg = new ContentDialog
                 {
                     XamlRoot = this.XamlRoot,
-                    RequestedTheme = ((FrameworkElement)this).ActualTheme,
+                    RequestedTheme = ActualTheme,
                     Title = LocalizationService.GetString("Assist_ConnectingTitle"),
                     Content = statusRow,
                     CloseButtonText = LocalizationService.GetString("Assist_CancelBtn"),
@@ -454,7 +454,7 @@ namespace Osmium.App.Views
                 var dlg = new ContentDialog
                 {
                     XamlRoot = this.XamlRoot,
-                    RequestedTheme = ((FrameworkElement)this).ActualTheme,
+                    RequestedTheme = ActualTheme,
                     Title = LocalizationService.GetString("ExtDisplay_InvitingTitle"),
                     Content = statusRow,
                     CloseButtonText = LocalizationService.GetString("Assist_CancelBtn"),
@@ -539,7 +539,7 @@ namespace Osmium.App.Views
             if (App.Engine.Coordinator.IsHostStreaming) return;
             var dev = App.Engine.AccountService.FindPeerDevice(_targetDeviceId);
             if (dev == null) return;
-            var renameResult = await DeviceRenameDialogHelper.ShowAsync(this.XamlRoot, ((FrameworkElement)this).ActualTheme, dev);
+            var renameResult = await DeviceRenameDialogHelper.ShowAsync(this.XamlRoot, ActualTheme, dev);
             // Item1 false means the dialog was dismissed without renaming, so nothing is
             // refreshed.
             if (!renameResult.Item1) return;
@@ -596,7 +596,7 @@ namespace Osmium.App.Views
             UpdateDockPowerState(dev);
             try
             {
-                await RemotePowerDialogHelper.ExecuteAsync(this.XamlRoot, ((FrameworkElement)this).ActualTheme, dev, action, requireConfirm);
+                await RemotePowerDialogHelper.ExecuteAsync(this.XamlRoot, ActualTheme, dev, action, requireConfirm);
             }
             finally
             {
@@ -630,7 +630,7 @@ namespace Osmium.App.Views
             var dlg = new ContentDialog
             {
                 XamlRoot = this.XamlRoot,
-                RequestedTheme = ((FrameworkElement)this).ActualTheme,
+                RequestedTheme = ActualTheme,
                 Title = LocalizationService.GetString("Assist_ErrorTitle"),
                 Content = scroll,
                 CloseButtonText = LocalizationService.GetString("Assist_OkBtn"),
@@ -712,7 +712,7 @@ namespace Osmium.App.Views
                 // the shadow.
                 visual.Clip = compositor.CreateGeometricClip(geometry);
                 // 同步刷新外层卡片阴影，使其与当前尺寸和主题一致。
-                _heroShadow.Update(HeroCardShadowHost, HeroCardClipGrid.ActualWidth, HeroCardClipGrid.ActualHeight, 12f, ((FrameworkElement)this).ActualTheme == ElementTheme.Dark);
+                _heroShadow.Update(HeroCardShadowHost, HeroCardClipGrid.ActualWidth, HeroCardClipGrid.ActualHeight, 12f, ActualTheme == ElementTheme.Dark);
             }
             catch (Exception ex)
             {
