@@ -226,7 +226,7 @@ public sealed partial class RemoteSessionWindow
         // matches the rounded pixels.
         int pxW = Math.Max(64, (int)Math.Ceiling(wDip * scale));
         int pxH = Math.Max(64, (int)Math.Ceiling(hDip * scale));
-        float compScale = (float)((double)pxW / wDip);
+        float compScale = (float)(pxW / wDip);
 
         // Resizing the swap chain is skipped when nothing moved by more than rounding noise, since
         // SizeChanged and CompositionScaleChanged often fire together.

@@ -235,8 +235,8 @@ public sealed partial class SettingsPage : Page
         {
             // An emptied NumberBox reports NaN, so the current size is kept. Otherwise the value
             // is truncated to an int and clamped again to the same bounds the box uses.
-            int w = double.IsNaN(widthBox.Value) ? curW : (int)System.Math.Clamp((int)widthBox.Value, 256, 8192);
-            int h = double.IsNaN(heightBox.Value) ? curH : (int)System.Math.Clamp((int)heightBox.Value, 144, 4320);
+            int w = double.IsNaN(widthBox.Value) ? curW : System.Math.Clamp((int)widthBox.Value, 256, 8192);
+            int h = double.IsNaN(heightBox.Value) ? curH : System.Math.Clamp((int)heightBox.Value, 144, 4320);
             // Clearing the low bit rounds each dimension down to an even number, for example 1367
             // becomes 1366; the clamped minimums 256 and 144 are already even.
             settings.TargetWidth = w & ~1;
