@@ -61,7 +61,7 @@ public sealed partial class RemoteSessionWindow
         debugText.AppendLine(LocalizationService.Format("Session_DbgLineLocalFmt", localUdpDisplay));
         // Route 4 shows the video relay line in place of the peer endpoint; every other route
         // shows the peer.
-        if (routeForHud == 4)
+        if (routeForHud == TransportRoutes.CloudRelay)
         {
             AppendRelayDebugLine(debugText, "Session_DbgLineVideoRelayFmt", _launchArgs.GetVideoRelayInfo?.Invoke());
         }

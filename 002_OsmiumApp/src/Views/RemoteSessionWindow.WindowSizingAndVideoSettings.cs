@@ -25,6 +25,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Windows.Storage.Pickers;
 using Osmium.Core.Interop;
 using Osmium.Core.Models;
+using Osmium.Core.Network;
 using Osmium.Core.Services;
 using Osmium.App.Services;
 using Osmium.App.Helpers;
@@ -437,17 +438,17 @@ public sealed partial class RemoteSessionWindow : Window
         if (_clientHandle == IntPtr.Zero || route <= 0 || route == _videoParamsRoute)
             return;
 
-        bool clientRelay = route == 4;
+        bool clientRelay = route == TransportRoutes.CloudRelay;
         int hostRoute = _hostStatus.TransportRoute;
         bool hostAlreadyStable = hostRoute > 0
-            ? hostRoute == 4 == clientRelay
+            ? hostRoute == TransportRoutes.CloudRelay == clientRelay
             : renderedOnStableRoute;
         if (!hostAlreadyStable)
             return;
 
         int previousRoute = _videoParamsRoute;
         _videoParamsRoute = route;
-        if (clientRelay != (previousRoute == 4))
+        if (clientRelay != (previousRoute == TransportRoutes.CloudRelay))
             SendUpdatedVideoParams();
     }
     /// <summary>
@@ -457,7 +458,7 @@ public sealed partial class RemoteSessionWindow : Window
     private int GetSessionBitrateLimitKbps()
     {
         int route = _latestStats.TransportRoute > 0 ? _latestStats.TransportRoute : _launchArgs.TransportRoute;
-        if (route != 4)
+        if (route != TransportRoutes.CloudRelay)
             return _maxBitrateKbps;
         return Math.Min(_maxBitrateKbps, Math.Max(500, App.Engine.Signaling.RelayBitrateLimitKbps(_launchArgs.SessionId)));
     }
@@ -503,7 +504,7 @@ public sealed partial class RemoteSessionWindow : Window
         // relay limit.
         _requestedBitrateKbps = Math.Clamp(autoBitrate, 500, GetSessionBitrateLimitKbps());
         int relayRoute = _latestStats.TransportRoute > 0 ? _latestStats.TransportRoute : _launchArgs.TransportRoute;
-        if (relayRoute == 4)
+        if (relayRoute == TransportRoutes.CloudRelay)
             _requestedBitrateKbps = Math.Min(_requestedBitrateKbps, App.Engine.Signaling.RelayBitrateLimitKbps(_launchArgs.SessionId));
         App.Engine.Logging.Info(
             $"Client SendUpdatedVideoParams: send={customW}x{customH} (native={nativeW}x{nativeH}), fps={_currentFps}, bitrate={_requestedBitrateKbps}kbps, hdr={(_hostStatus.HostHdrEnabled && _enableHdr ? 1 : 0)}, yuv444={(_enableYuv444 ? 1 : 0)}");

@@ -98,7 +98,7 @@ public sealed partial class RemoteSessionWindow
                 return NativeMethods.Osmium_ClientSendAuxData(handle, data, len) != 0;
             },
             App.Engine.Logging,
-            (_launchArgs.TransportRoute == 4) || _launchArgs.KcpEnabled);
+            (_launchArgs.TransportRoute == TransportRoutes.CloudRelay) || _launchArgs.KcpEnabled);
 
         auxChannel.ValidateIncomingTransfer = (type, totalBytes) =>
         {
