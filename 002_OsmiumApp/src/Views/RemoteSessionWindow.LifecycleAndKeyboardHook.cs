@@ -374,7 +374,7 @@ public sealed partial class RemoteSessionWindow : Window
         if (h == 0 || fg == 0 || IsWindowMinimizedOrHidden()) return false;
         // A window owned by the session window, such as a popup or flyout, also counts as
         // foreground. GetAncestor is checked with both 3 (root owner) and 2 (root).
-        return fg == h || GetAncestor(fg, 3u) == h || GetAncestor(fg, 2u) == h;
+        return fg == h || GetAncestor(fg, 3u) == h || GetAncestor(fg, GaRoot) == h;
     }
 
     private void ResetLowLevelModifierState()

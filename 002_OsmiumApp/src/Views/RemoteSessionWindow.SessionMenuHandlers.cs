@@ -499,7 +499,7 @@ public sealed partial class RemoteSessionWindow
         // System action 6 turns the privacy screen on and 7 turns it off.
         NativeMethods.Osmium_ClientSendSystemAction(
             _clientHandle,
-            _privacyScreenWanted ? 6 : 7);
+            _privacyScreenWanted ? (int)SystemActionKind.PrivacyScreenEnable : 7);
     }
 
     private void SendCtrlAltDel_Click(object sender, RoutedEventArgs e)
