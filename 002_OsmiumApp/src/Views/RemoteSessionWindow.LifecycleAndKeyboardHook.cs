@@ -86,10 +86,10 @@ public sealed partial class RemoteSessionWindow : Window
         // to 240.
         _currentFps = Math.Clamp(launchArgs.InitialConfig.Fps > 0 ? launchArgs.InitialConfig.Fps : 60, 10, 240);
         RefreshTargetMouseSamplingHz();
-        _maxBitrateKbps = appSettings.UnlockBitrate ? 500_000 : 150_000;
+        _maxBitrateKbps = appSettings.UnlockBitrate ? OsmiumSettings.StreamBitrateMaxKbps : 150_000;
         // Bitrate falls back to 20,000 kbps and is clamped between 500 and the session limit; the
         // ceiling is 500,000 or 150,000 depending on UnlockBitrate.
-        _requestedBitrateKbps = Math.Clamp(launchArgs.InitialConfig.BitrateKbps > 0 ? launchArgs.InitialConfig.BitrateKbps : 20_000, 500, GetSessionBitrateLimitKbps());
+        _requestedBitrateKbps = Math.Clamp(launchArgs.InitialConfig.BitrateKbps > 0 ? launchArgs.InitialConfig.BitrateKbps : 20_000, OsmiumSettings.StreamBitrateMinKbps, GetSessionBitrateLimitKbps());
         _preferredBitrateKbps = _savedProfile?.BitrateKbps > 0 ? _savedProfile.BitrateKbps : appSettings.BitrateKbps;
         _autoAdjustBitrate = _savedProfile?.AutoAdjustBitrate ?? appSettings.AutoAdjustBitrate;
         _displayIndex = _savedProfile?.DisplayIndex ?? -1;

@@ -460,7 +460,7 @@ public sealed partial class RemoteSessionWindow : Window
         int route = _latestStats.TransportRoute > 0 ? _latestStats.TransportRoute : _launchArgs.TransportRoute;
         if (route != TransportRoutes.CloudRelay)
             return _maxBitrateKbps;
-        return Math.Min(_maxBitrateKbps, Math.Max(500, App.Engine.Signaling.RelayBitrateLimitKbps(_launchArgs.SessionId)));
+        return Math.Min(_maxBitrateKbps, Math.Max(OsmiumSettings.StreamBitrateMinKbps, App.Engine.Signaling.RelayBitrateLimitKbps(_launchArgs.SessionId)));
     }
     private void OnRelayBitrateChanged(string sessionId)
     {
@@ -502,7 +502,7 @@ public sealed partial class RemoteSessionWindow : Window
         // With a relay limit below 500, Math.Clamp throws because max is less than min.
         // GetSessionBitrateLimitKbps floors the limit at 500. The second Min then applies the raw
         // relay limit.
-        _requestedBitrateKbps = Math.Clamp(autoBitrate, 500, GetSessionBitrateLimitKbps());
+        _requestedBitrateKbps = Math.Clamp(autoBitrate, OsmiumSettings.StreamBitrateMinKbps, GetSessionBitrateLimitKbps());
         int relayRoute = _latestStats.TransportRoute > 0 ? _latestStats.TransportRoute : _launchArgs.TransportRoute;
         if (relayRoute == TransportRoutes.CloudRelay)
             _requestedBitrateKbps = Math.Min(_requestedBitrateKbps, App.Engine.Signaling.RelayBitrateLimitKbps(_launchArgs.SessionId));

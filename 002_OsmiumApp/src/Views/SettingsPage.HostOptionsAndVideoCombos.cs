@@ -466,12 +466,12 @@ public sealed partial class SettingsPage : Microsoft.UI.Xaml.Controls.Page
     private void UpdateBitrateSliderBoundsAndValue()
     {
         var settings = App.Engine.SettingsService.Settings;
-        ClientBitrateSlider.Maximum = settings.UnlockBitrate ? 500_000 : 150_000;
+        ClientBitrateSlider.Maximum = settings.UnlockBitrate ? OsmiumSettings.StreamBitrateMaxKbps : 150_000;
         // Clamping writes back into settings, so a value saved while unlocked, such as 300,000,
         // drops to 150,000 once unlock is off. This happens without an explicit save.
         settings.BitrateKbps = Math.Clamp(
             settings.BitrateKbps,
-            500,
+            OsmiumSettings.StreamBitrateMinKbps,
             (int)ClientBitrateSlider.Maximum);
         ClientBitrateSlider.Value = settings.BitrateKbps;
 
