@@ -29,7 +29,7 @@ namespace Osmium.App.Views
         /// Tabs 1 and 2 are locked while this machine is hosting a stream. Navigation and load both
         /// redirect them to tab 0.
         /// </summary>
-        private static bool IsHostLockedTab(int index) => index == 1 || index == 2;
+        private static bool IsHostLockedTab(int index) => index == CaptureSecurityTabIndex || index == RemotePowerTabIndex;
 
         public SettingsPage()
         {
@@ -152,7 +152,7 @@ namespace Osmium.App.Views
             _loading = false;
             // Tab 6 is the devices tab as this method uses it. Devices are fetched on load only
             // when that tab is showing and the user is signed in.
-            if (_currentTabIndex == 6 && App.Engine.AccountService.IsLoggedIn)
+            if (_currentTabIndex == DevicesTabIndex && App.Engine.AccountService.IsLoggedIn)
                 _ = RefreshSettingsDevicesAsync();
         }
 

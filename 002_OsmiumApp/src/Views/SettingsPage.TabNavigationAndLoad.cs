@@ -240,9 +240,9 @@ public sealed partial class SettingsPage : Page
         };
         storyboard.Begin();
 
-        if (targetIndex == 2)
+        if (targetIndex == RemotePowerTabIndex)
             RefreshHostRemotePowerRowStatus();
-        else if (targetIndex == 3)
+        else if (targetIndex == VideoTabIndex)
         {
             // Repopulating the GPU combos fires their change handlers. Raising _loading keeps them
             // from writing settings, and the previous value is restored because LoadValues may
@@ -253,7 +253,7 @@ public sealed partial class SettingsPage : Page
             PopulateGpuCombos();
             _loading = prev;
         }
-        else if (targetIndex == 6)
+        else if (targetIndex == DevicesTabIndex)
         {
             RenderDeviceManagementPanel();
             if (App.Engine.AccountService.IsLoggedIn)
