@@ -1713,10 +1713,11 @@ namespace Osmium.App.Views
                 {
                     if (!App.Engine.QuickLaunch.TryLaunchLocalExecutable(app.ExePath, out string localError, app.Name))
                     {
-                        // Code 4019 is passed so that a local failure with an unrecognised reason
-                        // still maps to the binary-not-found message rather than the generic one.
+                        // QuickLaunchNotFound is passed so that a local failure with an
+                        // unrecognised reason still maps to the binary-not-found message rather
+                        // than the generic one.
                         await ShowMessageDialogAsync(LocalizationService.GetString("Assist_ErrorTitle"),
-                            FormatQuickLaunchError(4019, localError));
+                            FormatQuickLaunchError(OsmiumErrorCode.QuickLaunchNotFound, localError));
                     }
                 }
                 return;
@@ -2047,14 +2048,14 @@ namespace Osmium.App.Views
             // listed falls back to the generic message.
             return code switch
             {
-                4006 => LocalizationService.GetString("QL_ErrDeviceOffline"),
-                2001 => LocalizationService.GetString("QL_ErrNotOwnDevice"),
-                4018 => LocalizationService.GetString("QL_ErrDisabled"),
-                4007 => LocalizationService.GetString("QL_ErrRemoteDisabled"),
-                4003 => LocalizationService.GetString("QL_ErrHostBusy"),
-                4019 => LocalizationService.GetString("QL_ErrBinaryNotFound"),
-                4020 => LocalizationService.GetString("QL_ErrLimitExceeded"),
-                4008 => LocalizationService.GetString("QL_SelfDevicePrompt"),
+                OsmiumErrorCode.DeviceOffline => LocalizationService.GetString("QL_ErrDeviceOffline"),
+                OsmiumErrorCode.Forbidden => LocalizationService.GetString("QL_ErrNotOwnDevice"),
+                OsmiumErrorCode.QuickLaunchDisabled => LocalizationService.GetString("QL_ErrDisabled"),
+                OsmiumErrorCode.RemoteDisabled => LocalizationService.GetString("QL_ErrRemoteDisabled"),
+                OsmiumErrorCode.ConcurrentOperation => LocalizationService.GetString("QL_ErrHostBusy"),
+                OsmiumErrorCode.QuickLaunchNotFound => LocalizationService.GetString("QL_ErrBinaryNotFound"),
+                OsmiumErrorCode.QuickLaunchLimitExceeded => LocalizationService.GetString("QL_ErrLimitExceeded"),
+                OsmiumErrorCode.SelfConnect => LocalizationService.GetString("QL_SelfDevicePrompt"),
                 _ => LocalizationService.GetString("QL_ErrGeneric")
             };
         }
