@@ -203,8 +203,8 @@ namespace Osmium.App
                continue;
             try
             {
-               using var scope = System.Diagnostics.Process.GetProcessById(pid);
-               scope.WaitForExit(4000);
+               using var previous = System.Diagnostics.Process.GetProcessById(pid);
+               previous.WaitForExit(4000);
             }
             catch { }
             break;
@@ -472,12 +472,12 @@ namespace Osmium.App
             // Prefers the engine's log directory. Before the engine exists, it rebuilds the path:
             // next to the executable when portable.dat is present, otherwise under
             // LocalApplicationData in a folder named by SingleInstanceKey.
-            var dataDir = App.Engine?.Logging.LogDirectory;
-            if (dataDir == null)
+            var logDir = App.Engine?.Logging.LogDirectory;
+            if (logDir == null)
             {
                string portableMarker = Path.Combine(AppContext.BaseDirectory, "portable.dat");
                bool portable = File.Exists(portableMarker);
-               dataDir = Path.Combine(
+               logDir = Path.Combine(
                   portable
                      ? Path.Combine(AppContext.BaseDirectory, "OsmiumData")
                      : Path.Combine(
@@ -486,10 +486,10 @@ namespace Osmium.App
                   "logs");
             }
 
-            Directory.CreateDirectory(dataDir);
+            Directory.CreateDirectory(logDir);
             // Startup failures and runtime crashes go to separate files. Both are appended to,
             // never overwritten.
-            var path = Path.Combine(dataDir, startup ? "startup_crash.log" : "crash.log");
+            var path = Path.Combine(logDir, startup ? "startup_crash.log" : "crash.log");
 
             var sb = new StringBuilder();
             sb.Append($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] Stage={stage}\n");
@@ -509,7 +509,7 @@ namespace Osmium.App
          {
             try
             {
-               // If the data directory cannot be written, it falls back to the temp folder. A null
+               // If the log directory cannot be written, it falls back to the temp folder. A null
                // return means no log exists, and the dialog then omits the path.
                var fallback = Path.Combine(
                   Path.GetTempPath(),
