@@ -106,14 +106,14 @@ internal sealed class TrayIconHelper : IDisposable
 
         _wndProcDel = TrayWndProc;
         // Both sizes have a floor of 16 pixels, even if the system metric is smaller.
-        var small = Math.Max(16, GetSystemMetrics(SmCxSmIcon));
-        var small2 = Math.Max(16, GetSystemMetrics(SmCySmIcon));
+        var iconWidth = Math.Max(16, GetSystemMetrics(SmCxSmIcon));
+        var iconHeight = Math.Max(16, GetSystemMetrics(SmCySmIcon));
 
         if (!string.IsNullOrEmpty(iconFilePath) && File.Exists(iconFilePath))
         {
             // The tray icon is loaded at the small-icon size and the balloon icon at 32x32. Each
             // is owned, and later destroyed, only when loading it succeeded.
-            _hIcon = LoadImage(nint.Zero, iconFilePath, ImageIcon, small, small2, LrLoadFromFile);
+            _hIcon = LoadImage(nint.Zero, iconFilePath, ImageIcon, iconWidth, iconHeight, LrLoadFromFile);
             _ownsIcon = _hIcon != nint.Zero;
 
             _hBalloonIcon = LoadImage(nint.Zero, iconFilePath, ImageIcon, 32, 32, LrLoadFromFile);
