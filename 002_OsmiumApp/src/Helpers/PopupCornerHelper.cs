@@ -194,11 +194,11 @@ public static class PopupCornerHelper
             flyoutPresenter.CornerRadius = corner;
         }
 
-        var stack2 = new Stack<DependencyObject>();
-        stack2.Push(child);
-        while (stack2.Count > 0)
+        var stack = new Stack<DependencyObject>();
+        stack.Push(child);
+        while (stack.Count > 0)
         {
-            var current = stack2.Pop();
+            var current = stack.Pop();
             if (current is Border border &&
                 string.Equals(border.Name, "PopupBorder", StringComparison.Ordinal))
             {
@@ -208,10 +208,10 @@ public static class PopupCornerHelper
             var count = VisualTreeHelper.GetChildrenCount(current);
             for (var i = 0; i < count; i++)
             {
-                var child2 = VisualTreeHelper.GetChild(current, i);
-                if (child2 is not null)
+                var descendant = VisualTreeHelper.GetChild(current, i);
+                if (descendant is not null)
                 {
-                    stack2.Push(child2);
+                    stack.Push(descendant);
                 }
             }
         }
