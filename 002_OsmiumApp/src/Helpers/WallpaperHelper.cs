@@ -186,9 +186,9 @@ namespace Osmium.App.Helpers
             // The key combines file identity, width, colour mode and blur radius, so each variant
             // of the same picture is cached separately and a changed file gets a new key.
             var cacheKey = $"{identity}|{effectiveWidth}|{(grayscale ? "bw" : "c")}|{(blur ? $"b{blurRadius}" : "s")}";
-            if (VariantCache.TryGetValue(cacheKey, out var memory))
+            if (VariantCache.TryGetValue(cacheKey, out var cached))
             {
-                return memory;
+                return cached;
             }
 
             // Plain colour images skip the pixel pipeline and let BitmapImage decode the file
@@ -197,13 +197,13 @@ namespace Osmium.App.Helpers
             {
                 try
                 {
-                    var bytesFullFast = await ReadFileBytesSafeAsync(path).ConfigureAwait(true);
-                    if (bytesFullFast is not null && bytesFullFast.Length > 0)
+                    var fileBytes = await ReadFileBytesSafeAsync(path).ConfigureAwait(true);
+                    if (fileBytes is not null && fileBytes.Length > 0)
                     {
                         using var ras = new InMemoryRandomAccessStream();
                         using (var writer = new DataWriter(ras))
                         {
-                            writer.WriteBytes(bytesFullFast);
+                            writer.WriteBytes(fileBytes);
                             await writer.StoreAsync();
                             await writer.FlushAsync();
                             // Detaching before the writer is disposed keeps the in-memory stream
