@@ -230,17 +230,12 @@ namespace Osmium.App.Helpers
 
             try
             {
-                // Copies taken before Task.Run are what the background lambda captures.
-                var path0 = path;
-                var w0 = effectiveWidth;
-                var g0 = grayscale;
-                var blur0 = blurRadius;
                 if (!VariantPngCache.TryGetValue(cacheKey, out var bytes))
                 {
                     // The pixel work runs on the thread pool so the decode, filter and PNG encode
                     // do not block the UI thread; the resulting BitmapImage is created back on the
                     // awaiting context.
-                    bytes = await Task.Run(() => BuildVariantPngAsync(path0, w0, g0, blur0));
+                    bytes = await Task.Run(() => BuildVariantPngAsync(path, effectiveWidth, grayscale, blurRadius));
                     if (bytes is null || bytes.Length == 0)
                     {
                         return null;
