@@ -661,7 +661,7 @@ public sealed partial class AccountPage : Page, IComponentConnector
                         feedback.Text = LocalizationService.GetString("Acc_ErrConfirmEmailMismatch");
                         return;
                     }
-                    (ok, err) = await account.UnlockAsync();
+                    (ok, err) = await account.LockAsync(otp);
                 }
                 else
                 {
