@@ -73,7 +73,7 @@ public sealed partial class AccountPage : Page
         string? terminalError = null;
         bool finishedByPoll = false;
         string? pendingTwoFaToken = null;
-        object? completedSession = null;
+        AccountLoginSessionData? completedSession = null;
 
         var dlg = new ContentDialog
         {
@@ -192,10 +192,16 @@ public sealed partial class AccountPage : Page
             return false;
         }
 
-        // Finishing through the poll counts as success here even without a session object; the
-        // two-step token and the session are kept only in this method's locals.
+        // Finishing through the poll hands the two-step token on to its verify dialog, or applies
+        // the session.
         if (finishedByPoll)
+        {
+            if (pendingTwoFaToken != null)
+                await ShowTwoFaVerifyDialogAsync(string.Empty, pendingTwoFaToken);
+            else if (completedSession != null)
+                _acc.ApplyLoginSession(completedSession.Email, completedSession);
             return true;
+        }
 
         // Reaching here means the user closed the dialog with Cancel before the poll ended.
         ShowStatus(InfoBarSeverity.Warning, LocalizationService.GetString("Acc_AuthCancelled"));
