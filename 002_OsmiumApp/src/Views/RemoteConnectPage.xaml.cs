@@ -761,7 +761,6 @@ public sealed partial class RemoteConnectPage : Page
                 id.UseFixedAccessCode = false;
                 break;
             case 2: // 固定访问码
-                settings.RequireApprovalDialog = false;
                 // Choosing fixed code with no code set saves nothing and goes to the host control
                 // page; the combo is reset to the saved mode the next time credentials are
                 // refreshed.
@@ -770,6 +769,7 @@ public sealed partial class RemoteConnectPage : Page
                     App.MainWindowInstance?.NavigateToHostControl();
                     return;
                 }
+                settings.RequireApprovalDialog = false;
                 id.UseFixedAccessCode = true;
                 break;
         }
