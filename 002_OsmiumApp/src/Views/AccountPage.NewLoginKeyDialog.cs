@@ -525,6 +525,7 @@ public sealed partial class AccountPage : Page
                     dlg.PrimaryButtonText = LocalizationService.GetString("Acc_EnableTwoFaConfirmBtn");
 
                     secretBox.Text = setupData.Secret;
+                    qrImage.Source = Osmium.App.Helpers.QrCodeBitmap.Create(setupData.OtpAuthUri, 352);
 
                     // A successful setup still cancels the close, so the user stays in the dialog
                     // to enter the authenticator code.
