@@ -547,9 +547,9 @@ public sealed partial class AccountPage : Page
         {
             // A POS ID is the preset prefix followed by exactly the preset number of digits.
             var posPattern = new Regex($@"^\{Presets.IdPrefix}\d{{{Presets.IdLength}}}$");
-            // A security code is checked first. A value that is neither a security code nor a POS
-            // ID sends no request and gets the same error as empty input.
-            var r = acc.IsSecurityCode(value)
+            // An email or a security code is checked first. A value that is none of an email, a
+            // security code or a POS ID sends no request and gets the same error as empty input.
+            var r = acc.IsSecurityCode(value) || value.Contains('@')
                 ? await acc.StartRecoverySendCodeEmailOrNumberAsync(value)
                 : posPattern.IsMatch(value)
                     ? await acc.StartRecoverySendCodeEmailOrPosAsync(value)
