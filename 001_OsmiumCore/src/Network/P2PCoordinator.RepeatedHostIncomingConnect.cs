@@ -330,6 +330,8 @@ public sealed partial class P2PCoordinator : IDisposable
                     flushed = earlyWebRtcIce.Count > 0 ? new List<WebRtcIceEventArgs>(earlyWebRtcIce) : null;
                     earlyWebRtcIce.Clear();
                 }
+                lock (_hostLock)
+                    _activeHostWebRtc = webrtc;
                 if (flushed != null)
                 {
                     foreach (var ice in flushed)
